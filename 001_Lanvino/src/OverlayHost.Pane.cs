@@ -1,0 +1,7 @@
+namespace Lanvino
+{
+    /// <summary>
+    /// Hidden is distinct from OffScreen: it carries no edge direction.
+    /// </summary>
+    public enum PlaceKind { Visible, OffScreen, Hidden }
+}
