@@ -392,7 +392,7 @@ namespace Lanvino
         }
 
         // The newest user edit on either timeline, for the merge check while a cell is being typed into.
-        internal static UserEdit PeekTopUserEdit(bool redoSide)
+        internal static UserEdit PeekTopUserEdit(bool redoSide = false)
         {
             var list = redoSide ? Redoable : Undoable;
             return list.Count > 0 ? list[^1] as UserEdit : null;

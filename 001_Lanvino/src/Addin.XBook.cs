@@ -228,7 +228,7 @@ namespace Lanvino
 
         // A matching name, and when the link carried a path, that path too -
         // two open copies of a renamed template must not be confused.
-        internal static Workbook Find(Application app, string name, string path)
+        internal static Workbook Find(Application app, string name, string path = null)
         {
             if (string.IsNullOrEmpty(name)) return null;
             try

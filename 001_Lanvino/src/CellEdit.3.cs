@@ -269,20 +269,7 @@ namespace Lanvino
         // compares the per-cell capture with the class-collapsed capture and logs the outcome; never throws
         private static void NarrowParityLog(Excel.Worksheet ws, Excel.Range area, int rows, int cols, CellEdit.XmlClasses x, CellEdit.FormatCapture fmt, CaptureClock clock)
         {
-            clock.Off(() =>
-            {
-                CaptureTargets counted;
-                // If either capture does not come back explicit, nothing is compared or logged.
-                if (ReadFormatExplicit(ws, area, rows, cols, fmt, CaptureProcedure.None, out counted) != Format.Explicit) return;
-                CaptureTargets collapsed;
-                if (ReadFormatCollapsed(ws, area, rows, cols, x, out collapsed) != Format.Explicit) return;
-                string reason;
-                bool ok = EqualNarrow(counted, collapsed, rows, cols, false, out reason);
-                Log.Info("[0062] narrow article-21 parity: " + (ok ? "pass" : ("FAIL -- " + reason))
-                    + "; degenerate values " + x.DegenerateValueCount + ", filling'd cells " + x.OwnCells
-                    + ", XML " + x.Chars + " chars read in " + x.GetMicros + " us and classified in " + x.ParseMicros
-                    + " us; the fallback selection costs this round during descent-era captures");
-            });
+            clock.Off(() => new ParityScope { area = area, cols = cols, rows = rows, x = x, fmt = fmt, ws = ws }.Check());
         }
 
         // internal exports for ScriptHost replay tooling only -- not an API surface.

@@ -77,6 +77,7 @@ internal sealed partial class CellEdit : IAction, IActionSize, ISealableAction, 
                 styleFaces[entry.Key] = resolved.Item2 ?? defaults;
             }
             var tableFaces = defaults;
+            BorderFace[]? FacesOf(System.Xml.XmlElement e) => StyleBorders(e, styleFaces);
             BorderFace[]?[] columnFaces = new BorderFace[]?[cols + 1];
             var table = doc.SelectSingleNode("//ss:Table", ns) as System.Xml.XmlElement;
             if (table != null)
@@ -204,6 +205,11 @@ internal sealed partial class CellEdit : IAction, IActionSize, ISealableAction, 
         // Marks places inside a merge other than its top-left anchor; verification skips them,
         // since their borders belong to the anchor.
         var covered = new bool[rows + 1, cols + 1];
+        var scope = new SnapshotScope { ns = ns, rich = rich, source = source, target = target, attempting = attempting, orderGrid = orderGrid };
+        UniformScan.Answer AskFace(int r1, int c1, int r2, int c2, out SnapshotFace face) => scope.Classify(r1, c1, r2, c2, out face);
+        void FoundFace(int r1, int c1, int r2, int c2, SnapshotFace face) => scope.WriteFace(r1, c1, r2, c2, face);
+        UniformScan.Answer AskOrder(int r1, int c1, int r2, int c2, out SnapshotOrder order) => scope.AskOrder(r1, c1, r2, c2, out order);
+        void FoundOrder(int r1, int c1, int r2, int c2, SnapshotOrder order) => scope.FoundOrder(r1, c1, r2, c2, order);
         foreach (var rowElement in table.SelectNodes("ss:Row", ns)!.Cast<System.Xml.XmlElement>())
         {
             if (!cursor.Row(rowElement.GetAttribute("Index", SsNs), rowElement.GetAttribute("Span", SsNs)))
@@ -301,7 +307,7 @@ internal sealed partial class CellEdit : IAction, IActionSize, ISealableAction, 
             // with no line keep what the patch set.
             var faces = sourceFaces[row - 1, col - 1] ?? throw new System.InvalidOperationException("source merged borders could not be read");
             for (int edge = 0; edge < CellEdgeIds.Length; edge++)
-                if (faces[edge].LineStyle != None) { attempting(); faces[edge].WriteTo(merged.Borders[CellEdgeIds[edge]]); }
+                if (faces[edge].LineStyle != None) { attempting(); faces[edge].WriteTo(merged.Borders[CellEdgeIds[edge]], false); }
         }
         var targetFaces = XmlssBorderFaces(target, rows, cols);
         if (targetFaces == null)
@@ -355,6 +361,9 @@ internal sealed partial class CellEdit : IAction, IActionSize, ISealableAction, 
         // character runs of its own.
         var text = hasFormula is bool && !(bool)hasFormula ? source.Value2 as string : null;
         if (string.IsNullOrEmpty(text)) return;
+        var scope = new SnapshotScope { source = source, target = target, attempting = attempting };
+        UniformScan.Answer AskCharacter(int r1, int c1, int r2, int c2, out SnapshotCharacter ch) => scope.AskCharacter(c1, c2, out ch);
+        void FoundCharacter(int r1, int c1, int r2, int c2, SnapshotCharacter ch) => scope.FoundCharacter(c1, c2, ch);
         UniformScan.Walk<SnapshotCharacter>(1, 1, 1, text.Length, false, AskCharacter, FoundCharacter);
     }
 

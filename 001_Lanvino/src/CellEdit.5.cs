@@ -268,7 +268,7 @@ internal sealed partial class CellEdit : IAction, IActionSize, ISealableAction, 
         {
             Total+=weight;Node();
         }
-        public void Node(){if(JournalCap.DecideTime(_clock,out string why)!=IoResult.Ok)throw new DescentCapExceeded(why);}
+        public void Node(){if(JournalCap.DecideTime(_clock,out string why)!=CaptureOutcome.Ok)throw new DescentCapExceeded(why);}
     }
     internal sealed class StyleFace
     {

@@ -25,11 +25,10 @@ namespace Lanvino
             if (rows <= 0 || cols <= 0) return;
             // A one-cell region is probed directly since there is nothing to split.
             if (rows == 1 && cols == 1) { probe(0, 0, 1, 1); return; }
-            // Only 1 x 1 blocks are passed to probe from the walk; larger blocks report Done, so
-            // the region is covered by single-cell probes alone, and the split direction follows
-            // the longer side (rows >= cols).
-            UniformScan.Walk(1, 1, rows, cols, rows >= cols, (a0, b0, h, w) =>
-                h == 1 && w == 1 ? ProbeResult<bool>.To(probe(a0, b0, 1, 1)) : ProbeResult<bool>.Done(),
+            // Each half the walk cuts is probed; a half the probe does not settle (false) is cut
+            // again, down to single cells, and the split direction follows the longer side.
+            UniformScan.Walk(1, 1, rows, cols, rows >= cols, (int r1, int c1, int r2, int c2, out bool v) =>
+                (v = probe(r1 - 1, c1 - 1, r2 - r1 + 1, c2 - c1 + 1)) ? UniformScan.Answer.Uniform : UniformScan.Answer.Mixed,
                 null, null, false, false);
         }
 
@@ -196,6 +195,7 @@ namespace Lanvino
             // The workbook's XML format classes, loaded at most once and only when a category is mixed.
             XmlClasses classes = null;
             bool classesAsked = false;
+            XmlClasses LoadClasses() => NarrowRoadFor(n, mask) ? ReadXmlClasses(area, rows, cols) : null;
             XmlClasses Classes()
             {
                 // classesAsked stops a failed load (null) from being retried for each later mixed

@@ -43,7 +43,7 @@ namespace Lanvino
                 int residual = 0;
                 // Collapse the outline on each model sheet with events off, journalling
                 // the collapse where it can be undone and noting it where it cannot.
-                using (new ExcelQuiet(app, events: false, screen: false, status: false, calc: true, label: "Pretty Save"))
+                using (new ExcelQuiet(app, events: true, screen: true, label: "Pretty Save"))
                 {
                     foreach (Worksheet ws in ModelSheets.Of(wb))
                     {
@@ -196,7 +196,7 @@ namespace Lanvino
                 return 0;
             }
 
-            using (new ExcelQuiet(app, events: true, screen: false, status: false, calc: false, label: "Pretty Save"))
+            using (new ExcelQuiet(app, events: false, screen: true, label: "Pretty Save"))
             {
                 int closed = 0;
                 // Bounded by the window count rather than while(windows>1): a window
@@ -272,7 +272,7 @@ namespace Lanvino
             // Nothing was closed, so no window is opened and the active window is left alone.
             if (closed.Count == 0) return 0;
 
-            using (new ExcelQuiet(app, events: true, screen: false, status: false, calc: false, label: "Pretty Save"))
+            using (new ExcelQuiet(app, events: false, screen: true, label: "Pretty Save"))
             {
                 Window keep = null;
                 // Recorded so the active window can be put back - opening one switches

@@ -43,7 +43,7 @@ namespace Lanvino
     /// handle.</summary>
     internal sealed class ContribRef
     {
-        internal ContribRef(string token, string sheet, (int, int, int, int)? rect,
+        internal ContribRef(string token, string sheet, (int R1, int C1, int R2, int C2)? rect,
             string use, string asleep, string text)
         {
             // Sheet and Token are empty when missing from the answer, Use defaults to "feeds", and
@@ -55,13 +55,15 @@ namespace Lanvino
         internal string Token { get; }
         internal string Sheet { get; }
         /// <summary>The reference's own range, or null when it has none on the grid.</summary>
-        internal (int, int, int, int)? Rect { get; }
+        internal (int R1, int C1, int R2, int C2)? Rect { get; }
         /// <summary>The engine's plain reason this reference matters.</summary>
         internal string Use { get; }
         /// <summary>The asleep state when the walk reported one, else null.</summary>
         internal string Asleep { get; }
         /// <summary>The reference's text when the engine sent one, else null.</summary>
         internal string Text { get; }
+        /// <summary>What the reference is called: its text, else the engine's handle.</summary>
+        internal string Name => Text ?? Token;
     }
 
     /// <summary>One reference the engine could not read, keyed like ContribRef,

@@ -198,14 +198,14 @@ namespace Lanvino
                 // paint error.
                 if (!again)
                 {
-                    Painting.PaintSheet(app, wb, ws, Feature, layers, msg, saveSettings: false, keepLegend: true, record: record);
+                    Painting.PaintSheet(app, wb, ws, Feature, layers, msg, false, true, record: record);
                     return (true, msg);
                 }
 
                 // Only the again path passes no app to RunOp and ResponseReady, asks for the font
                 // change, and drops keepLegend.
                 return Painting.PaintSheet(
-                    app, wb, ws, Feature, layers, msg, out string paintError, saveSettings: false, keepLegend: false, record: record, font: true)
+                    app, wb, ws, Feature, layers, msg, out string paintError, false, false, record: record)
                     ? (true, msg) : (false, StaysOff(ws, paintError ?? "see the log"));
             }
         }

@@ -552,6 +552,14 @@ namespace Lanvino
             return a;
         }
 
+        /// <summary>A fresh animation as a raw pointer on the shared device, for MirrorGpu's
+        /// key calls; zero when there is no device.</summary>
+        internal static IntPtr CreateAnimation()
+        {
+            if (Device(out _) == null) return IntPtr.Zero;
+            return MirrorGpu.DCreateAnimation(_rawDevice, out IntPtr a) == 0 ? a : IntPtr.Zero;
+        }
+
         /// <summary>Test hook: the next DeviceValid reports lost, once. This is
         /// the only way a trial can reach the rebuild arm — the real device is
         /// normally healthy for the whole process.</summary>

@@ -51,7 +51,7 @@ namespace Lanvino
         /// </summary>
         HookProc _keyProc, _mouseProc, _msgProc;   // kept alive alongside the handles
 
-        internal DismissHooks(Action onEsc, Action onPress, Func<int, bool> onKey = null,
+        internal DismissHooks(Action onEsc, Action onPress = null, Func<int, bool> onKey = null,
             Func<int, int, bool> onMouse = null) { _onEsc = onEsc; _onPress = onPress; _onKey = onKey; _onMouse = onMouse; }
         internal bool Installed { get { return _key != IntPtr.Zero || _mouse != IntPtr.Zero; } }
 

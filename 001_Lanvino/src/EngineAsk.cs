@@ -31,7 +31,7 @@ internal static class EngineAsk
     /// What gets evaluated: the traced cell and a window of the block (or of
     /// one side of the trace), in the book the read names (null = active).
     /// </summary>
-    internal sealed class TraceQuery
+    internal sealed record TraceQuery
     {
         internal string Op = "trace"; // "trace" | "range_children"
         internal string Book;
@@ -44,7 +44,7 @@ internal static class EngineAsk
 
         /// <summary>The direct ask for one cell, in the book the reference names (null = the held book).</summary>
         internal static TraceQuery Cell(string sheet, int row, int col,
-            int? r2, int? c2, string direction, string book = null) =>
+            int? r2 = null, int? c2 = null, string direction = null, string book = null) =>
             new() { Sheet = sheet, Row = row, Col = col, R2 = r2, C2 = c2, Direction = Dir(direction), Book = book };
 
         internal string ToJson(string home = null)

@@ -12,14 +12,11 @@ namespace Lanvino
     /// detaches when Close runs. Handlers are added by name; an event raised past the nesting
     /// cap is given to no handler, logged, and reported through Dropped.
     /// </summary>
-    internal static class ExcelEvents
+    internal static partial class ExcelEvents
     {
         private static Excel.Application _app;
 
-        private static readonly EventNesting Nesting = new EventNesting(new System.Action(() =>
-            Log.Info(string.Format(CultureInfo.InvariantCulture,
-                "Excel events: {0} deep inside handlers - the nesting cap wanted to drop an event and folding did not reach it",
-                EventOrder.MaxNesting))));
+        private static readonly EventNesting Nesting = new EventNesting();
 
         // Every sink that was made. Open, Close and Remove go through it so the list never
         // drifts from what is really wired.
@@ -56,7 +53,7 @@ namespace Lanvino
         private static readonly Excel.AppEvents_WorkbookBeforeCloseEventHandler ComBeforeClose;
 
         private static readonly RatedLog Failures = new RatedLog(
-            "Excel events: {o} lost across {n} days: {l}", TimeSpan.FromDays(1));
+            "Excel events");
 
         // LANVINO_EVENT_PROBE=1 installs one extra SheetChange listener (ProbeName) that watches
         // Z1 for two commands:
@@ -244,7 +241,7 @@ namespace Lanvino
                 where = "a book that could not be read (" + ex.GetType().Name + ": " + ex.Message
                       + "; every open book re-reads)";
             }
-            // The depth is the literal 9 in this message, not EventOrder.MaxNesting, so the two
+            // The depth is the literal 9 in this message, not EventNesting.NestCap, so the two
             // can disagree if the cap changes.
             what = string.Format(
                 "{0} on {1} was raised {2} deep inside event handlers and given to no handler - ",

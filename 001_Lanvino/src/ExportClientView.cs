@@ -69,8 +69,8 @@ namespace Lanvino
             Workbook copy;
             // Alerts are switched off for the copy so Excel raises no prompts while the sheets
             // move; the scope ends before the links are broken.
-            using (new ExcelQuiet(app, alerts: true, manual: false, status: false, displayAlerts: false,
-                                  tag: "Export for client view"))
+            using (new ExcelQuiet(app, alerts: true,
+                                  label: "Export for client view"))
             {
             try
             {

@@ -245,7 +245,7 @@ namespace Lanvino
                 Write(app, () =>
                 {
                     landed = Painting.PaintSheet(app, wb, ws, Feature, layers, summary, out why,
-                        fromPaintAll: true, forSupply: true, new List<IAction>(),
+                        true, true, new List<IAction>(),
                         Painting.PaintRecord.Of(counts, ColorFor, $"{def.Label}: the check selected in the Findings view."));
                     return Painting.LastPaintWrote;
                 });
@@ -433,8 +433,7 @@ namespace Lanvino
                 {
                     landed = Painting.PaintSheet(app, wb, ws, back.Feature, back.Layers,
                         "cymelor: " + back.Feature + " restored on '" + name + "'", out _,
-                        fromPaintAll: false, forSupply: false, new List<IAction>(), back.Record,
-                        rewriteLedgerWorkings: false);
+                        false, false, new List<IAction>(), back.Record);
                     return Painting.LastPaintWrote;
                 });
                 return landed ? back.Feature + " on '" + name + "'" : null;

@@ -321,7 +321,7 @@ namespace Lanvino
                     int scanReads = UniformScan.Fill(grid, Probe(area, kind, "captured", OnRead));
                     // A mixed block pays for every rectangle the restore will write, counted
                     // through the same planner the replay runs.
-                    foreach (var group in FormatRestorePlan.Group(grid))
+                    foreach (var group in FormatRestorePlan.Group(grid, area.Row, area.Column))
                         estimatedRectangles += group.Item2.Count;
                     // These are copied into locals before the closure, so the log line reports the
                     // values at this block even if it runs later.
@@ -586,7 +586,7 @@ namespace Lanvino
             if (note.Length > 0) Log.Info($"{Label}: {note}");
             // A positive count means applied, zero means nothing needed doing, and a negative
             // count from the replay is reported as a failure.
-            return applied > 0 ? ActionResult.Applied : applied == 0 ? ActionResult.Skip : ActionResult.Failure;
+            return applied > 0 ? ActionResult.Done : applied == 0 ? ActionResult.Skip : ActionResult.Failed;
         }
 
         public bool HasPendingRestore => _replay.HasPendingRestore;

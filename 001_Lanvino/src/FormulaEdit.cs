@@ -51,7 +51,7 @@ namespace Lanvino
                 // The workbook prefix is added only when the edited book is not the active one; if
                 // that check throws, the fallback name from ActionScope is used.
                 try { if (((Excel.Application)app).ActiveWorkbook is Excel.Workbook abw && !ReferenceEquals(abw, wbOfCapture)) target = "[" + wbOfCapture.Name + "]"; }
-                catch { target = "[" + ActionScope.NameOf(wbOfCapture) + "]"; }
+                catch { target = "[" + ActionScope.NameOf(wbOfCapture, "workbook") + "]"; }
                 StatusBarSafe.SetAndLog(app, $"cymelor: {target}{ws.Name}!{anchor.get_Address(false, false, Excel.XlReferenceStyle.xlA1)} formula updated{((edit is not null) ? " · Ctrl+Z undoes it" : "")}");
                 Commands.Retrace(direction);
             }

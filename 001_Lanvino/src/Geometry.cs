@@ -119,7 +119,7 @@ namespace Lanvino
         internal string Check = "";
         internal string Note = "";
         internal string Spans = "";
-        internal (int, int, int, int)[] VisibleSpans = Array.Empty<(int, int, int, int)>();
+        internal (int Row, int Col, int NRows, int NCols)[] VisibleSpans = Array.Empty<(int, int, int, int)>();
         internal readonly List<string> Tried = new List<string>();
         internal readonly HashSet<int> MissedPanes = new HashSet<int>();
         internal HashSet<int> PaneMapMissed = new HashSet<int>();

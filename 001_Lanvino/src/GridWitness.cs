@@ -414,7 +414,7 @@ namespace Lanvino
         const int SRCCOPY = 0x00CC0020;
 
         [StructLayout(LayoutKind.Sequential)]
-        struct BitmapInfoHeader
+        internal struct BitmapInfoHeader
         {
             public int Size, Width, Height;
             public short Planes, BitCount;

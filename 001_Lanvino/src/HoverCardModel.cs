@@ -75,7 +75,7 @@ namespace Lanvino
                 // extent: a green card whose highlights and arrows name the wrong cells.
                 // Out-of-range spans shade nothing, and the line's row keeps its own slot;
                 // the model is a pure function of one trace (engine contract, cite:[E]).
-                var slots = parsed.Memo("refSlots", RefSlots.Assign);
+                var slots = parsed.Memo(RefSlots.Assign);
                 var children = r.TryGetProperty("children", out var ch) && ch.ValueKind == JsonValueKind.Array
                     ? ch.EnumerateArray().ToList() : new List<JsonElement>();
                 var rows = children.Select(c => RowOf(c, rootSheet, slots.Of(c), Role(c),

@@ -80,11 +80,11 @@ namespace Lanvino
         {
             using (JsonDocument snap = JsonDocument.Parse(SnapshotBuilder.Instance.Sync(wb)))
             {
-                // The snapshot must carry a numeric content_version. Anything else means the
+                // The snapshot must carry a content_version string. Anything else means the
                 // workbook state the engine would judge is unknown, so the whole source fails
                 // rather than acting on old data.
                 if (!snap.RootElement.TryGetProperty("content_version", out JsonElement _) ||
-                    snap.RootElement.GetProperty("content_version").ValueKind != JsonValueKind.Number)
+                    snap.RootElement.GetProperty("content_version").ValueKind != JsonValueKind.String)
                 {
                     throw new InvalidOperationException("the workbook could not be refreshed; no copy made");
                 }
@@ -196,8 +196,8 @@ namespace Lanvino
             // The history transaction wraps the quiet scope, so calculation and events are back to
             // normal before the history is closed.
             using (WriteTx history = ActionHistory.Begin(app, "Inject sheet"))
-            using (var quiet = new ExcelQuiet(app, dialogs: true, statusBar: true, events: false,
-                name: "Inject sheet"))
+            using (var quiet = new ExcelQuiet(app, alerts: true, screen: true, manualCalc: true,
+                label: "Inject sheet"))
             {
                 // Automatic recalc would be a competing writer; without it the proof
                 // would compare formulas evaluated at two different times.

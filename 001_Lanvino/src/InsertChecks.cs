@@ -181,7 +181,7 @@ namespace Lanvino
                 // The styles capture covers number formats, not conditional formats; the colours
                 // are undone by ColourEntry instead.
                 if (CellEdit.TryCapture(wb, ws, region, EditKind.Styles, Label, out formatBefore,
-                                        out string formatLost, null, CellEdit.DirectFormats.Checks) != CellEdit.Outcome.Ok)
+                                        out string formatLost, null, CellEdit.DirectFormats.Checks) != CaptureOutcome.Ok)
                     set.Lose("the direct check formatting could not be captured");
             }
             IAction action = set.Entry(Label, ActionScope.Describe(wb, ws, "sheet"));

@@ -68,8 +68,8 @@ internal static class LockFormulas
             if (already) { skipped.Add(sheetName); continue; }                          // already protected: its constants must not be re-enabled
 
             var plan = new Plan { Ws = ws, Name = sheetName };
-            Answer<Excel.Range> formulas = Special(ws, Excel.XlCellType.xlCellTypeFormulas, null);
-            Answer<Excel.Range> numbers = Special(ws, Excel.XlCellType.xlCellTypeConstants,
+            Answer<Excel.Range> formulas = SheetRead.Special(ws, Excel.XlCellType.xlCellTypeFormulas, null);
+            Answer<Excel.Range> numbers = SheetRead.Special(ws, Excel.XlCellType.xlCellTypeConstants,
                 Excel.XlSpecialCellsValue.xlNumbers);
             // A FAILED read of either is never the same thing as an empty sheet: the plan would say "locks 0
             // formula cells" and the user would believe their formulas were protected when nobody counted them.
@@ -111,7 +111,7 @@ internal static class LockFormulas
             // Past the style cap, capturing every cell's lock attribute would be too large, so the
             // write goes ahead with no undo record.
             if (target is not null
-                && JournalCaps.Styles.Decide(Count(target), SafeAreas(target), out string capReason) != JournalCaps.Verdict.Save)
+                && JournalCaps.Styles.Decide(Count(target), SafeAreas(target), out string capReason) != CaptureOutcome.Ok)
             {
                 Log.Info($"{name}: '{plan.Name}' - {capReason} - the write runs unjournalled");
                 complete = false;
@@ -119,7 +119,7 @@ internal static class LockFormulas
             else if (target is not null
                 && CellEdit.TryCapture(book, plan.Ws, target, EditKind.Styles, name, out cells,
                     out string capWhy, directFormats: CellEdit.DirectFormats.Protection)
-                    != JournalCaps.TxStatus.Proceed)
+                    != CaptureOutcome.Ok)
             {
                 // The cell attributes could not be captured: a later summary must not claim undo.
                 complete = false;
@@ -151,7 +151,7 @@ internal static class LockFormulas
             tx.Journal(new CompositeAction(name, ActionScope.DescribeWorkbook(book, "workbook"),
                 plans.Select(p => p.Entry!).ToList(), false, true));
         }
-        using (new ExcelQuiet(app, recalc: true, pane: false, borders: false, autoCorrect: false, name: name))
+        using (new ExcelQuiet(app, label: name))
         {
             // Every planned sheet is attempted even after one fails; each failure is recorded on
             // its Plan and does not stop the loop.
@@ -238,14 +238,6 @@ internal static class LockFormulas
     private static string Protected(List<string> names)
         => names.Count > 0 ? "already protected, left as it is: " + string.Join(", ", names.Take(3))
             + (names.Count > 3 ? ", ..." : "") : "";
-
-    private static Answer<Excel.Range> Special(Excel.Worksheet ws, Excel.XlCellType type, Excel.XlSpecialCellsValue? values)
-    {
-        Excel.Range used;
-        try { used = ws.UsedRange; }
-        catch (Exception ex) when (Com.Expected(ex)) { return Answer<Excel.Range>.Unread("the used range could not be read (" + Protection.ShortReason(ex) + ")"); }
-        return SheetRead.Special(used, type, values, ws);
-    }
 
     private static long Count(Excel.Range? r)
     {

@@ -148,7 +148,7 @@ namespace Lanvino
                 {
                     // A qualifier is ours only when it names this workbook, because only
                     // then does the sheet part mean what it says.
-                    sheet = OwnSheet(rf.Book, ownBook);
+                    sheet = OwnSheet(rf.Book + rf.Sheet, ownBook);
                     if (sheet == null) continue;
                 }
                 else if (rf.Kind != "name") continue;

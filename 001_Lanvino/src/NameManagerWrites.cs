@@ -95,7 +95,7 @@ namespace Lanvino {
                     // Nothing could be read and the name is absent, so Excel kept nothing. The
                     // transaction is told no write happened before the failure returns.
                     if (stored == null && !exists) {
-                        tx.WroteNothing(undone: false);
+                        tx.WroteNothing(false);
                         return Fail(error);
                     }
                     // The names could not be read back, so the add may or may not have happened.
@@ -190,7 +190,7 @@ namespace Lanvino {
                             // Excel stored the new definition as the one it already had: nothing
                             // changed, so there is nothing to undo
                             defUnchanged = true;
-                            tx.WroteNothing(undone: true);
+                            tx.WroteNothing(true);
                             Log.Info($"{banner}: '{full}' - Excel stores '{refersTo}' as the definition it already had ('{captured.AfterRefersTo}'); nothing changed");
                         } else {
                             respelled = Respelled(banner, full, refersTo, captured.AfterRefersTo);
@@ -202,7 +202,7 @@ namespace Lanvino {
                         // The definition reads back exactly as before, so the failed write changed
                         // nothing. This can only be trusted when the old definition was readable.
                         if (readBack && unread == null && string.Equals(definition, before, StringComparison.Ordinal)) {
-                            tx.WroteNothing(undone: false);
+                            tx.WroteNothing(false);
                             return Fail(error);
                         }
                         // When the old definition was unreadable, only an exact match to the typed
@@ -375,7 +375,7 @@ namespace Lanvino {
                 // The transaction is marked as having written nothing only when every delete
                 // failed. A partial success reports the count, and failures go to the log.
                 if (deleted.Count == 0) {
-                    tx.WroteNothing(undone: false);
+                    tx.WroteNothing(false);
                     return Fail(failed.Count > 0 ? failed.First().Value : "Nothing was deleted.");
                 }
 

@@ -69,7 +69,7 @@ namespace Lanvino
         internal static void Say(string feature, string sheet, string cell, string why, bool wholeSheet = false)
         {
             // Every refusal reaches OnceLog. Only the status-bar message is limited by FirstTime.
-            OnceLog.Say(feature, "no offer - " + why, refusal: true, key: "refuse|" + why);
+            OnceLog.Say(feature, "no offer - " + why, always: true, key: "refuse|" + why);
             // FirstTime records the key even when a live picker then keeps the message quiet, so
             // that refusal is not shown later.
             if (!FirstTime(feature, sheet, cell, why, wholeSheet)) return;

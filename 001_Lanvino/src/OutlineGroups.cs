@@ -194,7 +194,7 @@ namespace Lanvino
             // what it showed is the difference between the two reads.
             var (br, bc) = Read(ws);
             r.Expanded = mode == Mode.Expand;
-            using ExcelQuiet quiet = new ExcelQuiet(ws.Application, visible: false, events: false, protectedView: false, canNotCancel: true, label: "Groups");
+            using ExcelQuiet quiet = new ExcelQuiet(ws.Application, events: true, label: "Groups");
             List<(int, int)>? ar, ac;
             try
             {
@@ -307,7 +307,7 @@ namespace Lanvino
             int skipped = 0;
             using WriteTx tx = ActionHistory.Begin(app, "Groups (whole workbook)");
             IAction? edit;
-            using (new ExcelQuiet(app, visible: true, events: false, protectedView: false, canNotCancel: true, label: "Groups"))
+            using (new ExcelQuiet(app, screen: false, events: true, label: "Groups"))
             {
                 // SheetOrBook.Run combines the edits from every sheet that returns true into one
                 // action, so a single undo covers all of them.

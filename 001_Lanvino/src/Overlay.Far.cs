@@ -35,7 +35,7 @@ namespace Lanvino
         internal int RowHorizon { get { return _t.RowHorizon; } }
         internal int ColHorizon { get { return _t.ColHorizon; } }
 
-        internal OffGridReader(GridFrame f, string key, string version)
+        internal OffGridReader(GridFrame f, string key, string version = null)
             : this(f, key, version, null, null, null) { }
 
         private readonly Dictionary<(int, int), PointF?> _cells =

@@ -55,6 +55,8 @@ namespace Lanvino
             [DllImport("user32.dll")] private static extern uint GetDpiForWindow(IntPtr hwnd);
             [DllImport("user32.dll")] internal static extern bool GetWindowRect(IntPtr hwnd, out RECT rect);
             [DllImport("user32.dll")] internal static extern bool IsWindowVisible(IntPtr hwnd);
+            [DllImport("user32.dll")] internal static extern bool IsWindow(IntPtr hwnd);
+            [DllImport("user32.dll")] internal static extern bool GetCursorPos(out MirrorGpu.POINT point);
             [DllImport("user32.dll", CharSet = CharSet.Unicode)]
             internal static extern IntPtr FindWindowEx(IntPtr parent, IntPtr after, string cls, string title);
 

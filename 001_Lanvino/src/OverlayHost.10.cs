@@ -581,13 +581,13 @@ namespace Lanvino
             /// <summary>
             /// Heights within half a pixel of one already held count as the same height.
             /// </summary>
-            internal static void AddHeight(double h) { foreach (double q in Hs) if (Math.Abs(q - h) < .5) return; Hs.Add(h); }
+            internal static void NoteHeader(double h) { foreach (double q in Hs) if (Math.Abs(q - h) < .5) return; Hs.Add(h); }
             /// <summary>
             /// A candidate is within the limit only when it is not flagged and both of its
             /// distances are at most lim.
             /// </summary>
-            internal static bool WithinLimit((double ow, double qd, double rl, bool fc) c, double lim) => !c.fc && c.qd <= lim && c.rl <= lim;
-            internal static (double ow, double qd, double rl, bool fc) WithoutWidth((double ow, double qd, double rl, bool fc, double bw) t) => (t.ow, t.qd, t.rl, t.fc);
+            internal static bool Fits((double ow, double qd, double rl, bool fc) c, double lim) => !c.fc && c.qd <= lim && c.rl <= lim;
+            internal static (double ow, double qd, double rl, bool fc) ToSettle((double ow, double qd, double rl, bool fc, double bw) t) => (t.ow, t.qd, t.rl, t.fc);
             /// <summary>
             /// Places are taken as the same when they are within half a pixel on both x and y.
             /// </summary>

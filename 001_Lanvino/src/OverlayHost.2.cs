@@ -6,6 +6,7 @@ using System.Runtime.InteropServices;
 using System.Threading;
 using Excel = Microsoft.Office.Interop.Excel;
 using ExcelDna.Integration;
+using Native = Lanvino.OverlayGeometry.Native;
 
 namespace Lanvino
 {
@@ -172,16 +173,16 @@ namespace Lanvino
         private static string SetAnchor(string arg)
         {
             OverlayGeometry.FrozenAnchor = (arg ?? "").Trim().StartsWith("cache", StringComparison.OrdinalIgnoreCase)
-                ? OverlayGeometry.AnchorMode.Cache : OverlayGeometry.AnchorMode.Query;
+                ? OverlayGeometry.AnchorMode.Cache : OverlayGeometry.AnchorMode.PaneMap;
             return $"anchor={OverlayGeometry.FrozenAnchor} (in memory only)";
         }
 
         private static string SetRounding(string arg)
         {
             var a = (arg ?? "").Trim().ToLowerInvariant();
-            OverlayGeometry.EdgeRounding = a.StartsWith("edge") ? OverlayGeometry.Rounding.FilledOnEdges
-                                         : a.StartsWith("lin")  ? OverlayGeometry.Rounding.LinearShare
-                                         : OverlayGeometry.Rounding.FilledOnCenter;
+            OverlayGeometry.EdgeRounding = a.StartsWith("edge") ? OverlayGeometry.Rounding.PerEdge
+                                         : a.StartsWith("lin")  ? OverlayGeometry.Rounding.Linear
+                                         : OverlayGeometry.Rounding.Accumulate;
             return $"rounding={OverlayGeometry.EdgeRounding} (in memory only)";
         }
 

@@ -5,6 +5,7 @@ using System.Drawing;
 using System.Linq;
 using ExcelDna.Integration;
 using Excel = Microsoft.Office.Interop.Excel;
+using Native = Lanvino.OverlayGeometry.Native;
 
 namespace Lanvino {
 

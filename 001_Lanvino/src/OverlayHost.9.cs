@@ -9,6 +9,9 @@ using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
 using System.Windows.Forms;
+using static Lanvino.LanvinoNative;
+using Pt = Lanvino.MirrorGpu.POINT;
+using BitmapInfoHeader = Lanvino.GridWitness.BitmapInfoHeader;
 
 namespace Lanvino
 {

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using ExcelDna.Integration;
 using Microsoft.Office.Interop.Excel;
+using Native = Lanvino.OverlayGeometry.Native;
 
 namespace Lanvino
 {
@@ -80,7 +81,7 @@ namespace Lanvino
         [DllImport("user32.dll")]
         private static extern IntPtr GetParent(IntPtr window);
         [DllImport("user32.dll")]
-        private static extern int MapWindowPoints(IntPtr from, IntPtr to, ref Native.POINT points, uint count);
+        private static extern int MapWindowPoints(IntPtr from, IntPtr to, ref MirrorGpu.POINT points, uint count);
         [DllImport("user32.dll")]
         private static extern bool GetScrollInfo(IntPtr window, int bar, ref ScrollInfo info);
         [DllImport("dwmapi.dll")]
@@ -290,11 +291,11 @@ namespace Lanvino
                 why = "the records Excel wrote while it handled the key are not read yet";
                 return;
             }
-            ScrollFeed.Rest read = feed.RestSince(since, out newest, out why);
+            RecordRest read = feed.RestSince(since, out newest, out why);
             rest = read switch
             {
-                ScrollFeed.Rest.Moving => RecordRest.Moving,
-                ScrollFeed.Rest.Arrived => RecordRest.Arrived,
+                RecordRest.Moving => RecordRest.Moving,
+                RecordRest.Arrived => RecordRest.Arrived,
                 _ => RecordRest.Nothing,
             };
             // An arrival only counts as rest once a full frame, about 41.7 ms at 24 fps, has
@@ -447,7 +448,7 @@ namespace Lanvino
             // Windows, so it only counts when the flag is clear and the value really differs.
             bool size = (p.Flags & SWP_NOSIZE) == 0u
                 && (p.Width != rc.Right - rc.Left || p.Height != rc.Bottom - rc.Top);
-            Native.POINT screen = new Native.POINT { X = rc.Left, Y = rc.Top };
+            MirrorGpu.POINT screen = new MirrorGpu.POINT { X = rc.Left, Y = rc.Top };
             // WINDOWPOS coordinates are relative to the parent's client area, while GetWindowRect
             // is in screen coordinates. The top-left corner is mapped into the parent before
             // comparing.

@@ -133,7 +133,7 @@ namespace Lanvino {
                 if (Hide(app, p)) sheets++; else failed++;
             }
             if (HideNativeUndoSerial != undo) {
-                ActionHistory.NoteToolWrite(app, recordOwn: true);
+                ActionHistory.NoteToolWrite(app, true);
                 Log.Info($"Paints hidden ({sheets}) — history re-armed on what remains beneath them");
             }
             return (sheets, failed);
@@ -1508,7 +1508,7 @@ namespace Lanvino {
             }
         }
 
-        internal enum ClearResult { Clean, Restored, Failed }
+        internal enum ClearResult { Clean, Restored, Failed, Nothing = Clean }
 
         internal enum Predicate { Always, IsNumber }
 

@@ -9,9 +9,10 @@ internal enum SheetPermission
 {
     Contents,        // cells and charts
     FormatCells,     // formatting, which the sheet's protection may allow
+    Outline,         // rows and columns hidden, shown or grouped
 }
 
-internal enum ProtectionAnswer { Allowed, Denied, Unreadable }
+internal enum ProtectionAnswer { Allowed, Denied, Unreadable, None = Allowed, Open = Allowed }
 
 internal static class Protection
 {
@@ -36,7 +37,8 @@ internal static class Protection
     /// </summary>
     internal static ProtectionAnswer Allows(Worksheet ws, SheetPermission permission) => Read(() =>
         !ws.ProtectContents || ws.ProtectionMode
-        || (permission == SheetPermission.FormatCells && ws.Protection.AllowFormattingCells));
+        || (permission == SheetPermission.FormatCells && ws.Protection.AllowFormattingCells)
+        || (permission == SheetPermission.Outline && ws.Protection.AllowFormattingRows && ws.Protection.AllowFormattingColumns));
 
     // A write that knows its range is allowed when every cell of that range is unlocked.
     internal static ProtectionAnswer ContentsAt(Worksheet ws, Range target)

@@ -223,7 +223,7 @@ namespace Lanvino
             }
             string request = JsonSerializer.Serialize(new
             {
-                operation = "formula_refs",
+                op = "formula_refs",
                 formulas = list,
                 sheets = sheets ?? Array.Empty<string>(),
                 book = book ?? "",

@@ -10,7 +10,7 @@ namespace Lanvino;
 /// path, so a reply that is shaped wrongly says WHERE it went wrong, and
 /// requiredness is a constructor argument instead of an expectation.
 /// </summary>
-internal static class ReplyRead
+internal static partial class ReplyRead
 {
     /// <summary>
     /// A reply can be a deep tree: deeper than the default would be a rejected

@@ -3,7 +3,6 @@ using System.Drawing;
 using System.Globalization;
 using ExcelDna.Integration;
 using Excel = Microsoft.Office.Interop.Excel;
-using Lanvino.Native;
 
 namespace Lanvino;
 

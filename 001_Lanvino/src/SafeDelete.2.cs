@@ -289,7 +289,7 @@ namespace Lanvino
                     CellEdit middle = null;
                     if (area == null || CellEdit.TryCapture(book, ws, area,
                             EditKind.Formulas, "Safe Delete", out middle, out _, null,
-                            CellEdit.DirectFormats.None) != JournalSet.Ok)
+                            CellEdit.DirectFormats.None) != CaptureOutcome.Ok)
                     {
                         readingOk = false;
                         Log.Info("Safe Delete: the formulas on '" + entry.Key + "' could not be journalled - the whole delete runs with no Ctrl+Z");
@@ -326,7 +326,7 @@ namespace Lanvino
                         if (fromEngine)
                             dynamic.Add("'" + fullName + "' (" + (nameIndex.Unread.TryGetValue(fullName, out var why) ? why : "its definition could not be read") + ")");
                         var step = SafeDeletePlan.Name(plain, def, def == null ? nameIndex.RefersTo(fullName) : "", bySheet, doomedNames,
-                            ReadsDoomed, text => NameDelete.HasNoReferenceSequence(text));
+                            ReadsDoomed, text => CutTextReads(text, doomedNames));
                         if (step == SafeDeletePlan.NameStep.Skip) continue;
                         if (step == SafeDeletePlan.NameStep.Candidate)
                         {

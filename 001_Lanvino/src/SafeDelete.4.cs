@@ -257,7 +257,7 @@ namespace Lanvino {
             ICollection<string> allNames, List<ListRec> found, SafeDeletePlan.Left left, Readers readers,
             List<LiveFormulas.Rule> rulesHere, bool complete) {
             // Protection is read once per sheet and passed to the plan for every rule on it.
-            bool wasProtected = Protection.Contents(ws);
+            bool wasProtected = Protection.Contents(ws) != ProtectionAnswer.Allowed;
             // An incomplete read is reported once per sheet as one unread item; the rules that
             // were read are still handled.
             if (!complete) left.Unread("the dropdowns on '" + ws.Name + "' could not all be read", 1);
@@ -280,7 +280,7 @@ namespace Lanvino {
                 string Where() => whereText ??= "'" + ws.Name + "'!" + TypedCells.SafeAddr(rg);
                 void NotKept(string why) => left.Add(why);
                 var step = SafeDeletePlan.List(type, f1, f2, wasProtected, asName, asRef.Relative, Where, reads);
-                if (step.Kind == SafeDeletePlan.ListKind.None) continue;
+                if (step.Kind == SafeDeletePlan.ListKind.Skip) continue;
                 string where = Where();
                 // Keep means the dropdown stays as it is; its reason is reported as not kept.
                 if (step.Kind == SafeDeletePlan.ListKind.Keep) { NotKept(step.Why); continue; }

@@ -26,7 +26,7 @@ namespace Lanvino
                 case ProtectionAnswer.Unreadable:
                     problems.Add(what + ": " + Protection.Why(ws, answer));
                     return;
-                case ProtectionAnswer.Open:
+                case ProtectionAnswer.Allowed:
                     write();
                     return;
             }
@@ -259,7 +259,7 @@ namespace Lanvino
         {
             if (x.Unread) return;
             try {
-                var work = new CellsWork { ws = x.Sheet };
+                var work = new FormulaBatch { ws = x.Sheet };
                 var range = CellsRange(x);
                 object nowFrom;
                 try { nowFrom = FormulaAccessor.Read(range); }
@@ -292,7 +292,7 @@ namespace Lanvino
                 work.failed = 0;
                 // The writes happen inside OnUnlocked, and work.failed counts the cells that
                 // refused their text.
-                OnUnlocked(work.ws, "formulas in " + x.Where, problems, work.Write);
+                OnUnlocked(work.ws, "formulas in " + x.Where, problems, work.WriteAll);
                 if (work.failed > 0)
                     problems.Add($"{work.failed:N0} formula(s) in {x.Where} would not take their text back");
             } catch (Exception ex) {

@@ -342,7 +342,7 @@ namespace Lanvino
         ///     not revert anything the user did.</item>
         /// </list>
         /// </summary>
-        internal enum Restore { Already, Write, Changed, Unread }
+        internal enum Restore { Already, Write, Changed, Unread, NoOp = Already, Unchanged = Already }
 
         internal static Restore Of(string now, string want, string seal)
         {

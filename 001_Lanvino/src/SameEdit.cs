@@ -555,10 +555,10 @@ internal static class SameEdit
 	private static void DropLocked(Rec rec)
 	{
 		// When the sheet-wide answer is Unlocked, no cell is checked one by one.
-		if (Protection.ContentsAt(rec.Ws, null) == LockedState.Unlocked) return;
+		if (Protection.ContentsAt(rec.Ws, null) == ProtectionAnswer.Allowed) return;
 		var kept = new List<Sib>();
 		foreach (var s in rec.Sibs)
-			if (Protection.ContentsAt(rec.Ws, (Excel.Range)rec.Ws.Cells[s.Row, s.Col]) == LockedState.Unlocked)
+			if (Protection.ContentsAt(rec.Ws, (Excel.Range)rec.Ws.Cells[s.Row, s.Col]) == ProtectionAnswer.Allowed)
 				kept.Add(s);
 			else
 				rec.Skipped.Add((CellGeometry.A1(s.Row, s.Col), "locked on a protected sheet"));

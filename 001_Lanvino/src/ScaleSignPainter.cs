@@ -133,7 +133,7 @@ namespace Lanvino
                 Painting.PaintSheet(app, wb, ws, Feature, layers,
                     text + "  (press again to restore)",
                     false, true, null,
-                    Painting.PaintRecord.Of(byClass, ColorFor));
+                    Painting.PaintRecord.Of(byClass, ColorFor, null));
                 }
             }
         }

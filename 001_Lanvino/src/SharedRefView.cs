@@ -218,7 +218,7 @@ namespace Lanvino
                         say += $"; only the first {readsShown} of the {readsTotal} cells it reads";
                     if (ranges > 0)
                         say += $"; {ranges} range{(ranges == 1 ? "" : "s")} it reads not counted";
-                    TraceFollow.Say(say, fallback: false, TraceFollow.Part.Summary);
+                    TraceFollow.Say(say, wrote: false, TraceFollow.Part.Summary);
                 }
                 if (phrases.Count > 0)
                 {
@@ -228,7 +228,7 @@ namespace Lanvino
                         + string.Join("; ", phrases.Take(3))
                         + (phrases.Count > 3 ? $" (+{phrases.Count - 3} more)" : "")
                         + " (inferred)",
-                        fallback: false, TraceFollow.Part.Problem);
+                        wrote: false, TraceFollow.Part.Problem);
                 }
                 if (scene.IsEmpty)
                 {

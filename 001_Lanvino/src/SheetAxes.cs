@@ -156,14 +156,14 @@ internal static class SheetAxes
             {
                 // With no clock there is no time limit. Otherwise the cap's reason is kept for
                 // lost.
-                if (clock == null || JournalCap.DecideTime(clock, out var w) == Decision.Within)
+                if (clock == null || JournalCap.DecideTime(clock, out var w) == CaptureOutcome.Within)
                     return false;
                 late = w;
                 return true;
             },
             tooMany: cells =>
             {
-                if (cap.Decide(cells, 0, out var w) == Decision.Within) return false;
+                if (cap.Decide(cells, 0, out var w) == CaptureOutcome.Within) return false;
                 late = w + " (the selected cells inside the used range)";
                 return true;
             });

@@ -337,7 +337,7 @@ namespace Lanvino
             _lastSettleKey = null;
         }
 
-        internal void OpenWindow(double ms) { _budgetMs = ms; _idleWindow = false; }
+        internal void OpenWindow(double ms = SettleReadMs) { _budgetMs = ms; _idleWindow = false; }
 
         // The pixels of lines a..b on an axis: from the table, or read within the budget.
         internal bool Px(bool rows, int a, int b, double scale, out long px)
@@ -996,7 +996,7 @@ namespace Lanvino
                                         hidden = shown.Is(out Excel.Range visible) && visible != null
                                             ? b - a + 1 - Convert.ToInt32(visible.Count)
                                             : sum <= 0.01 ? b - a + 1 : -1;
-                                        if (shown.State == AnswerState.Unread)
+                                        if (shown.State == ReadState.Unread)
                                         {
                                             string costs = hidden < 0 ? "not known, so the span is halved" : "taken from the summed height (every row hidden)";
                                             OverlayHost.LogRated("sizes-visible-unread",

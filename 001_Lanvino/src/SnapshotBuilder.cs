@@ -650,7 +650,7 @@ namespace Lanvino
             return SyncCore(wb);
         }
 
-        internal (string, List<string>, List<(string, int, int, int, int)>)? ReturnPlan(Workbook wb)
+        internal (string, List<string>, List<(string Sheet, int R1, int C1, int R2, int C2)>)? ReturnPlan(Workbook wb)
         {
             if (_syncing)
             {

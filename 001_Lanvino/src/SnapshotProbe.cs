@@ -102,7 +102,7 @@ namespace Lanvino
                         // Only dependents, narrowed, is asked in held mode, so held answers carry
                         // a single "|dependents" key per cell.
                         using var a = EngineAsk.AskHeld(SnapshotBuilder.BookId(wb, true),
-                            "trace", new { person, row, col, direction = "dependents", narrow = true });
+                            "trace", new { sheet = person, row, col, direction = "dependents", narrow = true });
                         answers[spec + "|dependents"] = a.Text;
                         continue;
                     }

@@ -10,21 +10,16 @@ namespace Lanvino
     /// </summary>
     internal static partial class TraceFollow
     {
-        /// <summary>
-        /// Rest mirrors OverlayHost.RecordRest value for value; LivePort.RecordsSince maps between
-        /// the two and throws on anything else.
-        /// </summary>
-        private enum Rest { NoFeed, NotRead, Nothing, Moving, Settling, Arrived }
         private enum RecordJudge { None, Wait, Still }
         private enum StillLook { Settle, Wait, Edit, Held, Every, CalcWait, NotReady }
 
         /// <summary>The pane's parts a written sentence can speak for.</summary>
-        internal enum Part { Reason, Problem, Summary }
+        internal enum Part { Reason, Problem, Summary, Preceding }
 
         /// <summary>What accompanies a motion. Scroll: the pane swings past between
         /// pictures. Selection: another cell was selected. Other: the drawing moves on its
         /// own, for instance while a calculation runs. One kind per hold, never merged.</summary>
-        internal enum MotionKind { Scroll, Selection, Other }
+        internal enum MotionKind { Scroll, Selection, Other, WheelBoundary, None }
 
         /// <summary>
         /// Native callback and message shapes for the Win32 hooks and window enumeration; nint

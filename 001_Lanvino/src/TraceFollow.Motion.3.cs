@@ -10,6 +10,7 @@ using System.Threading;
 using System.Windows.Forms;
 using ExcelDna.Integration;
 using Excel = Microsoft.Office.Interop.Excel;
+using Rest = Lanvino.OverlayHost.RecordRest;
 
 namespace Lanvino
 {

@@ -10,6 +10,7 @@ using System.Text;
 using System.Threading;
 using ExcelDna.Integration;
 using Microsoft.Office.Interop.Excel;
+using Rest = Lanvino.OverlayHost.RecordRest;
 
 namespace Lanvino
 {
@@ -606,7 +607,7 @@ namespace Lanvino
             // The earlier input time is taken before Motion, which may replace it, so a click run
             // keeps its original input time.
             long? armedFrom = fs.Motion?.InputTicks;
-            Motion(important: false, MotionKind.Selection);
+            Motion(retry: false, MotionKind.Selection);
             if (clickRun)                               // the mouse run's selection event
             {
                 MotionRun mr = fs.Motion;
@@ -694,7 +695,7 @@ namespace Lanvino
             // A calculation's end while the views are hidden and nothing moves only kicks the look.
             if (calcOnly && fs.ViewsHidden && CurrentMotion == MotionKind.None) Kick();
             else
-                Motion(important: false, MotionKind.Other);
+                Motion(retry: false, MotionKind.Other);
         }
 
         /// Excel has been activated again: anything may have changed behind its back.
@@ -704,7 +705,7 @@ namespace Lanvino
             // Both the sequence and the generation move on, because either can have changed while
             // Excel was inactive.
             _seq++; _gen++;            // the modal pair can recalc behind Excel's back
-            Motion(important: false, MotionKind.Other);
+            Motion(retry: false, MotionKind.Other);
             PostEvery();
         }
 
@@ -716,7 +717,7 @@ namespace Lanvino
             // The scroll is noted before Motion, so the motion sees an open scroll run with a 250
             // ms late time.
             NoteScroll(250);
-            Motion(important: false, MotionKind.Scroll);
+            Motion(retry: false, MotionKind.Scroll);
         }
 
         /// Whether a settle is scheduled right now.

@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.Linq;
 using System.Runtime.InteropServices;
 using Excel = Microsoft.Office.Interop.Excel;
+using Rest = Lanvino.OverlayHost.RecordRest;
 
 namespace Lanvino
 {

@@ -321,15 +321,8 @@ namespace Lanvino
 
         private sealed partial class Builder
         {
-            private readonly TraceFollow.Settled _s;
-            private readonly TraceShow _show;
-            private readonly OverlayRect _client, _labelClient;
-            private readonly Scene _scene;
-            private readonly float _ui;
             private int _order;
             private bool _dotted;
-            private readonly Func<int, int, Placement> _place;
-            private readonly IReadOnlyList<PaneGeom> _panes;
             private int _badgeMore, _away, _precLines, _precMore, _depLines, _depMore, _opaque, _unplaced;
             private long _hidden, _offSeq;
             private double _rowPx, _colPx;
@@ -346,9 +339,9 @@ namespace Lanvino
             private long _precTotal, _depTotal;
             private string _precRefused, _precBooksNote, _depRefused, _depBooksNote;
             private bool _anyRange;
-            private (int rowLo, int colLo, int rowHi, int colHi) _selExt;
+            private (int R1, int C1, int R2, int C2) _selExt;
             private RectangleF? _selTrue;
-            private (int rowLo, int colLo, int rowHi, int colHi)? _end;
+            private (int R1, int C1, int R2, int C2)? _end;
             private bool _treeForced;
             private long _spreadOver;
             private int _beside;

@@ -572,7 +572,7 @@ namespace Lanvino
                 // stub.
                 bool left = dir.X < 0;
                 var lab = FitLabel(new PointF(left ? glyph.Left : glyph.Right, sign.Y),
-                    left ? Anchor.Left : Anchor.Right, label, Color.FromArgb(45, 45, 45), 9.9f);
+                    left ? LabelAnchor.Left : LabelAnchor.Right, label, Color.FromArgb(45, 45, 45), 9.9f);
                 lab.Attach = new PointF(left ? glyph.Left : glyph.Right, sign.Y);
                 _stubLabels.Add(lab);
             }

@@ -131,7 +131,7 @@ namespace Lanvino
 
 			private TraceLinesView.Label FitEdge(TraceLinesView.Label edge, float gap)
 			{
-				bool horiz=edge.Anchor==Anchor.Above||edge.Anchor==Anchor.Below;
+				bool horiz=edge.Anchor==LabelAnchor.Above||edge.Anchor==LabelAnchor.Below;
 				float step=(horiz?edge.Bounds.Width:edge.Bounds.Height)+gap;
 				OverlayRect band;
 				if (edge.Within is OverlayRect w && !w.IsEmpty) band=w;
@@ -259,7 +259,7 @@ namespace Lanvino
 				return string.Join(" · ", parts);
 			}
 
-			private TraceLinesView.Label FitLabel(PointF at, TraceLinesView.Anchor anchor, string text, Color colour, float size=11f, OverlayRect? within=null)
+			private TraceLinesView.Label FitLabel(PointF at, LabelAnchor anchor, string text, Color colour, float size=11f, OverlayRect? within=null)
 			{
 				var lc=(within is OverlayRect w&&!w.IsEmpty)?w:_labelClient;
 				var l=new TraceLinesView.Label { At=at, Attach=at, Anchor=anchor, Text=text, Colour=colour, TextSize=size*_ui, Within=within };
@@ -275,17 +275,17 @@ namespace Lanvino
 				{
 					switch (anchor)
 					{
-						case Anchor.Left:
-							l.Anchor=Anchor.Right;
+						case LabelAnchor.Left:
+							l.Anchor=LabelAnchor.Right;
 							break;
-						case Anchor.Right:
-							l.Anchor=Anchor.Left;
+						case LabelAnchor.Right:
+							l.Anchor=LabelAnchor.Left;
 							break;
-						case Anchor.Above:
-							l.Anchor=Anchor.Below;
+						case LabelAnchor.Above:
+							l.Anchor=LabelAnchor.Below;
 							break;
 						default:
-							l.Anchor=Anchor.Above;
+							l.Anchor=LabelAnchor.Above;
 							break;
 					}
 					var flipped=Measure(l);
@@ -382,7 +382,7 @@ namespace Lanvino
 			private static string Spelled(FocusHighlight.Ref r)
 			{
 				var n=r.Rect;
-				var spelled=n.HasValue?NativeCore.Qualify(r.Sheet, n.Value.T, n.Value.L, n.Value.B, n.Value.R, null):null;
+				var spelled=n.HasValue?NativeCore.Qualify(r.Sheet, n.Value.R1, n.Value.C1, n.Value.R2, n.Value.C2, null):null;
 				// Falls back to "A1 on Sheet" when there is no rectangle or Qualify gives null.
 				return spelled??r.A1+" on "+r.Sheet;
 			}
@@ -432,7 +432,7 @@ namespace Lanvino
 						var n=r.Rect;
 						// Rectangles with inverted bounds, or with no rectangle, add nothing.
 						// Count is long so huge ranges cannot overflow int.
-						if (n.HasValue&&n.Value.R>=n.Value.L&&n.Value.B>=n.Value.T) Count+=(long)(n.Value.R-n.Value.L+1)*(n.Value.B-n.Value.T+1);
+						if (n.HasValue&&n.Value.C2>=n.Value.C1&&n.Value.R2>=n.Value.R1) Count+=(long)(n.Value.C2-n.Value.C1+1)*(n.Value.R2-n.Value.R1+1);
 					}
 				}
 
@@ -448,11 +448,11 @@ namespace Lanvino
 						var n=e0.Rect;
 						if (n.HasValue)
 						{
-							if (++_c<=n.Value.R)
+							if (++_c<=n.Value.C2)
 								return (e0.Sheet, _r, _c);
-							if (++_r<=n.Value.B)
+							if (++_r<=n.Value.R2)
 							{
-								_c=n.Value.L;
+								_c=n.Value.C1;
 								return (e0.Sheet, _r, _c);
 							}
 						}
@@ -462,10 +462,10 @@ namespace Lanvino
 					{
 						var e=_refs[_i];
 						var m=e.Rect;
-						if (m.HasValue&&m.Value.R>=m.Value.L&&m.Value.B>=m.Value.T)
+						if (m.HasValue&&m.Value.C2>=m.Value.C1&&m.Value.R2>=m.Value.R1)
 						{
-							_r=m.Value.T;
-							_c=m.Value.L;
+							_r=m.Value.R1;
+							_c=m.Value.C1;
 							return (e.Sheet, _r, _c);
 						}
 					}

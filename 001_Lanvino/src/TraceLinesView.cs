@@ -228,7 +228,7 @@ namespace Lanvino
             {
                 // The fallback is only for incoming lines with a source box. The first box that
                 // holds the pointer wins.
-                if (curve.Faded || curve.Flow != TraceDir.In || !(curve.RectA is { } rectA) || !rectA.Contains(p))
+                if (curve.Faded || curve.Flow != FlowDir.In || !(curve.RectA is { } rectA) || !rectA.Contains(p))
                 {
                     continue;
                 }
@@ -253,7 +253,7 @@ namespace Lanvino
             // cut at the A end, and incoming source boxes. One slot can appear more than once.
             foreach (var mk in sc.Beside)
             {
-                if (mk.Order > 0 && mk.Slot >= 0 && mk.Flow == TraceDir.In)
+                if (mk.Order > 0 && mk.Slot >= 0 && mk.Flow == FlowDir.In)
                 {
                     At(mk.Bubble, mk.Slot);
                 }
@@ -262,7 +262,7 @@ namespace Lanvino
             foreach (var l in sc.Curves)
             {
                 // When a line is cut at its source, there is no on-grid point there to mark.
-                if (l.Order > 0 && l.Slot >= 0 && l.Flow == TraceDir.In && !l.CutA)
+                if (l.Order > 0 && l.Slot >= 0 && l.Flow == FlowDir.In && !l.CutA)
                 {
                     At(l.SourceAt, l.Slot);
                 }
@@ -270,7 +270,7 @@ namespace Lanvino
 
             foreach (var s in sc.Curves)
             {
-                if (s.Order <= 0 || s.Slot < 0 || s.Flow != TraceDir.In || s.RectA is not { } cap)
+                if (s.Order <= 0 || s.Slot < 0 || s.Flow != FlowDir.In || s.RectA is not { } cap)
                 {
                     continue;
                 }
@@ -437,17 +437,17 @@ namespace Lanvino
 
             TraceFollow.Say(
                 $"cymelor: {render.Sentence}",
-                summary: false, serves: TraceFollow.Part.Summary);
+                wrote: false, kind: TraceFollow.Part.Summary);
             var backLost = GridJump.BackNote();
             if (backLost is { Length: > 0 })
             {
-                TraceFollow.Say("cymelor: " + backLost, summary: false, serves: TraceFollow.Part.Problem);
+                TraceFollow.Say("cymelor: " + backLost, wrote: false, kind: TraceFollow.Part.Problem);
             }
 
             if (render.Caveat.Length > 0)
             {
                 TraceFollow.Say($"cymelor: Trace Lines [{s.Address}]: {render.Caveat}",
-                    summary: false, serves: TraceFollow.Part.Problem);
+                    wrote: false, kind: TraceFollow.Part.Problem);
             }
 
             ArmRest(render);

@@ -187,7 +187,7 @@ namespace Lanvino
           var query = EngineAsk.TraceQuery.From(meta.PendingQuery)
             ?? throw new InvalidOperationException("Not a trace row");
           var answer = EngineAsk.Trace(book, query,
-            interactive: true, service: null, current: () => { var v = _viewStamp; return v != null && v.IsCurrent; });
+            freshness: true, onRefreshed: null, gate: () => { var v = _viewStamp; return v != null && v.IsCurrent; });
           if (answer == null) throw new InvalidOperationException("Workbook changed during refresh — trace again");
           TracePayload.EnrichNode(answer.Node, Commands.CurrentSheet, book, query.Direction);
           var r = answer.Text();

@@ -442,7 +442,7 @@ namespace Lanvino
                 var spills = new List<(int, int, int, int)>(found.Count);
                 foreach (var f in found)
                 {
-                    var whole = f.Array;
+                    var whole = f.Block;
                     spills.Add((whole.Row, whole.Column, whole.Rows.Count, whole.Columns.Count));
                 }
                 return spills;

@@ -528,7 +528,7 @@ internal static class TypingWatch
             _excelMain = IntPtr.Zero;
             Log.Info($"{Label}: Excel's main window could not be read ({ex.GetType().Name}); polling this thread's focus");
         }
-        Log.Info($"{Label}: reader polls UI thread {uiThread} (toggle ran on thread {toggleThread}), Excel main window 0x{_excelMain.ToInt64():X}");
+        Log.Info($"{Label}: reader polls UI thread {uiThread} (toggle ran on thread {toggleThread}), Excel main window 0x{(long)_excelMain:X}");
         try { Starting?.Invoke(); }
         catch (Exception ex) { Log.Info($"{Label}: a feature's start hook failed ({ex.GetType().Name})"); }
         // Running as a background thread, the reader cannot keep the process alive if StopLive is
@@ -692,7 +692,7 @@ internal static class TypingWatch
 
     private static void AdoptMain(nint root)
     {
-        Log.Info($"{Label}: the focused Excel window changed (0x{_excelMain.ToInt64():X} to 0x{root.ToInt64():X}); formula bar and UI Automation elements dropped");
+        Log.Info($"{Label}: the focused Excel window changed (0x{(long)_excelMain:X} to 0x{(long)root:X}); formula bar and UI Automation elements dropped");
         _excelMain = root;
         _bar = IntPtr.Zero;
         _barTriedAt = 0;

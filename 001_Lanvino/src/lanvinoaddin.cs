@@ -160,7 +160,7 @@ namespace Lanvino
                             _pane.Width = 460;
                         }
                         _pane.Visible = true;
-                        StatusBarSafe.Set(ExcelDnaUtil.Application,
+                        StatusBarSafe.Set((Excel.Application)ExcelDnaUtil.Application,
                             "cymelor: the Explorer window could not start - results now go to the basic "
                             + "side pane; trace again");
                     }
@@ -184,7 +184,7 @@ namespace Lanvino
             try { excelVisible = ((Excel._Application)ExcelDnaUtil.Application).Visible; } catch { }
             // Popups never use the side pane: when the browser is not hosted they return null
             // rather than degrade.
-            if (WebViewHealth.Evaluate(excelVisible) != PaneOutcome.Hosted)
+            if (WebViewHealth.Evaluate(excelVisible) != WebViewState.Available)
             {
                 WebViewHealth.AnnounceIfDegraded(excelVisible);
                 return null;  // no Explorer pane, no place to put it — the caller falls back to the sheet
@@ -214,8 +214,8 @@ namespace Lanvino
             var w = _window;
             // Only the floating window can be parked; in fallback the docked pane is already shown
             // by Show above.
-            if (w != null && !w.IsDisposed) { w.Park(); return; }
-            StatusBarSafe.Set(ExcelDnaUtil.Application,
+            if (w != null && !w.IsDisposed) { w.Park(true); return; }
+            StatusBarSafe.Set((Excel.Application)ExcelDnaUtil.Application,
                 "cymelor: the basic side pane is docked by Excel and cannot be parked");
         }
 
@@ -236,7 +236,7 @@ namespace Lanvino
             {
                 bool excelVisible = true;
                 try { excelVisible = ((Excel._Application)ExcelDnaUtil.Application).Visible; } catch { }
-                _fallback = WebViewHealth.Evaluate(excelVisible) != PaneOutcome.Hosted;
+                _fallback = WebViewHealth.Evaluate(excelVisible) != WebViewState.Available;
                 if (!_fallback)
                 {
                     try { _window = new ExplorerWindow(); }

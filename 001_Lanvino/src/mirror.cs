@@ -5,6 +5,8 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
+using Pt = Lanvino.MirrorGpu.POINT;
+using BitmapInfoHeader = Lanvino.GridWitness.BitmapInfoHeader;
 
 namespace Lanvino
 {

@@ -61,7 +61,7 @@ namespace Cymelor.Setup
 
         /// Checks what was pasted, and says what is already there. Does not
         /// save.
-        public static ValueTuple<bool, string> Check(string text, string path,
+        public static (bool Ok, string Message) Check(string text, string path,
                                                      out Passcode pasted, out Saved saved,
                                                      out Passcode current)
         {
@@ -118,7 +118,7 @@ namespace Cymelor.Setup
         }
 
         /// Writes the checked passcode to the given path.
-        public static ValueTuple<bool, string> Save(Passcode p, string path)
+        public static (bool Ok, string Message) Save(Passcode p, string path)
         {
             // An ArgumentException from Escape, or any I/O error, comes back as a message instead
             // of a crash.

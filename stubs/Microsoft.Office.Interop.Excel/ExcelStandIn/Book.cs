@@ -1,0 +1,196 @@
+// Stands in for Excel: workbooks (a ClosedXML XLWorkbook each) and their sheet collections.
+using System.Collections;
+using System.IO;
+using System.Runtime.CompilerServices;
+using ClosedXML.Excel;
+using Microsoft.Office.Interop.Excel;
+
+namespace ExcelStandIn
+{
+    public sealed class Book : Workbook
+    {
+        internal readonly ExcelApp App;
+        internal readonly XLWorkbook X;
+        private readonly Dictionary<IXLWorksheet, Sheet> _sheets = new Dictionary<IXLWorksheet, Sheet>();
+        internal readonly List<Win> Wins = new List<Win>();
+        internal readonly List<XStyle> NamedStyles = new List<XStyle>();
+        internal readonly List<(Sheet Sh, Box[] Boxes, string Name)> Styled = new List<(Sheet, Box[], string)>();
+        internal Sheet Active;
+        private string _path, _name;
+
+        internal Book(ExcelApp app, XLWorkbook x, string path, string name, bool readOnly)
+        {
+            App = app; X = x; _path = path; _name = name; ReadOnly = readOnly;
+            NamedStyles.Add(app.NewStyle("Normal"));
+            Active = SheetList.FirstOrDefault(s => s.W.TabActive) ?? SheetList.First();
+            Wins.Add(new Win(this));
+        }
+
+        internal Sheet Wrap(IXLWorksheet w)
+        {
+            if (!_sheets.TryGetValue(w, out var s)) _sheets[w] = s = new Sheet(this, w);
+            return s;
+        }
+
+        internal List<Sheet> SheetList => X.Worksheets.OrderBy(w => w.Position).Select(Wrap).ToList();
+
+        internal void RemoveSheet(Sheet s)
+        {
+            bool wasActive = Active == s;
+            s.W.Delete();
+            _sheets.Remove(s.W);
+            Saved = false;
+            if (wasActive) App.ActivateSheet(SheetList.First(x => x.Visible == XlSheetVisibility.xlSheetVisible));
+        }
+
+        internal object StyleOf(Sheet sh, int r, int c)
+        {
+            var hit = Styled.LastOrDefault(x => x.Sh == sh && x.Boxes.Any(b => b.Has(r, c)));
+            return NamedStyles.FirstOrDefault(s => s.Name == (hit.Name ?? "Normal")) ?? NamedStyles[0];
+        }
+
+        public Application Application => App;
+        public string Name => _name;
+        public string FullName => _path ?? _name;
+        public string Path => _path == null ? "" : System.IO.Path.GetDirectoryName(_path);
+        public Sheets Worksheets => new SheetList(this, () => SheetList);
+        public Sheets Sheets => Worksheets;
+        public Names Names => new NameList(this, null);
+        public Windows Windows => new WinList(Wins);
+        public Styles Styles => new StyleList(this);
+        public Connections Connections => new Coll(Enumerable.Empty<object>());
+        public object ActiveSheet => Active;
+        public bool Saved { get; set; } = true;
+        public bool IsAddin { get; set; }
+        public bool HasVBProject => false;
+        public bool ProtectStructure => X.LockStructure || X.IsProtected;
+        public bool ReadOnly { get; }
+        public bool Date1904 => X.Use1904DateSystem;
+        public bool AutoSaveOn { get; set; }
+
+        // ClosedXML keeps no external link parts, so a workbook answers as one with no links.
+        public object LinkSources(object Type = null) => null;
+        public void BreakLink(string Name, XlLinkType Type) => throw U.Refuse("no link " + Name);
+
+        public void Activate() => App.ActivateBook(this);
+
+        public void Close(object SaveChanges = null, object Filename = null, object RouteWorkbook = null)
+        {
+            if (App.BeforeClose(this)) return;
+            if (U.Or(SaveChanges, false)) { if (!U.Omitted(Filename)) SaveAs(Convert.ToString(Filename, CultureInfo.InvariantCulture)); else Save(); }
+            App.Closed(this);
+        }
+
+        public void Save()
+        {
+            if (_path == null) throw U.Refuse("the workbook has never been saved; use SaveAs");
+            SaveAs(_path);
+        }
+
+        public void SaveAs(string path)
+        {
+            if (ReadOnly && string.Equals(path, _path, StringComparison.OrdinalIgnoreCase)) throw U.Refuse("the workbook is read-only");
+            bool ok = false;
+            try { X.SaveAs(path); ok = true; }
+            catch (Exception e) when (!(e is COMException)) { throw U.Refuse("cannot save: " + e.Message); }
+            finally { App.AfterSave(this, ok); }
+            _path = System.IO.Path.GetFullPath(path);
+            _name = System.IO.Path.GetFileName(path);
+            Saved = true;
+        }
+
+        public PivotCaches PivotCaches() => new Coll(Enumerable.Empty<object>());
+
+        public Window NewWindow()
+        {
+            var w = new Win(this);
+            Wins.Add(w);
+            return w;
+        }
+    }
+
+    public sealed class BookList : Workbooks
+    {
+        private readonly ExcelApp _app;
+        internal BookList(ExcelApp app) { _app = app; }
+        public int Count => _app.Books.Count;
+        [IndexerName("_Default")]
+        public Workbook this[object Index] => Index is string s
+            ? _app.Books.FirstOrDefault(b => string.Equals(b.Name, s, StringComparison.OrdinalIgnoreCase) || string.Equals(System.IO.Path.GetFileNameWithoutExtension(b.Name), s, StringComparison.OrdinalIgnoreCase)) ?? throw U.Refuse("Subscript out of range")
+            : Convert.ToInt32(Index, CultureInfo.InvariantCulture) is var i && i >= 1 && i <= Count ? _app.Books[i - 1] : throw U.Refuse("Subscript out of range");
+        public IEnumerator GetEnumerator() => _app.Books.ToList().GetEnumerator();
+
+        public Workbook Add(object Template = null)
+        {
+            var x = U.Omitted(Template) ? new XLWorkbook() : Load(Convert.ToString(Template, CultureInfo.InvariantCulture));
+            if (x.Worksheets.Count == 0) x.AddWorksheet("Sheet1");
+            var bk = new Book(_app, x, null, "Book" + ++_app.BookCounter, false);
+            _app.Opened(bk, true);
+            return bk;
+        }
+
+        public Workbook Open(string Filename, object UpdateLinks = null, object ReadOnly = null, object Format = null, object Password = null, object WriteResPassword = null,
+            object IgnoreReadOnlyRecommended = null, object Origin = null, object Delimiter = null, object Editable = null, object Notify = null, object Converter = null,
+            object AddToMru = null, object Local = null, object CorruptLoad = null)
+        {
+            var full = System.IO.Path.GetFullPath(Filename);
+            var open = _app.Books.FirstOrDefault(b => string.Equals(b.FullName, full, StringComparison.OrdinalIgnoreCase));
+            if (open != null) { open.Activate(); return open; }
+            if (!U.Omitted(Password) && U.Or(Password, "").Length > 0) throw U.Refuse("password-protected workbooks are not supported");
+            var bk = new Book(_app, Load(full), full, System.IO.Path.GetFileName(full), U.Or(ReadOnly, false));
+            _app.Opened(bk, false);
+            return bk;
+        }
+
+        private static XLWorkbook Load(string path)
+        {
+            try { return new XLWorkbook(path); }
+            catch (Exception e) when (!(e is COMException)) { throw U.Refuse("'" + path + "' cannot be opened: " + e.Message); }
+        }
+    }
+
+    public sealed class SheetList : Sheets
+    {
+        private readonly Book _bk;
+        private readonly Func<List<Sheet>> _list;
+        internal SheetList(Book bk, Func<List<Sheet>> list) { _bk = bk; _list = list; }
+        public int Count => _list().Count;
+        [IndexerName("_Default")]
+        public object this[object Index] => get_Item(Index);
+        public object get_Item(object Index)
+        {
+            var all = _list();
+            if (Index is string s) return all.FirstOrDefault(x => string.Equals(x.Name, s, StringComparison.OrdinalIgnoreCase)) ?? throw U.Refuse("Subscript out of range");
+            int i = Convert.ToInt32(Index, CultureInfo.InvariantCulture);
+            return i >= 1 && i <= all.Count ? all[i - 1] : throw U.Refuse("Subscript out of range");
+        }
+        public IEnumerator GetEnumerator() => _list().GetEnumerator();
+
+        public object Add(object Before = null, object After = null, object Count = null, object Type = null)
+        {
+            if (_bk.ProtectStructure) throw U.Refuse("The workbook structure is protected.");
+            if (!U.Omitted(Type) && Convert.ToInt32(Type, CultureInfo.InvariantCulture) != (int)XlSheetType.xlWorksheet) throw U.Refuse("only worksheets can be added");
+            int pos = Before is Sheet b ? b.Index : After is Sheet a ? a.Index + 1 : _bk.Active?.Index ?? 1;
+            Sheet made = null;
+            for (int k = 0; k < U.Or(Count, 1); k++)
+            {
+                int n = 1;
+                while (_bk.X.Worksheets.Contains("Sheet" + n)) n++;
+                made = _bk.Wrap(_bk.X.AddWorksheet("Sheet" + n, pos));
+            }
+            _bk.Saved = false;
+            _bk.App.ActivateSheet(made);
+            return made;
+        }
+
+        public void Delete()
+        {
+            foreach (var s in _list()) s.Delete();
+        }
+
+        public void Copy(object Before = null, object After = null)
+        {
+            foreach (var s in _list()) s.Copy(Before, After);
+        }
+    }
+}
