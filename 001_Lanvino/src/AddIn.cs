@@ -1168,7 +1168,7 @@ namespace Lanvino
         {
             // Excel returns null instead of an empty array when the book has no links; the type
             // test covers that.
-            if (!(book.LinkSources(Excel.XlLink.xlLinkTypeExcelLinks) is Array links)) return false;
+            if (!(book.LinkSources(Excel.XlLink.xlExcelLinks) is Array links)) return false;
             foreach (var link in links)
             {
                 string full = link?.ToString() ?? "";

@@ -539,7 +539,7 @@ namespace Lanvino
                 }
                 // Any protection other than None leaves the whole sheet unwritten.
                 var protection = Protection.Contents(ws);
-                if (protection != ProtectionAnswer.None)
+                if (protection != ProtectionAnswer.Allowed)
                 {
                     plan.LeaveSheet(pair.Key);
                     Log.Info($"{feature}: {Protection.Why(ws, protection)} - its {pair.Value.Count:N0} formula(s) were left");

@@ -1006,7 +1006,7 @@ namespace Lanvino
             // return legs into history. With no current trace, nothing is pushed.
             bool push = _current != null && !ReferenceEquals(_current, _followed);   // leaving a navigated target pushes a return leg; following a followed one doesn't
 
-            var pend = Nav.Plan(t, push);
+            var pend = Nav.Plan(t, push, PathMode.Reset);
             string accent = ThemeAccentHex(wb, reread: false);
             string json = TracePayload.EnrichIn(answer.Json, sheet, wb, direction);
             string bookName = ((Microsoft.Office.Interop.Excel._Workbook)wb).Name;

@@ -264,7 +264,7 @@ internal static class ExplorerActivation
 		if (fg == IntPtr.Zero || _explorer == IntPtr.Zero) return false;
 		// Read once, so a teardown between two reads cannot check one handle and
 		// compare against another.
-		var h = _hook is null ? IntPtr.Zero : _hook.Handle;
+		var h = _hook is null ? IntPtr.Zero : (IntPtr)_hook.Handle;
 		var cur = RootOf((IntPtr)fg);
 		if (cur == IntPtr.Zero) cur = (IntPtr)fg;
 		// Owner chain walked at most 32 steps, so a cycle or very deep chain ends as elsewhere.

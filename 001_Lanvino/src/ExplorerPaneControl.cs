@@ -965,7 +965,7 @@ public sealed class ExplorerPaneControl : UserControl, ILanvinoPane
             nint hwnd = 0;
             // ActiveWindow can be null or throw when no workbook window is active; the Excel-DNA
             // main window handle is the fallback.
-            try { hwnd = new nint(Convert.ToInt64(app!.ActiveWindow.Hwnd)); }
+            try { hwnd = new IntPtr(Convert.ToInt64(app!.ActiveWindow.Hwnd)); }
             catch { /* no Excel API answer - the Excel-DNA handle below decides */ }
             if (hwnd == 0)
                 hwnd = ExcelDna.Integration.ExcelDnaUtil.WindowHandle;

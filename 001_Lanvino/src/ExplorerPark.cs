@@ -266,7 +266,7 @@ namespace Lanvino
                 // Only moves of the window that owns the followed Explorer trigger a park, and
                 // only while that Explorer is showing.
                 if (w == null || w.IsDisposed || !w.Visible || hwnd != w.OwnerHwnd) { return; }
-                w.Park(false, 0, false);
+                w.Park(false, default, false);
             }
             catch (Exception e) { Log.Error("Explorer park: following a move failed", e); }
         }

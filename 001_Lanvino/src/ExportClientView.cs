@@ -28,7 +28,7 @@ namespace Lanvino
             // Back-end sheets are excluded, and hidden or very hidden sheets are dropped too, so
             // the picker and the remembered list can only name visible model pages.
             var ordinary = new List<string>();
-            foreach (Worksheet s in ModelSheets.Of(wb, includeBackEnd: false))
+            foreach (Worksheet s in ModelSheets.Of(wb, false))
                 if (s.Visible == XlSheetVisibility.xlSheetVisible) ordinary.Add(s.Name);
             if (ordinary.Count == 0) { StatusBarSafe.SetAndLog(app, "cymelor: this workbook has no visible sheets"); return; }
 

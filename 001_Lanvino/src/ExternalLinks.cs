@@ -65,7 +65,7 @@ namespace Lanvino
             {
                 // LinkSources returns a non-array value when there are no links, so that case
                 // leaves an empty list and counts as success.
-                if (wb.LinkSources(XlLink.xlLinkSourceExcelLinks) is Array arr)
+                if (wb.LinkSources(XlLink.xlExcelLinks) is Array arr)
                     foreach (object o in arr)
                     {
                         string s = o?.ToString() ?? "";

@@ -12,7 +12,7 @@ namespace Lanvino
         // Groups the stamped markers (grid offsets from the replay origin — the shifted target) into
         // per-marker, maximal horizontal runs, in the order each marker is first met. A run is one
         // range write (FormatRun).
-        internal static List<(string Marker, List<(int Top, int Left, int Bottom, int Right)> Runs)>
+        internal static List<(string Format, List<(int Top, int Left, int Bottom, int Right)> Rects)>
             Group(string?[,] grid, int baseRow, int baseCol)
         {
             var order = new List<string>();

@@ -64,7 +64,7 @@ namespace Lanvino
         private static void Paint(Excel.Application app, Excel.Workbook wb, Excel.Worksheet ws)
         {
             // Returning null means the operation failed. Nothing is painted in that case.
-            using var doc = Painting.RunOp(wb, Feature, ("map", ws.Name), app, false);
+            using var doc = Painting.RunOp(wb, Feature, new NamedArg<string, string>("map", ws.Name), app, false);
             if (doc is null)
                 return;
             var root = doc.RootElement;

@@ -648,7 +648,7 @@ namespace Lanvino
             {
                 // The trace is capped at DependentLimit children. Anything past that limit is
                 // counted from total_children and reported, not checked.
-                EngineAsk.Answer? answer = EngineAsk.Trace(wb, EngineAsk.TraceQuery.Cell(ws.Name, src.Row, src.Column, null, null, "dependents", null) with { Limit = DependentLimit }, bounded: true);
+                EngineAsk.Answer? answer = EngineAsk.Trace(wb, EngineAsk.TraceQuery.Cell(ws.Name, src.Row, src.Column, null, null, "dependents", null) with { Limit = DependentLimit });
                 if (answer is null)
                 {
                     unchecked_ = "dependents not checked (the trace was not asked)";

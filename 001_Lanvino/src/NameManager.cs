@@ -2,6 +2,7 @@ using System;
 using System.Windows.Forms;
 using ExcelDna.Integration;
 using Microsoft.Office.Interop.Excel;
+using Application = Microsoft.Office.Interop.Excel.Application;
 
 namespace Lanvino
 {
@@ -24,7 +25,7 @@ namespace Lanvino
             // opened.
             Handled = false;
 
-            var app = (Application)ExcelDnaUtil.Application;
+            var app = (Microsoft.Office.Interop.Excel.Application)ExcelDnaUtil.Application;
             // The cast to object compares the COM reference itself with null.
             if ((object)app.ActiveWorkbook == null)
             { StatusBarSafe.SetAndLog(app, "cymelor: no workbook - Name Manager needs one open"); return; }
@@ -56,7 +57,7 @@ namespace Lanvino
         /// around the call.</summary>
         internal static void OpenNative()
         {
-            var app = (Application)ExcelDnaUtil.Application;
+            var app = (Microsoft.Office.Interop.Excel.Application)ExcelDnaUtil.Application;
             if ((object)app.ActiveWorkbook == null)
             { StatusBarSafe.SetAndLog(app, "cymelor: no workbook - Name Manager needs one open"); return; }
             // NativeOpening stays true only for the duration of the call, and the finally block

@@ -87,7 +87,7 @@ namespace Lanvino {
                 string respelled = null;
                 // Success needs both a readable run and an Ok result for this name. Anything else
                 // falls to a read-back, because a failed write may still have left a name behind.
-                if (run.Unreadable == null && mine.Item2 == Restored.Ok) {
+                if (run.Unreadable == null && mine.Item2 == Restored.Done) {
                     respelled = Respelled(banner, full, refersTo, captured.AfterRefersTo);
                 } else {
                     string error = mine.Item3 ?? run.Unreadable ?? "Excel did not take the name.";
@@ -182,7 +182,7 @@ namespace Lanvino {
                         new[] { (captured, refersTo) },
                         new NameRestore(Label) { Attempting = tx.Attempting });
                     var mine = run.Results.Count > 0 ? run.Results[0] : default;
-                    if (run.Unreadable == null && mine.Item2 == Restored.Ok) {
+                    if (run.Unreadable == null && mine.Item2 == Restored.Done) {
                         // The write succeeded, but Excel normalised the new text to the old stored
                         // form. The journal entry is marked as undone so Ctrl+Z does not replay a
                         // no-op.

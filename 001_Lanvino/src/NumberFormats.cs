@@ -386,7 +386,7 @@ namespace Lanvino
                 ["delta"] = delta,
             };
             if (generalValue.HasValue) request["general_value"] = generalValue.Value;
-            using (var reply = EngineAsk.Ask(workbook: null, op: "number_format_step", payload: request, sanityRead: true))
+            using (var reply = EngineAsk.Ask(null, "number_format_step", request, true))
             {
                 var root = reply.Root;
                 if (!reply.Ok)

@@ -2,6 +2,7 @@ using System.Drawing;
 using System.IO;
 using System.Runtime.InteropServices;
 using Excel = Microsoft.Office.Interop.Excel;
+using ExcelDna.Integration;
 
 namespace Lanvino;
 

@@ -75,7 +75,7 @@ namespace Lanvino
                 {
                     // Re-arming replaces the geometry an engagement was built on, so a live
                     // engagement is ended first and the grid redrawn.
-                    if (_eng != null) EndLocked("re-armed while engaged", redraw: true);
+                    if (_eng != null) EndLocked("re-armed while engaged", commit: true);
                     // The strip gap is clamped to 4..24 px horizontally and 3..16 px vertically.
                     // For example, a 40 px row header gives min(24, 34) = 24, and a 20 px column
                     // header gives min(16, 14) = 14.
@@ -186,13 +186,13 @@ namespace Lanvino
                     if (_stRows == IntPtr.Zero)
                     {
                         int pitch;
-                        _stRows = MirrorGpu.NewTexture(DCompLayer.D3DDevice, arm.RowW, arm.Ph, staging: true, pitch: out pitch);
+                        _stRows = MirrorGpu.NewTexture(DCompLayer.D3DDevice, arm.RowW, arm.Ph, staging: true, hr: out pitch);
                         if (_stRows != IntPtr.Zero) { _stRowsW = arm.RowW; _stRowsH = arm.Ph; }
                     }
                     if (_stCols == IntPtr.Zero)
                     {
                         int pitch;
-                        _stCols = MirrorGpu.NewTexture(DCompLayer.D3DDevice, arm.Pw, arm.ColH, staging: true, pitch: out pitch);
+                        _stCols = MirrorGpu.NewTexture(DCompLayer.D3DDevice, arm.Pw, arm.ColH, staging: true, hr: out pitch);
                         if (_stCols != IntPtr.Zero) { _stColsW = arm.Pw; _stColsH = arm.ColH; }
                     }
                     // Staging creation can return zero; the sizes are only recorded on success, so
@@ -423,7 +423,7 @@ namespace Lanvino
                     }
                     return true;
                 }
-                catch (Exception e) { Log.Error("Scroll mirror: engage failed", e); try { End("engage threw " + e.GetType().Name, redraw: true); } catch { } return false; }
+                catch (Exception e) { Log.Error("Scroll mirror: engage failed", e); try { End("engage threw " + e.GetType().Name, commit: true); } catch { } return false; }
                 finally
                 {
                     // DwmFlush runs outside the gate, after a successful engage only, to wait for
@@ -501,7 +501,7 @@ namespace Lanvino
                     ScrollFeed feed = ScrollFeed.Current;
                     if (feed == null) return "none";
                     return string.Join("/", feed.Snapshot().Take(24)
-                        .Select(h => $"{h.Sample.Handle}:{h.Sample.X.ToString("0.###", ci)}:{h.Sample.Y.ToString("0.###", ci)}:{h.Sample.W.ToString("0.#", ci)}:{h.Sample.H.ToString("0.#", ci)}:{h.Qpc}"));
+                        .Select(h => $"{h.S.Handle}:{h.S.X.ToString("0.###", ci)}:{h.S.Y.ToString("0.###", ci)}:{h.S.W.ToString("0.#", ci)}:{h.S.H.ToString("0.#", ci)}:{h.S.EventQpc}"));
                 }
                 catch (Exception e) { return e.GetType().Name; }
             }

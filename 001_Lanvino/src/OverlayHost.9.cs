@@ -343,7 +343,7 @@ namespace Lanvino
                     // screen read.
                     if (stop.IsCancellationRequested || _eng != null || _calibrated
                         || _geomKey != gk || _newestQpc != nq || _newest == IntPtr.Zero || DCompLayer.D3DDevice == IntPtr.Zero) return;
-                    stag = MirrorGpu.NewTexture(DCompLayer.D3DDevice, BW, BH, cpuRead: true, out stagDev);
+                    stag = MirrorGpu.NewTexture(DCompLayer.D3DDevice, BW, BH, staging: true, out stagDev);
                     if (stag == IntPtr.Zero) { Rate("cal|tex", "Scroll mirror: calibration - no staging texture"); return; }
                     try
                     {

@@ -476,7 +476,7 @@ namespace Lanvino
             {
                 // A change in MergeClamps across Place shows that this placement was clamped.
                 int clampsBefore = OverlayGeometry.MergeClamps;
-                var pl = OverlayGeometry.Place(_f, row, col, horizonFallback: true);
+                var pl = OverlayGeometry.Place(_f, row, col, true);
                 bool clamped = OverlayGeometry.MergeClamps != clampsBefore;
                 if (pl.IsVisible)
                 {

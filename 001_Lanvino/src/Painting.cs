@@ -1654,7 +1654,7 @@ namespace Lanvino {
             return pool.Record;
         }
 
-        internal static (string feature, List<Layer> layers, PaintRecord? record)? PaintOn(Excel.Workbook wb, Excel.Worksheet ws) {
+        internal static (string Feature, List<Layer> Layers, PaintRecord? Record)? PaintOn(Excel.Workbook wb, Excel.Worksheet ws) {
             SheetPool? pool = Find(wb, ws);
             if (pool == null || pool.Feature == null || pool.Layers == null) return null;
             return (pool.Feature, pool.Layers, pool.Record);

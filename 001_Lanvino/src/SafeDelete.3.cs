@@ -313,7 +313,7 @@ namespace Lanvino
 				// keeps it once.
 				if (!seen.Add(rect.ToString())) return;
 				holes.Add(rect);
-				units.Add(new Unit { Range = block, Sheet = sheet, Rect = rect });
+				units.Add(new Unit { Range = block, Whole = true, Sheet = sheet, Rect = rect });
 			}
 			// Sorting the rects makes the unit order the same on every run.
 			foreach (var (r1, c1, r2, c2) in rects.OrderBy(q => q))
@@ -349,7 +349,7 @@ namespace Lanvino
 
 		/// <summary>Every formula on the sheet with its row and column, read for table references. When the formula list
 		/// cannot be read, the whole used range is read instead.</summary>
-		private static List<(int, int, string)> ReadTableFormulas(Microsoft.Office.Interop.Excel.Worksheet ws)
+		private static List<(int row, int col, string formula)> ReadTableFormulas(Microsoft.Office.Interop.Excel.Worksheet ws)
 		{
 			var found = new List<(int, int, string)>();
 			Answer<Microsoft.Office.Interop.Excel.Range> special = SheetRead.Special(ws, Microsoft.Office.Interop.Excel.XlCellType.xlCellTypeFormulas);

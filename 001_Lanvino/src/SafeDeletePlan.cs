@@ -501,10 +501,10 @@ namespace Lanvino
                             new HashSet<(string, int, int, int, int)>());
                     foreach (var sheet in book.Sheets)
                         foreach (var rect in sheet.Rects)
-                            entry.Hit.Add((sheet.Sheet, rect.L, rect.T, rect.R, rect.B));
+                            entry.Hit.Add((sheet.Sheet, rect.R1, rect.C1, rect.R2, rect.C2));
                     foreach (var sheet in book.Unchecked)
                         foreach (var rect in sheet.Rects)
-                            entry.Unknown.Add((sheet.Sheet, rect.L, rect.T, rect.R, rect.B));
+                            entry.Unknown.Add((sheet.Sheet, rect.R1, rect.C1, rect.R2, rect.C2));
                 }
                 foreach (string book in r.OtherBooksUnread)
                     OtherBooksUnread.Add((doomedSheet, book));

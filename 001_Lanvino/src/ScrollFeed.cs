@@ -27,6 +27,9 @@ namespace Lanvino
         private readonly AutoResetEvent _wake = new AutoResetEvent(false);
 
         internal long LastPassBeganQpc, LastFlushEndQpc;
+        /// <summary>How long the flush under way has run, in ms; 0 when none is.</summary>
+        internal double FlushInFlightMs => LastPassBeganQpc > LastFlushEndQpc
+            ? (System.Diagnostics.Stopwatch.GetTimestamp() - LastPassBeganQpc) * 1000.0 / System.Diagnostics.Stopwatch.Frequency : 0;
         internal int Records275, Records283, Records509, HandlesEvicted, Flushes, FlushStalls, ReaderErrors, ListenerErrors;
         internal long BuffersLost, EventsLostEtw;
         internal int HandleCount { get { lock (_lock) return _layers.Count; } }

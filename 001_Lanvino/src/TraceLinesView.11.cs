@@ -47,7 +47,10 @@ namespace Lanvino
             internal Side BracketSide, BracketFullSide;
             internal PaneGeom BracketPane;
             internal PointF? MarkAt;
-            internal PointF SourceAt, DepBubble;
+            internal PointF DepBubble;
+
+            /// <summary>Where the source's number stands: its mark, else the line's start.</summary>
+            internal PointF SourceAt => MarkAt ?? Path.P0;
 
             internal IEnumerable<OverlayBezier> Segments => Path.Pieces;
 

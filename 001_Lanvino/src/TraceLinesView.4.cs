@@ -53,7 +53,7 @@ internal sealed partial class TraceLinesView : IOverlayView, IOverlayViewOff {
 							if (u.Use == "decides" && !_show.Conditions) continue;
 							// A not-taken branch is left out when conditions are hidden and a
 							// marked range of the same name already draws it.
-							if (u.Use == "not_taken" && !_show.Conditions && _precNodes.Any(n => n.Name == u.Name && n.Ty == "marked_range")) continue;
+							if (u.Use == "not_taken" && !_show.Conditions && _precNodes.Any(n => n.Name == u.Text && n.Ty == "marked_range")) continue;
 							long p = (long)(rct.R2 - rct.R1 + 1) * (rct.C2 - rct.C1 + 1);
 							// Not-taken ranges are never split into cells; a range of more than
 							// one cell is drawn as a bracket.

@@ -347,8 +347,8 @@ namespace Lanvino
                     if (asleep != null && asleep.TryGetValue(n, out var why)) { Boxing(n.R1, n.C1, n.R2, n.C2, () => BoxRow(n.R1, n.C1, n.R2, n.C2, why)); continue; }
                     var opaque = n.Opaque;
                     if (opaque != null) { OpaqueStub(n.Text, opaque); continue; }
-                    if (n.Book != null) { Away("→ " + n.BookText, false, PeekOf(n), mistrusted: false); continue; }
-                    if (!SameSheet(n.Sheet) || n.Row <= 0) { Away("→ " + n.Text, false, PeekOf(n), mistrusted: false); continue; }
+                    if (n.Book != null) { Away("→ " + n.BookText, false, PeekOf(n), false); continue; }
+                    if (!SameSheet(n.Sheet) || n.Row <= 0) { Away("→ " + n.Text, false, PeekOf(n), false); continue; }
                     // References off screen are held back, keyed by distance. Their walk index
                     // breaks ties, so the sort stays stable.
                     if (!OnSpan(n.R1, n.C1, n.R2, n.C2)) { far.Add((DistTo(n.R1, n.C1, n.R2, n.C2), far.Count, n)); continue; }

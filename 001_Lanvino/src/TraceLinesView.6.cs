@@ -508,7 +508,7 @@ internal sealed partial class TraceLinesView : IOverlayView, IOverlayViewOff
 		/// <summary>Places the dependents' number bubbles clear of the bubbles already drawn.</summary>
 		private void PlaceDependentNumbers()
 		{
-			if (_depNumbers.Count == 0 || _scene.Style.SourceEnd != EndCap.Arrow)
+			if (_depNumbers.Count == 0 || _scene.Style.SourceEnd != TlSourceEnd.Number)
 			{
 				return;
 			}

@@ -87,7 +87,7 @@ namespace Lanvino
                 {
                     TraceLinePath whole = attached.Path;
                     NoteBehind(attached, whole, targetPane, shownPane);
-                    var panes = LinePanes(whole, targetPane, shownPane, entry: true);
+                    var panes = LinePanes(whole, targetPane, shownPane, true);
                     var runs = whole.Inside(panes.Select(Allowed).ToList());
                     // For a precedent the shown end is at path fraction 1, because the path runs
                     // from the range into the shown cell. For a dependent it is at 0. `far` is
@@ -213,7 +213,7 @@ namespace Lanvino
                 float mx = Mid(whole).X;
                 // A range that spans columns puts its marker over the middle of its shown end.
                 if (ext.HasValue && ext.Value.C2 > ext.Value.C1 &&
-                    EndWhole(ext.Value, rows: true) is { Width: > 0 } endWhole)
+                    EndWhole(ext.Value, true) is { Width: > 0 } endWhole)
                     mx = Mid(endWhole).X;
                 // The shown cell lies directly below the range, within its columns. The marker
                 // goes under the range at the cell's own x, so the line drops straight down.

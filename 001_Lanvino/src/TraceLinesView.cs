@@ -712,7 +712,7 @@ namespace Lanvino
 
             // An on-screen target with a rectangle anchors at the rectangle's centre. Otherwise it
             // anchors at the placement's point.
-            var anchor = target.Kind == PlaceKind.OnScreen && !target.Rect.IsEmpty
+            var anchor = target.Kind == PlaceKind.Visible && !target.Rect.IsEmpty
                 ? new PointF(target.Rect.CX, target.Rect.CY)
                 : new PointF(target.X, target.Y);
             var scene = new Scene
@@ -722,8 +722,8 @@ namespace Lanvino
                 TargetKind = target.Kind,
                 TargetDRow = target.DRow,
                 TargetDCol = target.DCol,
-                TargetRect = target.Kind == PlaceKind.OnScreen ? target.Clipped : default,
-                TargetWhole = target.Kind == PlaceKind.OnScreen
+                TargetRect = target.Kind == PlaceKind.Visible ? target.Clipped : default,
+                TargetWhole = target.Kind == PlaceKind.Visible
                     ? (target.Rect.IsEmpty ? target.Clipped : target.Rect)
                     : default,
                 Client = client,

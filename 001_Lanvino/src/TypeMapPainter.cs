@@ -75,10 +75,10 @@ namespace Lanvino {
       // The taboo class is passed as the victor, so its cells and count take priority over the
       // base colours.
       Painting.PaintClassMap(app, wb, ws, Feature, root,
-          victorClassKey: TabooClass, victorBadge: "TABOO", victorCountKey: "taboo_cells", taboo: TabooClass,
-          knownClass: ClassColors.ContainsKey,
+          overlayClass: TabooClass, overlayLabel: "TABOO", overlayCountField: "taboo_cells", overlayRectsField: TabooClass,
+          known: ClassColors.ContainsKey,
           colorFor: ColorFor,
-          summarise: parts => (parts.Count == 0 ? "cymelor types [" + ws.Name + "]: no formulas on this sheet"
+          summaryOf: parts => (parts.Count == 0 ? "cymelor types [" + ws.Name + "]: no formulas on this sheet"
               : "cymelor types [" + ws.Name + "]: " + string.Join(" · ", parts)) + tail);
       }
     }

@@ -823,7 +823,7 @@ namespace Lanvino
                 var list = new List<(string, int, int, int, int)>();
                 try
                 {
-                    using (var reply = EngineAsk.Ask(wb, "sheet_inbound", new { sheet }, chrome: true))
+                    using (var reply = EngineAsk.Ask(wb, "sheet_inbound", new { sheet }, true))
                     {
                         var a = InboundReply.Read(reply.Root);
                         if (!a.Is(out InboundReply r))
@@ -981,7 +981,7 @@ namespace Lanvino
         {
             var args = new Dictionary<string, object> { { "formula", formula }, { "sheet", sheet }, { "cell", cell }, { "helper", helper } };
             if (pick != null) args["pick"] = pick.Value;
-            using (var reply = EngineAsk.Ask((Workbook)null, "unfold", args, chrome: true))
+            using (var reply = EngineAsk.Ask((Workbook)null, "unfold", args, true))
             {
                 var parsed = UnfoldReply.Read(reply.Root);
                 if (!parsed.Is(out UnfoldReply r)) { Log.Info($"{Label}: {parsed.Why}"); return new Listing { Reason = "the engine's answer could not be read - nothing was changed" }; }

@@ -111,7 +111,8 @@ internal class WebDialog : Form
         Unavailable = why;
         PageReady = false;
         Log.Warn($"{Who}: the page cannot be shown - {why}");
-        OnUnavailable(why);
+        if (IsHandleCreated) BeginInvoke(new Action(() => { if (!IsDisposed) OnUnavailable(why); }));
+        else OnUnavailable(why);
     }
 
     /// <summary>The page could not be shown; the window closes.</summary>

@@ -178,6 +178,7 @@ Namespace Microsoft.Office.Interop.Excel
         Sub Delete()
         Sub [Select](Optional Replace As Object = Nothing)
         Sub Copy(Optional Before As Object = Nothing, Optional After As Object = Nothing)
+        Sub Move(Optional Before As Object = Nothing, Optional After As Object = Nothing)
         Function Evaluate(Name As Object) As Object
         Function ChartObjects(Optional Index As Object = Nothing) As Object
         Sub Unprotect(Optional Password As Object = Nothing)
@@ -207,6 +208,8 @@ Namespace Microsoft.Office.Interop.Excel
         ReadOnly Property EntireRow As Range
         ReadOnly Property EntireColumn As Range
         ReadOnly Property MergeArea As Range
+        ReadOnly Property CurrentRegion As Range
+        ReadOnly Property CurrentArray As Range
         ReadOnly Property Range(Cell1 As Object, Optional Cell2 As Object = Nothing) As Range
         ReadOnly Property Resize(Optional RowSize As Object = Nothing, Optional ColumnSize As Object = Nothing) As Range
         ReadOnly Property Offset(Optional RowOffset As Object = Nothing, Optional ColumnOffset As Object = Nothing) As Range

@@ -1,10 +1,16 @@
 // lanvino_core: the native engine the add-in binds as `lanvino_core.dll`. UTF-8 JSON in, a
 // NUL-terminated UTF-8 JSON answer out, freed by `lanvino_free_string`; one lock holds the books.
 pub mod book;
+pub mod checks;
+pub mod edit;
 pub mod formula;
 pub mod funcs;
 pub mod json;
+pub mod names;
 pub mod ops;
+pub mod ops2;
+pub mod paint;
+pub mod text;
 
 use std::ffi::{c_char, CString};
 use std::panic::{catch_unwind, AssertUnwindSafe};

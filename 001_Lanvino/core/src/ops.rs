@@ -4,13 +4,14 @@ use crate::book::{self, eq, Book, Ctx, Place, Store, V};
 use crate::formula::{self, a1, Parsed, E, X};
 use crate::funcs;
 use crate::json::{self, obj, J};
+use crate::{checks, edit, names, ops2, paint, text};
 use std::collections::HashSet;
 
 pub fn fail(why: String) -> J { obj(vec![("ok", false.into()), ("error", why.into())]) }
 
 pub fn query(store: &mut Store, text: &str) -> J {
     let q = match json::parse(text) { Ok(q) => q, Err(e) => return fail(format!("the request is not JSON: {}", e)) };
-    let op = q.str("op").unwrap_or("").to_string();
+    let op = q.str("op").or(q.str("operation")).or(q.str("query")).unwrap_or("").to_string();
     match op.as_str() {
         "" => return fail("no op in the request".into()),
         "books" => return obj(vec![("ok", true.into()), ("books", J::Arr(store.books.iter().map(|b| obj(vec![("book", b.id.clone().into())])).collect()))]),
@@ -22,6 +23,16 @@ pub fn query(store: &mut Store, text: &str) -> J {
         }
         "qualify" => return qualify(&q),
         "formula_refs" => return formula_refs(&q),
+        "relocate" => return edit::relocate_op(&q),
+        "rewrite" => return edit::rewrite(&q),
+        "unfold" => return edit::unfold(&q),
+        "partial_refs" => return edit::partial_refs(&q),
+        "series_args" => return edit::series_args(&q),
+        "formula_shape" => return edit::formula_shape(&q),
+        "text_reads" => return text::text_reads(&q),
+        "number_format_step" => return text::number_format_step(&q),
+        "number_format_kind" => return text::number_format_kind(&q),
+        "link_path" => return text::link_path(&q),
         _ => {}
     }
     // Ops asked of one held book: each takes the books, the asked book and the request.
@@ -30,9 +41,26 @@ pub fn query(store: &mut Store, text: &str) -> J {
         "range_children" => range_children,
         "freshness" => freshness,
         "sheet_inbound" => sheet_inbound,
+        "certify_eval" => ops2::certify_eval,
+        "formula_values" => ops2::formula_values,
+        "contributes" => ops2::contributes,
+        "family" => ops2::family,
+        "shared_refs" => ops2::shared_refs,
+        "route" => ops2::route,
+        "name_substitutions" => names::name_substitutions,
+        "trim_check" => names::trim_check,
+        "smart_anchor" => names::smart_anchor,
+        "anchor_copies" => names::anchor_copies,
+        "map" => paint::map,
+        "type_map" => paint::type_map,
+        "marks" => paint::marks,
+        "coverage" => paint::coverage,
+        "colour_format" => paint::colour_format,
+        "checks" => checks::checks,
         _ => return fail(format!("unknown op {}", op)),
     };
     let id = q.str("book").unwrap_or("");
+    if id.is_empty() && op == "smart_anchor" { return run(store, &Book::default(), &q); }
     match store.book(id) {
         Some(b) => run(store, b, &q),
         None => obj(vec![("ok", false.into()), ("code", "book_not_held".into()), ("error", format!("the engine does not hold book '{}'", id).into())]),
@@ -161,12 +189,6 @@ impl<'a> Shape<'a> {
     }
 }
 
-fn terms(x: &X) -> Vec<&X> {
-    match &x.e {
-        E::Bin(op, l, r) if op == "+" || op == "-" => { let mut v = terms(l); v.push(r); v }
-        _ => vec![x],
-    }
-}
 
 /// The dependency key of a place, for dropping repeats.
 fn key(pl: &Place) -> String { format!("{:?}|{}|{:?}|{:?}", pl.ext, pl.sheet.to_lowercase(), pl.r, pl.opaque) }
@@ -229,7 +251,7 @@ fn trace(store: &Store, b: &Book, q: &J) -> J {
             if let Ok(p) = formula::parse(&f, (deps[0].r, deps[0].c)) {
                 let mut more = vec![];
                 let mut sh = Shape { store, asked: b, cx: Ctx::new(b, &deps[0].sheet, deps[0].r, deps[0].c), p: &p, touched: &mut more };
-                let rows: Vec<J> = terms(&p.root).into_iter().enumerate().map(|(i, t)| sh.row(t, i.to_string())).collect();
+                let rows: Vec<J> = edit::terms(&p.root).into_iter().enumerate().map(|(i, t)| sh.row(t, i.to_string())).collect();
                 reply.set("structure", J::Arr(rows));
                 for o in more { if !touched.contains(&o) { touched.push(o); } }
             }

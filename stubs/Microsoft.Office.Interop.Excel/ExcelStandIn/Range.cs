@@ -110,6 +110,35 @@ namespace ExcelStandIn
             }
         }
 
+        /// <summary>The block around the first cell bounded by empty rows and columns (diagonal neighbours join).</summary>
+        public Range CurrentRegion
+        {
+            get
+            {
+                bool Filled(int r1, int c1, int r2, int c2)
+                {
+                    for (int r = Math.Max(1, r1); r <= Math.Min(U.MaxRow, r2); r++)
+                        for (int c = Math.Max(1, c1); c <= Math.Min(U.MaxCol, c2); c++)
+                            if (W.Cell(r, c) is var x && (x.HasFormula || !x.Value.IsBlank)) return true;
+                    return false;
+                }
+                int t = B.R1, l = B.C1, b = B.R1, rt = B.C1;
+                for (bool grew = true; grew;)
+                {
+                    grew = false;
+                    if (t > 1 && Filled(t - 1, l - 1, t - 1, rt + 1)) { t--; grew = true; }
+                    if (b < U.MaxRow && Filled(b + 1, l - 1, b + 1, rt + 1)) { b++; grew = true; }
+                    if (l > 1 && Filled(t - 1, l - 1, b + 1, l - 1)) { l--; grew = true; }
+                    if (rt < U.MaxCol && Filled(t - 1, rt + 1, b + 1, rt + 1)) { rt++; grew = true; }
+                }
+                return Of(new Box(t, l, b, rt));
+            }
+        }
+
+        public Range CurrentArray => First.HasArrayFormula && First.FormulaReference is IXLRangeAddress a
+            ? Of(new Box(a.FirstAddress.RowNumber, a.FirstAddress.ColumnNumber, a.LastAddress.RowNumber, a.LastAddress.ColumnNumber))
+            : throw U.Refuse("the cell is not part of an array");
+
         public Range get_Range(object Cell1, object Cell2 = null)
         {
             if (!(Cell1 is string)) return Sh.get_Range(Cell1, Cell2);
@@ -136,7 +165,10 @@ namespace ExcelStandIn
             bool r1c1 = ReferenceStyle == XlReferenceStyle.xlR1C1;
             var anchor = RelativeTo as XRange;
             var text = string.Join(",", Boxes.Select(b => U.Address(b, U.Or(RowAbsolute, true), U.Or(ColumnAbsolute, true), r1c1, anchor?.Row ?? 1, anchor?.Column ?? 1)));
-            return U.Or(External, false) ? U.Quote("[" + Sh.Bk.Name + "]" + Sh.Name).Replace("'[", "'[") + "!" + text : text;
+            if (!U.Or(External, false)) return text;
+            var inner = "[" + Sh.Bk.Name + "]" + Sh.Name;
+            bool quote = U.Quote(Sh.Name) != Sh.Name || Sh.Bk.Name.Any(ch => !char.IsLetterOrDigit(ch) && ch != '_' && ch != '.');
+            return (quote ? "'" + inner.Replace("'", "''") + "'" : inner) + "!" + text;
         }
 
         public Characters get_Characters(object Start = null, object Length = null) => new XChars(this, U.Or(Start, 1), Length);

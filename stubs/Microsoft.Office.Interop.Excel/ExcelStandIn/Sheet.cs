@@ -188,6 +188,15 @@ namespace ExcelStandIn
             Bk.App.ActivateSheet(copy);
         }
 
+        public void Move(object Before = null, object After = null)
+        {
+            CheckBook();
+            if (Before is Sheet b && b.Bk != Bk || After is Sheet a && a.Bk != Bk) throw U.Refuse("move to another workbook not supported");
+            int to = Before is Sheet bs ? bs.Index : After is Sheet asx ? asx.Index + 1 : throw U.Refuse("move to a new workbook not supported");
+            W.Position = to > Index ? to - 1 : to;
+            Bk.Saved = false;
+        }
+
         public object Evaluate(object Name) => Bk.App.Eval(Name, this);
 
         public object ChartObjects(object Index = null) => U.Omitted(Index) ? new Coll(Enumerable.Empty<object>()) : throw U.Refuse("no such chart");

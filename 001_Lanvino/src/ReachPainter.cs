@@ -1,0 +1,89 @@
+using System.Collections.Generic;
+using ExcelDna.Integration;
+using Excel = Microsoft.Office.Interop.Excel;
+
+// The reach map: every cell a driver reaches downstream, or (mirrored) every
+// cell it is built from upstream, walked across sheets by the engine (core op
+// "reach") and painted on the sheet shown.
+
+namespace Lanvino
+{
+    internal static class ReachPainter
+    {
+        internal const string Feature = "Reach Map";
+
+        internal static readonly Dictionary<string, string> ClassMeanings = new Dictionary<string, string>
+        {
+            ["driver"] = "The selected cell the walk starts from",
+            ["reached"] = "Reached from the driver (downstream), or part of what it is built from (upstream)",
+            ["opaque"] = "INDIRECT or OFFSET (upstream: or another workbook) - the chain cannot be told past it",
+        };
+
+        private static readonly Dictionary<string, int> ClassColors = new Dictionary<string, int>
+        {
+            ["driver"] = Painting.Rgb(255, 192, 0),
+            ["reached"] = Painting.Rgb(189, 215, 238),
+            ["opaque"] = Painting.Rgb(255, 220, 140),
+        };
+
+        // The driver and direction of the map on show; the repaint walks from it again.
+        private static (string Sheet, int Row, int Col, string Direction)? _root;
+
+        internal static int ColorFor(string cls) =>
+            Settings.Color("reach." + cls, ClassColors.TryGetValue(cls, out int c) ? c : ClassColors["reached"]);
+
+        // "up" when Shift is held on the button, else "down".
+        internal static string Requested(string command) => DismissHooks.ShiftDown() ? "up" : "down";
+
+        internal static readonly Painting.Repainter Again = (app, wb, ws, last) =>
+            _root == null ? (false, "no driver is kept") : Paint(app, wb, ws);
+
+        // The same direction again takes the map off; the other direction flips it
+        // from the same driver; otherwise the active cell is the driver.
+        internal static void Toggle(string direction)
+        {
+            var app = (Excel.Application)ExcelDnaUtil.Application;
+            if (!(app.ActiveSheet is Excel.Worksheet ws && ws.Parent is Excel.Workbook wb) || app.ActiveCell is not Excel.Range cell)
+            {
+                StatusBarSafe.Set(app, Painting.NoWorksheet);
+                return;
+            }
+            if (Painting.FeatureOn(wb, ws) == Feature && _root is { } shown)
+            {
+                if (shown.Direction == direction)
+                {
+                    Painting.ClearSheet(app, wb, ws, out _);
+                    return;
+                }
+                _root = (shown.Sheet, shown.Row, shown.Col, direction);
+            }
+            else _root = (ws.Name, cell.Row, cell.Column, direction);
+            var (_, note) = Paint(app, wb, ws);
+            StatusBarSafe.SetAndLog(app, note);
+        }
+
+        private static (bool painted, string note) Paint(Excel.Application app, Excel.Workbook wb, Excel.Worksheet ws)
+        {
+            var (sheet, row, col, direction) = _root!.Value;
+            using var doc = Painting.RunOp(wb, Feature, new
+            {
+                op = "reach",
+                sheet = ws.Name,
+                root = new { sheet, row, col },
+                direction = direction == "up" ? "precedents" : "dependents",
+            }, app, false);
+            if (doc == null) return (false, "cymelor: Reach Map not painted - the engine did not answer");
+            var resp = doc.RootElement;
+            if (!Painting.ResponseReady(app, resp, Feature, out var refusal, ("classes", PaintResponse.Shape.CountedClasses)))
+                return (false, "cymelor: Reach Map not painted - " + refusal);
+            var counts = Painting.CountClasses(resp, out var parts);
+            var layers = Painting.LayersFromClasses(resp, ClassColors.ContainsKey, ColorFor);
+            var from = "'" + sheet + "'!" + CellGeometry.A1(row, col);
+            var note = "cymelor reach [" + ws.Name + "]: " + (direction == "up" ? "built into " : "reached from ") + from
+                + (parts.Count > 0 ? " · " + string.Join(" · ", parts) : "");
+            var painted = Painting.PaintSheet(app, wb, ws, Feature, layers, note, out var why, false, true, null,
+                Painting.PaintRecord.Of(counts, ColorFor, (direction == "up" ? "Upstream of " : "Downstream of ") + from + "."));
+            return (painted, painted ? note : "cymelor: Reach Map not painted - " + (why ?? "see the log"));
+        }
+    }
+}
