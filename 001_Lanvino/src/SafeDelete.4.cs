@@ -191,7 +191,7 @@ namespace Lanvino {
             try {
                 // An empty book is passed so the engine judges the text on its own, against no
                 // workbook.
-                using var ans = EngineAsk.Ask(null, "partial_refs", new { f = part, book = "" }, true);
+                using var ans = EngineAsk.Ask(null, "partial_refs", new { formula = part, sheet = "" }, true);
                 Answer<PartialRefsReply> ar = PartialRefsReply.Read(ans.Root);
                 if (!ar.Is(out PartialRefsReply parsed)) {
                     Log.Info("Safe Delete: the engine's answer about a cut name could not be read - it is named as not checked (" + ar.Why + ")");

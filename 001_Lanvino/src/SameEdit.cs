@@ -394,7 +394,7 @@ internal static class SameEdit
 				if (FormulaAccessor.Read(((Excel.Range)rec.Ws.Cells[r, c])) is not string f ||
 					Ids(app, rec.Ws, new[] { new RelocateItem(f, r, c) })[0] != beforeFp) continue;
 				// The engine returns the run of cells sharing the neighbour's formula.
-				using var json = Painting.RunOp(rec.Wb, Label, new { formula = "family", sheet = rec.SheetName, cell = CellGeometry.A1(r, c), max = MaxRun });
+				using var json = Painting.RunOp(rec.Wb, Label, new { op = "family", sheet = rec.SheetName, cell = CellGeometry.A1(r, c), max = MaxRun });
 				if (json is null) continue;
 				var axis = json.RootElement.GetProperty(alongRow ? "col" : "row");
 				// A capped run still offers the cells it did return; the cap only adds one skip

@@ -483,7 +483,7 @@ internal static partial class SmartAnchor
             try
             {
                 answer = NativeCore.QueryBook(SnapshotBuilder.BookId(wb, true),
-                    JsonSerializer.Serialize(new { query = "anchor_copies", sheet, range = candidate }));
+                    JsonSerializer.Serialize(new { op = "anchor_copies", sheet, range = candidate }));
             }
             catch (Exception ex)
             {

@@ -120,7 +120,7 @@ namespace Lanvino
                             : ans.Node?.ToJsonString(EngineAsk.TraceSerializerOptions) ?? ans.Json ?? "";
                     }
                     using var reply = EngineAsk.Ask(wb, "contributes",
-                        new { person, row, col, label = "" });
+                        new { sheet = person, row, col, label = "" });
                     answers[spec + "|contributes"] = reply.Text;
                 }
                 o["answers"] = answers;

@@ -137,6 +137,7 @@ Namespace Microsoft.Office.Interop.Excel
         Function Add(Optional Before As Object = Nothing, Optional After As Object = Nothing, Optional Count As Object = Nothing, Optional [Type] As Object = Nothing) As Object
         Sub Delete()
         Sub Copy(Optional Before As Object = Nothing, Optional After As Object = Nothing)
+        Sub [Select](Optional Replace As Object = Nothing)
     End Interface
 
     <ComImport, Guid("34c14a5b-2456-5fe1-af1a-d2abdbe9d88a"), InterfaceType(ComInterfaceType.InterfaceIsIDispatch)>
@@ -616,6 +617,7 @@ Namespace Microsoft.Office.Interop.Excel
         ReadOnly Property Formula1 As String
         ReadOnly Property Formula2 As String
         Sub Delete()
+        Sub Modify(Optional [Type] As Object = Nothing, Optional AlertStyle As Object = Nothing, Optional [Operator] As Object = Nothing, Optional Formula1 As Object = Nothing, Optional Formula2 As Object = Nothing)
     End Interface
 
     <ComImport, Guid("0bec66f0-8a85-56b2-9b5c-e76c5b67d9ae"), InterfaceType(ComInterfaceType.InterfaceIsIDispatch)>

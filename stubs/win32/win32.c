@@ -15,6 +15,7 @@
 #include <string.h>
 #include <sys/resource.h>
 #include <sys/syscall.h>
+#include <sys/timerfd.h>
 #include <time.h>
 #include <unistd.h>
 
@@ -146,6 +147,52 @@ unsigned WaitForSingleObject(HANDLE h, unsigned ms)
     return r > 0 ? 0 : r == 0 ? 258 /* WAIT_TIMEOUT */ : 0xFFFFFFFF;
 }
 
+// A waitable timer is a timerfd kept as a handle with no pid, so CloseHandle and the waits take it
+// like a process handle; a wait that it satisfies reads it, which resets it as Windows does.
+HANDLE CreateWaitableTimerExW(void *attributes, const WCHAR *name, unsigned flags, unsigned access)
+{
+    int fd = timerfd_create(CLOCK_MONOTONIC, TFD_NONBLOCK);
+    if (fd < 0) return fail(ERROR_INVALID_PARAMETER), NULL;
+    Proc *p = malloc(sizeof *p);
+    p->pid = 0; p->fd = fd;
+    return p;
+}
+
+// due: negative is relative, positive an absolute FILETIME; both in 100 ns units.
+BOOL SetWaitableTimer(HANDLE h, int64_t *due, int period, void *completion, void *arg, BOOL resume)
+{
+    int64_t d = *due;
+    if (d >= 0) {
+        struct timespec now;
+        clock_gettime(CLOCK_REALTIME, &now);
+        d -= FILETIME_UNIX_EPOCH + now.tv_sec * 10000000LL + now.tv_nsec / 100;
+        if (d < 1) d = 1;
+    } else d = -d;
+    struct itimerspec t = { { period / 1000, period % 1000 * 1000000L }, { d / 10000000, d % 10000000 * 100 } };
+    return timerfd_settime(((Proc *)h)->fd, 0, &t, NULL) == 0 ? 1 : fail(ERROR_INVALID_PARAMETER);
+}
+
+unsigned WaitForMultipleObjects(unsigned count, HANDLE *handles, BOOL all, unsigned ms)
+{
+    if (all) {
+        for (unsigned i = 0; i < count; i++)
+            if (WaitForSingleObject(handles[i], ms) != 0) return 258;
+        return 0;
+    }
+    struct pollfd p[64];
+    if (count == 0 || count > 64) return fail(ERROR_INVALID_PARAMETER), 0xFFFFFFFF;
+    for (unsigned i = 0; i < count; i++) p[i] = (struct pollfd){ ((Proc *)handles[i])->fd, POLLIN, 0 };
+    int r = poll(p, count, ms == 0xFFFFFFFF ? -1 : (int)ms);
+    if (r < 0) return 0xFFFFFFFF;
+    for (unsigned i = 0; i < count && r > 0; i++)
+        if (p[i].revents) {
+            uint64_t fired;
+            if (((Proc *)handles[i])->pid == 0 && read(p[i].fd, &fired, sizeof fired) < 0) continue;
+            return i;
+        }
+    return 258;
+}
+
 // Creation time (FILETIME) and kernel/user time (100 ns units) from /proc/<pid>/stat.
 BOOL GetProcessTimes(HANDLE h, int64_t *creation, int64_t *exited, int64_t *kernel, int64_t *user)
 {
@@ -261,6 +308,7 @@ int GetClassName(HANDLE h, WCHAR *buf, int max)
 
 int GetWindowText(HANDLE h, WCHAR *buf, int max) { if (max > 0) buf[0] = 0; return 0; }
 
+BOOL GetClientRect(HANDLE h, RECT *r) { memset(r, 0, sizeof *r); return own(h) ? 1 : fail(ERROR_INVALID_WINDOW_HANDLE); }
 BOOL GetWindowRect(HANDLE h, RECT *r) { memset(r, 0, sizeof *r); return own(h) ? 1 : fail(ERROR_INVALID_WINDOW_HANDLE); }
 
 HANDLE FindWindowEx(HANDLE parent, HANDLE after, const WCHAR *cls, const WCHAR *title) { return NULL; }
@@ -356,6 +404,8 @@ HANDLE SetThreadDpiAwarenessContext(HANDLE context)
 HANDLE MonitorFromWindow(HANDLE h, unsigned flags) { return NULL; }
 HANDLE MonitorFromRect(RECT *r, unsigned flags) { return NULL; }
 BOOL GetMonitorInfo(HANDLE monitor, void *info) { return 0; }
+BOOL GetMonitorInfoW(HANDLE monitor, void *info) { return 0; }
+BOOL EnumDisplaySettingsW(const WCHAR *device, int mode, void *dm) { return 0; }
 
 // ================= user32: the clipboard, kept in this process =================
 #define MAX_FORMATS 64
@@ -462,6 +512,7 @@ BOOL RemoveWindowSubclass(HANDLE h, void *proc, uintptr_t id) { return 0; }
 intptr_t DefSubclassProc(HANDLE h, int msg, intptr_t w, intptr_t l) { return 0; }
 
 int DwmFlush(void) { return E_FAIL; }
+int DwmGetCompositionTimingInfo(HANDLE h, void *info) { return E_FAIL; }
 int DwmGetWindowAttribute(HANDLE h, int attr, RECT *r, int size) { memset(r, 0, sizeof *r); return E_FAIL; }
 int DwmSetWindowAttribute(HANDLE h, int attr, int *value, int size) { return E_FAIL; }
 int DwmExtendFrameIntoClientArea(HANDLE h, void *margins) { return E_FAIL; }

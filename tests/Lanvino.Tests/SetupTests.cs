@@ -36,6 +36,19 @@ namespace Lanvino.Tests
         }
 
         [Fact]
+        public void QuietInstallThenUninstall()
+        {
+            string home = NewHome(), xll = Path.Combine(home, "data", "Lanvino", "bin", "cymelor.xll");
+            const string excel = @"/excelkey=Software\Microsoft\Office\16.0\Excel";
+            Assert.Equal(0, RunSetup(home, "/quiet", excel));
+            Assert.True(File.Exists(xll));
+            string options = File.ReadAllText(Path.Combine(home, ".mono", "registry", "CurrentUser", "software", "microsoft", "office", "16.0", "excel", "options", "values.xml"));
+            Assert.Contains("/R &quot;" + xll, options);
+            Assert.Equal(0, RunSetup(home, "/quiet", "/uninstall", excel));
+            Assert.False(File.Exists(xll));
+        }
+
+        [Fact]
         public void UnknownOptionExitsWithThree()
         {
             Assert.Equal(3, RunSetup(NewHome(), "/quiet", "/bogus"));

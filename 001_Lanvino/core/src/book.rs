@@ -18,6 +18,7 @@ pub struct Sheet {
     pub cells: BTreeMap<(u32, u32), Cell>,
     pub rect: [u32; 4],
     pub formats_unread: bool,
+    pub hidden_rows: Vec<(u32, u32)>,
 }
 
 #[derive(Clone, Debug)]
@@ -105,7 +106,8 @@ fn read_sheet(s: &J) -> Result<Sheet, String> {
     }
     let (fr, fc) = (s.int("first_row").unwrap_or(1) as u32, s.int("first_col").unwrap_or(1) as u32);
     let (rows, cols) = (s.int("rows").unwrap_or(0) as u32, s.int("cols").unwrap_or(0) as u32);
-    Ok(Sheet { name, cells, rect: [fr, fc, fr + rows.max(1) - 1, fc + cols.max(1) - 1], formats_unread: s.flag("formats_unread") })
+    let hidden_rows = s.arr("hidden_rows").iter().filter_map(|h| Some((h.items().first()?.as_i64()? as u32, h.items().get(1)?.as_i64()? as u32))).collect();
+    Ok(Sheet { name, cells, rect: [fr, fc, fr + rows.max(1) - 1, fc + cols.max(1) - 1], formats_unread: s.flag("formats_unread"), hidden_rows })
 }
 
 #[derive(Default)]

@@ -76,7 +76,7 @@ pub fn area_a1(a: &Area) -> String {
 }
 
 /// The text before a reference's cell part (`Sheet1!`), empty when unqualified.
-fn prefix(p: &Parsed, x: &X) -> String {
+pub fn prefix(p: &Parsed, x: &X) -> String {
     let t = p.text(x);
     t.rfind('!').map_or(String::new(), |i| t[..=i].to_string())
 }
@@ -163,12 +163,52 @@ fn num_eq(text: &str, lit: &str) -> bool {
     match (text.parse::<f64>(), lit.trim().parse::<f64>()) { (Ok(a), Ok(b)) => a == b, _ => text.eq_ignore_ascii_case(lit.trim()) }
 }
 
-/// `rewrite`: one edit of a formula; `replace_literal` swaps a numeric literal for a link.
-pub fn rewrite(q: &J) -> J {
-    let Some(f) = q.str("formula") else { return fail("rewrite needs a formula".into()) };
-    let at = q.str("cell").and_then(cell_at).unwrap_or((1, 1));
-    let Ok(p) = formula::parse(f, at) else { return fail("the formula could not be read".into()) };
-    let edit = q.get("edit").cloned().unwrap_or(J::Null);
+/// The power of ten a scaler constant stands for (`1000`, `1E3`, `10^3`, `POWER(10,3)`); 0 for `-1`.
+fn pow10(x: &X) -> Option<i32> {
+    match &strip(x).e {
+        E::Num(n) if *n >= 10.0 && n.log10().fract() == 0.0 => Some(n.log10() as i32),
+        E::Un(op, a) if op == "-" && matches!(strip(a).e, E::Num(n) if n == 1.0) => Some(0),
+        E::Bin(op, a, b) if op == "^" && matches!(strip(a).e, E::Num(n) if n == 10.0) => match strip(b).e { E::Num(e) if e.fract() == 0.0 && e >= 1.0 => Some(e as i32), _ => None },
+        E::Func { name, args } if funcs::bare(name) == "POWER" && args.len() == 2 && matches!(strip(&args[0]).e, E::Num(n) if n == 10.0) => match strip(&args[1]).e { E::Num(e) if e.fract() == 0.0 && e >= 1.0 => Some(e as i32), _ => None },
+        _ => None,
+    }
+}
+
+/// A formula's outer scalers peeled off: the core, its power-of-ten scale and whether its sign flips.
+pub fn scaler(x: &X) -> (&X, i32, bool) {
+    let (mut x, mut exp, mut neg) = (strip(x), 0, false);
+    loop {
+        match &x.e {
+            E::Un(op, a) if op == "-" => { neg = !neg; x = strip(a); }
+            E::Bin(op, a, k) if op == "-" && matches!(strip(a).e, E::Num(n) if n == 0.0) => { neg = !neg; x = strip(k); }
+            E::Bin(op, a, k) if (op == "*" || op == "/") && pow10(k).is_some() => {
+                let e = pow10(k).unwrap();
+                if e == 0 { neg = !neg } else if op == "*" { exp += e } else { exp -= e }
+                x = strip(a);
+            }
+            E::Bin(op, k, a) if op == "*" && pow10(k).is_some() => { let e = pow10(k).unwrap(); if e == 0 { neg = !neg } else { exp += e } x = strip(a); }
+            _ => return (x, exp, neg),
+        }
+    }
+}
+
+fn compose(p: &Parsed, core: &X, exp: i32, neg: bool) -> String {
+    let atomic = !matches!(core.e, E::Bin(..) | E::Un(..));
+    let mut t = p.text(core);
+    if exp != 0 {
+        let k = format!("1{}", "0".repeat(exp.unsigned_abs() as usize));
+        t = format!("{}{}{}", if atomic { t } else { format!("({})", t) }, if exp > 0 { "*" } else { "/" }, k);
+    }
+    if neg { t = if atomic && exp == 0 { format!("-{}", t) } else { format!("-({})", t) }; }
+    format!("={}", t)
+}
+
+fn rewrite_one(f: &str, cell: Option<&str>, edit: &J) -> J {
+    let at = cell.and_then(cell_at).unwrap_or((1, 1));
+    let refuse = |why: &str| obj(vec![("ok", false.into()), ("reason", why.into())]);
+    let Ok(p) = formula::parse(f, at) else { return refuse("the formula could not be read") };
+    let done = |out: String, exp: i32, odd: bool| obj(vec![("ok", true.into()), ("changed", (out != f).into()), ("formula", out.into()), ("value_exp", (exp as i64).into()), ("parity", if odd { "odd" } else { "even" }.into())]);
+    let (core, exp, neg) = scaler(&p.root);
     match edit.str("op").unwrap_or("") {
         "replace_literal" => {
             let (lit, rep) = (edit.str("literal").unwrap_or(""), edit.str("replacement").unwrap_or(""));
@@ -177,11 +217,24 @@ pub fn rewrite(q: &J) -> J {
                 E::Num(_) if num_eq(&p.text(x), lit) => { n += 1; Some(rep.to_string()) }
                 _ => None,
             });
-            if n == 0 { return obj(vec![("ok", false.into()), ("reason", format!("{} is not a number typed in the formula", lit).into())]); }
-            obj(vec![("ok", true.into()), ("formula", out.into()), ("changed", true.into()), ("value_exp", 0i64.into())])
+            if n == 0 { return refuse(&format!("{} is not a number typed in the formula", lit)); }
+            obj(vec![("ok", true.into()), ("formula", out.into()), ("changed", true.into())])
         }
-        other => fail(format!("unknown edit {}", other)),
+        "flip_sign" => done(compose(&p, core, exp, !neg), 0, true),
+        "rescale" => { let e = edit.int("exp").unwrap_or(0) as i32; done(compose(&p, core, exp + e, neg), e, false) }
+        "strip_scalers" => done(compose(&p, core, 0, false), -exp, neg),
+        other => refuse(&format!("unknown edit {}", other)),
     }
+}
+
+/// `rewrite`: one edit of one formula (the answer at top level) or of each of `items`.
+pub fn rewrite(q: &J) -> J {
+    let edit = q.get("edit").cloned().unwrap_or(J::Null);
+    if q.get("items").is_some() {
+        let items = q.arr("items").iter().map(|it| rewrite_one(it.str("formula").unwrap_or(""), it.str("cell"), &edit)).collect();
+        return obj(vec![("ok", true.into()), ("items", J::Arr(items))]);
+    }
+    match q.str("formula") { Some(f) => rewrite_one(f, q.str("cell"), &edit), None => fail("rewrite needs a formula".into()) }
 }
 
 /// `unfold`: the calls of a formula that can move to a helper cell, each re-based there.
@@ -210,8 +263,8 @@ pub fn unfold(q: &J) -> J {
             else if uses_local { Some("it reads a LET or LAMBDA name of the formula") }
             else if matches!(funcs::bare(name).as_str(), "LET" | "LAMBDA") { Some("LET and LAMBDA bind names of their own") }
             else { None };
-        let moved_text = formula::parse(&text, home).map_err(|e| e).and_then(|_| relocate(&format!("={}", text), home, helper));
-        match (why, moved_text) {
+        // A1 text names the same cells from any cell, so the part moves to the helper as written.
+        match (why, formula::parse(&text, helper).map(|_| format!("={}", text))) {
             (Some(w), _) => left.push(obj(vec![("pick", i.into()), ("text", text.into()), ("span", span), ("reason", w.into())])),
             (None, Err(e)) => left.push(obj(vec![("pick", i.into()), ("text", text.into()), ("span", span), ("reason", e.into())])),
             (None, Ok(hf)) => {
@@ -227,7 +280,7 @@ pub fn unfold(q: &J) -> J {
 
 /// `partial_refs`: the references a possibly cut formula text reads, scanned without parsing it whole.
 pub fn partial_refs(q: &J) -> J {
-    let text = q.str("formula").or(q.str("f")).unwrap_or("");
+    let text = q.str("formula").unwrap_or("");
     let home = q.str("sheet").unwrap_or("");
     let cs: Vec<char> = text.chars().collect();
     let (mut refs, mut skipped, mut i) = (vec![], vec![], 0);

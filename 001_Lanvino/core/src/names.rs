@@ -144,7 +144,7 @@ pub fn smart_anchor(_: &Store, b: &Book, q: &J) -> J {
         let s = qu.sheet.clone().unwrap_or_else(|| sheet.to_string());
         let cell = b.cell(&s, a.r1, a.c1);
         let text = p.text(x);
-        let pre = text.rfind('!').map_or(String::new(), |i| text[..=i].to_string());
+        let pre = edit::prefix(&p, x);
         let is_input = inputs.iter().any(|(is, r)| eq(is, &s) && r[0] <= a.r1 && a.r1 <= r[2] && r[1] <= a.c1 && a.c1 <= r[3]);
         let constant = cell.map_or(false, |c| c.f.is_none() && matches!(c.v, Some(crate::book::V::Num(_))));
         let label = cell.map_or(false, |c| c.f.is_none() && matches!(c.v, Some(crate::book::V::Str(_))));
@@ -200,7 +200,7 @@ pub fn anchor_copies(_: &Store, b: &Book, q: &J) -> J {
         let m = edit::moved(a, dr, dc)?;
         let later_empty = (1..cells.len()).all(|i| edit::moved(a, cells[i].0 as i64 - cells[0].0 as i64, cells[i].1 as i64 - cells[0].1 as i64).map_or(true, |t| b.cell(&s, t.r1, t.c1).map_or(true, |c| c.v.is_none())));
         let text = p.text(x);
-        let pre = text.rfind('!').map_or(String::new(), |i| text[..=i].to_string());
+        let pre = edit::prefix(&p, x);
         drifted.push(obj(vec![("text", text.into()), ("evidence", if later_empty { "certain" } else { "inferred" }.into()),
             ("reason", "the first copy reads a typed number and the reference moves with the copies".into()), ("last_reads", format!("{}{}", pre, area_a1(&m)).into())]));
         Some(format!("{}{}", pre, area_a1(&Area { abs: [a.abs[0] || moves_r, a.abs[1] || moves_c, a.abs[2] || moves_r, a.abs[3] || moves_c], ..*a })))

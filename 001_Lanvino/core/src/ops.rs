@@ -11,7 +11,7 @@ pub fn fail(why: String) -> J { obj(vec![("ok", false.into()), ("error", why.int
 
 pub fn query(store: &mut Store, text: &str) -> J {
     let q = match json::parse(text) { Ok(q) => q, Err(e) => return fail(format!("the request is not JSON: {}", e)) };
-    let op = q.str("op").or(q.str("operation")).or(q.str("query")).unwrap_or("").to_string();
+    let op = q.str("op").unwrap_or("").to_string();
     match op.as_str() {
         "" => return fail("no op in the request".into()),
         "books" => return obj(vec![("ok", true.into()), ("books", J::Arr(store.books.iter().map(|b| obj(vec![("book", b.id.clone().into())])).collect()))]),
@@ -55,6 +55,7 @@ pub fn query(store: &mut Store, text: &str) -> J {
         "type_map" => paint::type_map,
         "marks" => paint::marks,
         "coverage" => paint::coverage,
+        "reach" => paint::reach,
         "colour_format" => paint::colour_format,
         "checks" => checks::checks,
         _ => return fail(format!("unknown op {}", op)),

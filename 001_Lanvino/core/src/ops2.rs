@@ -16,7 +16,7 @@ pub fn parsed_at(b: &Book, sheet: &str, r: u32, c: u32) -> Result<(String, Parse
 }
 
 fn home(q: &J, sk: &str) -> Option<(String, u32, u32)> {
-    Some((q.str(sk).or(q.str("person"))?.to_string(), q.int("row")? as u32, q.int("col")? as u32))
+    Some((q.str(sk)?.to_string(), q.int("row")? as u32, q.int("col")? as u32))
 }
 
 fn qual_a1(sheet: &str, r: [u32; 4]) -> String { format!("{}!{}", formula::quote(sheet), a1(r[0], r[1], r[2], r[3])) }

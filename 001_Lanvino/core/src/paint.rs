@@ -58,7 +58,7 @@ pub fn plugs(p: &Parsed) -> Vec<f64> {
         }
     }
     let mut v = vec![];
-    go(strip(&p.root), true, &mut v);
+    go(crate::edit::scaler(&p.root).0, true, &mut v);
     v
 }
 
@@ -183,9 +183,9 @@ pub fn coverage(_: &Store, b: &Book, q: &J) -> J {
             }
         }
     }
-    let uncertain: Vec<(u32, u32)> = ts.iter().filter(|t| t.skips_hidden).map(|t| (t.r, t.c)).collect();
+    let uncertain: Vec<(u32, u32)> = ts.iter().filter(|t| t.skips_hidden && s.hidden_rows.iter().any(|&(lo, hi)| lo <= t.range[2] && t.range[0] <= hi)).map(|t| (t.r, t.c)).collect();
     let mut reasons = vec![];
-    if !uncertain.is_empty() { reasons.push("a SUBTOTAL(109) leaves out hidden rows, which the engine does not hold".to_string()); }
+    if !uncertain.is_empty() { reasons.push("a SUBTOTAL(109) leaves out hidden rows, so what it counts depends on what is hidden".to_string()); }
     if not > 0 { reasons.push(format!("{} total(s) add more than one range or another sheet", not)); }
     let n = |v: &Vec<(u32, u32)>| { let mut v = v.clone(); v.sort(); v.dedup(); v.len() };
     obj(vec![("ok", true.into()), ("gap_cells", n(&gaps).into()), ("double_count_cells", n(&dbl).into()), ("overlap_cells", n(&ovl).into()),
@@ -214,11 +214,14 @@ pub fn marks(_: &Store, b: &Book, q: &J) -> J {
             if fs.iter().any(|f| f == "IFERROR" || f == "IFNA") || matches!(&strip(&p.root).e, E::Func { name, args } if funcs::bare(name) == "XLOOKUP" && args.len() >= 4) { m.entry("fallback").or_default().push((r, c)); }
             if fs.iter().any(|f| f == "SUBTOTAL") && !ts.iter().any(|t| (t.r, t.c) == (r, c)) { m.entry("subtotal").or_default().push((r, c)); }
             if !plugs(&p).is_empty() { m.entry("plugged").or_default().push((r, c)); }
+            let (_, exp, neg) = crate::edit::scaler(&p.root);
+            if exp != 0 { m.entry("thousands").or_default().push((r, c)); }
+            if neg { m.entry("sign").or_default().push((r, c)); }
         } else if let Some(V::Str(t)) = &cell.v {
             if t.chars().any(|ch| ch.is_ascii_digit()) && text::is_number_text(t) { m.entry("text_number").or_default().push((r, c)); }
         }
     }
-    let order = ["fallback", "text_number", "total", "subtotal", "summed", "plugged"];
+    let order = ["fallback", "text_number", "total", "subtotal", "summed", "plugged", "thousands", "sign"];
     let contains: Vec<J> = extra.iter().zip(contains).map(|((k, _), v)| obj(vec![("key", k.clone().into()), ("cells", v.len().into()), ("rects", rects(v))])).collect();
     obj(vec![("ok", true.into()), ("classes", classes(&order, m)), ("contains", J::Arr(contains))])
 }
@@ -234,7 +237,7 @@ pub fn colour_format(_: &Store, b: &Book, q: &J) -> J {
         [(0i64, 1i64), (1, 0)].iter().any(|&(dr, dc)| {
             let at = |k: i64| { let (x, y) = (r as i64 + dr * k, c as i64 + dc * k); if x < 1 || y < 1 { None } else { v(x as u32, y as u32) } };
             [(-2i64, -1i64), (-1, 1), (1, 2)].iter().any(|&(a, b2)| match (at(a), at(b2)) {
-                (Some(x), Some(y)) => { let step = (y - x) / (b2 - a) as f64; step != 0.0 && step.fract() == 0.0 && (me - x - step * (-a) as f64).abs() < 1e-9 && me.fract() == 0.0 }
+                (Some(x), Some(y)) => { let step = (y - x) / (b2 - a) as f64; step == 1.0 && (me - x - step * (-a) as f64).abs() < 1e-9 && me.fract() == 0.0 }
                 _ => false,
             })
         })
@@ -262,4 +265,41 @@ pub fn colour_format(_: &Store, b: &Book, q: &J) -> J {
     }
     obj(vec![("ok", true.into()), ("axis_cells", axis.into()), ("date_cells", dates.into()), ("unknown_format_cells", unknown.into()), ("hardcode_cells", hard.into()),
         ("classes", classes(&["input", "local", "xsheet", "external"], m))])
+}
+
+/// `reach`: the cells on the painted sheet a root cell reaches downstream, or is built from upstream.
+pub fn reach(_: &Store, b: &Book, q: &J) -> J {
+    let s = match sheet_of(b, q) { Ok(s) => s, Err(e) => return e };
+    let root = q.get("root").cloned().unwrap_or(J::Null);
+    let (Some(rs), Some(rr), Some(rc)) = (root.str("sheet"), root.int("row"), root.int("col")) else { return fail("reach needs a root cell".into()) };
+    let up = q.str("direction") != Some("dependents");
+    let mut m = Classes::new();
+    let key = |x: &str| x.to_lowercase();
+    let mut queue = vec![(rs.to_string(), rr as u32, rc as u32)];
+    let mut seen = std::collections::HashSet::new();
+    let mut opaque = std::collections::HashSet::new();
+    while let Some((sh, r, c)) = queue.pop() {
+        if !seen.insert((key(&sh), r, c)) || seen.len() > 100_000 { continue; }
+        if up {
+            let Some(d) = b.dep(&sh, r, c) else { continue };
+            for pl in &d.places {
+                if pl.opaque.is_some() || pl.ext.is_some() { opaque.insert((key(&sh), r, c)); continue; }
+                let Some(t) = b.sheet(&pl.sheet) else { continue };
+                for (&(x, y), _) in t.cells.range((pl.r[0], pl.r[1])..=(pl.r[2], pl.r[3])).filter(|((_, y), _)| (pl.r[1]..=pl.r[3]).contains(y)) { queue.push((t.name.clone(), x, y)); }
+            }
+        } else {
+            for d in &b.deps {
+                if d.places.iter().any(|p| p.ext.is_none() && p.meets(&sh, [r, c, r, c])) { queue.push((d.sheet.clone(), d.r, d.c)); }
+                else if (d.r, d.c) != (r, c) && d.places.iter().any(|p| matches!(&p.opaque, Some((k, _)) if *k == "opaque_dynamic")) { opaque.insert((key(&d.sheet), d.r, d.c)); }
+            }
+        }
+    }
+    let here = key(&s.name);
+    for (sh, r, c) in &seen {
+        if *sh != here { continue; }
+        let k = if (sh.as_str(), *r, *c) == (key(rs).as_str(), rr as u32, rc as u32) { "driver" } else if opaque.contains(&(sh.clone(), *r, *c)) { "opaque" } else { "reached" };
+        m.entry(k).or_default().push((*r, *c));
+    }
+    for (sh, r, c) in &opaque { if *sh == here && !seen.contains(&(sh.clone(), *r, *c)) { m.entry("opaque").or_default().push((*r, *c)); } }
+    obj(vec![("ok", true.into()), ("classes", classes(&["driver", "reached", "opaque"], m))])
 }

@@ -18,7 +18,7 @@ fn decimal_mark(d: &str) -> Option<char> {
         (Some(a), Some(b)) => Some(if a > b { '.' } else { ',' }),
         (Some(i), None) | (None, Some(i)) => {
             let m = d.as_bytes()[i] as char;
-            if d.matches(m).count() > 1 { Some(if m == '.' { ',' } else { '.' }) } else if d.len() - i - 1 != 3 { Some(m) } else { None }
+            if d.matches(m).count() > 1 || (m == ',' && d.len() - i - 1 == 3) { Some(if m == '.' { ',' } else { '.' }) } else if d.len() - i - 1 != 3 { Some(m) } else { None }
         }
         _ => None,
     }

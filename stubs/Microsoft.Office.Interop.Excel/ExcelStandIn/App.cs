@@ -246,7 +246,7 @@ namespace ExcelStandIn
             ActivateBook(s.Bk);
             var old = s.Bk.Active;
             if (old == s) return;
-            if (s.Visible != XlSheetVisibility.xlSheetVisible) throw U.Refuse("a hidden sheet cannot be activated");
+            if (s.Vis != XlSheetVisibility.xlSheetVisible) throw U.Refuse("a hidden sheet cannot be activated");
             s.Bk.Active = s;
             foreach (var w in s.Bk.X.Worksheets) w.TabActive = w == s.W;
             if (old != null) Raise(SheetDeactivate, h => h(old));
@@ -338,6 +338,6 @@ namespace ExcelStandIn
         }
         public bool GetEnabledMso(string idMso) => true;
         public object GetImageMso(string idMso, int width, int height) => null;
-        public object FindControl(object Type = null, object Id = null, object Tag = null, object Visible = null, object Recursive = null) => null;
+        public object FindControl(object Type = null, object Id = null) => null;
     }
 }

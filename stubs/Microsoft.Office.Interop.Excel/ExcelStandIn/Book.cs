@@ -16,6 +16,7 @@ namespace ExcelStandIn
         internal readonly List<XStyle> NamedStyles = new List<XStyle>();
         internal readonly List<(Sheet Sh, Box[] Boxes, string Name)> Styled = new List<(Sheet, Box[], string)>();
         internal Sheet Active;
+        internal List<Sheet> Group = new List<Sheet>();
         private string _path, _name;
 
         internal Book(ExcelApp app, XLWorkbook x, string path, string name, bool readOnly)
@@ -40,7 +41,45 @@ namespace ExcelStandIn
             s.W.Delete();
             _sheets.Remove(s.W);
             Saved = false;
-            if (wasActive) App.ActivateSheet(SheetList.First(x => x.Visible == XlSheetVisibility.xlSheetVisible));
+            if (wasActive) App.ActivateSheet(SheetList.First(x => x.Vis == XlSheetVisibility.xlSheetVisible));
+        }
+
+        /// <summary>The selected sheets: the group when it holds the active sheet, else the active sheet alone.</summary>
+        internal List<Sheet> Selected => Group.Contains(Active) ? Group.Where(s => _sheets.ContainsKey(s.W)).OrderBy(s => s.Index).ToList() : new List<Sheet> { Active };
+
+        /// <summary>Copies sheets as one group, so references among them go to the copies; with no Before or After into a new workbook.</summary>
+        internal void CopySheets(List<Sheet> src, object Before, object After)
+        {
+            if (Before is Sheet b && b.Bk != this || After is Sheet a && a.Bk != this) throw U.Refuse("copy to another workbook not supported");
+            bool fresh = !(Before is Sheet) && !(After is Sheet);
+            if (!fresh && ProtectStructure) throw U.Refuse("The workbook structure is protected.");
+            var into = fresh ? new XLWorkbook() : X;
+            int pos = Before is Sheet bs ? bs.Index : After is Sheet asx ? asx.Index + 1 : 1;
+            var map = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+            var made = new List<IXLWorksheet>();
+            foreach (var s in src.OrderBy(s => s.Index).ToList())
+            {
+                var name = s.Name;
+                for (int n = 2; into.Worksheets.Contains(name); n++) name = (s.Name.Length > 26 ? s.Name.Substring(0, 26) : s.Name) + " (" + n + ")";
+                made.Add(fresh ? s.W.CopyTo(into, name, pos++) : s.W.CopyTo(name, pos++));
+                map[s.Name] = name;
+            }
+            foreach (var w in made)
+            {
+                w.TabActive = false;
+                foreach (var c in w.CellsUsed(XLCellsUsedOptions.Contents, c => c.HasFormula && !c.HasArrayFormula).ToList())
+                    if (U.Retarget(c.FormulaA1, map) is var f && f != c.FormulaA1) c.FormulaA1 = f;
+                foreach (var n in w.DefinedNames) n.RefersTo = U.Retarget(n.RefersTo, map);
+            }
+            if (fresh)
+            {
+                var bk = new Book(App, into, null, "Book" + ++App.BookCounter, false);
+                App.Opened(bk, true);
+                return;
+            }
+            Saved = false;
+            var shown = made.Select(Wrap).Where(c => c.Vis == XlSheetVisibility.xlSheetVisible).ToList();
+            if (shown.Count > 0) { App.ActivateSheet(shown[0]); Group = shown; }
         }
 
         internal object StyleOf(Sheet sh, int r, int c)
@@ -160,6 +199,7 @@ namespace ExcelStandIn
         public object get_Item(object Index)
         {
             var all = _list();
+            if (Index is Array names) { var picked = names.Cast<object>().Select(get_Item).Cast<Sheet>().Distinct().ToList(); return new SheetList(_bk, () => picked.OrderBy(x => x.Index).ToList()); }
             if (Index is string s) return all.FirstOrDefault(x => string.Equals(x.Name, s, StringComparison.OrdinalIgnoreCase)) ?? throw U.Refuse("Subscript out of range");
             int i = Convert.ToInt32(Index, CultureInfo.InvariantCulture);
             return i >= 1 && i <= all.Count ? all[i - 1] : throw U.Refuse("Subscript out of range");
@@ -188,9 +228,15 @@ namespace ExcelStandIn
             foreach (var s in _list()) s.Delete();
         }
 
-        public void Copy(object Before = null, object After = null)
+        public void Copy(object Before = null, object After = null) => _bk.CopySheets(_list(), Before, After);
+
+        public void Select(object Replace = null)
         {
-            foreach (var s in _list()) s.Copy(Before, After);
+            var list = _list();
+            if (list.Any(s => s.Vis != XlSheetVisibility.xlSheetVisible)) throw U.Refuse("Select method of Sheets class failed");
+            var keep = U.Or(Replace, true) ? new List<Sheet>() : _bk.Selected;
+            if (!keep.Contains(_bk.Active)) _bk.App.ActivateSheet(list[0]);
+            _bk.Group = keep.Concat(list).Distinct().ToList();
         }
     }
 }

@@ -369,24 +369,9 @@ namespace ExcelStandIn
                 if (cf == null) cf = _sh.W.Range(b.R1, b.C1, b.R2, b.C2).AddConditionalFormat();
                 else cf.Ranges.Add(_sh.W.Range(b.R1, b.C1, b.R2, b.C2));
             }
-            string f1 = Bare(Formula1), f2 = Bare(Formula2);
-            if (Type == XlFormatConditionType.xlExpression) cf.WhenIsTrue(f1);
-            else if (Type != XlFormatConditionType.xlCellValue) throw U.Refuse("condition type not supported");
-            else switch ((XlFormatConditionOperator)U.Or(Operator, (int)XlFormatConditionOperator.xlBetween))
-            {
-                case XlFormatConditionOperator.xlBetween: cf.WhenBetween(f1, f2); break;
-                case XlFormatConditionOperator.xlNotBetween: cf.WhenNotBetween(f1, f2); break;
-                case XlFormatConditionOperator.xlEqual: cf.WhenEquals(f1); break;
-                case XlFormatConditionOperator.xlNotEqual: cf.WhenNotEquals(f1); break;
-                case XlFormatConditionOperator.xlGreater: cf.WhenGreaterThan(f1); break;
-                case XlFormatConditionOperator.xlLess: cf.WhenLessThan(f1); break;
-                case XlFormatConditionOperator.xlGreaterEqual: cf.WhenEqualOrGreaterThan(f1); break;
-                default: cf.WhenEqualOrLessThan(f1); break;
-            }
+            Cond.Set(cf, Type, Operator, Formula1, Formula2);
             return new Cond(_sh, cf);
         }
-
-        private static string Bare(object f) => U.Omitted(f) ? null : Convert.ToString(f, CultureInfo.InvariantCulture).TrimStart('=');
 
         public void Delete()
         {
@@ -401,6 +386,46 @@ namespace ExcelStandIn
         private readonly Sheet _sh;
         private readonly IXLConditionalFormat _cf;
         internal Cond(Sheet sh, IXLConditionalFormat cf) { _sh = sh; _cf = cf; }
+
+        /// <summary>Gives a rule its kind, operator and formulas (a cell-value or formula rule only).</summary>
+        internal static void Set(IXLConditionalFormat cf, XlFormatConditionType Type, object Operator, object Formula1, object Formula2)
+        {
+            string f1 = Bare(Formula1), f2 = Bare(Formula2);
+            if (Type == XlFormatConditionType.xlExpression) cf.WhenIsTrue(f1);
+            else if (Type != XlFormatConditionType.xlCellValue) throw U.Refuse("condition type not supported");
+            else switch ((XlFormatConditionOperator)U.Or(Operator, (int)XlFormatConditionOperator.xlBetween))
+            {
+                case XlFormatConditionOperator.xlBetween: cf.WhenBetween(f1, f2); break;
+                case XlFormatConditionOperator.xlNotBetween: cf.WhenNotBetween(f1, f2); break;
+                case XlFormatConditionOperator.xlEqual: cf.WhenEquals(f1); break;
+                case XlFormatConditionOperator.xlNotEqual: cf.WhenNotEquals(f1); break;
+                case XlFormatConditionOperator.xlGreater: cf.WhenGreaterThan(f1); break;
+                case XlFormatConditionOperator.xlLess: cf.WhenLessThan(f1); break;
+                case XlFormatConditionOperator.xlGreaterEqual: cf.WhenEqualOrGreaterThan(f1); break;
+                default: cf.WhenEqualOrLessThan(f1); break;
+            }
+            // A value given with "=" is a formula; ClosedXML keeps the text it was given as a text constant.
+            if (Type != XlFormatConditionType.xlCellValue) return;
+            var given = new[] { Formula1, Formula2 }.Select(f => U.Omitted(f) ? "" : Convert.ToString(f, CultureInfo.InvariantCulture)).ToArray();
+            var kept = cf.Values.OrderBy(v => v.Key).Select((v, i) => i < 2 && given[i].StartsWith("=", StringComparison.Ordinal) ? new XLFormula(given[i]) : v.Value).ToList();
+            cf.Values.Initialize(kept[0]);
+            foreach (var f in kept.Skip(1)) cf.Values.Add(f);
+        }
+
+        private static string Bare(object f) => U.Omitted(f) ? null : Convert.ToString(f, CultureInfo.InvariantCulture).TrimStart('=');
+
+        public void Modify(object Type, object Operator = null, object Formula1 = null, object Formula2 = null)
+        {
+            _sh.CheckFormat();
+            Set(_cf, (XlFormatConditionType)Convert.ToInt32(Type, CultureInfo.InvariantCulture), Operator, Formula1, Formula2);
+            _sh.Bk.Saved = false;
+        }
+
+        private XCriteria Criteria(XLConditionalFormatType kind) => _cf.ConditionalFormatType == kind ? new XCriteria(_cf) : throw U.Refuse("the rule has no such thresholds");
+        public XCriteria ColorScaleCriteria => Criteria(XLConditionalFormatType.ColorScale);
+        public XCriteria IconCriteria => Criteria(XLConditionalFormatType.IconSet);
+        public XCriterion MinPoint => Criteria(XLConditionalFormatType.DataBar).Item(1);
+        public XCriterion MaxPoint => Criteria(XLConditionalFormatType.DataBar).Item(2);
         internal static Box BoxOf(IXLRange r) => new Box(r.RangeAddress.FirstAddress.RowNumber, r.RangeAddress.FirstAddress.ColumnNumber, r.RangeAddress.LastAddress.RowNumber, r.RangeAddress.LastAddress.ColumnNumber);
         private Fmt F => new Fmt(() => new[] { _cf.Style }, a => { _sh.CheckFormat(); a(_cf.Style); }, null);
 
@@ -450,6 +475,27 @@ namespace ExcelStandIn
         }
 
         public void Delete() { _sh.CheckFormat(); _sh.W.ConditionalFormats.Remove(cf => cf == _cf); }
+    }
+
+    /// <summary>The thresholds of a colour scale, data bar or icon set, in order.</summary>
+    public sealed class XCriteria : IEnumerable
+    {
+        private readonly List<XCriterion> _all;
+        internal XCriteria(IXLConditionalFormat cf) { _all = cf.Values.OrderBy(v => v.Key).Select(v => new XCriterion(cf.ContentTypes.TryGetValue(v.Key, out var t) ? t : XLCFContentType.Number, v.Value)).ToList(); }
+        public int Count => _all.Count;
+        public XCriterion Item(int Index) => Index >= 1 && Index <= _all.Count ? _all[Index - 1] : throw U.Refuse("no such threshold");
+        public IEnumerator GetEnumerator() => _all.GetEnumerator();
+    }
+
+    /// <summary>One threshold: a formula reads as its text, a number, percent or percentile as the number, lowest or highest as nothing.</summary>
+    public sealed class XCriterion
+    {
+        internal XCriterion(XLCFContentType type, XLFormula f)
+        {
+            Value = type == XLCFContentType.Minimum || type == XLCFContentType.Maximum ? null
+                : type == XLCFContentType.Formula || !double.TryParse(f.Value, NumberStyles.Float, CultureInfo.InvariantCulture, out var d) ? "=" + f.Value.TrimStart('=') : (object)d;
+        }
+        public object Value { get; }
     }
 
     /// <summary>Some characters of one cell: their font is the cell's rich text.</summary>

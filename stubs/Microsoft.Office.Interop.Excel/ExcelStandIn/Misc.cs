@@ -2,6 +2,7 @@
 using System.Collections;
 using System.Runtime.CompilerServices;
 using ClosedXML.Excel;
+using ClosedXML.Excel.Drawings;
 using Microsoft.Office.Interop.Excel;
 using Range = Microsoft.Office.Interop.Excel.Range;
 
@@ -63,13 +64,20 @@ namespace ExcelStandIn
         internal XComment(XRange cell) { _cell = cell; }
         private IXLComment C => _cell.Sh.W.Cell(_cell.Row, _cell.Column).GetComment();
         public object Parent => _cell;
-        public Shape Shape => new XShape();
+        public Shape Shape => new XShape(null, null);
         public bool Visible { get => C.Visible; set => C.Visible = value; }
     }
 
-    /// <summary>A drawn object's frame: no drawing layer is kept, so the frame is plain numbers.</summary>
+    /// <summary>A drawn object's frame: a note's frame is plain numbers; a picture is placed on its cells.</summary>
     public sealed class XShape : Shape
     {
+        private readonly Sheet _sh;
+        private readonly IXLPicture _p;
+        internal XShape(Sheet sh, IXLPicture p) { _sh = sh; _p = p; }
+        public int Type => _p == null ? 4 : 13; // msoComment, msoPicture
+        public Range TopLeftCell => At(_p?.TopLeftCell);
+        public Range BottomRightCell => At(_p?.BottomRightCell);
+        private Range At(IXLCell c) => c == null ? throw U.Refuse("the shape is not placed on cells") : new XRange(_sh, new Box(c.Address.RowNumber, c.Address.ColumnNumber, c.Address.RowNumber, c.Address.ColumnNumber));
         public float Top { get; set; }
         public float Left { get; set; }
         public float Width { get; set; } = 96;
@@ -79,8 +87,10 @@ namespace ExcelStandIn
 
     public sealed class XHyperlink : Hyperlink
     {
+        private readonly Sheet _sh;
         private readonly XLHyperlink _h;
-        internal XHyperlink(XLHyperlink h) { _h = h; }
+        internal XHyperlink(Sheet sh, XLHyperlink h) { _sh = sh; _h = h; }
+        public Range Range => _h.Cell is IXLCell c ? new XRange(_sh, new Box(c.Address.RowNumber, c.Address.ColumnNumber, c.Address.RowNumber, c.Address.ColumnNumber)) : throw U.Refuse("the link is on no cell");
         public string SubAddress { get => _h.InternalAddress ?? ""; set => _h.InternalAddress = value; }
     }
 
@@ -102,13 +112,43 @@ namespace ExcelStandIn
             XLOperator.Between => 1, XLOperator.NotBetween => 2, XLOperator.EqualTo => 3, XLOperator.NotEqualTo => 4, XLOperator.GreaterThan => 5,
             XLOperator.LessThan => 6, XLOperator.EqualOrGreaterThan => 7, _ => 8,
         };
-        private static string Shown(string f) => string.IsNullOrEmpty(f) ? "" : f.Length > 1 && f[0] == '"' && f[f.Length - 1] == '"' ? f.Substring(1, f.Length - 2) : "=" + f;
+        private static string Shown(string f) => string.IsNullOrEmpty(f) ? "" : f.Length > 1 && f[0] == '"' && f[f.Length - 1] == '"' ? f.Substring(1, f.Length - 2)
+            : double.TryParse(f, NumberStyles.Float, CultureInfo.InvariantCulture, out _) ? f : "=" + f;
+        private static string Stored(object f, bool list)
+        {
+            var s = U.Omitted(f) ? "" : Convert.ToString(f, CultureInfo.InvariantCulture);
+            return s.StartsWith("=", StringComparison.Ordinal) ? s.Substring(1) : list && s.Length > 0 ? "\"" + s + "\"" : s;
+        }
         public string Formula1 => Shown(V.MinValue);
         public string Formula2 => Shown(V.MaxValue);
         public void Delete()
         {
             _r.Sh.CheckFormat();
             foreach (var b in _r.Boxes) _r.Sh.W.Range(b.R1, b.C1, b.R2, b.C2).Clear(XLClearOptions.DataValidation);
+        }
+
+        /// <summary>Sets the rule of every cell of the range; its messages, blanks and dropdown stay as they were.</summary>
+        public void Modify(object Type = null, object AlertStyle = null, object Operator = null, object Formula1 = null, object Formula2 = null)
+        {
+            var was = V;
+            _r.Sh.CheckFormat();
+            var kinds = new[] { XLAllowedValues.AnyValue, XLAllowedValues.WholeNumber, XLAllowedValues.Decimal, XLAllowedValues.List, XLAllowedValues.Date, XLAllowedValues.Time, XLAllowedValues.TextLength, XLAllowedValues.Custom };
+            var ops = new[] { XLOperator.Between, XLOperator.NotBetween, XLOperator.EqualTo, XLOperator.NotEqualTo, XLOperator.GreaterThan, XLOperator.LessThan, XLOperator.EqualOrGreaterThan, XLOperator.EqualOrLessThan };
+            int type = U.Or(Type, this.Type), alert = U.Or(AlertStyle, 1), op = U.Or(Operator, 1);
+            if (type < 0 || type >= kinds.Length || alert < 1 || alert > 3 || op < 1 || op > 8) throw U.Refuse("Modify method of Validation class failed");
+            foreach (var b in _r.Boxes)
+            {
+                var dv = _r.Sh.W.Range(b.R1, b.C1, b.R2, b.C2).CreateDataValidation();
+                dv.IgnoreBlanks = was.IgnoreBlanks; dv.InCellDropdown = was.InCellDropdown;
+                dv.ShowInputMessage = was.ShowInputMessage; dv.InputTitle = was.InputTitle; dv.InputMessage = was.InputMessage;
+                dv.ShowErrorMessage = was.ShowErrorMessage; dv.ErrorTitle = was.ErrorTitle; dv.ErrorMessage = was.ErrorMessage;
+                dv.AllowedValues = kinds[type];
+                dv.ErrorStyle = alert == 2 ? XLErrorStyle.Warning : alert == 3 ? XLErrorStyle.Information : XLErrorStyle.Stop;
+                dv.Operator = ops[op - 1];
+                dv.MinValue = Stored(Formula1, type == 3);
+                dv.MaxValue = op <= 2 && type != 3 && type != 7 ? Stored(Formula2, false) : "";
+            }
+            _r.Sh.Bk.Saved = false;
         }
     }
 

@@ -171,6 +171,8 @@ namespace ExcelStandIn
             return (quote ? "'" + inner.Replace("'", "''") + "'" : inner) + "!" + text;
         }
 
+        public string Address => get_Address();
+
         public Characters get_Characters(object Start = null, object Length = null) => new XChars(this, U.Or(Start, 1), Length);
 
         public object get_Value(object RangeValueDataType = null) =>

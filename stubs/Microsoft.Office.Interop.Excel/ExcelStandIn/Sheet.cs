@@ -25,13 +25,16 @@ namespace ExcelStandIn
         public int Index => W.Position;
         public string CodeName => W.Name;
         public XlSheetType Type => XlSheetType.xlWorksheet;
-        public XlSheetVisibility Visible
+        // Late-bound callers read and set Visible as a number, as COM hands it out.
+        public object Visible { get => (int)Vis; set => Vis = (XlSheetVisibility)Convert.ToInt32(value, CultureInfo.InvariantCulture); }
+        XlSheetVisibility _Worksheet.Visible { get => Vis; set => Vis = value; }
+        internal XlSheetVisibility Vis
         {
             get => W.Visibility == XLWorksheetVisibility.Visible ? XlSheetVisibility.xlSheetVisible : W.Visibility == XLWorksheetVisibility.Hidden ? XlSheetVisibility.xlSheetHidden : XlSheetVisibility.xlSheetVeryHidden;
             set
             {
                 CheckBook();
-                if (value != XlSheetVisibility.xlSheetVisible && Bk.SheetList.Count(s => s != this && s.Visible == XlSheetVisibility.xlSheetVisible) == 0) throw U.Refuse("the last visible sheet cannot be hidden");
+                if (value != XlSheetVisibility.xlSheetVisible && Bk.SheetList.Count(s => s != this && s.Vis == XlSheetVisibility.xlSheetVisible) == 0) throw U.Refuse("the last visible sheet cannot be hidden");
                 W.Visibility = value == XlSheetVisibility.xlSheetVisible ? XLWorksheetVisibility.Visible : value == XlSheetVisibility.xlSheetHidden ? XLWorksheetVisibility.Hidden : XLWorksheetVisibility.VeryHidden;
             }
         }
@@ -68,8 +71,9 @@ namespace ExcelStandIn
         public Names Names => new NameList(Bk, this);
         public ListObjects ListObjects => new Coll(W.Tables.Select(t => (object)new XList(this, t)));
         public Comments Comments => new Coll(W.CellsUsed(XLCellsUsedOptions.Comments).Select(c => (object)new XComment(new XRange(this, new Box(c.Address.RowNumber, c.Address.ColumnNumber, c.Address.RowNumber, c.Address.ColumnNumber)))));
-        public Hyperlinks Hyperlinks => new Coll(W.Hyperlinks.Select(h => (object)new XHyperlink(h)));
-        public Shapes Shapes => new Coll(Enumerable.Empty<object>());
+        public Hyperlinks Hyperlinks => new Coll(W.Hyperlinks.Select(h => (object)new XHyperlink(this, h)));
+        // The drawing layer ClosedXML keeps is the sheet's pictures.
+        public Shapes Shapes => new Coll(W.Pictures.Select(p => (object)new XShape(this, p)));
         public PageSetup PageSetup => this;
         public Outline Outline => this;
         public AutoFilter AutoFilter => W.AutoFilter.IsEnabled ? new XAutoFilter(this, W.AutoFilter) : null;
@@ -167,26 +171,17 @@ namespace ExcelStandIn
         }
 
         public void Activate() => Bk.App.ActivateSheet(this);
-        public void Select(object Replace = null) => Activate();
+        public void Select(object Replace = null) => new SheetList(Bk, () => new List<Sheet> { this }).Select(Replace);
         public void Calculate() { W.RecalculateAllFormulas(); Bk.App.Calculated(this); }
 
         public void Delete()
         {
             CheckBook();
-            if (Bk.SheetList.Count(s => s != this && s.Visible == XlSheetVisibility.xlSheetVisible) == 0) throw U.Refuse("A workbook must contain at least one visible worksheet.");
+            if (Bk.SheetList.Count(s => s != this && s.Vis == XlSheetVisibility.xlSheetVisible) == 0) throw U.Refuse("A workbook must contain at least one visible worksheet.");
             Bk.RemoveSheet(this);
         }
 
-        public void Copy(object Before = null, object After = null)
-        {
-            CheckBook();
-            if (Before is Sheet b && b.Bk != Bk || After is Sheet a && a.Bk != Bk) throw U.Refuse("copy to another workbook not supported");
-            int pos = Before is Sheet bs ? bs.Index : After is Sheet asx ? asx.Index + 1 : throw U.Refuse("copy to a new workbook not supported");
-            var name = Name;
-            for (int n = 2; Bk.X.Worksheets.Contains(name); n++) name = (Name.Length > 26 ? Name.Substring(0, 26) : Name) + " (" + n + ")";
-            var copy = Bk.Wrap(W.CopyTo(name, pos));
-            Bk.App.ActivateSheet(copy);
-        }
+        public void Copy(object Before = null, object After = null) => Bk.CopySheets(new List<Sheet> { this }, Before, After);
 
         public void Move(object Before = null, object After = null)
         {
@@ -200,6 +195,8 @@ namespace ExcelStandIn
         public object Evaluate(object Name) => Bk.App.Eval(Name, this);
 
         public object ChartObjects(object Index = null) => U.Omitted(Index) ? new Coll(Enumerable.Empty<object>()) : throw U.Refuse("no such chart");
+        // ClosedXML keeps no ActiveX controls: the list is empty.
+        public object OLEObjects(object Index = null) => U.Omitted(Index) ? new Coll(Enumerable.Empty<object>()) : throw U.Refuse("no such object");
 
         public object ShowLevels(object RowLevels = null, object ColumnLevels = null)
         {

@@ -168,6 +168,17 @@ namespace ExcelStandIn
             return (close >= 0 ? sheet.Substring(close + 1) : sheet, s.Substring(bang + 1));
         }
 
+        private static readonly Regex SheetRef = new Regex(@"(?<![\w.'\]])('(?:[^']|'')+'|[^\W\d][\w.]*)!");
+
+        /// <summary>A formula with its sheet references renamed by the map (old name to new), string literals untouched.</summary>
+        internal static string Retarget(string f, Dictionary<string, string> map)
+        {
+            var parts = f.Split('"');
+            for (int i = 0; i < parts.Length; i += 2)
+                parts[i] = SheetRef.Replace(parts[i], m => map.TryGetValue(Unquote(m.Groups[1].Value), out var to) ? Quote(to) + "!" : m.Value);
+            return string.Join("\"", parts);
+        }
+
         /// <summary>Formula text as Excel shows it: leading "=", no storage prefixes.</summary>
         internal static string Shown(string f) => "=" + f.Replace("_xlfn._xlws.", "").Replace("_xlfn.", "").Replace("_xlws.", "");
     }

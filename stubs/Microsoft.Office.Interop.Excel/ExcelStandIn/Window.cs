@@ -27,7 +27,7 @@ namespace ExcelStandIn
         }
         public Pane ActivePane => Panes[Panes.Count];
         public object ActiveSheet => _bk.Active;
-        public Sheets SelectedSheets => new SheetList(_bk, () => new List<Sheet> { _bk.Active });
+        public Sheets SelectedSheets => new SheetList(_bk, () => _bk.Selected);
         public int Hwnd => _bk.App.Hwnd;
         public bool Visible => true;
         public object Caption => _bk.Name;
