@@ -66,7 +66,7 @@ namespace ExcelHost
                 SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
             new System.Windows.Forms.Timer { Interval = 200, Enabled = true }.Tick += (_, _) => WatchForms();
 
-            _app = new ExcelApp { Hwnd = unchecked((int)hwnd.ToInt64()) };
+            _app = new ExcelApp { Hwnd = unchecked((int)hwnd.ToInt64()), Visible = true };
             _app.Macros = (name, a) => _addIn == null
                 ? throw new COMException("Cannot run the macro '" + name + "'.", unchecked((int)0x800A03EC))
                 : _addIn.Run(name, a);
