@@ -22,6 +22,8 @@ namespace Lanvino
 
         // The newest run of each check, by id.
         private static readonly Dictionary<string, Run> _runs = new(StringComparer.Ordinal);
+        // The run selected last: its workbook is where a step goes.
+        private static Run _last;
         private static ExplorerPaneControl _pane;
         private static bool _showing;
 
@@ -114,6 +116,9 @@ namespace Lanvino
             {
                 var req = def.Request(app, out var why, quiet);
                 if (req == null) return Refusal(check, n, why);
+                if (def.NeedsHiddenState) SnapshotBuilder.Instance.WantHidden(wb);
+                if (def.NeedsFormats) foreach (Excel.Worksheet ws in wb.Worksheets) SnapshotBuilder.Instance.WantFormats(wb, ws.Name);
+                SnapshotBuilder.Instance.Sync(wb);
                 var answer = NativeCore.QueryBook(SnapshotBuilder.BookId(wb, true), JsonSerializer.Serialize(req));
                 if (def.Stage != null) answer = def.Stage(app, wb, answer);
                 var read = CheckReply.Read(answer);
@@ -125,7 +130,7 @@ namespace Lanvino
                 if (def.Rooted && req is Dictionary<string, object> d && d.TryGetValue("root", out var r))
                     using (var rd = JsonDocument.Parse(JsonSerializer.Serialize(r)))
                         root = (rd.RootElement.GetProperty("sheet").GetString(), rd.RootElement.GetProperty("cell").GetString());
-                _runs[check] = new Run { N = n, Def = def, Wb = wb, Reply = reply, Root = root };
+                _runs[check] = _last = new Run { N = n, Def = def, Wb = wb, Reply = reply, Root = root };
                 using (var doc = JsonDocument.Parse(answer))
                     FindingsPainter.Paint(app, wb, def, doc.RootElement, quiet);
                 var key = FindingsPainter.EnrichClasses(JsonNode.Parse(answer) is JsonObject o ? o : new JsonObject(), def);
@@ -214,7 +219,7 @@ namespace Lanvino
         private static string Go(string sheet, string cell)
         {
             var app = (Excel.Application)ExcelDnaUtil.Application;
-            var wb = _runs.Values.Select(r => r.Wb).FirstOrDefault(w => !HeldRefs.Gone(w)) ?? app.ActiveWorkbook;
+            var wb = _last != null && !HeldRefs.Gone(_last.Wb) ? _last.Wb : app.ActiveWorkbook;
             if (wb == null) return "no workbook is open";
             var target = Resolve(wb, sheet, cell, out var why);
             if (target == null) return why;

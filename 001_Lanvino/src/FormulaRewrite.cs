@@ -49,7 +49,7 @@ namespace Lanvino
                 catch (Exception ex) { outcome.Refused.Add(fixes[i].Label + ": " + NameDelete.FirstLine(ex.Message)); }
             }
             if (targets.Count == 0) return outcome;
-            var failed = Write(app, wb, "Fix findings", targets, ProofRule.Unchanged, false, outcome);
+            var failed = Write(app, wb, fixes.Count == 1 ? fixes[0].Label : "Fix findings", targets, ProofRule.Unchanged, false, outcome);
             outcome.Applied = targets.Select(t => t.Fix).Distinct().Count(f => !failed.Contains(f));
             return outcome;
         }

@@ -81,7 +81,7 @@ namespace Lanvino
             var from = "'" + sheet + "'!" + CellGeometry.A1(row, col);
             var note = "cymelor reach [" + ws.Name + "]: " + (direction == "up" ? "built into " : "reached from ") + from
                 + (parts.Count > 0 ? " · " + string.Join(" · ", parts) : "");
-            var painted = Painting.PaintSheet(app, wb, ws, Feature, layers, note, out var why, false, true, null,
+            var painted = Painting.PaintSheet(app, wb, ws, Feature, layers, note, out var why, true, true, null,
                 Painting.PaintRecord.Of(counts, ColorFor, (direction == "up" ? "Upstream of " : "Downstream of ") + from + "."));
             return (painted, painted ? note : "cymelor: Reach Map not painted - " + (why ?? "see the log"));
         }

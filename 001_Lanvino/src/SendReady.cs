@@ -68,6 +68,7 @@ internal static class SendReady
 
     private static (int?, string) Findings(Excel.Workbook wb, string check)
     {
+        SnapshotBuilder.Instance.Sync(wb);
         using var doc = JsonDocument.Parse(FindingsRegistry.Ask(wb.Application, wb, check));
         var r = doc.RootElement;
         if (r.TryGetProperty("ok", out var ok) && ok.ValueKind == JsonValueKind.False)

@@ -1,7 +1,7 @@
 // Stands in for the WebView2 browser (Microsoft.Web.WebView2.Core), which does not exist on Linux. Pages are
 // not rendered: a navigation succeeds when the page file exists in the folder mapped for its host, what C#
 // sends to a page is recorded in Browser.Log, and what the page would send back (the user's clicks) is given
-// by the host program through Browser.QueueReply.
+// by the host program through Browser.QueueReply or, one a line, in the file WEBVIEW2_REPLIES names.
 using System.Text.RegularExpressions;
 
 namespace Microsoft.Web.WebView2.Core
@@ -170,6 +170,18 @@ namespace Microsoft.Web.WebView2.Core
         static readonly List<string> Sent = new List<string>();
         static readonly List<(string Page, string Json)> Replies = new List<(string, string)>();
         static readonly List<CoreWebView2> Views = new List<CoreWebView2>();
+
+        // The user's clicks may also come from the file WEBVIEW2_REPLIES names: one a line, the page's file name, then the JSON.
+        static Browser()
+        {
+            var file = Environment.GetEnvironmentVariable("WEBVIEW2_REPLIES");
+            if (string.IsNullOrEmpty(file) || !File.Exists(file)) return;
+            foreach (var line in File.ReadAllLines(file).Select(l => l.Trim()).Where(l => l.Length > 0))
+            {
+                int gap = line.IndexOf(' ');
+                if (gap > 0) Replies.Add((line.Substring(0, gap), line.Substring(gap + 1).Trim()));
+            }
+        }
 
         // Each line: "post <page uri> <json>" or "script <page uri> <script>", in order.
         public static IList<string> Log { get { lock (Sent) return Sent.ToList(); } }

@@ -1,6 +1,6 @@
 // Stand-in for the Windows API DLLs the add-in and the installer P/Invoke (user32, kernel32, gdi32,
 // dwmapi, comctl32, oleacc, shcore, secur32, dcomp, d3d11, avrt), for Mono on Linux through a dllmap.
-// It answers as a Windows machine with no Excel window would: no window found, no hook installed,
+// It answers as a Windows machine with no Excel window would: no window found but the ones made here, no hook installed,
 // no graphics device; and does the real thing where Linux has it (modules, ids, times, files,
 // global memory, the clipboard). Only the entry points the code declares, under the names it uses.
 // Strings the code marks CharSet.Unicode arrive as UTF-16; BOOL is int; a failing call that the
@@ -263,8 +263,9 @@ size_t GlobalSize(HANDLE h) { return h ? ((Global *)h)->size : 0; }
 HANDLE GlobalFree(HANDLE h) { free(h); return NULL; }
 
 // ================= user32: windows =================
-// The only windows are the ones this process creates itself (the clipboard owner).
-typedef struct { WCHAR cls[64]; unsigned tid; } Window;
+// The only windows are the ones this process creates itself (the clipboard owner, the host's stand-in Excel
+// windows), each with its parent, style and screen rectangle as created.
+typedef struct { WCHAR cls[64]; unsigned tid, style; HANDLE parent; RECT rc; } Window;
 static Window windows[16];
 static int nwindows;
 #define HWND_OF(i) ((HANDLE)(intptr_t)(0x10010 + 2 * (i)))
@@ -284,6 +285,9 @@ HANDLE CreateWindowEx(unsigned exStyle, const WCHAR *cls, const WCHAR *name, uns
     while (cls[n] && n < 63) { win->cls[n] = cls[n]; n++; }
     win->cls[n] = 0;
     win->tid = GetCurrentThreadId();
+    win->style = style;
+    win->parent = parent;
+    win->rc = (RECT){ x, y, x + w, y + h };
     return HWND_OF(nwindows++);
 }
 
@@ -308,13 +312,38 @@ int GetClassName(HANDLE h, WCHAR *buf, int max)
 
 int GetWindowText(HANDLE h, WCHAR *buf, int max) { if (max > 0) buf[0] = 0; return 0; }
 
-BOOL GetClientRect(HANDLE h, RECT *r) { memset(r, 0, sizeof *r); return own(h) ? 1 : fail(ERROR_INVALID_WINDOW_HANDLE); }
-BOOL GetWindowRect(HANDLE h, RECT *r) { memset(r, 0, sizeof *r); return own(h) ? 1 : fail(ERROR_INVALID_WINDOW_HANDLE); }
+BOOL GetClientRect(HANDLE h, RECT *r)
+{
+    Window *w = own(h);
+    memset(r, 0, sizeof *r);
+    if (!w) return fail(ERROR_INVALID_WINDOW_HANDLE);
+    r->r = w->rc.r - w->rc.l; r->b = w->rc.b - w->rc.t;
+    return 1;
+}
+BOOL GetWindowRect(HANDLE h, RECT *r)
+{
+    Window *w = own(h);
+    memset(r, 0, sizeof *r);
+    if (!w) return fail(ERROR_INVALID_WINDOW_HANDLE);
+    *r = w->rc;
+    return 1;
+}
 
-HANDLE FindWindowEx(HANDLE parent, HANDLE after, const WCHAR *cls, const WCHAR *title) { return NULL; }
+// The next own window after `after` under `parent` whose class is `cls` (any when NULL); titles are not kept.
+HANDLE FindWindowEx(HANDLE parent, HANDLE after, const WCHAR *cls, const WCHAR *title)
+{
+    int i = after && own(after) ? ((intptr_t)after - 0x10010) / 2 + 1 : 0;
+    for (; i < nwindows; i++) {
+        int n = 0;
+        if (parent && windows[i].parent != parent) continue;
+        while (cls && cls[n] && cls[n] == windows[i].cls[n]) n++;
+        if (!cls || (!cls[n] && !windows[i].cls[n])) return HWND_OF(i);
+    }
+    return NULL;
+}
 BOOL EnumChildWindows(HANDLE parent, void *proc, intptr_t lParam) { return 0; }
 HANDLE GetAncestor(HANDLE h, unsigned flags) { return NULL; }
-HANDLE GetParent(HANDLE h) { return NULL; }
+HANDLE GetParent(HANDLE h) { Window *w = own(h); return w ? w->parent : NULL; }
 HANDLE GetWindow(HANDLE h, unsigned cmd) { return NULL; }
 HANDLE WindowFromPoint(POINT p) { return NULL; }
 HANDLE GetForegroundWindow(void) { return NULL; }
@@ -323,7 +352,7 @@ HANDLE GetFocus(void) { return NULL; }
 HANDLE GetCapture(void) { return NULL; }
 BOOL ReleaseCapture(void) { return 1; }
 BOOL SetForegroundWindow(HANDLE h) { return 0; }
-BOOL IsWindowVisible(HANDLE h) { return 0; }
+BOOL IsWindowVisible(HANDLE h) { Window *w = own(h); return w && (w->style & 0x10000000); }
 BOOL IsIconic(HANDLE h) { return 0; }
 BOOL IsZoomed(HANDLE h) { return 0; }
 BOOL IsChild(HANDLE parent, HANDLE h) { return 0; }

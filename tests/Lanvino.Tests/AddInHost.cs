@@ -23,16 +23,37 @@ namespace Lanvino.Tests
             _log = Path.Combine(home, "lanvino.log");
             foreach (var (name, value) in new[] { ("LANVINO_LOG", _log), ("LANVINO_CACHE_ROOT", Path.Combine(home, "cache")),
                 ("LANVINO_LICENCE", Path.Combine(home, "licence.json")), ("XDG_CONFIG_HOME", Path.Combine(home, "config")),
-                ("XDG_DATA_HOME", Path.Combine(home, "data")) })
+                ("XDG_DATA_HOME", Path.Combine(home, "data")), ("LANVINO_SMART_ANCHOR_ENTER", "1"), ("LANVINO_SAME_EDIT_ENTER", "1") })
                 Environment.SetEnvironmentVariable(name, value);
             var excelWindow = new System.Windows.Forms.Form { Text = "Excel", ShowInTaskbar = false }.Handle;
             App = new ExcelApp { Hwnd = unchecked((int)excelWindow.ToInt64()) };
+            // Excel's desk and grid windows under its main window, the grid as big as the stand-in window's usable area.
+            var desk = CreateWindowEx(0, "XLDESK", null, Visible, 0, 0, 1325, 773, excelWindow, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero);
+            CreateWindowEx(0, "EXCEL7", null, Visible, 0, 0, 1325, 773, desk, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero);
             App.Macros = (name, args) => AddIn.Run(name, args);
             App.Visible = true;
             App.Workbooks.Add();
             var addIn = typeof(Lanvino.AddIn).Assembly;
             AddIn = Host.Load(addIn, App, addIn.Location, excelWindow);
+            // A modal window that no test answers would hang the run: closed after 10 s, as a user pressing Esc.
+            new Thread(() =>
+            {
+                var seen = new Dictionary<System.Windows.Forms.Form, DateTime>();
+                for (;; Thread.Sleep(500))
+                    try
+                    {
+                        foreach (var f in System.Windows.Forms.Application.OpenForms.Cast<System.Windows.Forms.Form>().Where(f => f.Modal).ToList())
+                            if (!seen.TryGetValue(f, out var since)) seen[f] = DateTime.Now;
+                            else if (DateTime.Now - since > TimeSpan.FromSeconds(10)) f.BeginInvoke(new Action(f.Close));
+                    }
+                    catch (InvalidOperationException) { }
+            }) { IsBackground = true }.Start();
         }
+
+        // user32 CreateWindowEx of the Windows stand-in (the test assembly has no dllmap of its own).
+        const int Visible = 0x10000000;
+        [System.Runtime.InteropServices.DllImport("libwin32.so", CharSet = System.Runtime.InteropServices.CharSet.Unicode)]
+        static extern IntPtr CreateWindowEx(int exStyle, string cls, string name, int style, int x, int y, int w, int h, IntPtr parent, IntPtr menu, IntPtr instance, IntPtr param);
 
         /// <summary>A new active workbook holding the given cells ("Sheet!A1" = value or formula), other sheets added by name.</summary>
         public Excel.Workbook Book(params (string Cell, object Value)[] cells)

@@ -1,3 +1,5 @@
+using System.Text.RegularExpressions;
+using Microsoft.Web.WebView2.Core;
 using Xunit;
 
 namespace Lanvino.Tests
@@ -5,6 +7,40 @@ namespace Lanvino.Tests
     public class TraceTests
     {
         static readonly AddInHost X = AddInHost.Shared;
+
+        static void Model()
+        {
+            X.Book(("Inputs!B1", 12.5), ("Inputs!B2", 40), ("Model!B1", "=Inputs!B1*Inputs!B2"), ("Model!C1", "=B1*2"));
+            AddInHost.PageReady("index.html");
+        }
+
+        // The last trace the Explorer was sent, and a user's click in the page stamped with that trace (as the page's post() does).
+        static string LastTrace => Browser.Log.Last(p => p.Contains("\"type\":\"trace\""));
+
+        static List<string> Click(string json)
+        {
+            var s = Regex.Match(LastTrace, "\"workbook\":\"[^\"]*\",\"traceId\":\\d+,\"dataRevision\":\\d+").Value;
+            int from = Browser.Log.Count;
+            Browser.QueueReply("index.html", "{" + s + "," + json.Substring(1));
+            for (int i = 0; i < 3; i++) AddInHost.Settle();
+            return Browser.Log.Skip(from).ToList();
+        }
+
+        // Lets the trace views' settle timers run until the condition holds (about 4 s at most).
+        static bool Until(Func<bool> done)
+        {
+            for (int i = 0; i < 40 && !done(); i++) AddInHost.Settle();
+            return done();
+        }
+
+        // A trace view switched on for the body and off again after it.
+        static void With(string id, Action body)
+        {
+            X.Run(id);
+            try { body(); } finally { X.Run(id); }
+        }
+
+        static string Root(string trace) => Regex.Match(trace, "\"root\":\\{[^}]*\"address\":\"(\\w+)\"").Groups[1].Value;
 
         [Fact]
         public void TracePrecedentsShowsTheCellsAFormulaReads()
@@ -16,6 +52,156 @@ namespace Lanvino.Tests
             var trace = Assert.Single(X.Posted, p => p.Contains("\"trace\""));
             Assert.Contains("Inputs", trace);
             Assert.Contains("B2", trace);
+        }
+
+        [Fact]
+        public void TraceDependentsShowsTheFormulasThatReadACellAcrossSheets()
+        {
+            Model();
+            X.Select("Inputs!B2");
+            X.Run("trace_dependents");
+            var trace = Assert.Single(X.Posted, p => p.Contains("\"trace\""));
+            Assert.Contains("\"direction\":\"dependents\"", trace);
+            Assert.Matches("\"sheet\":\"Model\",\"row\":1,\"col\":2", trace);
+            Assert.DoesNotContain("\"row\":1,\"col\":3", trace);
+        }
+
+        [Fact]
+        public void DrillInRetracesFromTheCellAndDrillOutAndCrumbGoBack()
+        {
+            Model();
+            X.Select("Model!C1");
+            X.Run("trace_precedents");
+            var into = Click("{\"type\":\"drillIn\",\"sheet\":\"Model\",\"a1\":\"B1\"}").Last(p => p.Contains("\"type\":\"trace\""));
+            Assert.Contains("\"crumbs\":[{\"name\":\"Model!C1\"", into);
+            Assert.Contains("\"root\":{\"kind\":\"formula\",\"address\":\"B1\"", into);
+            Assert.Contains("Inputs", into);
+            var back = Click("{\"type\":\"drillOut\"}").Last(p => p.Contains("\"type\":\"trace\""));
+            Assert.Contains("\"root\":{\"kind\":\"formula\",\"address\":\"C1\"", back);
+            Click("{\"type\":\"drillIn\",\"sheet\":\"Model\",\"a1\":\"B1\"}");
+            var crumb = Click("{\"type\":\"crumb\",\"index\":0}").Last(p => p.Contains("\"type\":\"trace\""));
+            Assert.Contains("\"address\":\"C1\"", crumb);
+        }
+
+        [Fact]
+        public void ExpandAndEvaluateAnswerThePageRows()
+        {
+            Model();
+            X.Select("Model!C1");
+            X.Run("trace_precedents");
+            var kids = Click("{\"type\":\"expand\",\"id\":7,\"query\":\"{\\\"op\\\":\\\"trace\\\",\\\"sheet\\\":\\\"Model\\\",\\\"row\\\":1,\\\"col\\\":2,\\\"direction\\\":\\\"precedents\\\"}\"}");
+            var reply = Assert.Single(kids, p => p.Contains("\"type\":\"children\""));
+            Assert.Contains("\"id\":7", reply);
+            Assert.Contains("\"sheet\":\"Inputs\"", reply);
+            var values = Click("{\"type\":\"formulaValues\",\"id\":3,\"homeSheet\":\"Model\",\"homeA1\":\"B1\",\"token\":\"\"}");
+            Assert.Contains(values, p => p.Contains("formulaValuesResult") && p.Contains("\"id\":3"));
+        }
+
+        [Fact]
+        public void FocusOnTheRootMarksOnlyTheCellsThatFeedIt()
+        {
+            X.Book(("Model!A1", 3), ("Model!A2", 5), ("Model!B1", "=A1*2"), ("Model!C1", "=IF(A1>0,B1,A2)"));
+            AddInHost.PageReady("index.html");
+            X.Select("Model!C1");
+            X.Run("trace_precedents");
+            Click("{\"type\":\"focus\",\"navigate\":null,\"rootSheet\":\"Model\",\"rootA1\":\"C1\",\"rootRc\":[1,3,1,3],\"direction\":\"precedents\",\"token\":\"\",\"noToken\":true,\"wholeRoot\":true,\"fn\":\"\",\"atSheet\":\"Model\",\"atA1\":\"C1\",\"atRow\":1,\"atCol\":3,\"label\":\"Model!C1\",\"refs\":[{\"sheet\":\"Model\",\"a1\":\"C1\",\"rc\":[1,3,1,3]}],\"anatomy\":[]}");
+            // The root row of an IF: only the taken branch's cell is marked.
+            Assert.Contains("Model!C1 — 1 cell highlighted (the cells that actually feed it)", X.Status);
+            Assert.True(X.Cell("Model!B1").FormatConditions.Count > 0);
+            Assert.Equal(0, X.Cell("Model!A2").FormatConditions.Count);
+        }
+
+        [Fact]
+        public void NavigateGoesToTheCellAndEditFormulaWritesItUndoably()
+        {
+            Model();
+            X.Select("Model!C1");
+            X.Run("trace_precedents");
+            Click("{\"type\":\"navigate\",\"sheet\":\"Inputs\",\"a1\":\"B2\"}");
+            Assert.Equal("Inputs", ((Microsoft.Office.Interop.Excel.Worksheet)X.App.ActiveSheet).Name);
+            Assert.Equal("$B$2", X.App.ActiveCell.Address);
+            // The page's edit goes through the licence gate (refused here); its body writes one undoable edit.
+            Click("{\"type\":\"editFormula\",\"sheet\":\"Model\",\"a1\":\"C1\",\"formula\":\"=B1*3\",\"direction\":\"precedents\"}");
+            Assert.Equal("=B1*2", X.Cell("Model!C1").Formula);
+            Assert.Contains("not licensed", X.Status);
+            using (ShadowRecorder.SelfWrite()) FormulaEdit.Apply("Model", "C1", "=B1*3", "precedents");
+            Assert.Equal("=B1*3", X.Cell("Model!C1").Formula);
+            Assert.Equal(1500.0, (double)X.Cell("Model!C1").Value2, 6);
+            X.Run("undo_paint");
+            Assert.Equal("=B1*2", X.Cell("Model!C1").Formula);
+        }
+    
+        [Fact]
+        public void WebViewStatusSaysTheExplorerIsAvailableAndTheFallbackPaneDrawsATrace()
+        {
+            Model();
+            X.Select("Model!B1");
+            X.Run("webview_status");
+            Assert.StartsWith("cymelor: Explorer available (WebView2 ", X.Status);
+            X.Run("trace_precedents");
+            var resp = System.Text.Json.JsonDocument.Parse(LastTrace.Substring(LastTrace.IndexOf('{'))).RootElement.GetProperty("resp").GetRawText();
+            using (var pane = new TracePaneControl())
+            {
+                pane.ShowTrace(resp, "traced", "precedents");
+                var tree = pane.Controls.OfType<System.Windows.Forms.TreeView>().Single();
+                var root = Assert.Single(tree.Nodes.Cast<System.Windows.Forms.TreeNode>());
+                var rows = root.Nodes.Cast<System.Windows.Forms.TreeNode>().Select(n => n.Text).ToList();
+                Assert.Contains(rows, t => t.Contains("Inputs!B1"));
+                Assert.Contains(rows, t => t.Contains("Inputs!B2"));
+            }
+        }
+
+        [Fact]
+        public void FollowExplorerReRootsTheExplorerOnEachSettledCell()
+        {
+            Model();
+            X.Select("Model!C1");
+            X.Run("trace_precedents");
+            With("follow_explorer", () =>
+            {
+                X.Select("Model!B1");
+                Assert.True(Until(() => Root(LastTrace) == "B1"), "the Explorer did not follow to Model!B1");
+                Assert.Contains("Inputs", LastTrace);
+            });
+        }
+
+        [Fact]
+        public void TracePaintColoursPrecedentsBlueDependentsRedAndTheFilterHidesThem()
+        {
+            X.Book(("Model!A1", 3), ("Model!B1", "=A1*2"), ("Model!C1", "=B1+1"));
+            X.Select("Model!A1");
+            With("trace_autopaint", () =>
+            {
+                X.Select("Model!B1");
+                Assert.True(Until(() => X.Status.Contains("Trace Paint: Model!B1 - 1 precedent(s), 1 dependent(s)")), X.Status);
+                var layers = Painting.PaintOn(X.App.ActiveWorkbook, (Microsoft.Office.Interop.Excel.Worksheet)X.App.ActiveSheet).Value.Layers;
+                int ColourAt(int col) => layers.Last(l => l.Rects.Any(q => q.r1 == 1 && q.c1 <= col && col <= q.c2)).Color;
+                Assert.Equal(Painting.Rgb(189, 215, 238), ColourAt(1));
+                Assert.Equal(Painting.Rgb(248, 203, 173), ColourAt(3));
+                With("trace_show_dependents", () =>
+                {
+                    X.Select("Model!C1");
+                    X.Select("Model!B1");
+                    Assert.True(Until(() => X.Status.Contains("Trace Paint: Model!B1 - 1 precedent(s), 0 dependent(s)")), X.Status);
+                    Assert.False(Settings.Current.TraceShowDependents);
+                });
+            });
+            Assert.True(Settings.Current.TraceShowDependents);
+            Assert.Equal(0, X.Cell("Model!A1").FormatConditions.Count);
+        }
+
+        [Fact]
+        public void JumpBackReturnsToWhereTheLabelJumpLeft()
+        {
+            Model();
+            X.Select("Model!C1");
+            Assert.True(GridJump.To("Inputs", "B2"));
+            Assert.Equal("$B$2", X.App.ActiveCell.Address);
+            X.Run("grid_jump_back");
+            Assert.Equal("Model", ((Microsoft.Office.Interop.Excel.Worksheet)X.App.ActiveSheet).Name);
+            Assert.Equal("$C$1", X.App.ActiveCell.Address);
+            X.Run("grid_jump_back");
+            Assert.Contains("nothing to jump back to", X.Status);
         }
     }
 }

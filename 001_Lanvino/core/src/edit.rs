@@ -196,7 +196,7 @@ fn compose(p: &Parsed, core: &X, exp: i32, neg: bool) -> String {
     let atomic = !matches!(core.e, E::Bin(..) | E::Un(..));
     let mut t = p.text(core);
     if exp != 0 {
-        let k = format!("1{}", "0".repeat(exp.unsigned_abs() as usize));
+        let k = format!("10^{}", exp.unsigned_abs());
         t = format!("{}{}{}", if atomic { t } else { format!("({})", t) }, if exp > 0 { "*" } else { "/" }, k);
     }
     if neg { t = if atomic && exp == 0 { format!("-{}", t) } else { format!("-({})", t) }; }

@@ -221,7 +221,7 @@ fn trace(store: &Store, b: &Book, q: &J) -> J {
         for (i, ob) in std::iter::once(b).chain(store.books.iter().filter(|o| o.id != b.id)).enumerate() {
             if i > 0 && q.flag("narrow") { break; }
             for d in &ob.deps {
-                if i == 0 && (inside(&d.sheet, d.r, d.c) || (q.flag("narrow") && !eq(&d.sheet, &sheet))) { continue; }
+                if i == 0 && inside(&d.sheet, d.r, d.c) { continue; }
                 let hit = d.places.iter().find(|pl| pl.meets(&sheet, win) && match &pl.ext {
                     None => i == 0,
                     Some((name, path)) => i > 0 && (eq(name, &b.workbook) || path.as_deref().zip(b.path.as_deref()).map_or(false, |(x, y)| eq(x, y))),

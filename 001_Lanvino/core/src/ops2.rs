@@ -512,19 +512,20 @@ pub fn route(_: &Store, b: &Book, q: &J) -> J {
     // Walks precedents from `start` until `goal`: the parent links and the opaque cells passed.
     let search = |ss: &str, sr: u32, sc: u32, gs: &str, gr: u32, gc: u32| {
         let mut parent: HashMap<(String, u32, u32), ((String, u32, u32), bool, String)> = HashMap::new();
-        let mut queue = VecDeque::from([(ss.to_string(), sr, sc)]);
-        let (mut opaque, mut seen, mut others, mut hit) = (vec![], HashSet::from([key(ss, sr, sc)]), 0u64, false);
-        while let Some((s, r, c)) = queue.pop_front() {
-            if seen.len() > budget { break; }
+        let mut queue = VecDeque::from([(ss.to_string(), sr, sc, 0u32)]);
+        let (mut opaque, mut seen, mut others, mut hit, mut hit_at) = (vec![], HashSet::from([key(ss, sr, sc)]), 0u64, false, 0u32);
+        while let Some((s, r, c, d)) = queue.pop_front() {
+            // Other routes are counted at the length of the first one only.
+            if seen.len() > budget || (hit && d > hit_at) { break; }
             let (next, op) = reads_of(b, &s, r, c);
             for why in op { opaque.push(obj(vec![("sheet", s.clone().into()), ("cell", a1(r, c, r, c).into()), ("at", qual_a1(&s, [r, c, r, c]).into()), ("why", why.into())])); }
             for (ns, nr, nc, via) in next {
                 let k = key(&ns, nr, nc);
-                if k == key(gs, gr, gc) { if hit { others += 1; continue; } hit = true; }
+                if k == key(gs, gr, gc) { if hit { others += 1; continue; } hit = true; hit_at = d; }
                 if !seen.insert(k.clone()) { continue; }
                 parent.insert(k, (key(&s, r, c), via, s.clone()));
                 if hit && key(&ns, nr, nc) == key(gs, gr, gc) { continue; }
-                queue.push_back((ns, nr, nc));
+                queue.push_back((ns, nr, nc, d + 1));
             }
             if hit && queue.is_empty() { break; }
         }

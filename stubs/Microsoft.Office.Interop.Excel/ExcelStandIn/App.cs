@@ -160,7 +160,10 @@ namespace ExcelStandIn
             foreach (var part in U.SplitTop(text))
             {
                 var (sn, addr) = U.SplitSheet(part.Trim());
-                var s = sn == null ? on : bk.SheetList.FirstOrDefault(x => string.Equals(x.Name, sn, StringComparison.OrdinalIgnoreCase));
+                // "[Book]Sheet!A1" reads another open workbook.
+                var owner = System.Text.RegularExpressions.Regex.Match(part.Trim(), @"^'?\[([^\]]+)\]") is var m && m.Success
+                    ? Books.FirstOrDefault(b => string.Equals(b.Name, m.Groups[1].Value, StringComparison.OrdinalIgnoreCase)) : bk;
+                var s = sn == null ? on : owner?.SheetList.FirstOrDefault(x => string.Equals(x.Name, sn, StringComparison.OrdinalIgnoreCase));
                 var box = U.ParseArea(addr);
                 if (s == null || box == null) { boxes = null; break; }
                 if (sheet != null && sheet != s) return null;
@@ -172,7 +175,7 @@ namespace ExcelStandIn
             IXLDefinedName dn = null;
             if (scope != null && scope.W.DefinedNames.TryGetValue(bare, out var local)) dn = local;
             else if (scopeName == null && bk.X.DefinedNames.TryGetValue(bare, out var global)) dn = global;
-            return dn == null || string.Equals(dn.RefersTo, text, StringComparison.OrdinalIgnoreCase) ? null : Find(dn.RefersTo, bk, scope ?? on);
+            return dn == null || string.Equals(dn.RefersTo, text, StringComparison.OrdinalIgnoreCase) ? null : Find(bk.LinkShown(dn.RefersTo), bk, scope ?? on);
         }
 
         public void OnUndo(string Text, string Procedure) => Undo = (Text, Procedure);

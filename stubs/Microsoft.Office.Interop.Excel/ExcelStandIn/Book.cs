@@ -38,6 +38,10 @@ namespace ExcelStandIn
         internal void RemoveSheet(Sheet s)
         {
             bool wasActive = Active == s;
+            // What read the sheet decays to #REF!, as Excel leaves it.
+            var gone = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase) { [s.W.Name] = null };
+            foreach (var w in X.Worksheets.Where(w => w != s.W)) U.Rewrite(w, f => U.Retarget(f, gone));
+            foreach (var n in X.DefinedNames) n.RefersTo = U.Retarget(n.RefersTo, gone);
             s.W.Delete();
             _sheets.Remove(s.W);
             Saved = false;
@@ -67,9 +71,7 @@ namespace ExcelStandIn
             foreach (var w in made)
             {
                 w.TabActive = false;
-                foreach (var c in w.CellsUsed(XLCellsUsedOptions.Contents, c => c.HasFormula && !c.HasArrayFormula).ToList())
-                    if (U.Retarget(c.FormulaA1, map) is var f && f != c.FormulaA1) c.FormulaA1 = f;
-                foreach (var n in w.DefinedNames) n.RefersTo = U.Retarget(n.RefersTo, map);
+                U.Rewrite(w, f => U.Retarget(f, map));
             }
             if (fresh)
             {
@@ -107,7 +109,18 @@ namespace ExcelStandIn
         public bool Date1904 => X.Use1904DateSystem;
         public bool AutoSaveOn { get; set; }
 
-        // ClosedXML keeps no external link parts, so a workbook answers as one with no links.
+        // ClosedXML keeps no external link parts: a definition reading another workbook is kept as "[n]Sheet!A1", n
+        // numbering the books in Links, and a workbook answers as one with no other links.
+        internal readonly List<string> Links = new List<string>();
+        private static readonly System.Text.RegularExpressions.Regex BookPart = new System.Text.RegularExpressions.Regex(@"(?<![\w\]])\[([^\[\]]+)\](?=[^\[\]!]*!)");
+        internal string LinkStored(string f) => BookPart.Replace(f, m => int.TryParse(m.Groups[1].Value, out _) ? m.Value : "[" + LinkNumber(m.Groups[1].Value) + "]");
+        private int LinkNumber(string book)
+        {
+            int i = Links.FindIndex(l => string.Equals(l, book, StringComparison.OrdinalIgnoreCase));
+            if (i < 0) { Links.Add(book); i = Links.Count - 1; }
+            return i + 1;
+        }
+        internal string LinkShown(string f) => BookPart.Replace(f, m => int.TryParse(m.Groups[1].Value, out var k) && k >= 1 && k <= Links.Count ? "[" + Links[k - 1] + "]" : m.Value);
         public object LinkSources(object Type = null) => null;
         public void BreakLink(string Name, XlLinkType Type) => throw U.Refuse("no link " + Name);
 

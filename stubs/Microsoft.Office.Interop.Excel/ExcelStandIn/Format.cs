@@ -50,7 +50,10 @@ namespace ExcelStandIn
         internal static object Tint(XLColor c) => c != null && c.HasValue && c.ColorType == XLColorType.Theme ? c.ThemeTint : 0.0;
         internal static XLColor Retint(XLColor c, object v) => c != null && c.HasValue && c.ColorType == XLColorType.Theme
             ? XLColor.FromTheme(c.ThemeColor, Convert.ToDouble(v, CultureInfo.InvariantCulture)) : Math.Abs(Convert.ToDouble(v, CultureInfo.InvariantCulture)) < 1e-9 ? c : throw U.Refuse("tint needs a theme colour");
-        internal static object Index(XLColor c, int auto) => c != null && c.HasValue && c.ColorType == XLColorType.Indexed ? c.Indexed : auto;
+        internal static object Index(XLColor c, int auto) => c != null && c.HasValue && c.ColorType == XLColorType.Indexed ? (c.Indexed == 64 ? auto : c.Indexed)
+            : c != null && c.HasValue && c.ColorType == XLColorType.Color ? Enumerable.Range(1, 56).OrderBy(i => Near(XLColor.FromIndex(i).Color, c.Color)).First() : auto;
+        // An RGB colour reads back as the nearest palette entry, as Excel's ColorIndex does.
+        private static int Near(System.Drawing.Color a, System.Drawing.Color b) => (a.R - b.R) * (a.R - b.R) + (a.G - b.G) * (a.G - b.G) + (a.B - b.B) * (a.B - b.B);
         internal static XLColor FromIndex(object v) => XLColor.FromIndex(Convert.ToInt32(v, CultureInfo.InvariantCulture));
     }
 
@@ -207,7 +210,7 @@ namespace ExcelStandIn
         }
 
         // ClosedXML keeps one style per edge; Excel splits it into a line style and a weight.
-        private static readonly (XLBorderStyleValues X, XlLineStyle Line, XlBorderWeight Weight)[] Kinds =
+        internal static readonly (XLBorderStyleValues X, XlLineStyle Line, XlBorderWeight Weight)[] Kinds =
         {
             (XLBorderStyleValues.None, XlLineStyle.xlLineStyleNone, XlBorderWeight.xlThin),
             (XLBorderStyleValues.Thin, XlLineStyle.xlContinuous, XlBorderWeight.xlThin),
@@ -511,7 +514,7 @@ namespace ExcelStandIn
             var text = cell.GetRichText();
             int from = Math.Max(0, _start - 1), len = U.Omitted(_length) ? text.Length - from : Convert.ToInt32(_length, CultureInfo.InvariantCulture);
             if (len <= 0 || from >= text.Length) return Enumerable.Empty<IXLFontBase>();
-            return text.Substring(from, Math.Min(len, text.Length - from)).Cast<IXLFontBase>().ToList();
+            return text.Substring(from, Math.Min(len, text.Length - from)).Where(s => s.Text.Length > 0).Cast<IXLFontBase>().ToList();
         }
         public Font Font => new XFont(Runs, a => { _r.Sh.CheckFormat(); foreach (var f in Runs()) a(f); });
     }

@@ -73,7 +73,7 @@ namespace ExcelStandIn
 
         public Range get_Item(object RowIndex, object ColumnIndex = null)
         {
-            if (RowIndex is string a && U.Omitted(ColumnIndex)) return get_Range(a);
+            if (RowIndex is string a && U.Omitted(ColumnIndex)) return get_Range(_mode == 2 && !a.Contains(":") ? a + ":" + a : a);
             int i = Convert.ToInt32(RowIndex, CultureInfo.InvariantCulture);
             if (!U.Omitted(ColumnIndex))
                 return Cell(B.R1 + i - 1, B.C1 + (ColumnIndex is string cs ? U.ColNum(cs) : Convert.ToInt32(ColumnIndex, CultureInfo.InvariantCulture)) - 1);
@@ -177,11 +177,19 @@ namespace ExcelStandIn
 
         public object get_Value(object RangeValueDataType = null) =>
             U.Omitted(RangeValueDataType) || Convert.ToInt32(RangeValueDataType, CultureInfo.InvariantCulture) == (int)XlRangeValueDataType.xlRangeValueDefault
-                ? Read(c => U.Com(c.Value, false)) : throw U.Refuse("value type not supported");
+                ? Read(c => U.Com(Val(c), false))
+                : U.Or(RangeValueDataType, 0) == (int)XlRangeValueDataType.xlRangeValueXMLSpreadsheet ? Xmlss.Of(this) : throw U.Refuse("value type not supported");
 
         public void set_Value(object RangeValueDataType = null, object value = null) => Write(value, Put);
 
-        public object Value2 { get => Read(c => U.Com(c.Value, true)); set => Write(value, Put); }
+        public object Value2 { get => Read(c => U.Com(Val(c), true)); set => Write(value, Put); }
+
+        // A cell on a circular chain reads 0, as Excel leaves it with iteration off.
+        internal static XLCellValue Val(IXLCell c)
+        {
+            try { return c.Value; }
+            catch (InvalidOperationException e) when (e.Message.Contains("cycle")) { return 0; }
+        }
         public object Formula { get => Read(c => FormulaOf(c, false)); set => Write(value, (c, v) => PutFormula(c, v, false)); }
         public object FormulaR1C1 { get => Read(c => FormulaOf(c, true)); set => Write(value, (c, v) => PutFormula(c, v, true)); }
         public object Formula2 { get => Formula; set => Formula = value; }
@@ -346,7 +354,7 @@ namespace ExcelStandIn
         }
 
         // Geometry in points: column width in characters of a 7-pixel digit plus 5 pixels of padding.
-        private double ColPts(int c) => W.Column(c).IsHidden ? 0 : Math.Truncate(W.Column(c).Width * 7 + 5) * 0.75;
+        private double ColPts(int c) => W.Column(c).IsHidden ? 0 : Xmlss.Pts(W.Column(c).Width);
         private double RowPts(int r) => W.Row(r).IsHidden ? 0 : W.Row(r).Height;
         private double Span(int from, int to, Func<int, double> size, double dflt) => to - from > 20000 ? (to - from + 1) * dflt : Enumerable.Range(from, Math.Max(0, to - from + 1)).Sum(size);
         public object Width => Span(B.C1, B.C2, ColPts, 48);
@@ -393,8 +401,12 @@ namespace ExcelStandIn
             Sh.CheckStructure();
             foreach (var b in Boxes.OrderByDescending(b => b.R1).ThenByDescending(b => b.C1))
             {
-                if (b.WholeRows) W.Rows(b.R1, b.R2).Delete();
-                else if (b.WholeCols) W.Columns(b.C1, b.C2).Delete();
+                // Lines past the last one the sheet holds are blank either way: only those up to it are deleted.
+                var u = W.RangeUsed(XLCellsUsedOptions.All)?.RangeAddress.LastAddress;
+                int lastR = Math.Max(u?.RowNumber ?? 0, W.Rows().Select(r => r.RowNumber()).DefaultIfEmpty(0).Max());
+                int lastC = Math.Max(u?.ColumnNumber ?? 0, W.Columns().Select(c => c.ColumnNumber()).DefaultIfEmpty(0).Max());
+                if (b.WholeRows) { if (b.R1 <= lastR) W.Rows(b.R1, Math.Min(b.R2, lastR)).Delete(); }
+                else if (b.WholeCols) { if (b.C1 <= lastC) W.Columns(b.C1, Math.Min(b.C2, lastC)).Delete(); }
                 else X(b).Delete(U.Or(Shift, b.Cols >= b.Rows ? (int)XlDeleteShiftDirection.xlShiftUp : (int)XlDeleteShiftDirection.xlShiftToLeft) == (int)XlDeleteShiftDirection.xlShiftUp
                     ? XLShiftDeletedCells.ShiftCellsUp : XLShiftDeletedCells.ShiftCellsLeft);
             }
@@ -437,7 +449,7 @@ namespace ExcelStandIn
             if (what == XlPasteType.xlPasteAll) from.CopyTo(First);
             else if (what == XlPasteType.xlPasteComments)
             {
-                foreach (var c in from.CellsUsed(XLCellsUsedOptions.Comments))
+                foreach (var c in from.CellsUsed(XLCellsUsedOptions.Comments, c => c.HasComment))
                 {
                     var to = W.Cell(B.R1 + c.Address.RowNumber - src.B.R1, B.C1 + c.Address.ColumnNumber - src.B.C1);
                     to.Clear(XLClearOptions.Comments);
@@ -474,8 +486,11 @@ namespace ExcelStandIn
                         .Select(a => new Box(a.FirstAddress.RowNumber, a.FirstAddress.ColumnNumber, a.LastAddress.RowNumber, a.LastAddress.ColumnNumber).Meet(b))
                         .Where(m => m.HasValue).SelectMany(m => CellsOf(m.Value))); break;
                 case XlCellType.xlCellTypeVisible:
-                    var boxes = scope.Boxes.SelectMany(b => Runs(Enumerable.Range(b.R1, b.Rows).Where(r => !W.Row(r).IsHidden))
-                        .SelectMany(rr => Runs(Enumerable.Range(b.C1, b.Cols).Where(c => !W.Column(c).IsHidden)).Select(cc => new Box(rr.A, cc.A, rr.Z, cc.Z)))).ToList();
+                    // Only rows and columns the sheet holds can be hidden; the rest are not asked one by one.
+                    var hidR = new HashSet<int>(W.Rows().Where(r => r.IsHidden).Select(r => r.RowNumber()));
+                    var hidC = new HashSet<int>(W.Columns().Where(c => c.IsHidden).Select(c => c.ColumnNumber()));
+                    var boxes = scope.Boxes.SelectMany(b => Runs(Enumerable.Range(b.R1, b.Rows).Where(r => !hidR.Contains(r)))
+                        .SelectMany(rr => Runs(Enumerable.Range(b.C1, b.Cols).Where(c => !hidC.Contains(c))).Select(cc => new Box(rr.A, cc.A, rr.Z, cc.Z)))).ToList();
                     return boxes.Count > 0 ? Of(boxes) : throw U.Refuse("No cells were found.");
                 default: throw U.Refuse("cell type not supported");
             }

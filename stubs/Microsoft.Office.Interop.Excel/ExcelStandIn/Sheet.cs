@@ -19,7 +19,8 @@ namespace ExcelStandIn
         public object Parent => Bk;
         public string Name
         {
-            get => W.Name;
+            // A deleted sheet answers nothing, as Excel's object for it does.
+            get => Bk.X.Worksheets.TryGetWorksheet(W.Name, out var w) && w == W ? W.Name : throw U.Refuse("Object required");
             set { if (!string.Equals(W.Name, value, StringComparison.Ordinal)) { CheckBook(); W.Name = value; Bk.Saved = false; } }
         }
         public int Index => W.Position;
@@ -70,7 +71,7 @@ namespace ExcelStandIn
 
         public Names Names => new NameList(Bk, this);
         public ListObjects ListObjects => new Coll(W.Tables.Select(t => (object)new XList(this, t)));
-        public Comments Comments => new Coll(W.CellsUsed(XLCellsUsedOptions.Comments).Select(c => (object)new XComment(new XRange(this, new Box(c.Address.RowNumber, c.Address.ColumnNumber, c.Address.RowNumber, c.Address.ColumnNumber)))));
+        public Comments Comments => new Coll(W.CellsUsed(XLCellsUsedOptions.Comments, c => c.HasComment).Select(c => (object)new XComment(new XRange(this, new Box(c.Address.RowNumber, c.Address.ColumnNumber, c.Address.RowNumber, c.Address.ColumnNumber)))));
         public Hyperlinks Hyperlinks => new Coll(W.Hyperlinks.Select(h => (object)new XHyperlink(this, h)));
         // The drawing layer ClosedXML keeps is the sheet's pictures.
         public Shapes Shapes => new Coll(W.Pictures.Select(p => (object)new XShape(this, p)));
@@ -203,17 +204,17 @@ namespace ExcelStandIn
             if (!U.Omitted(RowLevels) && U.Or(RowLevels, 0) > 0)
             {
                 int n = U.Or(RowLevels, 0);
-                foreach (var r in W.RowsUsed(XLCellsUsedOptions.All, r => r.OutlineLevel > 0).ToList()) { if (r.OutlineLevel >= n) r.Hide(); else r.Unhide(); }
+                foreach (var r in W.Rows().Where(r => r.OutlineLevel > 0).ToList()) { if (r.OutlineLevel >= n) r.Hide(); else r.Unhide(); }
             }
             if (!U.Omitted(ColumnLevels) && U.Or(ColumnLevels, 0) > 0)
             {
                 int n = U.Or(ColumnLevels, 0);
-                foreach (var c in W.ColumnsUsed(XLCellsUsedOptions.All, c => c.OutlineLevel > 0).ToList()) { if (c.OutlineLevel >= n) c.Hide(); else c.Unhide(); }
+                foreach (var c in W.Columns().Where(c => c.OutlineLevel > 0).ToList()) { if (c.OutlineLevel >= n) c.Hide(); else c.Unhide(); }
             }
             return true;
         }
 
-        private static string HF(IXLHFItem item) => item.GetText(XLHFOccurrence.AllPages);
+        private static string HF(IXLHFItem item) => item.GetText(XLHFOccurrence.OddPages);
         private void HF(IXLHFItem item, string text) { item.Clear(XLHFOccurrence.AllPages); if (!string.IsNullOrEmpty(text)) item.AddText(text, XLHFOccurrence.AllPages); }
         public string LeftHeader { get => HF(W.PageSetup.Header.Left); set => HF(W.PageSetup.Header.Left, value); }
         public string CenterHeader { get => HF(W.PageSetup.Header.Center); set => HF(W.PageSetup.Header.Center, value); }
@@ -258,6 +259,7 @@ namespace ExcelStandIn
             var (sheet, bare) = U.SplitSheet(name);
             if (sheet != null) scope = _bk.SheetList.FirstOrDefault(s => string.Equals(s.Name, sheet, StringComparison.OrdinalIgnoreCase)) ?? throw U.Refuse("no sheet " + sheet);
             if (to.StartsWith("=", StringComparison.Ordinal)) to = to.Substring(1);
+            to = _bk.LinkStored(to);
             var names = scope == null ? _bk.X.DefinedNames : scope.W.DefinedNames;
             IXLDefinedName made;
             try
@@ -284,9 +286,17 @@ namespace ExcelStandIn
         public string Name
         {
             get => Scope == null ? _n.Name : U.Quote(Scope.Name) + "!" + _n.Name;
-            set { _n.Name = U.SplitSheet(value).Addr; _bk.Saved = false; }
+            set
+            {
+                var was = _n.Name;
+                _n.Name = U.SplitSheet(value).Addr;
+                _bk.Saved = false;
+                // Formulas and definitions that used the name follow its new spelling, as in Excel.
+                foreach (var s in _bk.SheetList.Where(s => Scope == null || s == Scope)) U.Rewrite(s.W, f => U.Respell(f, was, _n.Name));
+                if (Scope == null) foreach (var n in _bk.X.DefinedNames) n.RefersTo = U.Respell(n.RefersTo, was, _n.Name);
+            }
         }
-        public object RefersTo { get => "=" + _n.RefersTo; set { _n.RefersTo = Convert.ToString(value, CultureInfo.InvariantCulture).TrimStart('='); _bk.Saved = false; } }
+        public object RefersTo { get => "=" + _bk.LinkShown(_n.RefersTo); set { _n.RefersTo = _bk.LinkStored(Convert.ToString(value, CultureInfo.InvariantCulture).TrimStart('=')); _bk.Saved = false; } }
         public object RefersToR1C1
         {
             get => _bk.App.ToR1C1((string)RefersTo, 1, 1);

@@ -170,13 +170,30 @@ namespace ExcelStandIn
 
         private static readonly Regex SheetRef = new Regex(@"(?<![\w.'\]])('(?:[^']|'')+'|[^\W\d][\w.]*)!");
 
-        /// <summary>A formula with its sheet references renamed by the map (old name to new), string literals untouched.</summary>
+        /// <summary>A formula with its sheet references renamed by the map (old name to new; to null, a deleted sheet, #REF!), string literals untouched.</summary>
         internal static string Retarget(string f, Dictionary<string, string> map)
         {
             var parts = f.Split('"');
             for (int i = 0; i < parts.Length; i += 2)
-                parts[i] = SheetRef.Replace(parts[i], m => map.TryGetValue(Unquote(m.Groups[1].Value), out var to) ? Quote(to) + "!" : m.Value);
+                parts[i] = SheetRef.Replace(parts[i], m => map.TryGetValue(Unquote(m.Groups[1].Value), out var to) ? (to == null ? "#REF!" : Quote(to) + "!") : m.Value);
             return string.Join("\"", parts);
+        }
+
+        /// <summary>A formula with a defined name respelled (not a sheet, function or part of a longer word), string literals untouched.</summary>
+        internal static string Respell(string f, string from, string to)
+        {
+            var word = new Regex(@"(?<![\w.$'\]\[])" + Regex.Escape(from) + @"(?![\w.(!\[])", RegexOptions.IgnoreCase);
+            var parts = f.Split('"');
+            for (int i = 0; i < parts.Length; i += 2) parts[i] = word.Replace(parts[i], to);
+            return string.Join("\"", parts);
+        }
+
+        /// <summary>Rewrites a sheet's formulas and its own names' definitions.</summary>
+        internal static void Rewrite(IXLWorksheet w, Func<string, string> edit)
+        {
+            foreach (var c in w.CellsUsed(XLCellsUsedOptions.Contents, c => c.HasFormula && !c.HasArrayFormula).ToList())
+                if (edit(c.FormulaA1) is var f && f != c.FormulaA1) c.FormulaA1 = f;
+            foreach (var n in w.DefinedNames) n.RefersTo = edit(n.RefersTo);
         }
 
         /// <summary>Formula text as Excel shows it: leading "=", no storage prefixes.</summary>
