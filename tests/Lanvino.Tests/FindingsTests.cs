@@ -98,15 +98,20 @@ namespace Lanvino.Tests
             CloseExplorerWindows();
             AddInHost.PageReady("index.html");
             X.Run("send_ready");
-            var view = Assert.Single(X.Posted, p => p.Contains("\"view\":\"sendReady\""));
-            using var doc = JsonDocument.Parse(view.Substring(view.IndexOf('{')));
-            var rows = doc.RootElement.GetProperty("rows").EnumerateArray().ToDictionary(r => r.GetProperty("row").GetString(), r => r);
-            Assert.Equal(1, rows["plugs"].GetProperty("count").GetInt32());
-            Assert.Equal(1, rows["hiddenSheets"].GetProperty("count").GetInt32());
-            Assert.Equal("Old", rows["hiddenSheets"].GetProperty("note").GetString());
-            Assert.Equal(0, rows["links"].GetProperty("count").GetInt32());
-            Assert.True(rows["colours"].GetProperty("count").GetInt32() > 0);
-            Assert.Equal("remove_colors", rows["colours"].GetProperty("command").GetString());
+            try
+            {
+                var view = Assert.Single(X.Posted, p => p.Contains("\"view\":\"sendReady\""));
+                using var doc = JsonDocument.Parse(view.Substring(view.IndexOf('{')));
+                var rows = doc.RootElement.GetProperty("rows").EnumerateArray().ToDictionary(r => r.GetProperty("row").GetString(), r => r);
+                Assert.Equal(1, rows["plugs"].GetProperty("count").GetInt32());
+                Assert.Equal(1, rows["hiddenSheets"].GetProperty("count").GetInt32());
+                Assert.Equal("Old", rows["hiddenSheets"].GetProperty("note").GetString());
+                Assert.Equal(0, rows["links"].GetProperty("count").GetInt32());
+                Assert.True(rows["colours"].GetProperty("count").GetInt32() > 0);
+                Assert.Equal("remove_colors", rows["colours"].GetProperty("command").GetString());
+            }
+            // The checklist's window would take the next test's page replies: closed whatever the outcome.
+            finally { CloseExplorerWindows(); }
         }
 
         [Fact]

@@ -11,15 +11,16 @@ namespace Lanvino.Tests
         static void Model() => X.Book(("Inputs!B1", 12.5), ("Inputs!B2", 40), ("Model!B1", "=Inputs!B1*Inputs!B2"),
             ("Model!C1", "=B1*2"), ("Model!D1", "=B1*3"), ("Model!C2", "=$B$1+C1"), ("Model!E2", "=$B$1+B$1+$C1+D1"));
 
-        // The view switched on, the cell selected as the user does, the log the settle wrote; the view off again.
-        static string Settled(string view, string cell, Func<string> done, Action<string> check)
+        // The view switched on, the cell selected as the user does, the log the settle wrote (waited for until done, given that log,
+        // names the cell); the view off again.
+        static string Settled(string view, string cell, Func<string, string> done, Action<string> check)
         {
             X.Run(view);
             try
             {
                 int from = X.Log.Length;
                 X.Select(cell);
-                for (int i = 0; i < 40 && !done().Contains(cell.Split('!')[1]); i++) AddInHost.Settle();
+                for (int i = 0; i < 40 && !done(X.Log.Substring(from)).Contains(cell.Split('!')[1]); i++) AddInHost.Settle();
                 string log = X.Log.Substring(from);
                 check(log);
                 return log;
@@ -35,7 +36,7 @@ namespace Lanvino.Tests
         {
             Model();
             X.Select("Model!A5");
-            Settled("trace_lines", "Model!B1", () => TraceLinesProbe.Run("scene", ""), log => { });
+            Settled("trace_lines", "Model!B1", _ => TraceLinesProbe.Run("scene", ""), log => { });
             var scene = TraceLinesProbe.Run("scene", "");
             Assert.Contains("[Model!B1]: 0 precedent lines, 3 dependent lines", scene);
             foreach (var dep in new[] { "D1", "C2", "E2" }) Assert.Contains($"| {dep} Out Confirmed", scene);
@@ -50,7 +51,7 @@ namespace Lanvino.Tests
             Model();
             X.Select("Model!A5");
             string said = "";
-            Settled("trace_hover_card", "Model!C2", () => said = X.Log, log => said = log);
+            Settled("trace_hover_card", "Model!C2", log => log, log => said = log);
             Assert.Matches("Overlay view hovercard: drew \\d+ Text", said);
             var json = EngineAsk.Trace(X.App.ActiveWorkbook, EngineAsk.TraceQuery.Cell("Model", 2, 3)).Json;
             var card = HoverCardModel.Build("Model!C2", json, null, null, 8);
@@ -64,7 +65,7 @@ namespace Lanvino.Tests
         {
             Model();
             X.Select("Model!A5");
-            Settled("trace_shared_ref", "Model!C1", () => SharedRefView.Last + X.Status, log =>
+            Settled("trace_shared_ref", "Model!C1", _ => SharedRefView.Last + X.Status, log =>
                 Assert.Contains("Shared Reference [Model!C1]: 3 other formulas on screen read the same cell", log));
             Assert.StartsWith("readers=3 ", SharedRefView.Last);
         }
@@ -74,7 +75,7 @@ namespace Lanvino.Tests
         {
             Model();
             X.Select("Model!A5");
-            Settled("trace_anchor_marks", "Model!E2", () => X.Log, log => { });
+            Settled("trace_anchor_marks", "Model!E2", log => log, log => { });
             Assert.Equal("marked=4 locked=1 row=1 col=1 rel=1 unread=0 away=0 more=0", AnchorMarksView.Last);
         }
 

@@ -67,6 +67,8 @@ namespace Lanvino.Tests
         [Fact]
         public void SavingDropsTheStashAndTheDeleteBecomesPermanent()
         {
+            // Ctrl+Z after the save must find nothing older to undo (the other tests' books stay open with their edits).
+            ActionHistory.ReleaseAll();
             var wb = Open(x => { x.AddWorksheet("Data").Cell("A1").Value = 7; x.AddWorksheet("Model").Cell("A1").FormulaA1 = "Data!A1*2"; });
             X.Select("Model!A1");
             Browser.QueueReply("prompt.html", "{\"type\":\"ok\",\"value\":[\"Data\"]}");

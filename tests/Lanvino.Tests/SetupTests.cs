@@ -20,6 +20,8 @@ namespace Lanvino.Tests
             start.EnvironmentVariables["XDG_DATA_HOME"] = Path.Combine(home, "data");
             start.EnvironmentVariables["XDG_CONFIG_HOME"] = Path.Combine(home, "config");
             using var p = Process.Start(start);
+            // A setup left waiting (a window nobody answers) fails its test instead of hanging the run.
+            if (!p.WaitForExit(120000)) p.Kill();
             p.WaitForExit();
             return p.ExitCode;
         }

@@ -37,12 +37,27 @@ namespace ExcelStandIn
 
         internal IEnumerable<IXLCell> Used() => Boxes.SelectMany(b => X(b).CellsUsed(XLCellsUsedOptions.Contents));
 
-        internal Fmt F => new Fmt(() => Sample().Select(c => c.Style), Restyle, EdgeOf);
+        internal Fmt F => new Fmt(Styles, Restyle, EdgeOf);
+
+        /// <summary>The styles of the cells; of whole rows or columns those of the used cells and of the lines that hold them.</summary>
+        private IEnumerable<IXLStyle> Styles() => Boxes.Any(b => b.WholeRows || b.WholeCols) ? Boxes.SelectMany(LineStyles) : Sample().Select(c => c.Style);
+
+        private IEnumerable<IXLStyle> LineStyles(Box b)
+        {
+            var rows = Sh.HeldRows.Where(r => r >= b.R1 && r <= b.R2).ToList();
+            var cols = Sh.HeldCols.Where(c => c >= b.C1 && c <= b.C2).ToList();
+            // Where a held row meets a held column ClosedXML keeps a cell; elsewhere a cell of no held column takes its row's
+            // style, one of no held row its column's, one of neither the sheet's.
+            var s = X(b).CellsUsed(XLCellsUsedOptions.All).Select(c => c.Style);
+            if (cols.Count < b.Cols) s = s.Concat(rows.Select(r => W.Row(r).Style));
+            if (rows.Count < b.Rows) s = s.Concat(cols.Select(c => W.Column(c).Style));
+            return rows.Count < b.Rows && cols.Count < b.Cols ? s.Concat(new[] { W.Style }) : s;
+        }
 
         private void Restyle(Action<IXLStyle> a)
         {
             Sh.CheckFormat();
-            foreach (var b in Boxes) a(X(b).Style);
+            foreach (var b in Boxes) a(b.WholeRows && b.WholeCols ? W.Style : b.WholeRows ? W.Rows(b.R1, b.R2).Style : b.WholeCols ? W.Columns(b.C1, b.C2).Style : X(b).Style);
             Sh.Bk.Saved = false;
         }
 
@@ -62,7 +77,7 @@ namespace ExcelStandIn
             };
             var parts = Boxes.Select(Part).Where(p => p.HasValue).Select(p => p.Value).ToArray();
             var sub = new XRange(Sh, parts.Length > 0 ? parts : new[] { B });
-            return new Fmt(() => parts.Length == 0 ? Enumerable.Empty<IXLStyle>() : sub.Sample().Select(c => c.Style), sub.Restyle, null);
+            return new Fmt(() => parts.Length == 0 ? Enumerable.Empty<IXLStyle>() : sub.Styles(), sub.Restyle, null);
         }
 
         public Application Application => Sh.Bk.App;
@@ -323,16 +338,20 @@ namespace ExcelStandIn
         private void EachRow(Action<IXLRow> a) { Sh.CheckFormat(); foreach (var b in Boxes) foreach (var r in W.Rows(b.R1, b.R2)) a(r); }
         private void EachCol(Action<IXLColumn> a) { Sh.CheckFormat(); foreach (var b in Boxes) foreach (var c in W.Columns(b.C1, b.C2)) a(c); }
 
-        public object RowHeight { get => U.Same(RowNums.Select(r => (object)W.Row(r).Height)); set => EachRow(r => r.Height = Convert.ToDouble(value, CultureInfo.InvariantCulture)); }
-        public object ColumnWidth { get => U.Same(ColNums.Select(c => (object)W.Column(c).Width)); set => EachCol(c => c.Width = Convert.ToDouble(value, CultureInfo.InvariantCulture)); }
-        public object UseStandardHeight { get => U.Same(RowNums.Select(r => (object)(W.Row(r).Height == W.RowHeight))); set { if (Convert.ToBoolean(value, CultureInfo.InvariantCulture)) EachRow(r => r.ClearHeight()); } }
-        public object UseStandardWidth { get => U.Same(ColNums.Select(c => (object)(W.Column(c).Width == W.ColumnWidth))); set { if (Convert.ToBoolean(value, CultureInfo.InvariantCulture)) EachCol(c => c.Width = W.ColumnWidth); } }
+        // Lines ClosedXML doesn't hold read as the sheet's defaults.
+        private IEnumerable<object> PerRow(Func<IXLRow, object> f, object dflt) { var held = Sh.HeldRows; return RowNums.Select(r => held.Contains(r) ? f(W.Row(r)) : dflt); }
+        private IEnumerable<object> PerCol(Func<IXLColumn, object> f, object dflt) { var held = Sh.HeldCols; return ColNums.Select(c => held.Contains(c) ? f(W.Column(c)) : dflt); }
+
+        public object RowHeight { get => U.Same(PerRow(r => r.Height, W.RowHeight)); set => EachRow(r => r.Height = Convert.ToDouble(value, CultureInfo.InvariantCulture)); }
+        public object ColumnWidth { get => U.Same(PerCol(c => c.Width, W.ColumnWidth)); set => EachCol(c => c.Width = Convert.ToDouble(value, CultureInfo.InvariantCulture)); }
+        public object UseStandardHeight { get => U.Same(PerRow(r => r.Height == W.RowHeight, true)); set { if (Convert.ToBoolean(value, CultureInfo.InvariantCulture)) EachRow(r => r.ClearHeight()); } }
+        public object UseStandardWidth { get => U.Same(PerCol(c => c.Width == W.ColumnWidth, true)); set { if (Convert.ToBoolean(value, CultureInfo.InvariantCulture)) EachCol(c => c.Width = W.ColumnWidth); } }
 
         // Hidden and OutlineLevel belong to whole rows or whole columns.
         private bool OnColumns => Boxes.All(b => b.WholeCols && !b.WholeRows) || _mode == 2;
         public object Hidden
         {
-            get => OnColumns ? U.Same(ColNums.Select(c => (object)W.Column(c).IsHidden)) : U.Same(RowNums.Select(r => (object)W.Row(r).IsHidden));
+            get => OnColumns ? U.Same(PerCol(c => c.IsHidden, false)) : U.Same(PerRow(r => r.IsHidden, false));
             set
             {
                 bool h = Convert.ToBoolean(value, CultureInfo.InvariantCulture);
@@ -344,7 +363,7 @@ namespace ExcelStandIn
 
         public object OutlineLevel
         {
-            get => OnColumns ? U.Same(ColNums.Select(c => (object)(W.Column(c).OutlineLevel + 1))) : U.Same(RowNums.Select(r => (object)(W.Row(r).OutlineLevel + 1)));
+            get => OnColumns ? U.Same(PerCol(c => c.OutlineLevel + 1, 1)) : U.Same(PerRow(r => r.OutlineLevel + 1, 1));
             set
             {
                 int n = Convert.ToInt32(value, CultureInfo.InvariantCulture) - 1;
@@ -356,11 +375,12 @@ namespace ExcelStandIn
         // Geometry in points: column width in characters of a 7-pixel digit plus 5 pixels of padding.
         private double ColPts(int c) => W.Column(c).IsHidden ? 0 : Xmlss.Pts(W.Column(c).Width);
         private double RowPts(int r) => W.Row(r).IsHidden ? 0 : W.Row(r).Height;
-        private double Span(int from, int to, Func<int, double> size, double dflt) => to - from > 20000 ? (to - from + 1) * dflt : Enumerable.Range(from, Math.Max(0, to - from + 1)).Sum(size);
-        public object Width => Span(B.C1, B.C2, ColPts, 48);
-        public object Height => Span(B.R1, B.R2, RowPts, 15);
-        public object Left => Span(1, B.C1 - 1, ColPts, 48);
-        public object Top => Span(1, B.R1 - 1, RowPts, 15);
+        private static double Span(int from, int to, Func<int, double> size, double dflt, ICollection<int> held, double plain) => to - from > 20000 ? (to - from + 1) * dflt
+            : Enumerable.Range(from, Math.Max(0, to - from + 1)).Sum(i => held.Contains(i) ? size(i) : plain);
+        public object Width => Span(B.C1, B.C2, ColPts, 48, Sh.HeldCols, Xmlss.Pts(W.ColumnWidth));
+        public object Height => Span(B.R1, B.R2, RowPts, 15, Sh.HeldRows, W.RowHeight);
+        public object Left => Span(1, B.C1 - 1, ColPts, 48, Sh.HeldCols, Xmlss.Pts(W.ColumnWidth));
+        public object Top => Span(1, B.R1 - 1, RowPts, 15, Sh.HeldRows, W.RowHeight);
 
         public Validation Validation => new XValidation(First.HasDataValidation ? First.GetDataValidation() : null, this);
         public ListObject ListObject => W.Tables.Where(t => t.RangeAddress.Contains(First.Address)).Select(t => (ListObject)new XList(Sh, t)).FirstOrDefault();
@@ -403,8 +423,8 @@ namespace ExcelStandIn
             {
                 // Lines past the last one the sheet holds are blank either way: only those up to it are deleted.
                 var u = W.RangeUsed(XLCellsUsedOptions.All)?.RangeAddress.LastAddress;
-                int lastR = Math.Max(u?.RowNumber ?? 0, W.Rows().Select(r => r.RowNumber()).DefaultIfEmpty(0).Max());
-                int lastC = Math.Max(u?.ColumnNumber ?? 0, W.Columns().Select(c => c.ColumnNumber()).DefaultIfEmpty(0).Max());
+                int lastR = Math.Max(u?.RowNumber ?? 0, Sh.HeldRows.DefaultIfEmpty(0).Max());
+                int lastC = Math.Max(u?.ColumnNumber ?? 0, Sh.HeldCols.DefaultIfEmpty(0).Max());
                 if (b.WholeRows) { if (b.R1 <= lastR) W.Rows(b.R1, Math.Min(b.R2, lastR)).Delete(); }
                 else if (b.WholeCols) { if (b.C1 <= lastC) W.Columns(b.C1, Math.Min(b.C2, lastC)).Delete(); }
                 else X(b).Delete(U.Or(Shift, b.Cols >= b.Rows ? (int)XlDeleteShiftDirection.xlShiftUp : (int)XlDeleteShiftDirection.xlShiftToLeft) == (int)XlDeleteShiftDirection.xlShiftUp
@@ -487,8 +507,8 @@ namespace ExcelStandIn
                         .Where(m => m.HasValue).SelectMany(m => CellsOf(m.Value))); break;
                 case XlCellType.xlCellTypeVisible:
                     // Only rows and columns the sheet holds can be hidden; the rest are not asked one by one.
-                    var hidR = new HashSet<int>(W.Rows().Where(r => r.IsHidden).Select(r => r.RowNumber()));
-                    var hidC = new HashSet<int>(W.Columns().Where(c => c.IsHidden).Select(c => c.ColumnNumber()));
+                    var hidR = new HashSet<int>(Sh.HeldRows.Where(r => W.Row(r).IsHidden));
+                    var hidC = new HashSet<int>(Sh.HeldCols.Where(c => W.Column(c).IsHidden));
                     var boxes = scope.Boxes.SelectMany(b => Runs(Enumerable.Range(b.R1, b.Rows).Where(r => !hidR.Contains(r)))
                         .SelectMany(rr => Runs(Enumerable.Range(b.C1, b.Cols).Where(c => !hidC.Contains(c))).Select(cc => new Box(rr.A, cc.A, rr.Z, cc.Z)))).ToList();
                     return boxes.Count > 0 ? Of(boxes) : throw U.Refuse("No cells were found.");

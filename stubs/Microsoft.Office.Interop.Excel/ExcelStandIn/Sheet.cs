@@ -1,5 +1,6 @@
 // Stands in for Excel: a worksheet (with its protection, outline and page header/footer) over a ClosedXML worksheet.
 using System.Collections;
+using System.Reflection;
 using ClosedXML.Excel;
 using Microsoft.Office.Interop.Excel;
 using Range = Microsoft.Office.Interop.Excel.Range;
@@ -68,6 +69,17 @@ namespace ExcelStandIn
                 return u == null ? new XRange(this, new Box(1, 1, 1, 1)) : new XRange(this, Cond.BoxOf(u));
             }
         }
+
+        // The rows and columns ClosedXML holds, read without W.Row/W.Column: those make the line, and a cell where it crosses each held line.
+        private ICollection<int> Held(string which)
+        {
+            const BindingFlags Any = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
+            var inner = W.GetType().GetProperty("Internals", Any).GetValue(W);
+            var lines = inner.GetType().GetProperty(which, Any).GetValue(inner);
+            return (ICollection<int>)lines.GetType().GetProperty("Keys", Any).GetValue(lines);
+        }
+        internal ICollection<int> HeldRows => Held("RowsCollection");
+        internal ICollection<int> HeldCols => Held("ColumnsCollection");
 
         public Names Names => new NameList(Bk, this);
         public ListObjects ListObjects => new Coll(W.Tables.Select(t => (object)new XList(this, t)));
@@ -204,12 +216,12 @@ namespace ExcelStandIn
             if (!U.Omitted(RowLevels) && U.Or(RowLevels, 0) > 0)
             {
                 int n = U.Or(RowLevels, 0);
-                foreach (var r in W.Rows().Where(r => r.OutlineLevel > 0).ToList()) { if (r.OutlineLevel >= n) r.Hide(); else r.Unhide(); }
+                foreach (var r in HeldRows.Select(r => W.Row(r)).Where(r => r.OutlineLevel > 0).ToList()) { if (r.OutlineLevel >= n) r.Hide(); else r.Unhide(); }
             }
             if (!U.Omitted(ColumnLevels) && U.Or(ColumnLevels, 0) > 0)
             {
                 int n = U.Or(ColumnLevels, 0);
-                foreach (var c in W.Columns().Where(c => c.OutlineLevel > 0).ToList()) { if (c.OutlineLevel >= n) c.Hide(); else c.Unhide(); }
+                foreach (var c in HeldCols.Select(c => W.Column(c)).Where(c => c.OutlineLevel > 0).ToList()) { if (c.OutlineLevel >= n) c.Hide(); else c.Unhide(); }
             }
             return true;
         }

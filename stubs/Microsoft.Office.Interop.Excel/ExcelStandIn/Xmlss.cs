@@ -142,7 +142,7 @@ namespace ExcelStandIn
 
             var table = new StringBuilder("<Table" + A("DefaultColumnWidth", Pts(w.ColumnWidth)) + ">");
             var colStyle = new Dictionary<int, string>();
-            var cols = w.Columns().Select(x => x.ColumnNumber()).Where(c => c >= b.C1 && c <= b.C2).OrderBy(c => c)
+            var cols = sh.HeldCols.Where(c => c >= b.C1 && c <= b.C2).OrderBy(c => c)
                 .Select(c => (C: c, W: Pts(w.Column(c).Width), H: w.Column(c).IsHidden, S: colStyle[c] = StyleOf(w.Column(c).Style, 1, c)))
                 .Where(x => x.W != Pts(w.ColumnWidth) || x.H || x.S != "Default").ToList();
             for (int i = 0, next = b.C1; i < cols.Count;)
@@ -156,7 +156,7 @@ namespace ExcelStandIn
                 i = j + 1;
             }
 
-            var rows = w.Rows().Where(x => x.RowNumber() >= b.R1 && x.RowNumber() <= b.R2)
+            var rows = sh.HeldRows.Where(r => r >= b.R1 && r <= b.R2).Select(r => w.Row(r)).ToList()
                 .Select(x => (R: x.RowNumber(), Ht: x.Height, H: x.IsHidden, S: StyleOf(x.Style, x.RowNumber(), 1)))
                 .Where(x => x.Ht != w.RowHeight || x.H || x.S != "Default").ToDictionary(x => x.R);
             var merges = w.MergedRanges.Select(Cond.BoxOf).Where(m => m.Meet(b).HasValue).ToList();
