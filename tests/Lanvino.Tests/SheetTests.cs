@@ -172,6 +172,25 @@ namespace Lanvino.Tests
         }
 
         [Fact]
+        public void TrimHidesPastTheContentKeepingThreeSpareAndUndoes()
+        {
+            var wb = X.Book(("A!A1", 1.0), ("A!C5", 2.0));
+            var ws = Sheet(wb, "A");
+            X.Select("A!A1");
+            X.Run("trim");
+            Assert.Contains("rows from 9 and columns from G", X.Status);
+            Assert.False(ws.Range["A8"].EntireRow.Hidden is true, X.Status);
+            Assert.True(ws.Range["A9"].EntireRow.Hidden is true);
+            Assert.True(ws.Range["A1048576"].EntireRow.Hidden is true);
+            Assert.True(ws.Range["XFD1"].EntireColumn.Hidden is true);
+            Assert.False(ws.Range["F1"].EntireColumn.Hidden is true);
+            X.Run("undo_paint");
+            Assert.False(ws.Range["A9"].EntireRow.Hidden is true, X.Status);
+            Assert.False(ws.Range["A1048576"].EntireRow.Hidden is true);
+            Assert.False(ws.Range["G1"].EntireColumn.Hidden is true);
+        }
+
+        [Fact]
         public void TrimIsRefusedWhenAFormulaReadsPastTheLine()
         {
             var wb = X.Book(("A!A1", "=A40*2"), ("A!C5", 2.0));

@@ -339,8 +339,8 @@ namespace ExcelStandIn
         private void EachCol(Action<IXLColumn> a) { Sh.CheckFormat(); foreach (var b in Boxes) foreach (var c in W.Columns(b.C1, b.C2)) a(c); }
 
         // Lines ClosedXML doesn't hold read as the sheet's defaults.
-        private IEnumerable<object> PerRow(Func<IXLRow, object> f, object dflt) { var held = Sh.HeldRows; return RowNums.Select(r => held.Contains(r) ? f(W.Row(r)) : dflt); }
-        private IEnumerable<object> PerCol(Func<IXLColumn, object> f, object dflt) { var held = Sh.HeldCols; return ColNums.Select(c => held.Contains(c) ? f(W.Column(c)) : dflt); }
+        private IEnumerable<object> PerRow(Func<IXLRow, object> f, object dflt, object tail = null) { var held = Sh.HeldRows; int t = Sh.TailRow; return RowNums.Select(r => held.Contains(r) ? f(W.Row(r)) : tail != null && t > 0 && r >= t ? tail : dflt); }
+        private IEnumerable<object> PerCol(Func<IXLColumn, object> f, object dflt, object tail = null) { var held = Sh.HeldCols; int t = Sh.TailCol; return ColNums.Select(c => held.Contains(c) ? f(W.Column(c)) : tail != null && t > 0 && c >= t ? tail : dflt); }
 
         public object RowHeight { get => U.Same(PerRow(r => r.Height, W.RowHeight)); set => EachRow(r => r.Height = Convert.ToDouble(value, CultureInfo.InvariantCulture)); }
         public object ColumnWidth { get => U.Same(PerCol(c => c.Width, W.ColumnWidth)); set => EachCol(c => c.Width = Convert.ToDouble(value, CultureInfo.InvariantCulture)); }
@@ -351,15 +351,30 @@ namespace ExcelStandIn
         private bool OnColumns => Boxes.All(b => b.WholeCols && !b.WholeRows) || _mode == 2;
         public object Hidden
         {
-            get => OnColumns ? U.Same(PerCol(c => c.IsHidden, false)) : U.Same(PerRow(r => r.IsHidden, false));
+            get => OnColumns ? U.Same(PerCol(c => c.IsHidden, false, true)) : U.Same(PerRow(r => r.IsHidden, false, true));
             set
             {
                 bool h = Convert.ToBoolean(value, CultureInfo.InvariantCulture);
-                if (OnColumns) EachCol(c => { if (h) c.Hide(); else c.Unhide(); });
-                else if (Boxes.All(b => b.WholeRows) || _mode == 1) EachRow(r => { if (h) r.Hide(); else r.Unhide(); });
+                if (OnColumns) foreach (var b in Boxes) Sh.TailCol = Hide(b.C1, b.C2, U.MaxCol, h, Sh.TailCol, () => Sh.HeldCols, (x, y, v) => { foreach (var c in W.Columns(x, y)) if (v) c.Hide(); else c.Unhide(); });
+                else if (Boxes.All(b => b.WholeRows) || _mode == 1) foreach (var b in Boxes) Sh.TailRow = Hide(b.R1, b.R2, U.MaxRow, h, Sh.TailRow, () => Sh.HeldRows, (x, y, v) => { foreach (var r in W.Rows(x, y)) if (v) r.Hide(); else r.Unhide(); });
                 else throw U.Refuse("Hidden needs whole rows or columns");
             }
         }
+
+        // Lines a..z shown or hidden; a band to the sheet's end moves the tail and sets only the lines held in it. Returns the new tail.
+        private int Hide(int a, int z, int max, bool h, int tail, Func<ICollection<int>> held, Action<int, int, bool> set)
+        {
+            Sh.CheckFormat();
+            if (z < max) { set(a, z, h); return tail; }
+            bool before = tail > 0 && tail < a;
+            if (!h && before) set(tail, a - 1, true);
+            foreach (int i in held().Where(i => i >= a).ToList()) set(i, i, h);
+            return !h ? 0 : before ? tail : a;
+        }
+
+        // A delete (n < 0) or insert of lines a..z moves the tail with the lines past them; a delete to the sheet's end leaves none.
+        private static int Moved(int tail, int a, int z, int n, int max) =>
+            tail <= 0 || tail < a ? tail : n < 0 && tail <= z ? (z >= max ? 0 : a) : tail + n > max ? 0 : tail + n;
 
         public object OutlineLevel
         {
@@ -375,12 +390,12 @@ namespace ExcelStandIn
         // Geometry in points: column width in characters of a 7-pixel digit plus 5 pixels of padding.
         private double ColPts(int c) => W.Column(c).IsHidden ? 0 : Xmlss.Pts(W.Column(c).Width);
         private double RowPts(int r) => W.Row(r).IsHidden ? 0 : W.Row(r).Height;
-        private static double Span(int from, int to, Func<int, double> size, double dflt, ICollection<int> held, double plain) => to - from > 20000 ? (to - from + 1) * dflt
-            : Enumerable.Range(from, Math.Max(0, to - from + 1)).Sum(i => held.Contains(i) ? size(i) : plain);
-        public object Width => Span(B.C1, B.C2, ColPts, 48, Sh.HeldCols, Xmlss.Pts(W.ColumnWidth));
-        public object Height => Span(B.R1, B.R2, RowPts, 15, Sh.HeldRows, W.RowHeight);
-        public object Left => Span(1, B.C1 - 1, ColPts, 48, Sh.HeldCols, Xmlss.Pts(W.ColumnWidth));
-        public object Top => Span(1, B.R1 - 1, RowPts, 15, Sh.HeldRows, W.RowHeight);
+        private static double Span(int from, int to, Func<int, double> size, double dflt, ICollection<int> held, int tail, double plain) => to - from > 20000 ? Math.Max(0, Math.Min(to, tail > 0 ? tail - 1 : to) - from + 1) * dflt
+            : Enumerable.Range(from, Math.Max(0, to - from + 1)).Sum(i => held.Contains(i) ? size(i) : tail > 0 && i >= tail ? 0 : plain);
+        public object Width => Span(B.C1, B.C2, ColPts, 48, Sh.HeldCols, Sh.TailCol, Xmlss.Pts(W.ColumnWidth));
+        public object Height => Span(B.R1, B.R2, RowPts, 15, Sh.HeldRows, Sh.TailRow, W.RowHeight);
+        public object Left => Span(1, B.C1 - 1, ColPts, 48, Sh.HeldCols, Sh.TailCol, Xmlss.Pts(W.ColumnWidth));
+        public object Top => Span(1, B.R1 - 1, RowPts, 15, Sh.HeldRows, Sh.TailRow, W.RowHeight);
 
         public Validation Validation => new XValidation(First.HasDataValidation ? First.GetDataValidation() : null, this);
         public ListObject ListObject => W.Tables.Where(t => t.RangeAddress.Contains(First.Address)).Select(t => (ListObject)new XList(Sh, t)).FirstOrDefault();
@@ -425,8 +440,8 @@ namespace ExcelStandIn
                 var u = W.RangeUsed(XLCellsUsedOptions.All)?.RangeAddress.LastAddress;
                 int lastR = Math.Max(u?.RowNumber ?? 0, Sh.HeldRows.DefaultIfEmpty(0).Max());
                 int lastC = Math.Max(u?.ColumnNumber ?? 0, Sh.HeldCols.DefaultIfEmpty(0).Max());
-                if (b.WholeRows) { if (b.R1 <= lastR) W.Rows(b.R1, Math.Min(b.R2, lastR)).Delete(); }
-                else if (b.WholeCols) { if (b.C1 <= lastC) W.Columns(b.C1, Math.Min(b.C2, lastC)).Delete(); }
+                if (b.WholeRows) { if (b.R1 <= lastR) W.Rows(b.R1, Math.Min(b.R2, lastR)).Delete(); Sh.TailRow = Moved(Sh.TailRow, b.R1, b.R2, -b.Rows, U.MaxRow); }
+                else if (b.WholeCols) { if (b.C1 <= lastC) W.Columns(b.C1, Math.Min(b.C2, lastC)).Delete(); Sh.TailCol = Moved(Sh.TailCol, b.C1, b.C2, -b.Cols, U.MaxCol); }
                 else X(b).Delete(U.Or(Shift, b.Cols >= b.Rows ? (int)XlDeleteShiftDirection.xlShiftUp : (int)XlDeleteShiftDirection.xlShiftToLeft) == (int)XlDeleteShiftDirection.xlShiftUp
                     ? XLShiftDeletedCells.ShiftCellsUp : XLShiftDeletedCells.ShiftCellsLeft);
             }
@@ -437,8 +452,8 @@ namespace ExcelStandIn
         public object Insert(object Shift = null, object CopyOrigin = null)
         {
             Sh.CheckStructure();
-            if (B.WholeRows) W.Row(B.R1).InsertRowsAbove(B.Rows);
-            else if (B.WholeCols) W.Column(B.C1).InsertColumnsBefore(B.Cols);
+            if (B.WholeRows) { W.Row(B.R1).InsertRowsAbove(B.Rows); Sh.TailRow = Moved(Sh.TailRow, B.R1, B.R2, B.Rows, U.MaxRow); }
+            else if (B.WholeCols) { W.Column(B.C1).InsertColumnsBefore(B.Cols); Sh.TailCol = Moved(Sh.TailCol, B.C1, B.C2, B.Cols, U.MaxCol); }
             else if (U.Or(Shift, B.Cols >= B.Rows ? (int)XlInsertShiftDirection.xlShiftDown : (int)XlInsertShiftDirection.xlShiftToRight) == (int)XlInsertShiftDirection.xlShiftDown)
                 X(B).InsertRowsAbove(B.Rows);
             else X(B).InsertColumnsBefore(B.Cols);
@@ -507,10 +522,9 @@ namespace ExcelStandIn
                         .Where(m => m.HasValue).SelectMany(m => CellsOf(m.Value))); break;
                 case XlCellType.xlCellTypeVisible:
                     // Only rows and columns the sheet holds can be hidden; the rest are not asked one by one.
-                    var hidR = new HashSet<int>(Sh.HeldRows.Where(r => W.Row(r).IsHidden));
-                    var hidC = new HashSet<int>(Sh.HeldCols.Where(c => W.Column(c).IsHidden));
-                    var boxes = scope.Boxes.SelectMany(b => Runs(Enumerable.Range(b.R1, b.Rows).Where(r => !hidR.Contains(r)))
-                        .SelectMany(rr => Runs(Enumerable.Range(b.C1, b.Cols).Where(c => !hidC.Contains(c))).Select(cc => new Box(rr.A, cc.A, rr.Z, cc.Z)))).ToList();
+                    Func<int, bool> hidR = Sh.Hides(false), hidC = Sh.Hides(true);
+                    var boxes = scope.Boxes.SelectMany(b => Runs(Enumerable.Range(b.R1, b.Rows).Where(r => !hidR(r)))
+                        .SelectMany(rr => Runs(Enumerable.Range(b.C1, b.Cols).Where(c => !hidC(c))).Select(cc => new Box(rr.A, cc.A, rr.Z, cc.Z)))).ToList();
                     return boxes.Count > 0 ? Of(boxes) : throw U.Refuse("No cells were found.");
                 default: throw U.Refuse("cell type not supported");
             }

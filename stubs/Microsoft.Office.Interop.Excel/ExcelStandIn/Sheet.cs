@@ -80,6 +80,14 @@ namespace ExcelStandIn
         }
         internal ICollection<int> HeldRows => Held("RowsCollection");
         internal ICollection<int> HeldCols => Held("ColumnsCollection");
+        // Rows (columns) from the tail to the sheet's end that ClosedXML doesn't hold are hidden, so a hidden band to the end holds no line each; 0 for none.
+        internal int TailRow, TailCol;
+        internal Func<int, bool> Hides(bool cols)
+        {
+            var held = cols ? HeldCols : HeldRows; int t = cols ? TailCol : TailRow;
+            var hid = new HashSet<int>(held.Where(i => cols ? W.Column(i).IsHidden : W.Row(i).IsHidden));
+            return i => hid.Contains(i) || t > 0 && i >= t && !held.Contains(i);
+        }
 
         public Names Names => new NameList(Bk, this);
         public ListObjects ListObjects => new Coll(W.Tables.Select(t => (object)new XList(this, t)));

@@ -14,6 +14,9 @@ namespace ExcelStandIn
 
         private static string A(string name, object v) => v == null ? "" : " ss:" + name + "=\"" + Esc(v) + "\"";
         private static string On(string name, bool on) => on ? A(name, "1") : "";
+        // The lines of a..z in the sheet's hidden tail that it doesn't hold.
+        private static IEnumerable<int> Tail(int tail, int a, int z, ICollection<int> held) => tail <= 0 || tail > z ? Enumerable.Empty<int>()
+            : Enumerable.Range(Math.Max(a, tail), z - Math.Max(a, tail) + 1).Where(i => !held.Contains(i));
         private static string Esc(object v) => SecurityElement.Escape(v is double d ? d.ToString("R", CultureInfo.InvariantCulture) : Convert.ToString(v, CultureInfo.InvariantCulture));
 
         private static readonly Dictionary<XLFillPatternValues, string> Patterns = new Dictionary<XLFillPatternValues, string>
@@ -144,7 +147,8 @@ namespace ExcelStandIn
             var colStyle = new Dictionary<int, string>();
             var cols = sh.HeldCols.Where(c => c >= b.C1 && c <= b.C2).OrderBy(c => c)
                 .Select(c => (C: c, W: Pts(w.Column(c).Width), H: w.Column(c).IsHidden, S: colStyle[c] = StyleOf(w.Column(c).Style, 1, c)))
-                .Where(x => x.W != Pts(w.ColumnWidth) || x.H || x.S != "Default").ToList();
+                .Where(x => x.W != Pts(w.ColumnWidth) || x.H || x.S != "Default")
+                .Concat(Tail(sh.TailCol, b.C1, b.C2, sh.HeldCols).Select(c => (C: c, W: Pts(w.ColumnWidth), H: true, S: "Default"))).OrderBy(x => x.C).ToList();
             for (int i = 0, next = b.C1; i < cols.Count;)
             {
                 int j = i;
@@ -158,7 +162,8 @@ namespace ExcelStandIn
 
             var rows = sh.HeldRows.Where(r => r >= b.R1 && r <= b.R2).Select(r => w.Row(r)).ToList()
                 .Select(x => (R: x.RowNumber(), Ht: x.Height, H: x.IsHidden, S: StyleOf(x.Style, x.RowNumber(), 1)))
-                .Where(x => x.Ht != w.RowHeight || x.H || x.S != "Default").ToDictionary(x => x.R);
+                .Where(x => x.Ht != w.RowHeight || x.H || x.S != "Default")
+                .Concat(Tail(sh.TailRow, b.R1, b.R2, sh.HeldRows).Select(r => (R: r, Ht: w.RowHeight, H: true, S: "Default"))).ToDictionary(x => x.R);
             var merges = w.MergedRanges.Select(Cond.BoxOf).Where(m => m.Meet(b).HasValue).ToList();
             var cells = (w.Range(b.R1, b.C1, b.R2, b.C2).CellsUsed(XLCellsUsedOptions.All)
                     .Concat(merges.Select(m => w.Cell(Math.Max(m.R1, b.R1), Math.Max(m.C1, b.C1)))))
