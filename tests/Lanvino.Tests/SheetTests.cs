@@ -235,6 +235,11 @@ namespace Lanvino.Tests
             Assert.NotEqual(wb.Name, copy.Name);
             Assert.Equal(new[] { "Report" }, copy.Worksheets.Cast<Excel.Worksheet>().Select(s => s.Name));
             Assert.Contains("exported 1 page(s) to a new workbook (2 left behind)", X.Status);
+            Assert.Contains("1 external link(s) broken", X.Status);
+            var cell = Sheet(copy, "Report").Range["B1"];
+            Assert.Equal(30.0, cell.Value2);
+            Assert.False((bool)cell.HasFormula, (string)cell.Formula);
+            Assert.Null(copy.LinkSources(Excel.XlLink.xlExcelLinks));
             Assert.Equal(3, wb.Worksheets.Count);
             Assert.Equal("=Inputs!B1*3", Sheet(wb, "Report").Range["B1"].Formula);
         }

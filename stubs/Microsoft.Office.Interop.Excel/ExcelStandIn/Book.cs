@@ -61,21 +61,26 @@ namespace ExcelStandIn
             int pos = Before is Sheet bs ? bs.Index : After is Sheet asx ? asx.Index + 1 : 1;
             var map = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
             var made = new List<IXLWorksheet>();
-            foreach (var s in src.OrderBy(s => s.Index).ToList())
+            var order = src.OrderBy(s => s.Index).ToList();
+            foreach (var s in order)
             {
                 var name = s.Name;
                 for (int n = 2; into.Worksheets.Contains(name); n++) name = (s.Name.Length > 26 ? s.Name.Substring(0, 26) : s.Name) + " (" + n + ")";
                 made.Add(fresh ? s.W.CopyTo(into, name, pos++) : s.W.CopyTo(name, pos++));
+                made[made.Count - 1].TabActive = false;
                 map[s.Name] = name;
             }
-            foreach (var w in made)
+            // In a new workbook a reference to a sheet left behind becomes a link to this one, showing its value at copy time.
+            var bk = fresh ? new Book(App, into, null, "Book" + ++App.BookCounter, false) : this;
+            if (fresh) foreach (var s in SheetList.Where(s => !map.ContainsKey(s.Name))) map[s.Name] = "[" + Name + "]" + s.Name;
+            foreach (var (w, s) in made.Zip(order, (w, s) => (w, s)))
             {
-                w.TabActive = false;
-                U.Rewrite(w, f => U.Retarget(f, map));
+                U.Rewrite(w, f => bk.LinkStored(LinkShown(U.Retarget(f, map))));
+                foreach (var c in w.CellsUsed(XLCellsUsedOptions.Contents, c => c.HasFormula && BookPart.IsMatch(c.FormulaA1)))
+                    Held[(w, c.Address.RowNumber, c.Address.ColumnNumber)] = (c.FormulaA1, XRange.Val(s.W.Cell(c.Address.RowNumber, c.Address.ColumnNumber)));
             }
             if (fresh)
             {
-                var bk = new Book(App, into, null, "Book" + ++App.BookCounter, false);
                 App.Opened(bk, true);
                 return;
             }
@@ -121,8 +126,32 @@ namespace ExcelStandIn
             return i + 1;
         }
         internal string LinkShown(string f) => BookPart.Replace(f, m => int.TryParse(m.Groups[1].Value, out var k) && k >= 1 && k <= Links.Count ? "[" + Links[k - 1] + "]" : m.Value);
-        public object LinkSources(object Type = null) => null;
-        public void BreakLink(string Name, XlLinkType Type) => throw U.Refuse("no link " + Name);
+        // A formula reading a linked book answers the value it had when the link was made, kept while the formula stands.
+        internal static readonly Dictionary<(IXLWorksheet, int, int), (string F, XLCellValue V)> Held = new Dictionary<(IXLWorksheet, int, int), (string, XLCellValue)>();
+        private IEnumerable<string> Reading => SheetList.SelectMany(s => s.W.CellsUsed(XLCellsUsedOptions.Contents, c => c.HasFormula).Select(c => c.FormulaA1).Concat(s.W.DefinedNames.Select(n => n.RefersTo)))
+            .Concat(X.DefinedNames.Select(n => n.RefersTo));
+        // A linked book that is open is named by its full name, as Excel lists it.
+        private string LinkFull(string book) => App.Books.FirstOrDefault(b => string.Equals(b.Name, book, StringComparison.OrdinalIgnoreCase))?.FullName ?? book;
+        private List<int> LinksRead => Reading.SelectMany(f => BookPart.Matches(f).Cast<System.Text.RegularExpressions.Match>())
+            .Select(m => int.TryParse(m.Groups[1].Value, out var k) ? k : 0).Where(k => k >= 1 && k <= Links.Count).Distinct().ToList();
+        public object LinkSources(object Type = null)
+        {
+            var read = U.Or(Type, (int)XlLink.xlExcelLinks) == (int)XlLink.xlExcelLinks ? LinksRead : new List<int>();
+            if (read.Count == 0) return null;
+            var a = Array.CreateInstance(typeof(object), new[] { read.Count }, new[] { 1 });
+            for (int i = 0; i < read.Count; i++) a.SetValue(LinkFull(Links[read[i] - 1]), i + 1);
+            return a;
+        }
+        /// <summary>Every formula reading the linked book becomes its value; names keep their reference, as in Excel.</summary>
+        public void BreakLink(string Name, XlLinkType Type)
+        {
+            int k = LinksRead.FirstOrDefault(i => string.Equals(Links[i - 1], Name, StringComparison.OrdinalIgnoreCase) || string.Equals(LinkFull(Links[i - 1]), Name, StringComparison.OrdinalIgnoreCase));
+            if (k == 0 || Type != XlLinkType.xlLinkTypeExcelLinks) throw U.Refuse("no link " + Name);
+            foreach (var s in SheetList)
+                foreach (var c in s.W.CellsUsed(XLCellsUsedOptions.Contents, c => c.HasFormula && !c.HasArrayFormula && BookPart.Matches(c.FormulaA1).Cast<System.Text.RegularExpressions.Match>().Any(m => m.Groups[1].Value == k.ToString(CultureInfo.InvariantCulture))).ToList())
+                    c.Value = XRange.Val(c);
+            Saved = false;
+        }
 
         public void Activate() => App.ActivateBook(this);
 

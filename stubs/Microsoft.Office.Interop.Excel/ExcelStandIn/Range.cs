@@ -202,6 +202,7 @@ namespace ExcelStandIn
         // A cell on a circular chain reads 0, as Excel leaves it with iteration off.
         internal static XLCellValue Val(IXLCell c)
         {
+            if (c.HasFormula && Book.Held.TryGetValue((c.Worksheet, c.Address.RowNumber, c.Address.ColumnNumber), out var h) && h.F == c.FormulaA1) return h.V;
             try { return c.Value; }
             catch (InvalidOperationException e) when (e.Message.Contains("cycle")) { return 0; }
         }
