@@ -24,7 +24,7 @@ namespace Lanvino.Tests
         public void FindingsRunsACheckStepsPaintsAndFixes()
         {
             CloseExplorerWindows();
-            X.Book(("S!A1", 5), ("S!B1", "=A1+A2"), ("S!D4", 1));
+            X.Book(("S!A1", 5), ("S!B1", "=A1+A2*A2"), ("S!D4", 1));
             X.Select("S!D4");
             AddInHost.PageReady("index.html");
             Page("{\"type\":\"findingsSelect\",\"check\":\"blanks\",\"run\":1,\"n\":1}");
@@ -38,8 +38,9 @@ namespace Lanvino.Tests
 
             Page("{\"type\":\"findingsFix\",\"check\":\"blanks\",\"run\":1,\"items\":[{\"index\":0,\"fix\":0}]}");
             AddInHost.Settle();
-            Assert.Equal("=IF(COUNTA(A2)=0,\"\",A1+A2)", X.Cell("S!B1").Formula);
+            Assert.Equal("=IF(COUNTA(A2)=0,\"\",A1+A2*A2)", X.Cell("S!B1").Formula);
             Assert.Contains(Browser.Log, p => p.Contains("findingsFixed"));
+            Assert.Empty(Found("blanks"));
             CloseExplorerWindows();
             Assert.Null(Painting.FeatureOn(X.App.ActiveWorkbook, ws));
         }

@@ -221,11 +221,17 @@ pub fn checks(_: &Store, b: &Book, q: &J) -> J {
             run.classes = vec![("blank", "Reads an empty cell", "soft")];
             for d in &deps {
                 let Some((p, cx)) = parse_cx(d, b) else { continue };
-                let mut empty = vec![];
-                formula::walk(&p.root, &mut |x| if let E::Ref { a: Some(a), .. } = &x.e {
-                    if a.single() { if let [pl] = cx.target(&p, x).as_slice() { if pl.ext.is_none() && pl.opaque.is_none() && b.sheet(&pl.sheet).is_some() && b.cell(&pl.sheet, pl.r[0], pl.r[1]).map_or(true, |c| c.v.is_none() && c.f.is_none()) { empty.push(p.text(x)); } } }
-                });
+                let empties = |top: &X| {
+                    let mut empty: Vec<String> = vec![];
+                    formula::walk(top, &mut |x| if let E::Ref { a: Some(a), .. } = &x.e {
+                        if a.single() { if let [pl] = cx.target(&p, x).as_slice() { if pl.ext.is_none() && pl.opaque.is_none() && b.sheet(&pl.sheet).is_some() && b.cell(&pl.sheet, pl.r[0], pl.r[1]).map_or(true, |c| c.v.is_none() && c.f.is_none()) && !empty.contains(&p.text(x)) { empty.push(p.text(x)); } } }
+                    });
+                    empty
+                };
+                let empty = empties(&p.root);
                 if empty.is_empty() { continue; }
+                // Already guarded (its own fix, or the user's): an IF showing "" whose test reads every empty cell.
+                if let E::Func { name, args } = &strip(&p.root).e { if funcs::bare(name) == "IF" && args.len() == 3 && matches!(&strip(&args[1]).e, E::Str(t) if t.is_empty()) && empties(&args[0]).len() == empty.len() { continue; } }
                 let body = p.slice(p.root.s, p.chars.len());
                 let guard = format!("=IF(COUNTA({})=0,\"\",{})", empty.join(","), body);
                 let i = run.find(&d.sheet, at(d.r, d.c), "blank", "parsed", format!("it reads {}, which is empty", empty.join(", ")));
