@@ -75,7 +75,7 @@ namespace Lanvino.Tests
             Assert.Contains("B6", Found("unclaimed"));
             Assert.Contains("D5", Found("feeds_nothing"));
             Assert.Contains("M3", Found("hidden_totals"));
-            Assert.Equal(new[] { "J3" }, Found("text_numbers"));
+            Assert.Equal(new[] { "J1:J2" }, Found("text_numbers"));
             Assert.Equal(new[] { "D3" }, Found("cast"));
             Assert.Equal(new[] { "H8", "H9" }, Found("scale_sign"));
             Assert.Contains("H1", Found("lookup_doctor"));

@@ -213,12 +213,13 @@ namespace Lanvino.Tests
         [Fact]
         public void CleanTextCellsStripsSpacesAndTurnsNumberTextIntoNumbersButLeavesRichText()
         {
-            X.Book(("S!A1", "  hello  "), ("S!A2", "'1234"), ("S!A3", " rich text "));
+            X.Book(("S!A1", "  hello  "), ("S!A2", "'1234"), ("S!A3", " rich text "), ("S!B1", "'12"), ("S!B2", 3), ("S!B3", "=SUM(B1:B2)"));
             X.Cell("S!A3").get_Characters(1, 3).Font.Bold = true;
             X.Select("S!C9");
             X.Run("clear_deadspace");
             Assert.Equal("hello", X.Cell("S!A1").Value2);
             Assert.Equal(" rich text ", X.Cell("S!A3").Value2);
+            Assert.Equal(12.0, X.Cell("S!B1").Value2);
             X.Cell("S!A1:A3").Select();
             AddInHost.Settle();
             X.Run("clean_numbers");

@@ -112,7 +112,7 @@ pub fn checks(_: &Store, b: &Book, q: &J) -> J {
                 for t in totals(b, s).0 {
                     let n = s.cells.range((t.range[0], t.range[1])..=(t.range[2], t.range[3])).filter(|((_, c), x)| (t.range[1]..=t.range[3]).contains(c) && x.f.is_none()
                         && matches!(&x.v, Some(V::Str(v)) if v.chars().any(|ch| ch.is_ascii_digit()) && text::is_number_text(v))).count();
-                    if n > 0 { run.find(&s.name, at(t.r, t.c), "text_number", "parsed", format!("{} cell(s) it adds hold a number as text, which it counts as 0", n)); }
+                    if n > 0 { run.find(&s.name, a1(t.range[0], t.range[1], t.range[2], t.range[3]), "text_number", "parsed", format!("{} cell(s) the total in {} adds hold a number as text, which it counts as 0", n, at(t.r, t.c))); }
                 }
             }
         }
