@@ -69,6 +69,21 @@ namespace Lanvino.Tests
         }
 
         [Fact]
+        public void BreakNamesOnOneSheetTakesItsOwnNameAndKeepsNamesOtherSheetsUse()
+        {
+            var wb = X.Book(("Calc!A1", 5), ("Calc!A2", 7), ("Calc!A3", 2), ("Calc!B1", "=Rate*2"), ("Calc!C1", "=Spot+1"), ("Other!B1", "=Spot*3"));
+            wb.Names.Add("Rate", "=Calc!$A$1");
+            wb.Names.Add("Calc!Rate", "=Calc!$A$2");
+            wb.Names.Add("Spot", "=Calc!$A$3");
+            X.Select("Calc!B1");
+            X.Run("break_names");
+            Assert.Equal("=Calc!$A$2*2", X.Cell("Calc!B1").Formula);
+            Assert.Equal("=Calc!$A$3+1", X.Cell("Calc!C1").Formula);
+            Assert.Equal("=Calc!$A$3", NameText(wb, "Spot"));
+            Assert.Equal(6.0, X.Cell("Other!B1").Value2);
+        }
+
+        [Fact]
         public void BreakRefsDeletesBrokenNamesAndUndoRebuildsThem()
         {
             var wb = X.Book(("Calc!A1", 5));

@@ -38,14 +38,18 @@ fn substitute(n: &Name, at: (u32, u32)) -> Result<String, String> {
 pub fn name_substitutions(_: &Store, b: &Book, q: &J) -> J {
     let sheets = q.strings("sheets");
     let (mut cells, mut used_ok, mut abst): (Vec<J>, Vec<String>, BTreeMap<String, (String, usize)>) = (vec![], vec![], BTreeMap::new());
-    let (mut text_names, mut dynamic) = (vec![], J::Null);
+    let (mut text_names, mut dynamic, mut elsewhere) = (vec![], J::Null, vec![]);
+    // The sheet's own name of that spelling wins over the workbook's, as in Excel.
+    let find = |x: &formula::X, sheet: &str| -> Option<&Name> {
+        let E::Name { q, name, .. } = &x.e else { return None };
+        b.names.iter().find(|n| eq(&n.name, &funcs::bare(name)) && n.scope.as_deref().map_or(false, |s| eq(s, q.sheet.as_deref().unwrap_or(sheet))))
+            .or_else(|| b.names.iter().find(|n| eq(&n.name, &funcs::bare(name)) && n.scope.is_none()))
+    };
     let mut visit = |p: &formula::Parsed, sheet: &str, at: (u32, u32), where_: J, index: Option<usize>| -> Option<(String, Vec<String>)> {
         let mut names = vec![];
         let mut changed = false;
         let out = replace(p, &mut |x| {
-            let (q, name) = match &x.e { E::Name { q, name, .. } => (q.clone(), name.clone()), _ => return None };
-            let n = b.names.iter().find(|n| eq(&n.name, &funcs::bare(&name)) && n.scope.as_deref().map_or(q.sheet.is_none(), |s| eq(s, q.sheet.as_deref().unwrap_or(sheet))))
-                .or_else(|| b.names.iter().find(|n| eq(&n.name, &name) && n.scope.is_none()))?;
+            let n = find(x, sheet)?;
             match substitute(n, at) {
                 Ok(t) => { names.push(n.full.clone()); changed = true; if !used_ok.contains(&n.full) { used_ok.push(n.full.clone()); } Some(t) }
                 Err(why) => { abst.entry(n.full.clone()).or_insert((why, 0)).1 += 1; None }
@@ -72,9 +76,18 @@ pub fn name_substitutions(_: &Store, b: &Book, q: &J) -> J {
             if let Ok(p) = formula::parse(f, (1, 1)) { visit(&p, b.order.first().map(String::as_str).unwrap_or(""), (1, 1), J::Null, Some(i)); }
         }
     } else {
-        for s in b.sheets.iter().filter(|s| sheets.is_empty() || sheets.iter().any(|x| eq(x, &s.name))) {
+        for s in &b.sheets {
+            let inside = sheets.is_empty() || sheets.iter().any(|x| eq(x, &s.name));
             for (&(r, c), cell) in &s.cells {
                 let Some(f) = &cell.f else { continue };
+                // Formulas on the other sheets keep every name they use.
+                if !inside {
+                    match formula::parse(f, (r, c)) {
+                        Ok(p) => formula::walk(&p.root, &mut |x| if let Some(n) = find(x, &s.name) { elsewhere.push(n.full.clone()) }),
+                        Err(_) => elsewhere.extend(b.names.iter().filter(|n| f.to_lowercase().contains(&n.name.to_lowercase())).map(|n| n.full.clone())),
+                    }
+                    continue;
+                }
                 let at = J::from(format!("{}!{}", formula::quote(&s.name), a1(r, c, r, c)));
                 match formula::parse(f, (r, c)) {
                     Ok(p) => if let Some((out, names)) = visit(&p, &s.name, (r, c), at, None) {
@@ -85,7 +98,8 @@ pub fn name_substitutions(_: &Store, b: &Book, q: &J) -> J {
             }
         }
     }
-    let still: Vec<String> = abst.keys().cloned().collect();
+    let mut still: Vec<String> = abst.keys().cloned().collect();
+    for n in elsewhere { if !still.contains(&n) { still.push(n); } }
     let abstained: Vec<J> = abst.into_iter().map(|(n, (why, k))| obj(vec![("name", n.into()), ("reason", why.into()), ("cells", k.into())])).collect();
     text_names.dedup();
     let mut reply = obj(vec![("ok", true.into()), ("cells", J::Arr(cells)), ("substituted", used_ok.into()), ("still_used", still.into()), ("abstained", J::Arr(abstained)), ("text_read_names", text_names.into())]);
