@@ -471,7 +471,8 @@ pub fn shared_refs(_: &Store, b: &Book, q: &J) -> J {
         for (m, t) in mine.iter().zip(&theirs) {
             let expected = edit::moved(m, dr, dc);
             if expected == Some(*t) { continue; }
-            let kind = if m.abs != t.abs { "lock_differs" } else if m.abs.iter().all(|a| *a) { "locked" } else if expected.map_or(false, |e| e.r1 == t.r1 || e.c1 == t.c1) { "relative" } else { "other_cell" };
+            let (freed, locked) = ((0..4).any(|i| m.abs[i] && !t.abs[i]), (0..4).any(|i| !m.abs[i] && t.abs[i]));
+            let kind = match (freed, locked) { (false, false) => "other_cell", (true, false) => "relative", (false, true) => "locked", _ => "lock_differs" };
             diverge.push(obj(vec![("rc", rc(nr, nc)), ("cell", a1(nr, nc, nr, nc).into()), ("kind", kind.into()), ("reads", area_a1(t).into()), ("expected", expected.map(|e| area_a1(&e)).into())]));
             break;
         }

@@ -55,6 +55,18 @@ fn copies_and_rewrites() {
 }
 
 #[test]
+fn near_copies_tell_how_they_differ() {
+    let book = BOOK.replace(r#""sheets":[{"name":"Data""#, r#""sheets":[{"name":"S","hash":"0","first_row":1,"first_col":1,"rows":3,"cols":4,"provenance":"typed",
+ "cells":[{"r":1,"c":2,"v":1},{"r":2,"c":2,"v":2},{"r":1,"c":3,"f":0},{"r":2,"c":3,"f":1},{"r":3,"c":3,"f":2},{"r":2,"c":4,"f":3}],
+ "pool":["=$B$2+A1","=$B$1+A2","=B$1+A3","=$B$1+$B2"],"acquired":{"r1":1,"c1":1,"r2":3,"c2":4},"merged_ranges":[]},{"name":"Data""#);
+    let mut b = Store::default();
+    b.update(&book);
+    let r = ask(&mut b, r#"{"book":"b1","op":"shared_refs","sheet":"S","range":"C2"}"#);
+    let got: Vec<String> = r.arr("diverge").iter().map(|d| format!("{} {}", d.str("cell").unwrap(), d.str("kind").unwrap())).collect();
+    assert_eq!(got, ["C1 other_cell", "C3 relative", "D2 locked"]);
+}
+
+#[test]
 fn texts_and_formats() {
     let mut b = Store::default();
     let r = ask(&mut b, r#"{"op":"text_reads","labels":["Grand total:","Totally"],"columns":[{"texts":["(1,234)","1.234,5-","007","1.234","12%","2bn"],"kindred":false,"scales":true},{"texts":["1.234","9,5"],"kindred":true}]}"#);
