@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using ExcelDna.Integration;
 using Excel = Microsoft.Office.Interop.Excel;
@@ -56,9 +57,10 @@ namespace Lanvino
 
         internal static void FlipSign() => Run("Flip Sign", Selection, new { op = "flip_sign" }, v => -v, -1.0);
 
-        internal static void Rescale() => Run("Downscale", Selection, new { op = "rescale", exp = -3 }, v => v / 1000.0, 1e-3);
+        // A typed number is written as a formula carrying the factor: 5000 becomes =5000/10^3.
+        internal static void Rescale() => Run("Downscale", Selection, new { op = "rescale", exp = -3 }, v => "=" + v.ToString("R", CultureInfo.InvariantCulture) + "/10^3", 1e-3);
 
-        internal static void RescaleInverse() => Run("Upscale", Selection, new { op = "rescale", exp = 3 }, v => v * 1000.0, 1e3);
+        internal static void RescaleInverse() => Run("Upscale", Selection, new { op = "rescale", exp = 3 }, v => "=" + v.ToString("R", CultureInfo.InvariantCulture) + "*10^3", 1e3);
 
         internal static void StripSelection() => Run("Strip Scalers", Selection, new { op = "strip_scalers" }, null, double.NaN);
 
@@ -75,7 +77,7 @@ namespace Lanvino
                 ? new List<Excel.Range> { r } : null;
 
         private static void Run(string label, Func<Excel.Application, Excel.Workbook, List<Excel.Range>> where,
-            object edit, Func<double, double> typed, double k)
+            object edit, Func<double, object> typed, double k)
         {
             var app = (Excel.Application)ExcelDnaUtil.Application;
             var wb = app.ActiveWorkbook;

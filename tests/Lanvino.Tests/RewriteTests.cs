@@ -73,10 +73,12 @@ namespace Lanvino.Tests
             X.Book(("S!A1", 5000), ("S!A2", "=B1*2"), ("S!B1", 3), ("S!A3", "=B1/1000"));
             X.Cell("S!A1:A2").Select();
             X.Run("rescale");
+            Assert.Equal("=5000/10^3", X.Cell("S!A1").Formula);
             Assert.Equal(5.0, X.Cell("S!A1").Value2);
             Assert.Equal("=(B1*2)/10^3", X.Cell("S!A2").Formula);
             X.Run("rescale_inverse");
             Assert.Equal("=B1*2", X.Cell("S!A2").Formula);
+            Assert.Equal("=5000", X.Cell("S!A1").Formula);
             Assert.Equal(5000.0, X.Cell("S!A1").Value2);
             X.Select("S!A1");
             X.Run("strip_scalers");

@@ -203,6 +203,9 @@ fn compose(p: &Parsed, core: &X, exp: i32, neg: bool) -> String {
     format!("={}", t)
 }
 
+/// The formula with its whole body replaced by `t`, keeping what stands around it.
+fn whole(p: &Parsed, t: String) -> String { format!("{}{}{}", p.slice(0, p.root.s), t, p.slice(p.root.t, p.chars.len())) }
+
 fn rewrite_one(f: &str, cell: Option<&str>, edit: &J) -> J {
     let at = cell.and_then(cell_at).unwrap_or((1, 1));
     let refuse = |why: &str| obj(vec![("ok", false.into()), ("reason", why.into())]);
@@ -220,9 +223,25 @@ fn rewrite_one(f: &str, cell: Option<&str>, edit: &J) -> J {
             if n == 0 { return refuse(&format!("{} is not a number typed in the formula", lit)); }
             obj(vec![("ok", true.into()), ("formula", out.into()), ("changed", true.into())])
         }
-        "flip_sign" => done(compose(&p, core, exp, !neg), 0, true),
-        "rescale" => { let e = edit.int("exp").unwrap_or(0) as i32; done(compose(&p, core, exp + e, neg), e, false) }
-        "strip_scalers" => done(compose(&p, core, 0, false), -exp, neg),
+        // Flip and rescale keep the user's text: a flip wraps it -( ... ) or takes such a wrap off, a rescale
+        // takes off an outer scaler it cancels or else writes its own after the text.
+        "flip_sign" => done(whole(&p, match &p.root.e {
+            E::Un(op, a) if op == "-" => match &a.e { E::Paren(i) => p.text(i), _ => p.text(a) },
+            E::Bin(..) | E::Un(..) | E::Paren(_) => format!("-({})", p.text(&p.root)),
+            _ => format!("-{}", p.text(&p.root)),
+        }), 0, true),
+        "rescale" => {
+            let e = edit.int("exp").unwrap_or(0) as i32;
+            let cancels = |k: &X, op: &str| pow10(k).map_or(false, |m| m != 0 && if op == "/" { m == e } else { m == -e });
+            let t = match &strip(&p.root).e {
+                E::Bin(op, a, k) if (op == "*" || op == "/") && cancels(k, op) => p.text(strip(a)),
+                E::Bin(op, k, a) if op == "*" && cancels(k, op) => p.text(strip(a)),
+                _ => format!("{}{}10^{}", if matches!(p.root.e, E::Bin(..)) { format!("({})", p.text(&p.root)) } else { p.text(&p.root) }, if e > 0 { "*" } else { "/" }, e.unsigned_abs()),
+            };
+            done(whole(&p, t), e, false)
+        }
+        "strip_scalers" if exp == 0 => done(f.to_string(), 0, false),
+        "strip_scalers" => done(compose(&p, core, 0, neg), -exp, false),
         other => refuse(&format!("unknown edit {}", other)),
     }
 }

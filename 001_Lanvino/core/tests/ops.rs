@@ -48,8 +48,17 @@ fn copies_and_rewrites() {
     assert_eq!(it[0].str("fingerprint"), it[2].str("fingerprint"));
     let rw = |e: &str, f: &str, b: &mut Store| ask(b, &format!(r#"{{"op":"rewrite","items":[{{"formula":"{}","cell":"A1"}}],"edit":{}}}"#, f, e)).arr("items")[0].clone();
     let x = rw(r#"{"op":"strip_scalers"}"#, "=-(B2+C2)/10^3", &mut b);
-    assert_eq!((x.str("formula"), x.int("value_exp"), x.str("parity")), (Some("=B2+C2"), Some(3), Some("odd")));
+    assert_eq!((x.str("formula"), x.int("value_exp"), x.str("parity")), (Some("=-(B2+C2)"), Some(3), Some("even")));
+    let x = rw(r#"{"op":"strip_scalers"}"#, "=-B7", &mut b);
+    assert_eq!((x.str("formula"), x.flag("changed")), (Some("=-B7"), false));
     assert_eq!(rw(r#"{"op":"rescale","exp":-3}"#, "=B2*1000", &mut b).str("formula"), Some("=B2"));
+    assert_eq!(rw(r#"{"op":"rescale","exp":3}"#, "=B2/1E3", &mut b).str("formula"), Some("=B2"));
+    assert_eq!(rw(r#"{"op":"rescale","exp":-3}"#, "=B2/1000", &mut b).str("formula"), Some("=(B2/1000)/10^3"));
+    for f in ["=B7/1000", "=(B7+1)/1E3", "=-B7", "=SUM(B7)"] {
+        let once = rw(r#"{"op":"flip_sign"}"#, f, &mut b).str("formula").unwrap().to_string();
+        assert_eq!(rw(r#"{"op":"flip_sign"}"#, &once, &mut b).str("formula"), Some(f), "{} flipped to {}", f, once);
+    }
+    assert_eq!(rw(r#"{"op":"flip_sign"}"#, "=B7/1E3", &mut b).str("formula"), Some("=-(B7/1E3)"));
     let r = ask(&mut b, r#"{"op":"rewrite","formula":"=A12*0.2+0.20","cell":"B7","edit":{"op":"replace_literal","literal":"0.2","replacement":"In!$C$4"}}"#);
     assert_eq!(r.str("formula"), Some("=A12*In!$C$4+In!$C$4"));
 }
