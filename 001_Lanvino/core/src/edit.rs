@@ -256,31 +256,34 @@ pub fn rewrite(q: &J) -> J {
     match q.str("formula") { Some(f) => rewrite_one(f, q.str("cell"), &edit), None => fail("rewrite needs a formula".into()) }
 }
 
-/// `unfold`: the calls of a formula that can move to a helper cell, each re-based there.
+/// `unfold`: the calls and sub-sums of a formula that can move to a helper cell, each re-based there.
 pub fn unfold(q: &J) -> J {
     let Some(f) = q.str("formula") else { return fail("unfold needs a formula".into()) };
     let (Some(home), Some(helper)) = (q.str("cell").and_then(cell_at), q.str("helper").and_then(cell_at)) else { return fail("unfold needs cell and helper".into()) };
     let Ok(p) = formula::parse(f, home) else { return fail("the formula could not be read".into()) };
     let pick = q.int("pick");
     let (mut parts, mut left) = (vec![], vec![]);
-    let mut calls: Vec<(&X, usize, Vec<String>)> = vec![];
-    fn walk<'a>(x: &'a X, d: usize, locals: &[String], out: &mut Vec<(&'a X, usize, Vec<String>)>) {
+    // Each part with the node the helper's link takes the place of: a sub-sum's brackets go with it.
+    let mut calls: Vec<(&X, &X, usize, Vec<String>)> = vec![];
+    fn walk<'a>(x: &'a X, up: Option<&'a X>, d: usize, locals: &[String], out: &mut Vec<(&'a X, &'a X, usize, Vec<String>)>) {
         let mut inner = locals.to_vec();
-        if let E::Func { name, args } = &x.e { inner.extend(formula::locals(name, args)); out.push((x, d, locals.to_vec())); }
-        for k in formula::kids(x) { walk(k, d + matches!(x.e, E::Func { .. }) as usize, &inner, out); }
+        let sum = |y: &X| matches!(&y.e, E::Bin(op, _, _) if op == "+" || op == "-");
+        if let E::Func { name, args } = &x.e { inner.extend(formula::locals(name, args)); out.push((x, x, d, locals.to_vec())); }
+        else if sum(x) && !up.map_or(false, |u| sum(u)) { out.push((x, up.filter(|u| matches!(u.e, E::Paren(_))).unwrap_or(x), d, locals.to_vec())); }
+        for k in formula::kids(x) { walk(k, Some(x), d + matches!(x.e, E::Func { .. }) as usize, &inner, out); }
     }
-    walk(&p.root, 0, &[], &mut calls);
+    walk(&p.root, None, 0, &[], &mut calls);
     let whole = strip(&p.root) as *const X;
-    for (i, (x, depth, locals)) in calls.iter().enumerate() {
+    for (i, (x, at, depth, locals)) in calls.iter().enumerate() {
         if pick.map_or(false, |k| k != i as i64) { continue; }
-        let E::Func { name, .. } = &x.e else { continue };
+        let (kind, name) = match &x.e { E::Func { name, .. } => ("call", funcs::bare(name)), _ => ("sum", "+".to_string()) };
         let text = p.text(x);
         let span: J = vec![p.u16(x.s), p.u16(x.t)].into();
         let mut uses_local = false;
         formula::walk(x, &mut |y| if let E::Name { q, name, .. } = &y.e { if q.is_none() && locals.iter().any(|l| crate::book::eq(l, &funcs::bare(name))) { uses_local = true; } });
         let why = if std::ptr::eq(*x, whole) { Some("it is the whole formula") }
             else if uses_local { Some("it reads a LET or LAMBDA name of the formula") }
-            else if matches!(funcs::bare(name).as_str(), "LET" | "LAMBDA") { Some("LET and LAMBDA bind names of their own") }
+            else if matches!(name.as_str(), "LET" | "LAMBDA") { Some("LET and LAMBDA bind names of their own") }
             else { None };
         // A1 text names the same cells from any cell, so the part moves to the helper as written.
         match (why, formula::parse(&text, helper).map(|_| format!("={}", text))) {
@@ -288,8 +291,8 @@ pub fn unfold(q: &J) -> J {
             (None, Err(e)) => left.push(obj(vec![("pick", i.into()), ("text", text.into()), ("span", span), ("reason", e.into())])),
             (None, Ok(hf)) => {
                 let link = area_a1(&Area::cell(helper.0, helper.1, false, false));
-                let host = format!("{}{}{}", p.slice(0, x.s), link, p.slice(x.t, p.chars.len()));
-                parts.push(obj(vec![("pick", i.into()), ("kind", "call".into()), ("name", funcs::bare(name).into()), ("text", text.into()),
+                let host = format!("{}{}{}", p.slice(0, at.s), link, p.slice(at.t, p.chars.len()));
+                parts.push(obj(vec![("pick", i.into()), ("kind", kind.into()), ("name", name.into()), ("text", text.into()),
                     ("depth", (*depth).into()), ("helper_formula", hf.into()), ("formula", host.into())]));
             }
         }

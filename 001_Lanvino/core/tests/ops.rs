@@ -64,6 +64,16 @@ fn copies_and_rewrites() {
 }
 
 #[test]
+fn unfold_offers_calls_and_sub_sums() {
+    let mut b = Store::default();
+    let r = ask(&mut b, r#"{"op":"unfold","formula":"=(B1+B2)*B2+MAX(B1:B2)","sheet":"S","cell":"B4","helper":"B3"}"#);
+    let parts: Vec<String> = r.arr("parts").iter().map(|x| format!("{}:{}:{}:{}", x.str("kind").unwrap(), x.str("text").unwrap(), x.str("helper_formula").unwrap(), x.str("formula").unwrap())).collect();
+    assert_eq!(parts, ["sum:B1+B2:=B1+B2:=B3*B2+MAX(B1:B2)", "call:MAX(B1:B2):=MAX(B1:B2):=(B1+B2)*B2+B3"]);
+    let one = ask(&mut b, r#"{"op":"unfold","formula":"=(C1+C2)*C2+MAX(C1:C2)","sheet":"S","cell":"C4","helper":"C3","pick":1}"#);
+    assert_eq!(one.arr("parts")[0].str("formula"), Some("=C3*C2+MAX(C1:C2)"));
+}
+
+#[test]
 fn texts_and_formats() {
     let mut b = Store::default();
     let r = ask(&mut b, r#"{"op":"text_reads","labels":["Grand total:","Totally"],"columns":[{"texts":["(1,234)","1.234,5-","007","1.234","12%","2bn"],"kindred":false,"scales":true},{"texts":["1.234","9,5"],"kindred":true}]}"#);
