@@ -51,7 +51,8 @@ namespace Lanvino
             }
             if (targets.Count == 0) return outcome;
             var failed = Write(app, wb, fixes.Count == 1 ? fixes[0].Label : "Fix findings", targets, ProofRule.Unchanged, false, outcome);
-            outcome.Applied = targets.Select(t => t.Fix).Distinct().Count(f => !failed.Contains(f));
+            // Counted by cell: a finding's fix writes one, Smart Anchor's press writes its cells as one fix.
+            outcome.Applied = targets.Count(t => !failed.Contains(t.Fix));
             return outcome;
         }
 

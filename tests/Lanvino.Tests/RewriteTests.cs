@@ -146,6 +146,23 @@ namespace Lanvino.Tests
             Assert.Equal("=A2*D1", X.Cell("S!B2").Formula);
         }
 
+        [Fact]
+        public void SmartAnchorReadsTheWayTheDataRunsAndCountsTheCellsItLocks()
+        {
+            // B3 reads the rate above it beside amounts running down; E3 is a table's corner under number headers;
+            // nothing beside J3 shows a way, so both are offered and the press takes across.
+            X.Book(("S!B1", 0.1), ("S!A3", 100), ("S!A4", 200), ("S!B3", "=A3*B1"),
+                ("S!E2", 1), ("S!F2", 2), ("S!D3", 10), ("S!D4", 20), ("S!E3", "=D3*E2"),
+                ("S!J1", 2), ("S!H3", 5), ("S!J3", "=H3*J1"));
+            X.Cell("S!B3:J3").Select();
+            X.Run("smart_anchor_now");
+            Assert.Equal("=A3*B$1", X.Cell("S!B3").Formula);
+            Assert.Equal("=$D3*E$2", X.Cell("S!E3").Formula);
+            Assert.Equal("=$H3*J1", X.Cell("S!J3").Formula);
+            Assert.Contains("3 cell(s) locked", X.Status);
+            Assert.Contains("1 could be copied either way", X.Status);
+        }
+
         // Live Smart Anchor and Same Edit offer after an entry, but Tab is only taken while their outline shows,
         // and the Windows stand-in refuses DirectComposition: the offer is computed and told, nothing is written.
         [Fact]

@@ -137,32 +137,55 @@ pub fn smart_anchor(_: &Store, b: &Book, q: &J) -> J {
     let sheet = q.str("sheet").unwrap_or("");
     let Ok(p) = formula::parse(f, at) else { return obj(vec![("ok", false.into()), ("reason", "the formula could not be read".into())]) };
     let inputs: Vec<(String, [u32; 4])> = q.arr("inputs").iter().filter_map(|i| Some((i.str("sheet")?.to_string(), [i.int("r1")? as u32, i.int("c1")? as u32, i.int("r2")? as u32, i.int("c2")? as u32]))).collect();
-    let (mut anchors, mut kept) = (vec![], vec![]);
-    let out = replace(&p, &mut |x| {
-        let E::Ref { q: qu, a: Some(a), .. } = &x.e else { return None };
-        if !a.single() || !a.relative() { return None; }
-        let s = qu.sheet.clone().unwrap_or_else(|| sheet.to_string());
-        let cell = b.cell(&s, a.r1, a.c1);
-        let text = p.text(x);
-        let pre = edit::prefix(&p, x);
-        let is_input = inputs.iter().any(|(is, r)| eq(is, &s) && r[0] <= a.r1 && a.r1 <= r[2] && r[1] <= a.c1 && a.c1 <= r[3]);
-        let constant = cell.map_or(false, |c| c.f.is_none() && matches!(c.v, Some(crate::book::V::Num(_))));
-        let label = cell.map_or(false, |c| c.f.is_none() && matches!(c.v, Some(crate::book::V::Str(_))));
-        let (lock, rule, why) = if is_input || (constant && !eq(&s, sheet)) || (constant && a.r1 != at.0 && a.c1 != at.1) {
-            ([true; 4], "input", if is_input { "it reads the input area" } else { "it reads a typed number off the formula's row and column" })
-        } else if label && a.c1 == at.1 && a.r1 < at.0 { ([true, a.abs[1], true, a.abs[3]], "header", "it reads a header above: the row stays") }
-        else if label && a.r1 == at.0 && a.c1 < at.1 { ([a.abs[0], true, a.abs[2], true], "label", "it reads a row label: the column stays") }
-        else { kept.push(obj(vec![("text", text.clone().into()), ("reason", "moves with the copy".into())])); return None };
-        let anchored = format!("{}{}", pre, area_a1(&Area { abs: lock, ..*a }));
-        anchors.push(anchor(&s, text, anchored.clone(), rule, why.into(), [a.r1, a.c1, a.r2, a.c2]));
-        Some(anchored)
+    let typed = |s: &str, r: u32, c: u32| b.cell(s, r, c).map_or(false, |c| c.f.is_none() && matches!(c.v, Some(crate::book::V::Num(_))));
+    // The way the copies run, read from the data beside the formula: a typed number on its row with more below
+    // runs down, one in its column with more to the right runs across; both make a table.
+    let (mut down, mut across) = (false, false);
+    formula::walk(&p.root, &mut |x| if let E::Ref { q: qu, a: Some(a), .. } = &x.e {
+        if a.single() && a.relative() && qu.sheet.as_deref().map_or(true, |s| eq(s, sheet)) && typed(sheet, a.r1, a.c1) {
+            down |= a.r1 == at.0 && a.c1 != at.1 && typed(sheet, a.r1 + 1, a.c1);
+            across |= a.c1 == at.1 && a.r1 != at.0 && typed(sheet, a.r1, a.c1 + 1);
+        }
     });
-    let mut reply = obj(vec![("ok", true.into()), ("warn", "".into()), ("kept", J::Arr(kept))]);
+    // The anchors for copies one way ("across", "down", "both", or "" for none): a number on the formula's row keeps
+    // its column across, one in its column keeps its row down; the cell just before the formula is a running chain.
+    let pass = |dir: &str| {
+        let (mut anchors, mut kept) = (vec![], vec![]);
+        let out = replace(&p, &mut |x| {
+            let E::Ref { q: qu, a: Some(a), .. } = &x.e else { return None };
+            if !a.single() || !a.relative() { return None; }
+            let s = qu.sheet.clone().unwrap_or_else(|| sheet.to_string());
+            let cell = b.cell(&s, a.r1, a.c1);
+            let text = p.text(x);
+            let pre = edit::prefix(&p, x);
+            let is_input = inputs.iter().any(|(is, r)| eq(is, &s) && r[0] <= a.r1 && a.r1 <= r[2] && r[1] <= a.c1 && a.c1 <= r[3]);
+            let constant = typed(&s, a.r1, a.c1);
+            let label = cell.map_or(false, |c| c.f.is_none() && matches!(c.v, Some(crate::book::V::Str(_))));
+            let (lock, rule, why) = if is_input || (constant && !eq(&s, sheet)) || (constant && a.r1 != at.0 && a.c1 != at.1) {
+                ([true; 4], "input", if is_input { "it reads the input area" } else { "it reads a typed number off the formula's row and column" })
+            } else if label && a.c1 == at.1 && a.r1 < at.0 { ([true, a.abs[1], true, a.abs[3]], "header", "it reads a header above: the row stays") }
+            else if label && a.r1 == at.0 && a.c1 < at.1 { ([a.abs[0], true, a.abs[2], true], "label", "it reads a row label: the column stays") }
+            else if constant && a.c1 == at.1 && (dir == "both" || dir == "down" && a.r1 + 1 != at.0) { ([true, a.abs[1], true, a.abs[3]], "header", "it reads a number in the formula's column: the row stays") }
+            else if constant && a.r1 == at.0 && (dir == "both" || dir == "across" && a.c1 + 1 != at.1) { ([a.abs[0], true, a.abs[2], true], "label", "it reads a number on the formula's row: the column stays") }
+            else { kept.push(obj(vec![("text", text.clone().into()), ("reason", "moves with the copy".into())])); return None };
+            let anchored = format!("{}{}", pre, area_a1(&Area { abs: lock, ..*a }));
+            anchors.push(anchor(&s, text, anchored.clone(), rule, why.into(), [a.r1, a.c1, a.r2, a.c2]));
+            Some(anchored)
+        });
+        (out, anchors, kept)
+    };
+    // Where the data does not say, each way that locks more than the typed numbers off the row and column is offered.
+    let base = pass("");
+    let ways: &[&str] = match (across, down) { (true, true) => &["both"], (true, false) => &["across"], (false, true) => &["down"], _ => &["across", "down"] };
+    let mut opts: Vec<(&str, (String, Vec<J>, Vec<J>))> = ways.iter().map(|&d| (d, pass(d))).filter(|(_, o)| across || down || o.0 != base.0).collect();
+    if opts.is_empty() { opts.push(("both", base)); }
+    let mut reply = obj(vec![("ok", true.into()), ("warn", "".into()), ("kept", J::Arr(opts[0].1 .2.clone()))]);
     if q.flag("layout") {
-        let opts = if anchors.is_empty() { vec![] } else { vec![obj(vec![("formula", out.into()), ("anchors", J::Arr(anchors)), ("direction", "both".into())])] };
-        reply.set("options", J::Arr(opts));
-        reply.set("direction", obj(vec![("why", "the anchors hold whichever way the formula is copied".into())]));
+        if !across && !down { reply.set("direction", obj(vec![("why", "no data beside the formula shows which way it is copied".into())])); }
+        let list = opts.into_iter().filter(|(_, o)| !o.1.is_empty()).map(|(d, (out, anchors, _))| obj(vec![("formula", out.into()), ("anchors", J::Arr(anchors)), ("direction", d.into())])).collect();
+        reply.set("options", J::Arr(list));
     } else {
+        let (_, (out, anchors, _)) = opts.swap_remove(0);
         reply.set("formula", out.into());
         reply.set("anchors", J::Arr(anchors));
     }
