@@ -48,8 +48,17 @@ fn copies_and_rewrites() {
     assert_eq!(it[0].str("fingerprint"), it[2].str("fingerprint"));
     let rw = |e: &str, f: &str, b: &mut Store| ask(b, &format!(r#"{{"op":"rewrite","items":[{{"formula":"{}","cell":"A1"}}],"edit":{}}}"#, f, e)).arr("items")[0].clone();
     let x = rw(r#"{"op":"strip_scalers"}"#, "=-(B2+C2)/10^3", &mut b);
-    assert_eq!((x.str("formula"), x.int("value_exp"), x.str("parity")), (Some("=B2+C2"), Some(3), Some("odd")));
+    assert_eq!((x.str("formula"), x.int("value_exp"), x.str("parity")), (Some("=-(B2+C2)"), Some(3), Some("even")));
+    let x = rw(r#"{"op":"strip_scalers"}"#, "=-B7", &mut b);
+    assert_eq!((x.str("formula"), x.flag("changed")), (Some("=-B7"), false));
     assert_eq!(rw(r#"{"op":"rescale","exp":-3}"#, "=B2*1000", &mut b).str("formula"), Some("=B2"));
+    assert_eq!(rw(r#"{"op":"rescale","exp":3}"#, "=B2/1E3", &mut b).str("formula"), Some("=B2"));
+    assert_eq!(rw(r#"{"op":"rescale","exp":-3}"#, "=B2/1000", &mut b).str("formula"), Some("=(B2/1000)/10^3"));
+    for f in ["=B7/1000", "=(B7+1)/1E3", "=-B7", "=SUM(B7)"] {
+        let once = rw(r#"{"op":"flip_sign"}"#, f, &mut b).str("formula").unwrap().to_string();
+        assert_eq!(rw(r#"{"op":"flip_sign"}"#, &once, &mut b).str("formula"), Some(f), "{} flipped to {}", f, once);
+    }
+    assert_eq!(rw(r#"{"op":"flip_sign"}"#, "=B7/1E3", &mut b).str("formula"), Some("=-(B7/1E3)"));
     let r = ask(&mut b, r#"{"op":"rewrite","formula":"=A12*0.2+0.20","cell":"B7","edit":{"op":"replace_literal","literal":"0.2","replacement":"In!$C$4"}}"#);
     assert_eq!(r.str("formula"), Some("=A12*In!$C$4+In!$C$4"));
 }
@@ -64,6 +73,16 @@ fn near_copies_tell_how_they_differ() {
     let r = ask(&mut b, r#"{"book":"b1","op":"shared_refs","sheet":"S","range":"C2"}"#);
     let got: Vec<String> = r.arr("diverge").iter().map(|d| format!("{} {}", d.str("cell").unwrap(), d.str("kind").unwrap())).collect();
     assert_eq!(got, ["C1 other_cell", "C3 relative", "D2 locked"]);
+}
+
+#[test]
+fn unfold_offers_calls_and_sub_sums() {
+    let mut b = Store::default();
+    let r = ask(&mut b, r#"{"op":"unfold","formula":"=(B1+B2)*B2+MAX(B1:B2)","sheet":"S","cell":"B4","helper":"B3"}"#);
+    let parts: Vec<String> = r.arr("parts").iter().map(|x| format!("{}:{}:{}:{}", x.str("kind").unwrap(), x.str("text").unwrap(), x.str("helper_formula").unwrap(), x.str("formula").unwrap())).collect();
+    assert_eq!(parts, ["sum:B1+B2:=B1+B2:=B3*B2+MAX(B1:B2)", "call:MAX(B1:B2):=MAX(B1:B2):=(B1+B2)*B2+B3"]);
+    let one = ask(&mut b, r#"{"op":"unfold","formula":"=(C1+C2)*C2+MAX(C1:C2)","sheet":"S","cell":"C4","helper":"C3","pick":1}"#);
+    assert_eq!(one.arr("parts")[0].str("formula"), Some("=C3*C2+MAX(C1:C2)"));
 }
 
 #[test]
