@@ -224,6 +224,8 @@ namespace Lanvino.Tests
             var cache = Environment.GetEnvironmentVariable("LANVINO_CACHE_ROOT");
             Assert.Single(Directory.GetFiles(cache, "lanvino_core.dll", SearchOption.AllDirectories));
             Assert.Single(Directory.GetFiles(cache, "settings.html", SearchOption.AllDirectories));
+            Assert.Single(Directory.GetFiles(cache, "WebView2Loader.dll", SearchOption.AllDirectories));
+            Assert.DoesNotContain("Payload carries no WebView2Loader.dll", X.Log);
             Assert.NotEqual("?", NativeCore.Version());
             Assert.Equal("LanvinoSettings", X.App.Keys["^+s"]);
             int Teardowns() => Regex.Matches(X.Log, "Teardown: .* - hooks, timers and events off").Count;
