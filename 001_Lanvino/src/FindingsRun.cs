@@ -146,6 +146,8 @@ namespace Lanvino
                     {
                         index = i, sheet = f.Sheet, cell = f.Cell, @class = f.Class, detail = f.Detail,
                         fixes = f.Fixes.Select(x => x.Label),
+                        // The group of a "Make it an input" fix, for the page's draft (MakeInput.SetDraft).
+                        groups = f.Fixes.Select(x => x.Input?.Group),
                     })),
                     ["unread"] = reply.Unread.Count,
                 }.ToJsonString();

@@ -17,12 +17,12 @@ internal static class SendReady
 {
     private const string View = "sendReady";
 
-    /// <summary>One row: its id, what it counts, and the command that fixes it. OPENS: the command opens a window of its own.</summary>
+    /// <summary>One row: its id, what it counts, and the command that deals with it. OPENS: the command opens a window of its own.</summary>
     private static readonly (string Row, string Label, string Command, bool Opens, Func<Excel.Workbook, (int? Count, string Note)> Count)[] Rows =
     [
         ("plugs", "Plugs (numbers typed into formulas)", "findings", true, wb => Findings(wb, "plugs")),
         ("hiddenSheets", "Hidden sheets", "safe_delete", true, HiddenSheets),
-        ("links", "Links others can't reach", "findings", true, wb => Findings(wb, "link_check")),
+        ("links", "Links others can't reach", "manage_links", true, wb => Findings(wb, "link_check")),
         ("comments", "Notes and comments", "scrub_comments_workbook", false, Comments),
         ("brokenNames", "Broken names (#REF!)", "name_doctor", false, BrokenNames),
         ("colours", "cymelor colours", "remove_colors", false, Colours),
@@ -61,7 +61,9 @@ internal static class SendReady
             (int? Count, string Note) read;
             try { read = r.Count(wb); }
             catch (Exception e) { read = (null, "not read (" + e.GetType().Name + ")"); }
-            return new { row = r.Row, label = r.Label, count = read.Count, note = read.Note, command = r.Command, commandLabel = CommandRegistry.ById(r.Command)?.Label ?? r.Command };
+            // A command this user may not run (Findings, the owner's) gives its row no button.
+            var may = DevAccess.Allows(r.Command);
+            return new { row = r.Row, label = r.Label, count = read.Count, note = read.Note, command = may ? r.Command : null, commandLabel = may ? CommandRegistry.ById(r.Command)?.Label ?? r.Command : null };
         }).ToList<object>();
         _pane.ShowSendReady(JsonSerializer.Serialize(new { type = "view", view = View, book = wb?.Name, rows }), first);
     }

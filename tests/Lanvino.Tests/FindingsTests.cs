@@ -109,6 +109,14 @@ namespace Lanvino.Tests
                 Assert.Equal(0, rows["links"].GetProperty("count").GetInt32());
                 Assert.True(rows["colours"].GetProperty("count").GetInt32() > 0);
                 Assert.Equal("remove_colors", rows["colours"].GetProperty("command").GetString());
+                // A user without the owner tab: Plugs has no command they may run (no button), Links opens Workbook Links.
+                Assert.Equal(JsonValueKind.Null, rows["plugs"].GetProperty("command").ValueKind);
+                Assert.Equal("manage_links", rows["links"].GetProperty("command").GetString());
+                Page("{\"type\":\"sendReadyRun\",\"row\":\"links\"}");
+                AddInHost.Settle();
+                // Past the owner gate it meets the licence check, as every licensed command does here.
+                Assert.DoesNotContain("is not available", X.Status);
+                Assert.Contains("not licensed", X.Status);
             }
             // The checklist's window would take the next test's page replies: closed whatever the outcome.
             finally { CloseExplorerWindows(); }
@@ -123,8 +131,11 @@ namespace Lanvino.Tests
             AddInHost.PageReady("index.html");
             Page("{\"type\":\"findingsSelect\",\"check\":\"plugs\",\"run\":1,\"n\":1}");
             X.Run("findings");
+            // The page builds the draft from the group the findings message gives the fix.
+            var found = Assert.Single(X.Posted, p => p.Contains("\"type\":\"findings\""));
+            var group = JsonDocument.Parse(found.Substring(found.IndexOf('{'))).RootElement.GetProperty("findings")[0].GetProperty("groups")[0].GetString();
             Page("{\"type\":\"findingsFix\",\"check\":\"plugs\",\"run\":1,\"items\":[{\"index\":0,\"fix\":0}],"
-                + "\"draft\":{\"group\":\"1.2\",\"label\":\"Growth\",\"destination\":\"auto\"}}");
+                + "\"draft\":{\"group\":\"" + group + "\",\"label\":\"Growth\",\"destination\":\"auto\"}}");
             AddInHost.Settle();
             Assert.Matches(@"^=A1\*'?Inputs'?!\$B\$1$", (string)X.Cell("S!B1").Formula);
             Assert.Equal(1.2, X.Cell("Inputs!B1").Value2);
