@@ -1,10 +1,13 @@
+using System;
 using System.Collections.Generic;
+using System.Linq;
+using System.Text.Json;
 using ExcelDna.Integration;
 using Excel = Microsoft.Office.Interop.Excel;
 
 // The reach map: every cell a driver reaches downstream, or (mirrored) every
 // cell it is built from upstream, walked across sheets by the engine (core op
-// "reach") and painted on the sheet shown.
+// "reach") and painted on each sheet it reaches.
 
 namespace Lanvino
 {
@@ -36,9 +39,9 @@ namespace Lanvino
         internal static string Requested(string command) => DismissHooks.ShiftDown() ? "up" : "down";
 
         internal static readonly Painting.Repainter Again = (app, wb, ws, last) =>
-            _root == null ? (false, "no driver is kept") : Paint(app, wb, ws);
+            _root == null ? (false, "no driver is kept") : Paint(app, wb, ws, false);
 
-        // The same direction again takes the map off; the other direction flips it
+        // The same direction again takes the map off every sheet; the other direction flips it
         // from the same driver; otherwise the active cell is the driver.
         internal static void Toggle(string direction)
         {
@@ -52,17 +55,20 @@ namespace Lanvino
             {
                 if (shown.Direction == direction)
                 {
-                    Painting.ClearSheet(app, wb, ws, out _);
+                    foreach (Excel.Worksheet other in wb.Worksheets)
+                        if (Painting.FeatureOn(wb, other) == Feature) Painting.ClearSheet(app, wb, other, out _);
                     return;
                 }
                 _root = (shown.Sheet, shown.Row, shown.Col, direction);
             }
             else _root = (ws.Name, cell.Row, cell.Column, direction);
-            var (_, note) = Paint(app, wb, ws);
+            var (_, note) = Paint(app, wb, ws, true);
             StatusBarSafe.SetAndLog(app, note);
         }
 
-        private static (bool painted, string note) Paint(Excel.Application app, Excel.Workbook wb, Excel.Worksheet ws)
+        // The map on the sheet shown; across, on every other sheet the walk reaches too (the map comes
+        // off the sheets it no longer reaches) and the note counts them all.
+        private static (bool painted, string note) Paint(Excel.Application app, Excel.Workbook wb, Excel.Worksheet ws, bool across)
         {
             var (sheet, row, col, direction) = _root!.Value;
             using var doc = Painting.RunOp(wb, Feature, new
@@ -76,13 +82,33 @@ namespace Lanvino
             var resp = doc.RootElement;
             if (!Painting.ResponseReady(app, resp, Feature, out var refusal, ("classes", PaintResponse.Shape.CountedClasses)))
                 return (false, "cymelor: Reach Map not painted - " + refusal);
-            var counts = Painting.CountClasses(resp, out var parts);
-            var layers = Painting.LayersFromClasses(resp, ClassColors.ContainsKey, ColorFor);
+            var onto = new List<(Excel.Worksheet ws, JsonElement at)> { (ws, resp) };
+            if (across && resp.TryGetProperty("sheets", out var reached) && reached.ValueKind == JsonValueKind.Array)
+                foreach (Excel.Worksheet other in wb.Worksheets)
+                {
+                    if (string.Equals(other.Name, ws.Name, StringComparison.OrdinalIgnoreCase)) continue;
+                    var at = reached.EnumerateArray().FirstOrDefault(s => s.ValueKind == JsonValueKind.Object && s.TryGetProperty("sheet", out var n)
+                        && string.Equals(n.GetString(), other.Name, StringComparison.OrdinalIgnoreCase));
+                    if (at.ValueKind == JsonValueKind.Object && PaintResponse.Missing(at, ("classes", PaintResponse.Shape.CountedClasses)) == null) onto.Add((other, at));
+                    else if (Painting.FeatureOn(wb, other) == Feature) Painting.ClearSheet(app, wb, other, out _);
+                }
+            var total = new Dictionary<string, int>();
+            foreach (var (_, at) in onto)
+                foreach (var kv in Painting.CountClasses(at, out _))
+                    total[kv.Key] = (total.TryGetValue(kv.Key, out int n) ? n : 0) + kv.Value;
             var from = "'" + sheet + "'!" + CellGeometry.A1(row, col);
             var note = "cymelor reach [" + ws.Name + "]: " + (direction == "up" ? "built into " : "reached from ") + from
-                + (parts.Count > 0 ? " · " + string.Join(" · ", parts) : "");
-            var painted = Painting.PaintSheet(app, wb, ws, Feature, layers, note, out var why, true, true, null,
-                Painting.PaintRecord.Of(counts, ColorFor, (direction == "up" ? "Upstream of " : "Downstream of ") + from + "."));
+                + string.Concat(total.Select(kv => " · " + kv.Value + " " + kv.Key)) + (onto.Count > 1 ? " · on " + onto.Count + " sheets" : "");
+            string? why = null;
+            var painted = true;
+            foreach (var (on, at) in onto)
+            {
+                var counts = Painting.CountClasses(at, out _);
+                var layers = Painting.LayersFromClasses(at, ClassColors.ContainsKey, ColorFor);
+                painted &= Painting.PaintSheet(app, wb, on, Feature, layers, note, out var w, true, true, null,
+                    Painting.PaintRecord.Of(counts, ColorFor, (direction == "up" ? "Upstream of " : "Downstream of ") + from + "."));
+                why ??= w;
+            }
             return (painted, painted ? note : "cymelor: Reach Map not painted - " + (why ?? "see the log"));
         }
     }

@@ -48,7 +48,7 @@ namespace Lanvino.Tests
         [Fact]
         public void FormulaTypesColoursFormulasByFunctionKind()
         {
-            X.Book(("S!A1", 1), ("S!A2", 2), ("S!B1", "=SUM(A1:A2)"), ("S!B2", "=IF(A1>0,1,0)"), ("S!B3", "=VLOOKUP(A1,A1:A2,1,FALSE)"), ("S!B4", "=A1*A2"));
+            X.Book(("S!A1", 1), ("S!A2", 2), ("S!B1", "=SUM(A1:A2)"), ("S!B2", "=IF(A1>0,1,0)"), ("S!B3", "=VLOOKUP(A1,A1:A2,1,FALSE)"), ("S!B4", "=A1*A2"), ("T!A1", 3));
             X.Select("S!A1");
             X.Run("type_map");
             Assert.Equal(TypeMapPainter.ColorFor("sum"), PaintAt("S!B1"));
@@ -57,6 +57,10 @@ namespace Lanvino.Tests
             Assert.Equal(TypeMapPainter.ColorFor("arith"), PaintAt("S!B4"));
             Assert.Null(PaintAt("S!A1"));
             Assert.Contains("TABOO", X.Status);
+            Assert.DoesNotContain("0 cond_agg", X.Status);
+            X.Select("T!A1");
+            X.Run("type_map");
+            Assert.Contains("cymelor types [T]: no formulas on this sheet", X.Status);
         }
 
         [Fact]
@@ -67,6 +71,19 @@ namespace Lanvino.Tests
             X.Run("totals_coverage");
             Assert.Equal(CoveragePainter.ColorFor("gap"), PaintAt("S!B3"));
             Assert.Contains("not counted", X.Status);
+        }
+
+        [Fact]
+        public void TotalsCoverageReadsChainsAndLetsRowAndColumnTotalsCross()
+        {
+            X.Book(("S!B1", 1), ("S!C1", 2), ("S!D1", "=SUM(B1:C1)"), ("S!B2", 3), ("S!C2", 4), ("S!D2", "=B2+C2"),
+                ("S!B3", "=SUM(B1:B2)"), ("S!C3", "=C1+C2"), ("S!D3", "=SUM(D1:D2)"), ("S!F1", 10), ("S!F2", 20), ("S!F3", 30), ("S!F4", "=F1+F2"));
+            X.Select("S!B1");
+            X.Run("totals_coverage");
+            Assert.Null(PaintAt("S!B1"));
+            Assert.Null(PaintAt("S!C2"));
+            Assert.Equal(CoveragePainter.ColorFor("gap"), PaintAt("S!F3"));
+            Assert.Contains("cymelor coverage [S]: 1 not counted  (6 total(s) checked)", X.Status);
         }
 
         [Fact]
@@ -102,16 +119,34 @@ namespace Lanvino.Tests
         }
 
         [Fact]
+        public void VisualiseCountsEachSummedCellOnce()
+        {
+            foreach (var r in VisualiseRules.All) if (VisualiseRules.IsOn(r.Key) != (r.Key == "summed")) VisualiseRules.Toggle(r.Key);
+            X.Book(("S!A1", 5), ("S!A2", 6), ("S!A3", "=SUM(A1:A2)"), ("S!B3", "=SUM(A1:A2)"));
+            X.Select("S!A1");
+            X.Run("visualise_formulas");
+            Assert.Equal(VisualiseRules.ColorFor("summed"), PaintAt("S!A2"));
+            Assert.Contains("A cell a total or a SUBTOTAL adds (2)", LegendSeam.Run("Visualise Formulas"));
+        }
+
+        [Fact]
         public void ReachMapPaintsWhatADriverReachesAcrossSheets()
         {
-            X.Book(("S!A1", 5), ("S!B1", "=A1*2"), ("S!C1", "=B1+1"), ("S!D1", 9), ("T!A1", "=S!C1"));
+            X.Book(("S!A1", 5), ("S!B1", "=A1*2"), ("S!C1", "=B1+1"), ("S!D1", 9), ("T!A1", "=S!C1"), ("U!A1", 1));
             X.Select("S!A1");
             X.Run("reach_map");
             Assert.Equal(ReachPainter.ColorFor("driver"), PaintAt("S!A1"));
             Assert.Equal(ReachPainter.ColorFor("reached"), PaintAt("S!C1"));
             Assert.Null(PaintAt("S!D1"));
+            Assert.Equal(ReachPainter.ColorFor("reached"), PaintAt("T!A1"));
+            Assert.Null(FeatureOn("U"));
+            Assert.Contains("3 reached", X.Status);
+            X.Run("reach_map");
+            Assert.Null(FeatureOn("T"));
+            X.Run("reach_map");
             X.Run("reach_map_precedents");
             Assert.Null(PaintAt("S!C1"));
+            Assert.Null(FeatureOn("T"));
             Assert.Contains("built into", X.Status);
         }
 

@@ -26,7 +26,7 @@ pub fn rects(cells: Vec<(u32, u32)>) -> J { J::Arr(merge(cells).into_iter().map(
 type Classes = BTreeMap<&'static str, Vec<(u32, u32)>>;
 
 fn classes(order: &[&'static str], mut m: Classes) -> J {
-    J::Arr(order.iter().map(|k| { let v = m.remove(k).unwrap_or_default(); obj(vec![("name", (*k).into()), ("cells", v.len().into()), ("rects", rects(v))]) }).collect())
+    J::Arr(order.iter().map(|k| { let mut v = m.remove(k).unwrap_or_default(); v.sort(); v.dedup(); obj(vec![("name", (*k).into()), ("cells", v.len().into()), ("rects", rects(v))]) }).collect())
 }
 
 fn sheet_of<'a>(b: &'a Book, q: &J) -> Result<&'a Sheet, J> {
@@ -119,7 +119,7 @@ pub fn type_map(_: &Store, b: &Book, q: &J) -> J {
         };
         m.entry(k).or_default().push((r, c));
     }
-    let order: Vec<&str> = FAMILIES.iter().map(|f| f.0).chain(["other", "arith", "unparsed"]).collect();
+    let order: Vec<&str> = FAMILIES.iter().map(|f| f.0).chain(["other", "arith", "unparsed"]).filter(|k| m.contains_key(k)).collect();
     obj(vec![("ok", true.into()), ("classes", classes(&order, m)), ("taboo_cells", taboo.len().into()), ("taboo", rects(taboo))])
 }
 
@@ -127,10 +127,28 @@ pub fn type_map(_: &Store, b: &Book, q: &J) -> J {
 pub struct Total { pub r: u32, pub c: u32, pub range: [u32; 4], pub subtotal: bool, pub skips_hidden: bool }
 
 /// The SUM / SUBTOTAL(9,109) / AGGREGATE(9) totals of a sheet over one range of their own sheet, and those not judged.
-pub fn totals(b: &Book, s: &Sheet) -> (Vec<Total>, usize) {
+pub fn totals(b: &Book, s: &Sheet) -> (Vec<Total>, usize) { adders(b, s, false) }
+
+/// The totals, with `chains` also the + / - chains of cells and sums down their column or across their row: judged
+/// over an unbroken run, else not judged.
+fn adders(b: &Book, s: &Sheet, chains: bool) -> (Vec<Total>, usize) {
     let (mut out, mut not) = (vec![], 0);
     for (&(r, c), cell) in &s.cells {
         let Some(p) = cell.f.as_deref().and_then(|f| formula::parse(f, (r, c)).ok()) else { continue };
+        let cx = crate::book::Ctx::new(b, &s.name, r, c);
+        let chain = crate::edit::terms(strip(&p.root));
+        if chains && chain.len() > 1 {
+            if !chain.iter().all(|t| match &strip(t).e { E::Ref { .. } => true, E::Func { name, .. } => funcs::bare(name) == "SUM", _ => false }) { continue; }
+            let pls: Vec<_> = chain.iter().flat_map(|t| cx.target(&p, strip(t))).collect();
+            let own = |pl: &crate::book::Place| pl.opaque.is_none() && pl.ext.is_none() && crate::book::eq(&pl.sheet, &s.name);
+            let down = pls.iter().all(|pl| own(pl) && pl.r[1] == c && pl.r[3] == c);
+            if pls.is_empty() || !down && !pls.iter().all(|pl| own(pl) && pl.r[0] == r && pl.r[2] == r) { continue; }
+            let mut spans: Vec<(u32, u32)> = pls.iter().map(|pl| if down { (pl.r[0], pl.r[2]) } else { (pl.r[1], pl.r[3]) }).collect();
+            spans.sort();
+            let (lo, hi) = (spans[0].0, spans[spans.len() - 1].1);
+            if spans.windows(2).all(|w| w[1].0 == w[0].1 + 1) { out.push(Total { r, c, range: if down { [lo, c, hi, c] } else { [r, lo, r, hi] }, subtotal: false, skips_hidden: false }); } else { not += 1; }
+            continue;
+        }
         let E::Func { name, args } = &strip(&p.root).e else { continue };
         let f = funcs::bare(name);
         let code = |i: usize| match args.get(i).map(|a| &strip(a).e) { Some(E::Num(n)) => *n as i64, _ => 0 };
@@ -140,7 +158,6 @@ pub fn totals(b: &Book, s: &Sheet) -> (Vec<Total>, usize) {
             "AGGREGATE" if code(0) == 9 => (&args[2.min(args.len())..], true, matches!(code(1), 1 | 3 | 5 | 7)),
             _ => continue,
         };
-        let cx = crate::book::Ctx::new(b, &s.name, r, c);
         match rest {
             [a] => match cx.target(&p, strip(a)).as_slice() {
                 [pl] if pl.opaque.is_none() && pl.ext.is_none() && crate::book::eq(&pl.sheet, &s.name) => out.push(Total { r, c, range: pl.r, subtotal, skips_hidden: skips }),
@@ -156,7 +173,7 @@ fn num_at(s: &Sheet, r: u32, c: u32) -> bool { matches!(s.cells.get(&(r, c)).and
 
 pub fn coverage(_: &Store, b: &Book, q: &J) -> J {
     let s = match sheet_of(b, q) { Ok(s) => s, Err(e) => return e };
-    let (ts, not) = totals(b, s);
+    let (ts, not) = adders(b, s, true);
     let (mut gaps, mut dbl, mut ovl, mut findings) = (vec![], vec![], vec![], vec![]);
     let at = |r: u32, c: u32| formula::a1(r, c, r, c);
     for t in &ts {
@@ -177,7 +194,9 @@ pub fn coverage(_: &Store, b: &Book, q: &J) -> J {
             if inside && meets && !(t.subtotal && o.subtotal) {
                 for r in o.range[0].max(g[0])..=o.range[2].min(g[2]) { for c in o.range[1].max(g[1])..=o.range[3].min(g[3]) { dbl.push((r, c)); } }
                 findings.push(obj(vec![("class", "double_count".into()), ("tag", "parsed".into()), ("detail", format!("{} adds {} and the cells {} already adds", at(t.r, t.c), at(o.r, o.c), at(o.r, o.c)).into())]));
-            } else if !inside && meets && (t.r, t.c) < (o.r, o.c) && !(o.range[0] <= t.r && t.r <= o.range[2] && o.range[1] <= t.c && t.c <= o.range[3]) {
+            // A row total and a column total that meet cross: only totals that run the same way overlap.
+            } else if !inside && meets && (t.r, t.c) < (o.r, o.c) && !(o.range[0] <= t.r && t.r <= o.range[2] && o.range[1] <= t.c && t.c <= o.range[3])
+                && (g[0] == g[2], g[1] == g[3]) == (o.range[0] == o.range[2], o.range[1] == o.range[3]) {
                 for r in o.range[0].max(g[0])..=o.range[2].min(g[2]) { for c in o.range[1].max(g[1])..=o.range[3].min(g[3]) { ovl.push((r, c)); } }
                 findings.push(obj(vec![("class", "overlap".into()), ("tag", "parsed".into()), ("detail", format!("{} and {} both count some of the same cells", at(t.r, t.c), at(o.r, o.c)).into())]));
             }
@@ -267,13 +286,13 @@ pub fn colour_format(_: &Store, b: &Book, q: &J) -> J {
         ("classes", classes(&["input", "local", "xsheet", "external"], m))])
 }
 
-/// `reach`: the cells on the painted sheet a root cell reaches downstream, or is built from upstream.
+/// `reach`: the cells on the painted sheet a root cell reaches downstream, or is built from upstream; and in `sheets`,
+/// every sheet the walk reaches with its own classes.
 pub fn reach(_: &Store, b: &Book, q: &J) -> J {
     let s = match sheet_of(b, q) { Ok(s) => s, Err(e) => return e };
     let root = q.get("root").cloned().unwrap_or(J::Null);
     let (Some(rs), Some(rr), Some(rc)) = (root.str("sheet"), root.int("row"), root.int("col")) else { return fail("reach needs a root cell".into()) };
     let up = q.str("direction") != Some("dependents");
-    let mut m = Classes::new();
     let key = |x: &str| x.to_lowercase();
     let mut queue = vec![(rs.to_string(), rr as u32, rc as u32)];
     let mut seen = std::collections::HashSet::new();
@@ -294,12 +313,17 @@ pub fn reach(_: &Store, b: &Book, q: &J) -> J {
             }
         }
     }
-    let here = key(&s.name);
-    for (sh, r, c) in &seen {
-        if *sh != here { continue; }
-        let k = if (sh.as_str(), *r, *c) == (key(rs).as_str(), rr as u32, rc as u32) { "driver" } else if opaque.contains(&(sh.clone(), *r, *c)) { "opaque" } else { "reached" };
-        m.entry(k).or_default().push((*r, *c));
-    }
-    for (sh, r, c) in &opaque { if *sh == here && !seen.contains(&(sh.clone(), *r, *c)) { m.entry("opaque").or_default().push((*r, *c)); } }
-    obj(vec![("ok", true.into()), ("classes", classes(&["driver", "reached", "opaque"], m))])
+    let on = |here: String| {
+        let mut m = Classes::new();
+        for (sh, r, c) in &seen {
+            if *sh != here { continue; }
+            let k = if (sh.as_str(), *r, *c) == (key(rs).as_str(), rr as u32, rc as u32) { "driver" } else if opaque.contains(&(sh.clone(), *r, *c)) { "opaque" } else { "reached" };
+            m.entry(k).or_default().push((*r, *c));
+        }
+        for (sh, r, c) in &opaque { if *sh == here && !seen.contains(&(sh.clone(), *r, *c)) { m.entry("opaque").or_default().push((*r, *c)); } }
+        m
+    };
+    let sheets: Vec<J> = b.sheets.iter().map(|t| (t, on(key(&t.name)))).filter(|(_, m)| !m.is_empty())
+        .map(|(t, m)| obj(vec![("sheet", t.name.clone().into()), ("classes", classes(&["driver", "reached", "opaque"], m))])).collect();
+    obj(vec![("ok", true.into()), ("classes", classes(&["driver", "reached", "opaque"], on(key(&s.name)))), ("sheets", J::Arr(sheets))])
 }
