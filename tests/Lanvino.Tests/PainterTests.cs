@@ -121,12 +121,14 @@ namespace Lanvino.Tests
         [Fact]
         public void VisualiseCountsEachSummedCellOnce()
         {
-            foreach (var r in VisualiseRules.All) if (VisualiseRules.IsOn(r.Key) != (r.Key == "summed")) VisualiseRules.Toggle(r.Key);
-            X.Book(("S!A1", 5), ("S!A2", 6), ("S!A3", "=SUM(A1:A2)"), ("S!B3", "=SUM(A1:A2)"));
+            foreach (var r in VisualiseRules.All) if (VisualiseRules.IsOn(r.Key) != (r.Key is "summed" or "total")) VisualiseRules.Toggle(r.Key);
+            X.Book(("S!A1", 5), ("S!A2", 6), ("S!A3", "=SUM(A1:A2)"), ("S!B3", "=SUM(A1:A2)"), ("S!C1", 1), ("S!C2", 2), ("S!C3", "=C1+C2"));
             X.Select("S!A1");
             X.Run("visualise_formulas");
             Assert.Equal(VisualiseRules.ColorFor("summed"), PaintAt("S!A2"));
-            Assert.Contains("A cell a total or a SUBTOTAL adds (2)", LegendSeam.Run("Visualise Formulas"));
+            // A + chain down its column is a total, as the rule says.
+            Assert.Equal(VisualiseRules.ColorFor("total"), PaintAt("S!C3"));
+            Assert.Contains("A cell a total or a SUBTOTAL adds (4)", LegendSeam.Run("Visualise Formulas"));
         }
 
         [Fact]

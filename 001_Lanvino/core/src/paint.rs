@@ -215,7 +215,7 @@ pub fn coverage(_: &Store, b: &Book, q: &J) -> J {
 pub fn marks(_: &Store, b: &Book, q: &J) -> J {
     let s = match sheet_of(b, q) { Ok(s) => s, Err(e) => return e };
     let mut m = Classes::new();
-    let (ts, _) = totals(b, s);
+    let (ts, _) = adders(b, s, true);
     let extra: Vec<(String, String)> = q.arr("extra").iter().filter_map(|e| Some((e.str("key")?.to_string(), e.str("text")?.to_uppercase()))).collect();
     let mut contains: Vec<Vec<(u32, u32)>> = vec![vec![]; extra.len()];
     for t in &ts {
