@@ -46,6 +46,19 @@ namespace Lanvino.Tests
         }
 
         [Fact]
+        public void TraceLinesHideTheCriteriaRangeWithTheConditions()
+        {
+            X.Book(("Model!A2", "North"), ("Model!B2", 10), ("Model!A3", "South"), ("Model!B3", 20), ("Model!D1", "=SUMIFS(B2:B3,A2:A3,\"N*\")"));
+            X.Select("Model!A5");
+            X.Run("trace_show_conditions");
+            try { Settled("trace_lines", "Model!D1", _ => TraceLinesProbe.Run("scene", ""), log => { }); }
+            finally { X.Run("trace_show_conditions"); }
+            var scene = TraceLinesProbe.Run("scene", "");
+            Assert.Contains("| B2:B3 Precedents", scene);
+            Assert.DoesNotContain("A2:A3 Precedents", scene);
+        }
+
+        [Fact]
         public void HoverCardShowsTheFormulaAndWhatFeedsIt()
         {
             Model();

@@ -40,6 +40,41 @@ pub const VOLATILE: &[&str] = &["NOW", "TODAY", "RAND", "RANDBETWEEN", "RANDARRA
 /// Functions whose result is a reference only known at run time.
 pub const DYNAMIC: &[&str] = &["OFFSET", "INDIRECT"];
 
+/// Excel's argument names of the common functions; a name ending in `#` opens the group that repeats
+/// to the end, numbered from 1 (SUMIFS sum_range, criteria_range1, criteria1, criteria_range2, ...).
+const ARGS: &[(&str, &str)] = &[("VLOOKUP", "lookup_value table_array col_index_num range_lookup"),
+    ("HLOOKUP", "lookup_value table_array row_index_num range_lookup"), ("LOOKUP", "lookup_value lookup_vector result_vector"),
+    ("XLOOKUP", "lookup_value lookup_array return_array if_not_found match_mode search_mode"), ("MATCH", "lookup_value lookup_array match_type"),
+    ("XMATCH", "lookup_value lookup_array match_mode search_mode"), ("INDEX", "array row_num column_num area_num"), ("CHOOSE", "index_num value#"),
+    ("FILTER", "array include if_empty"), ("SUMIF", "range criteria sum_range"), ("AVERAGEIF", "range criteria average_range"), ("COUNTIF", "range criteria"),
+    ("SUMIFS", "sum_range criteria_range# criteria#"), ("AVERAGEIFS", "average_range criteria_range# criteria#"), ("MAXIFS", "max_range criteria_range# criteria#"),
+    ("MINIFS", "min_range criteria_range# criteria#"), ("COUNTIFS", "criteria_range# criteria#"), ("IF", "logical_test value_if_true value_if_false"),
+    ("IFS", "logical_test# value_if_true#"), ("IFERROR", "value value_if_error"), ("IFNA", "value value_if_na"), ("AND OR XOR", "logical#"), ("NOT", "logical"),
+    ("SUM AVERAGE MIN MAX PRODUCT MEDIAN", "number#"), ("COUNT COUNTA", "value#"), ("SUMPRODUCT", "array#"), ("SUBTOTAL", "function_num ref#"),
+    ("ROUND ROUNDUP ROUNDDOWN", "number num_digits"), ("ABS INT", "number"), ("POWER", "number power"), ("TEXT", "value format_text"),
+    ("LEFT RIGHT", "text num_chars"), ("CONCAT", "text#"), ("EOMONTH EDATE", "start_date months"), ("YEAR MONTH DAY", "serial_number"),
+    ("OFFSET", "reference rows cols height width"), ("INDIRECT", "ref_text a1")];
+
+/// A call's `i`th argument: Excel's name for it, cymelor's role word (the words Trace Lines pairs and
+/// hides: Lookup value/range, Filter N and Criteria N of a criteria pair, Condition) and its category.
+pub fn arg(f: &str, i: usize) -> Option<(String, String, &'static str)> {
+    let names: Vec<&str> = ARGS.iter().find(|(fs, _)| fs.split(' ').any(|x| x == f))?.1.split(' ').collect();
+    let (name, n) = match names.iter().position(|a| a.ends_with('#')) {
+        Some(g) if i >= g => (names[g + (i - g) % (names.len() - g)].trim_end_matches('#'), Some((i - g) / (names.len() - g) + 1)),
+        _ => (*names.get(i)?, None),
+    };
+    let num = |w: &str, k: Option<usize>| k.map_or(w.to_string(), |k| format!("{} {}", w, k));
+    let (role, cat) = match name {
+        "lookup_value" => ("Lookup value".to_string(), "lookup"),
+        "table_array" | "lookup_array" | "lookup_vector" => ("Lookup range".to_string(), "lookup"),
+        "criteria_range" | "range" => (num("Filter", n.or(Some(1))), "criteria"),
+        "criteria" => (num("Criteria", n.or(Some(1))), "criteria"),
+        "logical_test" | "include" => (num("Condition", n), "condition"),
+        _ => (num(&(name[..1].to_uppercase() + &name[1..].replace('_', " ")), n), "value"),
+    };
+    Some((num(name, n).replace(' ', ""), role, cat))
+}
+
 pub fn known(name: &str) -> bool {
     let u = name.to_ascii_uppercase();
     NAMES.split(' ').any(|n| n == u)

@@ -134,7 +134,8 @@ fn place_node(store: &Store, asked: &Book, pl: &Place) -> (J, Option<String>) {
 fn lock(a: bool, b: bool) -> &'static str { if a && b { "all" } else if a || b { "some" } else { "none" } }
 
 /// The formula's structure rows: its additive terms, each with its operands below it.
-struct Shape<'a> { store: &'a Store, asked: &'a Book, cx: Ctx<'a>, p: &'a Parsed, touched: &'a mut Vec<String> }
+/// `arg` is the argument of the nearest call the row stands in: Excel's name, cymelor's role and its category.
+struct Shape<'a> { store: &'a Store, asked: &'a Book, cx: Ctx<'a>, p: &'a Parsed, touched: &'a mut Vec<String>, arg: Option<(String, String, &'static str)> }
 
 impl<'a> Shape<'a> {
     fn row(&mut self, x: &X, token: String) -> J {
@@ -156,6 +157,7 @@ impl<'a> Shape<'a> {
                     n
                 }).collect();
                 if nodes.len() == 1 { r.set("node", nodes[0].clone()); } else if nodes.len() > 1 { r.set("refs", J::Arr(nodes)); }
+                if let Some((excel, role, cat)) = &self.arg { r.set("role", role.clone().into()); r.set("role_cat", (*cat).into()); r.set("arg_excel", excel.clone().into()); }
                 if let E::Ref { a: Some(a), .. } = &x.e {
                     r.set("lock", obj(vec![("row", lock(a.abs[0] || a.cols, a.abs[2] || a.cols).into()), ("col", lock(a.abs[1] || a.rows, a.abs[3] || a.rows).into())]));
                 }
@@ -166,10 +168,10 @@ impl<'a> Shape<'a> {
                 r.set("func", f.clone().into());
                 if funcs::VOLATILE.contains(&f.as_str()) { r.set("volatile", true.into()); }
                 if funcs::DYNAMIC.contains(&f.as_str()) { r.set("dynamic", true.into()); }
-                let saved = self.cx.clone();
+                let saved = (self.cx.clone(), self.arg.take());
                 self.cx = self.cx.with_locals(formula::locals(name, args));
-                for (i, a) in args.iter().enumerate() { kids.push(self.row(a, format!("{}.{}", token, i))); }
-                self.cx = saved;
+                for (i, a) in args.iter().enumerate() { self.arg = funcs::arg(&f, i); kids.push(self.row(a, format!("{}.{}", token, i))); }
+                (self.cx, self.arg) = saved;
                 "func"
             }
             E::Bin(op, l, rr) => {
@@ -251,7 +253,7 @@ fn trace(store: &Store, b: &Book, q: &J) -> J {
         if let (1, Some(f)) = (deps.len(), deps.first().and_then(|d| b.cell(&d.sheet, d.r, d.c)).and_then(|c| c.f.clone())) {
             if let Ok(p) = formula::parse(&f, (deps[0].r, deps[0].c)) {
                 let mut more = vec![];
-                let mut sh = Shape { store, asked: b, cx: Ctx::new(b, &deps[0].sheet, deps[0].r, deps[0].c), p: &p, touched: &mut more };
+                let mut sh = Shape { store, asked: b, cx: Ctx::new(b, &deps[0].sheet, deps[0].r, deps[0].c), p: &p, touched: &mut more, arg: None };
                 let rows: Vec<J> = edit::terms(&p.root).into_iter().enumerate().map(|(i, t)| sh.row(t, i.to_string())).collect();
                 reply.set("structure", J::Arr(rows));
                 for o in more { if !touched.contains(&o) { touched.push(o); } }

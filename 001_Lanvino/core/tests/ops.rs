@@ -29,6 +29,21 @@ fn criteria_and_lookups() {
     assert_eq!((cells(&r, "rects"), r.arr("targets")[1].flag("not_taken")), (vec![r#"["Data",2,2,2,2]"#.to_string()], true));
 }
 
+// The reference rows of a trace's structure that stand in a call's argument: text, Excel's name, role, category.
+fn args(rows: &[J]) -> Vec<String> {
+    rows.iter().flat_map(|r| r.str("arg_excel").map(|e| format!("{} {} {} {}", r.str("text").unwrap(), e, r.str("role").unwrap(), r.str("role_cat").unwrap()))
+        .into_iter().chain(args(r.arr("children")))).collect()
+}
+
+#[test]
+fn trace_rows_name_the_arguments_they_stand_in() {
+    let mut b = book();
+    let mut at = |row: u32| args(ask(&mut b, &format!(r#"{{"book":"b1","op":"trace","sheet":"Data","row":{},"col":2}}"#, row)).arr("structure"));
+    assert_eq!(at(6), ["B2:B4 sum_range Sum range value", "A2:A4 criteria_range1 Filter 1 criteria"]);
+    assert_eq!(at(7), ["A2:B4 table_array Lookup range lookup"]);
+    assert_eq!(at(8), ["B5 logical_test Condition condition", "B2 value_if_true Value if true value", "B3 value_if_false Value if false value"]);
+}
+
 #[test]
 fn routes_loops_and_origins() {
     let mut b = book();
