@@ -75,6 +75,19 @@ namespace Lanvino.Tests
             return wb;
         }
 
+        /// <summary>A saved workbook of its own name (Data!B2 = 21, Data!B3 = 4), open for other books to link to.</summary>
+        public Excel.Workbook Source()
+        {
+            string path = Path.Combine(SetupTests.NewHome(), "Src" + Guid.NewGuid().ToString("N").Substring(0, 6) + ".xlsx");
+            using (var x = new ClosedXML.Excel.XLWorkbook())
+            {
+                x.AddWorksheet("Data").Cell("B2").Value = 21;
+                x.Worksheet("Data").Cell("B3").Value = 4;
+                x.SaveAs(path);
+            }
+            return App.Workbooks.Open(path);
+        }
+
         public Excel.Range Cell(string sheetCell)
         {
             var parts = sheetCell.Split('!');

@@ -89,6 +89,16 @@ namespace Lanvino.Tests
         }
 
         [Fact]
+        public void LinkCheckFindsAFormulaReadingABookWhoseFileIsGone()
+        {
+            var src = X.Source();
+            X.Book(("S!A1", "=[" + src.Name + "]Data!B2"), ("S!A2", "=A1*2"));
+            File.Delete(src.FullName);
+            X.Select("S!A1");
+            Assert.Equal(new[] { "A1" }, Found("link_check"));
+        }
+
+        [Fact]
         public void ShareChecklistCountsWhatOthersShouldNotReceive()
         {
             X.Book(("S!A1", 5), ("S!B1", "=A1*1.2"), ("Old!A1", 1));

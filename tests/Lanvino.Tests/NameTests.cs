@@ -86,13 +86,15 @@ namespace Lanvino.Tests
         public void BreakLinkedTurnsAnotherBooksNameIntoItsValue()
         {
             var src = X.Book(("Src!A1", 42));
-            var wb = X.Book(("Calc!A1", "=Ext*2"));
+            var wb = X.Book(("Calc!A1", "=Ext*2"), ("Calc!A2", "=[" + src.Name + "]Src!A1+1"));
             wb.Names.Add("Ext", "=[" + src.Name + "]Src!$A$1");
             X.Select("Calc!A1");
-            X.Run("break_linked_workbook");
+            X.Run("break_linked");
             Assert.Equal("=42", NameText(wb, "Ext"));
             X.Run("undo_paint");
-            Assert.Contains(src.Name, NameText(wb, "Ext"));
+            Assert.Equal("=[" + src.Name + "]Src!$A$1", NameText(wb, "Ext"));
+            Assert.DoesNotContain("could NOT", X.Status);
+            Assert.Equal(84.0, X.Cell("Calc!A1").Value2);
         }
 
         // --- the Name Manager page -----------------------------------------------

@@ -31,7 +31,9 @@ namespace Lanvino.Tests
         [Fact]
         public void FormulaMapColoursEachUsedCellByClass()
         {
-            X.Book(("S!A1", "Label"), ("S!B1", 5), ("S!B2", 7), ("S!C1", "=B1+B2"), ("S!C2", "=B2+B3"), ("S!D1", "=Other!A1"), ("S!D3", "=B1*12"), ("Other!A1", 3));
+            string src = X.Source().Name;
+            X.Book(("S!A1", "Label"), ("S!B1", 5), ("S!B2", 7), ("S!C1", "=B1+B2"), ("S!C2", "=B2+B3"), ("S!D1", "=Other!A1"), ("S!D3", "=B1*12"), ("Other!A1", 3),
+                ("S!D4", "=SUM([" + src + "]Data!B2:B3)"));
             X.Select("S!A1");
             X.Run("formula_map");
             Assert.Equal("Formula Map", FeatureOn("S"));
@@ -40,6 +42,7 @@ namespace Lanvino.Tests
             Assert.Equal(MapPainter.ColorFor("copied"), PaintAt("S!C2"));
             Assert.Equal(MapPainter.ColorFor("unique_xsheet"), PaintAt("S!D1"));
             Assert.Equal(MapPainter.ColorFor("hardcode"), PaintAt("S!D3"));
+            Assert.Equal(MapPainter.ColorFor("unique_external"), PaintAt("S!D4"));
             Assert.Contains("cymelor map [S]", X.Status);
             X.Run("formula_map");
             Assert.Null(FeatureOn("S"));

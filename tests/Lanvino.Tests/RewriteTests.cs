@@ -104,6 +104,15 @@ namespace Lanvino.Tests
             X.Run("copy_special_paste");
             Assert.Matches("^=(S!)?\\$?B\\$?1$", (string)X.Cell("S!D4").Formula);
             Assert.Equal(8.0, X.Cell("S!D4").Value2);
+            // Into another book the link names the book it reads.
+            var src = X.Source();
+            X.Select("Data!B3");
+            X.Run("copy_link");
+            X.Book(("T!A1", 1));
+            X.Select("T!C2");
+            X.Run("copy_special_paste");
+            Assert.Matches("^=\\[" + System.Text.RegularExpressions.Regex.Escape(src.Name) + "\\]Data!\\$?B\\$?3$", (string)X.Cell("T!C2").Formula);
+            Assert.Equal(4.0, X.Cell("T!C2").Value2);
         }
 
         [Fact]

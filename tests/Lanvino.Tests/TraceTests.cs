@@ -1,6 +1,7 @@
 using System.Text.RegularExpressions;
 using Microsoft.Web.WebView2.Core;
 using Xunit;
+using Excel = Microsoft.Office.Interop.Excel;
 
 namespace Lanvino.Tests
 {
@@ -52,6 +53,26 @@ namespace Lanvino.Tests
             var trace = Assert.Single(X.Posted, p => p.Contains("\"trace\""));
             Assert.Contains("Inputs", trace);
             Assert.Contains("B2", trace);
+        }
+
+        [Fact]
+        public void TraceFollowsALinkIntoAnotherBookAndTheExplorerOpensItOnceClosed()
+        {
+            var src = X.Source();
+            string name = src.Name;
+            X.Book(("Model!B1", "=[" + name + "]Data!B2*2"));
+            X.Select("Model!B1");
+            AddInHost.PageReady("index.html");
+            X.Run("trace_precedents");
+            Assert.Contains("\"value\":\"42\",\"formula\":\"=[" + name + "]Data!B2*2\"", LastTrace);
+            Assert.Contains("\"xref\":{\"name\":\"" + name + "\",\"path\":null,\"sheet\":\"Data\",\"r1\":2,\"c1\":2,\"r2\":2,\"c2\":2,\"open\":true}", LastTrace);
+            ((Excel._Workbook)src).Close(false);
+            X.Run("trace_precedents");
+            Assert.Contains("\"open\":false", LastTrace);
+            var got = Click("{\"type\":\"openBook\",\"sheet\":\"Data\",\"a1\":\"B2\",\"rc\":[2,2,2,2],\"book\":\"" + name + "\",\"path\":null}");
+            Assert.Contains(got, p => p.Contains("\"type\":\"openBookResult\",\"ok\":true"));
+            Assert.Equal(name, X.App.ActiveWorkbook.Name);
+            Assert.Equal("$B$2", X.App.ActiveCell.Address);
         }
 
         [Fact]

@@ -175,7 +175,7 @@ namespace ExcelStandIn
             IXLDefinedName dn = null;
             if (scope != null && scope.W.DefinedNames.TryGetValue(bare, out var local)) dn = local;
             else if (scopeName == null && bk.X.DefinedNames.TryGetValue(bare, out var global)) dn = global;
-            return dn == null || string.Equals(dn.RefersTo, text, StringComparison.OrdinalIgnoreCase) ? null : Find(bk.LinkShown(dn.RefersTo), bk, scope ?? on);
+            return dn == null || string.Equals(dn.RefersTo, text, StringComparison.OrdinalIgnoreCase) ? null : Find(bk.LinkShown(Book.Text(dn)), bk, scope ?? on);
         }
 
         public void OnUndo(string Text, string Procedure) => Undo = (Text, Procedure);
@@ -201,14 +201,16 @@ namespace ExcelStandIn
         internal string ToR1C1(string a1, int r, int c) => Recast(a1, r, c, (x, f) => x.FormulaA1 = f, x => x.FormulaR1C1);
         internal string FromR1C1(string rc, int r, int c) => rc == null ? null : Recast(rc, r, c, (x, f) => x.FormulaR1C1 = f, x => x.FormulaA1);
 
+        // A reference to another workbook parses only as stored, "[n]Sheet!A1": its books are numbered for the parse and put back.
         private string Recast(string f, int r, int c, Action<IXLCell, string> put, Func<IXLCell, string> get)
         {
             bool eq = f.StartsWith("=", StringComparison.Ordinal);
             var cell = Scratch(r, c);
+            var books = new List<string>();
             try
             {
-                put(cell, eq ? f.Substring(1) : f);
-                var back = U.Shown(get(cell));
+                put(cell, Book.BookPart.Replace(eq ? f.Substring(1) : f, m => { books.Add(m.Groups[1].Value); return "[" + books.Count + "]"; }));
+                var back = Book.BookPart.Replace(U.Shown(get(cell)), m => "[" + books[int.Parse(m.Groups[1].Value, CultureInfo.InvariantCulture) - 1] + "]");
                 return eq ? back : back.Substring(1);
             }
             catch (Exception e) when (!(e is COMException)) { throw U.Refuse("not a formula: " + e.Message); }

@@ -40,8 +40,8 @@ namespace ExcelStandIn
             bool wasActive = Active == s;
             // What read the sheet decays to #REF!, as Excel leaves it.
             var gone = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase) { [s.W.Name] = null };
-            foreach (var w in X.Worksheets.Where(w => w != s.W)) U.Rewrite(w, f => U.Retarget(f, gone));
-            foreach (var n in X.DefinedNames) n.RefersTo = U.Retarget(n.RefersTo, gone);
+            foreach (var w in X.Worksheets.Where(w => w != s.W)) U.Rewrite(this, w, f => U.Retarget(f, gone));
+            foreach (var n in X.DefinedNames) Define(n, U.Retarget(Text(n), gone));
             s.W.Delete();
             _sheets.Remove(s.W);
             Saved = false;
@@ -70,14 +70,14 @@ namespace ExcelStandIn
                 made[made.Count - 1].TabActive = false;
                 map[s.Name] = name;
             }
-            // In a new workbook a reference to a sheet left behind becomes a link to this one, showing its value at copy time.
+            // In a new workbook a reference to a sheet left behind becomes a link to this one.
             var bk = fresh ? new Book(App, into, null, "Book" + ++App.BookCounter, false) : this;
             if (fresh) foreach (var s in SheetList.Where(s => !map.ContainsKey(s.Name))) map[s.Name] = "[" + Name + "]" + s.Name;
             foreach (var (w, s) in made.Zip(order, (w, s) => (w, s)))
             {
-                U.Rewrite(w, f => bk.LinkStored(LinkShown(U.Retarget(f, map))));
-                foreach (var c in w.CellsUsed(XLCellsUsedOptions.Contents, c => c.HasFormula && BookPart.IsMatch(c.FormulaA1)))
-                    Held[(w, c.Address.RowNumber, c.Address.ColumnNumber)] = (c.FormulaA1, XRange.Val(s.W.Cell(c.Address.RowNumber, c.Address.ColumnNumber)));
+                foreach (var c in w.CellsUsed(XLCellsUsedOptions.Contents, c => c.HasFormula).ToList())
+                    if (Written.TryGetValue(Key(s.W.Cell(c.Address.RowNumber, c.Address.ColumnNumber)), out var was) && was.Held == c.FormulaA1) Written[Key(c)] = (bk, was.F, was.Held);
+                U.Rewrite(bk, w, f => bk.LinkStored(LinkShown(U.Retarget(f, map))));
             }
             if (fresh)
             {
@@ -117,38 +117,69 @@ namespace ExcelStandIn
         // ClosedXML keeps no external link parts: a definition reading another workbook is kept as "[n]Sheet!A1", n
         // numbering the books in Links, and a workbook answers as one with no other links.
         internal readonly List<string> Links = new List<string>();
-        private static readonly System.Text.RegularExpressions.Regex BookPart = new System.Text.RegularExpressions.Regex(@"(?<![\w\]])\[([^\[\]]+)\](?=[^\[\]!]*!)");
+        internal static readonly System.Text.RegularExpressions.Regex BookPart = new System.Text.RegularExpressions.Regex(@"(?<![\w\]])\[([^\[\]]+)\](?=[^\[\]!]*!)");
         internal string LinkStored(string f) => BookPart.Replace(f, m => int.TryParse(m.Groups[1].Value, out _) ? m.Value : "[" + LinkNumber(m.Groups[1].Value) + "]");
         private int LinkNumber(string book)
         {
             int i = Links.FindIndex(l => string.Equals(l, book, StringComparison.OrdinalIgnoreCase));
             if (i < 0) { Links.Add(book); i = Links.Count - 1; }
+            _linkPaths[book] = LinkFull(book);
             return i + 1;
         }
         internal string LinkShown(string f) => BookPart.Replace(f, m => int.TryParse(m.Groups[1].Value, out var k) && k >= 1 && k <= Links.Count ? "[" + Links[k - 1] + "]" : m.Value);
-        // A formula reading a linked book answers the value it had when the link was made, kept while the formula stands.
-        internal static readonly Dictionary<(IXLWorksheet, int, int), (string F, XLCellValue V)> Held = new Dictionary<(IXLWorksheet, int, int), (string, XLCellValue)>();
-        private IEnumerable<string> Reading => SheetList.SelectMany(s => s.W.CellsUsed(XLCellsUsedOptions.Contents, c => c.HasFormula).Select(c => c.FormulaA1).Concat(s.W.DefinedNames.Select(n => n.RefersTo)))
-            .Concat(X.DefinedNames.Select(n => n.RefersTo));
-        // A linked book that is open is named by its full name, as Excel lists it.
-        private string LinkFull(string book) => App.Books.FirstOrDefault(b => string.Equals(b.Name, book, StringComparison.OrdinalIgnoreCase))?.FullName ?? book;
+        // ClosedXML computes no reference to another workbook: a formula or definition reading one is kept here as written,
+        // by its cell or name, and ClosedXML holds it with each such reference replaced by the source's values, read again
+        // while the source is open; a closed source leaves the values it last gave.
+        internal static readonly Dictionary<object, (Book Bk, string F, string Held)> Written = new Dictionary<object, (Book, string, string)>();
+        private static readonly System.Text.RegularExpressions.Regex ExtRef = new System.Text.RegularExpressions.Regex(
+            @"(?:'\[\d+\](?:[^']|'')+'|\[\d+\][^\W\d][\w.]*)!(?:\$?[A-Za-z]{1,3}\$?\d+(?::\$?[A-Za-z]{1,3}\$?\d+)?|\$?[A-Za-z]{1,3}:\$?[A-Za-z]{1,3}|\$?\d+:\$?\d+)");
+        internal static object Key(IXLCell c) => (c.Worksheet, c.Address.RowNumber, c.Address.ColumnNumber);
+        private static string Text(object key, string held) => Written.TryGetValue(key, out var w) && w.Held == held ? w.F : held;
+        internal static string Text(IXLCell c) => Text(Key(c), c.FormulaA1);
+        internal static string Text(IXLDefinedName n) => Text(n, n.RefersTo);
+        internal string Held(object key, string f)
+        {
+            if (!BookPart.IsMatch(f)) { Written.Remove(key); return f; }
+            bool shut = false;
+            var parts = f.Split('"');
+            for (int i = 0; i < parts.Length; i += 2)
+                parts[i] = ExtRef.Replace(parts[i], m =>
+                {
+                    if (App.Find(LinkShown(m.Value), this, null) is XRange r) return Literal(r.Value2, false);
+                    shut = true;
+                    return "#REF!";
+                });
+            var held = shut && Written.TryGetValue(key, out var was) && was.F == f ? was.Held : string.Join("\"", parts);
+            Written[key] = (this, f, held);
+            return held;
+        }
+        internal void Put(IXLCell c, string f) => c.FormulaA1 = Held(Key(c), f);
+        internal void Define(IXLDefinedName n, string f) => n.RefersTo = Held(n, f);
+        private static string Literal(object v, bool inArray) => v is object[,] a
+            ? "{" + string.Join(";", Enumerable.Range(1, a.GetLength(0)).Select(r => string.Join(",", Enumerable.Range(1, a.GetLength(1)).Select(c => Literal(a[r, c], true))))) + "}"
+            : v is double d ? (d < 0 && !inArray ? "(" + d.ToString("R", CultureInfo.InvariantCulture) + ")" : d.ToString("R", CultureInfo.InvariantCulture))
+            : v is bool b ? (b ? "TRUE" : "FALSE") : v is string s ? "\"" + s.Replace("\"", "\"\"") + "\"" : v is int e ? U.Errors.First(x => x.Code == e).Text : "0";
+        private IEnumerable<string> Reading => SheetList.SelectMany(s => s.W.CellsUsed(XLCellsUsedOptions.Contents, c => c.HasFormula).Select(Text).Concat(s.W.DefinedNames.Select(Text)))
+            .Concat(X.DefinedNames.Select(Text));
+        // A linked book is named by its full name, as Excel lists it: the open book's, else the one it had when last linked open.
+        private readonly Dictionary<string, string> _linkPaths = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        private string LinkFull(string book) => App.Books.FirstOrDefault(b => string.Equals(b.Name, book, StringComparison.OrdinalIgnoreCase))?.FullName ?? (_linkPaths.TryGetValue(book, out var p) ? p : book);
         private List<int> LinksRead => Reading.SelectMany(f => BookPart.Matches(f).Cast<System.Text.RegularExpressions.Match>())
             .Select(m => int.TryParse(m.Groups[1].Value, out var k) ? k : 0).Where(k => k >= 1 && k <= Links.Count).Distinct().ToList();
         public object LinkSources(object Type = null)
         {
             var read = U.Or(Type, (int)XlLink.xlExcelLinks) == (int)XlLink.xlExcelLinks ? LinksRead : new List<int>();
-            if (read.Count == 0) return null;
-            var a = Array.CreateInstance(typeof(object), new[] { read.Count }, new[] { 1 });
-            for (int i = 0; i < read.Count; i++) a.SetValue(LinkFull(Links[read[i] - 1]), i + 1);
-            return a;
+            // Zero-based where Excel's is 1-based: Mono aborts on Enumerable.Cast over a 1-based array, and callers only enumerate it.
+            return read.Count == 0 ? null : read.Select(k => (object)LinkFull(Links[k - 1])).ToArray();
         }
         /// <summary>Every formula reading the linked book becomes its value; names keep their reference, as in Excel.</summary>
         public void BreakLink(string Name, XlLinkType Type)
         {
             int k = LinksRead.FirstOrDefault(i => string.Equals(Links[i - 1], Name, StringComparison.OrdinalIgnoreCase) || string.Equals(LinkFull(Links[i - 1]), Name, StringComparison.OrdinalIgnoreCase));
             if (k == 0 || Type != XlLinkType.xlLinkTypeExcelLinks) throw U.Refuse("no link " + Name);
+            bool Reads(string f) => BookPart.Matches(f).Cast<System.Text.RegularExpressions.Match>().Any(m => m.Groups[1].Value == k.ToString(CultureInfo.InvariantCulture));
             foreach (var s in SheetList)
-                foreach (var c in s.W.CellsUsed(XLCellsUsedOptions.Contents, c => c.HasFormula && !c.HasArrayFormula && BookPart.Matches(c.FormulaA1).Cast<System.Text.RegularExpressions.Match>().Any(m => m.Groups[1].Value == k.ToString(CultureInfo.InvariantCulture))).ToList())
+                foreach (var c in s.W.CellsUsed(XLCellsUsedOptions.Contents, c => c.HasFormula && !c.HasArrayFormula && Reads(Text(c))).ToList())
                     c.Value = XRange.Val(c);
             Saved = false;
         }

@@ -202,7 +202,7 @@ namespace ExcelStandIn
         // A cell on a circular chain reads 0, as Excel leaves it with iteration off.
         internal static XLCellValue Val(IXLCell c)
         {
-            if (c.HasFormula && Book.Held.TryGetValue((c.Worksheet, c.Address.RowNumber, c.Address.ColumnNumber), out var h) && h.F == c.FormulaA1) return h.V;
+            if (c.HasFormula && Book.Written.TryGetValue(Book.Key(c), out var w) && w.Held == c.FormulaA1 && w.Bk.Held(Book.Key(c), w.F) is var h && h != w.Held) c.FormulaA1 = h;
             try { return c.Value; }
             catch (InvalidOperationException e) when (e.Message.Contains("cycle")) { return 0; }
         }
@@ -220,25 +220,28 @@ namespace ExcelStandIn
             set { Sh.CheckEdit(this); X(B).FormulaArrayA1 = Convert.ToString(value, CultureInfo.InvariantCulture).TrimStart('='); Sh.Changed(this); }
         }
 
-        private static object FormulaOf(IXLCell c, bool r1c1)
+        internal object FormulaOf(IXLCell c, bool r1c1)
         {
+            // A formula reading another workbook reads as written.
+            if (c.HasFormula && Book.Text(c) is var f && f != c.FormulaA1) return U.Shown(Sh.Bk.LinkShown(r1c1 ? Sh.Bk.App.ToR1C1(f, c.Address.RowNumber, c.Address.ColumnNumber) : f));
             if (c.HasFormula) return U.Shown(r1c1 ? c.FormulaR1C1 : c.FormulaA1);
             var v = c.Value;
             return v.IsBlank ? "" : v.IsBoolean ? (v.GetBoolean() ? "TRUE" : "FALSE") : v.IsError ? U.Errors.First(e => e.Err == v.GetError()).Text
                 : v.IsText ? (c.Style.IncludeQuotePrefix ? "'" : "") + v.GetText() : v.GetUnifiedNumber().ToString(CultureInfo.InvariantCulture);
         }
 
-        private static void Put(IXLCell c, object v)
+        private void Put(IXLCell c, object v)
         {
-            if (v is string s && s.Length > 1 && s[0] == '=') { c.FormulaA1 = s.Substring(1); return; }
+            if (v is string s && s.Length > 1 && s[0] == '=') { Sh.Bk.Put(c, Sh.Bk.LinkStored(s.Substring(1))); return; }
             if (v is string q && q.Length > 0 && q[0] == '\'') { c.Value = q.Substring(1); c.Style.IncludeQuotePrefix = true; return; }
             c.Value = U.Cell(v);
         }
 
-        private static void PutFormula(IXLCell c, object v, bool r1c1)
+        private void PutFormula(IXLCell c, object v, bool r1c1)
         {
-            if (v is string s && s.Length > 1 && s[0] == '=') { if (r1c1) c.FormulaR1C1 = s.Substring(1); else c.FormulaA1 = s.Substring(1); }
-            else Put(c, v);
+            if (!(r1c1 && v is string s && s.Length > 1 && s[0] == '=')) Put(c, v);
+            else if (Book.BookPart.IsMatch(s)) Put(c, Sh.Bk.App.FromR1C1(s, c.Address.RowNumber, c.Address.ColumnNumber));
+            else c.FormulaR1C1 = s.Substring(1);
         }
 
         /// <summary>A scalar for one cell, else a 1-based object[,] of the first area.</summary>

@@ -284,8 +284,8 @@ namespace ExcelStandIn
             IXLDefinedName made;
             try
             {
-                if (names.TryGetValue(bare, out var old)) { old.RefersTo = to; made = old; }
-                else made = names.Add(bare, to);
+                made = names.TryGetValue(bare, out var old) ? old : names.Add(bare, to);
+                _bk.Define(made, to);
             }
             catch (Exception e) when (!(e is COMException)) { throw U.Refuse("The name that you entered is not valid. " + e.Message); }
             made.Visible = U.Or(Visible, true);
@@ -312,11 +312,11 @@ namespace ExcelStandIn
                 _n.Name = U.SplitSheet(value).Addr;
                 _bk.Saved = false;
                 // Formulas and definitions that used the name follow its new spelling, as in Excel.
-                foreach (var s in _bk.SheetList.Where(s => Scope == null || s == Scope)) U.Rewrite(s.W, f => U.Respell(f, was, _n.Name));
-                if (Scope == null) foreach (var n in _bk.X.DefinedNames) n.RefersTo = U.Respell(n.RefersTo, was, _n.Name);
+                foreach (var s in _bk.SheetList.Where(s => Scope == null || s == Scope)) U.Rewrite(_bk, s.W, f => U.Respell(f, was, _n.Name));
+                if (Scope == null) foreach (var n in _bk.X.DefinedNames) _bk.Define(n, U.Respell(Book.Text(n), was, _n.Name));
             }
         }
-        public object RefersTo { get => "=" + _bk.LinkShown(_n.RefersTo); set { _n.RefersTo = _bk.LinkStored(Convert.ToString(value, CultureInfo.InvariantCulture).TrimStart('=')); _bk.Saved = false; } }
+        public object RefersTo { get => "=" + _bk.LinkShown(Book.Text(_n)); set { _bk.Define(_n, _bk.LinkStored(Convert.ToString(value, CultureInfo.InvariantCulture).TrimStart('='))); _bk.Saved = false; } }
         public object RefersToR1C1
         {
             get => _bk.App.ToR1C1((string)RefersTo, 1, 1);

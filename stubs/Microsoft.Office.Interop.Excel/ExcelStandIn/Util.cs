@@ -188,12 +188,12 @@ namespace ExcelStandIn
             return string.Join("\"", parts);
         }
 
-        /// <summary>Rewrites a sheet's formulas and its own names' definitions.</summary>
-        internal static void Rewrite(IXLWorksheet w, Func<string, string> edit)
+        /// <summary>Rewrites a sheet's formulas and its own names' definitions, as written.</summary>
+        internal static void Rewrite(Book bk, IXLWorksheet w, Func<string, string> edit)
         {
             foreach (var c in w.CellsUsed(XLCellsUsedOptions.Contents, c => c.HasFormula && !c.HasArrayFormula).ToList())
-                if (edit(c.FormulaA1) is var f && f != c.FormulaA1) c.FormulaA1 = f;
-            foreach (var n in w.DefinedNames) n.RefersTo = edit(n.RefersTo);
+                if (Book.Text(c) is var t && edit(t) is var f && f != t) bk.Put(c, f);
+            foreach (var n in w.DefinedNames) bk.Define(n, edit(Book.Text(n)));
         }
 
         /// <summary>Formula text as Excel shows it: leading "=", no storage prefixes.</summary>

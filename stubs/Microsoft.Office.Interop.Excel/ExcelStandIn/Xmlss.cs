@@ -184,7 +184,7 @@ namespace ExcelStandIn
                     if (!anchor && sid == inherit && data.Length == 0 && !cell.HasFormula) continue;
                     line.Append("<Cell").Append(c != next ? A("Index", c - b.C1 + 1) : "")
                         .Append(anchor && m.C2 > m.C1 ? A("MergeAcross", m.C2 - m.C1) : "").Append(anchor && m.R2 > m.R1 ? A("MergeDown", m.R2 - m.R1) : "")
-                        .Append(sid != inherit ? A("StyleID", sid) : "").Append(cell.HasFormula ? A("Formula", "=" + cell.FormulaR1C1) : "")
+                        .Append(sid != inherit ? A("StyleID", sid) : "").Append(cell.HasFormula ? A("Formula", range.FormulaOf(cell, true)) : "")
                         .Append('>').Append(data).Append("</Cell>");
                     next = anchor ? m.C2 + 1 : c + 1;
                 }
