@@ -99,17 +99,15 @@ namespace Lanvino
             // still be broken and reported even if a later read fails.
             string[] beforeLinks = ExternalLinks.TryReadSources(copy, out List<string> read, out _) ? read.ToArray() : null;
 
-            // The copy's outside names go before BreakLink touches the copy,
-            // while an external reference in a name still reads as one.
+            // Links are broken before the copy's outside names go, so a formula that reads
+            // the model through a name keeps its value rather than turning to #NAME?.
+            LinkResult links = BreakEverything(copy, beforeLinks);
             var liveSheets = SheetNames.LocalSheets(copy);
             // The copy's unsaved name is what counts as "this workbook" when references are
             // tested, so references to it are not treated as outside.
             string book = copy.Name;
             NameResult scrub = ScrubNames(app, copy, liveSheets, book);
 
-            // Links are broken only after the names have been scrubbed, following the ordering
-            // rule above.
-            LinkResult links = BreakEverything(copy, beforeLinks);
             // Names are read again after BreakLink, which can turn an outside reference into a
             // value, so this count reflects the copy's final state.
             List<string> stillOutside = StillOutside(copy, liveSheets, book, out bool nameReadFailed);

@@ -227,7 +227,8 @@ namespace Lanvino.Tests
         [Fact]
         public void ExportCopiesOnlyThePickedPagesToANewBookAndLeavesTheModel()
         {
-            var wb = X.Book(("Inputs!B1", 10.0), ("Report!B1", "=Inputs!B1*3"), ("Notes!A1", "internal"));
+            var wb = X.Book(("Inputs!B1", 10.0), ("Report!B1", "=Inputs!B1*3"), ("Report!B2", "=Rate*2"), ("Notes!A1", "internal"));
+            wb.Names.Add("Rate", "=Inputs!$B$1");
             X.Select("Report!B1");
             Browser.QueueReply("prompt.html", "{\"type\":\"ok\",\"value\":[\"Report\"]}");
             X.Run("export_client_view");
@@ -239,6 +240,7 @@ namespace Lanvino.Tests
             var cell = Sheet(copy, "Report").Range["B1"];
             Assert.Equal(30.0, cell.Value2);
             Assert.False((bool)cell.HasFormula, (string)cell.Formula);
+            Assert.Equal(20.0, Sheet(copy, "Report").Range["B2"].Value2);
             Assert.Null(copy.LinkSources(Excel.XlLink.xlExcelLinks));
             Assert.Equal(3, wb.Worksheets.Count);
             Assert.Equal("=Inputs!B1*3", Sheet(wb, "Report").Range["B1"].Formula);

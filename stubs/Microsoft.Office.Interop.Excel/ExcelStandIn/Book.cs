@@ -81,6 +81,11 @@ namespace ExcelStandIn
             }
             if (fresh)
             {
+                // The workbook names their formulas use come along, reading the copies or, through a link, the sheets left behind.
+                var words = new HashSet<string>(made.SelectMany(w => w.CellsUsed(XLCellsUsedOptions.Contents, c => c.HasFormula))
+                    .SelectMany(c => System.Text.RegularExpressions.Regex.Matches(Text(c), @"[\w.\\]+").Cast<System.Text.RegularExpressions.Match>().Select(m => m.Value)), StringComparer.OrdinalIgnoreCase);
+                foreach (var n in X.DefinedNames.Where(n => words.Contains(n.Name)).ToList())
+                    bk.Define(into.DefinedNames.Add(n.Name, "0"), bk.LinkStored(LinkShown(U.Retarget(Text(n), map))));
                 App.Opened(bk, true);
                 return;
             }
@@ -172,7 +177,7 @@ namespace ExcelStandIn
             // Zero-based where Excel's is 1-based: Mono aborts on Enumerable.Cast over a 1-based array, and callers only enumerate it.
             return read.Count == 0 ? null : read.Select(k => (object)LinkFull(Links[k - 1])).ToArray();
         }
-        /// <summary>Every formula reading the linked book becomes its value; names keep their reference, as in Excel.</summary>
+        /// <summary>Every formula reading the linked book becomes its value, and every name reading it the values it reads.</summary>
         public void BreakLink(string Name, XlLinkType Type)
         {
             int k = LinksRead.FirstOrDefault(i => string.Equals(Links[i - 1], Name, StringComparison.OrdinalIgnoreCase) || string.Equals(LinkFull(Links[i - 1]), Name, StringComparison.OrdinalIgnoreCase));
@@ -181,6 +186,11 @@ namespace ExcelStandIn
             foreach (var s in SheetList)
                 foreach (var c in s.W.CellsUsed(XLCellsUsedOptions.Contents, c => c.HasFormula && !c.HasArrayFormula && Reads(Text(c))).ToList())
                     c.Value = XRange.Val(c);
+            foreach (var n in X.DefinedNames.Concat(SheetList.SelectMany(s => s.W.DefinedNames)).Where(n => Reads(Text(n))).ToList())
+            {
+                n.RefersTo = Held(n, Text(n));
+                Written.Remove(n);
+            }
             Saved = false;
         }
 
