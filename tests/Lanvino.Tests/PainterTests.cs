@@ -49,6 +49,17 @@ namespace Lanvino.Tests
         }
 
         [Fact]
+        public void FormulaMapTakenOffLeavesTheUsedRangeTheSizeOfTheData()
+        {
+            var wb = X.Book(("Model!A1", 5), ("Model!B2", "=A1*2"));
+            X.Select("Model!A1");
+            X.Run("formula_map");
+            X.Run("formula_map");
+            Assert.Null(FeatureOn("Model"));
+            Assert.Equal("$A$1:$B$2", ((Excel.Worksheet)wb.Worksheets["Model"]).UsedRange.Address);
+        }
+
+        [Fact]
         public void FormulaTypesColoursFormulasByFunctionKind()
         {
             X.Book(("S!A1", 1), ("S!A2", 2), ("S!B1", "=SUM(A1:A2)"), ("S!B2", "=IF(A1>0,1,0)"), ("S!B3", "=VLOOKUP(A1,A1:A2,1,FALSE)"), ("S!B4", "=A1*A2"), ("T!A1", 3));

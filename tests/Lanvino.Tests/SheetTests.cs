@@ -120,6 +120,15 @@ namespace Lanvino.Tests
         }
 
         [Fact]
+        public void PrettySaveClosesTheWorkbooksExtraWindow()
+        {
+            var wb = X.Book(("A!A1", 1.0));
+            wb.NewWindow();
+            X.Run("client_ready_view");
+            Assert.Equal(1, wb.Windows.Count);
+        }
+
+        [Fact]
         public void UnhideAllShowsRowsAndColumnsAndUndoHidesThemAgain()
         {
             var wb = X.Book(("A!A1", 1.0), ("A!C5", 2.0));

@@ -65,7 +65,8 @@ namespace ExcelStandIn
         {
             get
             {
-                var u = W.RangeUsed(XLCellsUsedOptions.All);
+                // Values, formulas and cell formats widen it; conditional formats don't.
+                var u = W.RangeUsed(XLCellsUsedOptions.All & ~XLCellsUsedOptions.ConditionalFormats);
                 return u == null ? new XRange(this, new Box(1, 1, 1, 1)) : new XRange(this, Cond.BoxOf(u));
             }
         }

@@ -12,7 +12,9 @@ namespace ExcelStandIn
         private readonly Book _bk;
         private readonly List<XPane> _panes = new List<XPane>();
         private bool _frozen;
-        internal Win(Book bk) { _bk = bk; }
+        private static int _made;
+        private readonly int _own;
+        internal Win(Book bk) { _bk = bk; _own = bk.Wins.Count == 0 ? 0 : ++_made; }
         private IXLWorksheet W => _bk.Active.W;
 
         public object Parent => _bk;
@@ -28,7 +30,8 @@ namespace ExcelStandIn
         public Pane ActivePane => Panes[Panes.Count];
         public object ActiveSheet => _bk.Active;
         public Sheets SelectedSheets => new SheetList(_bk, () => _bk.Selected);
-        public int Hwnd => _bk.App.Hwnd;
+        // The book's first window shows in the application's window (its desk and grid); a window made after it has its own.
+        public int Hwnd => _own == 0 ? _bk.App.Hwnd : _own;
         public bool Visible => true;
         public object Caption => _bk.Name;
         public int ScrollRow { get => Panes[Panes.Count].ScrollRow; set => Panes[Panes.Count].ScrollRow = value; }
