@@ -46,17 +46,7 @@ namespace Lanvino.Tests
             Assert.Contains("cymelor map [S]", X.Status);
             X.Run("formula_map");
             Assert.Null(FeatureOn("S"));
-        }
-
-        [Fact]
-        public void FormulaMapTakenOffLeavesTheUsedRangeTheSizeOfTheData()
-        {
-            var wb = X.Book(("Model!A1", 5), ("Model!B2", "=A1*2"));
-            X.Select("Model!A1");
-            X.Run("formula_map");
-            X.Run("formula_map");
-            Assert.Null(FeatureOn("Model"));
-            Assert.Equal("$A$1:$B$2", ((Excel.Worksheet)wb.Worksheets["Model"]).UsedRange.Address);
+            Assert.Equal("$A$1:$D$4", ((Excel.Worksheet)X.App.ActiveWorkbook.Worksheets["S"]).UsedRange.Address);   // the rule taken off doesn't widen it
         }
 
         [Fact]
