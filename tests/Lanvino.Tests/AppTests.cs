@@ -141,6 +141,19 @@ namespace Lanvino.Tests
             Assert.Contains("can unwind", X.Status);
         }
 
+        [Fact]
+        public void CtrlZIsArmedForAPaintAndUndoesIt()
+        {
+            var wb = X.Book(("S!A1", 5), ("S!B1", "=A1*2"));
+            X.Select("S!A1");
+            X.Run("formula_map");
+            Assert.Equal("Formula Map", Painting.FeatureOn(wb, (Excel.Worksheet)wb.Worksheets["S"]));
+            Assert.StartsWith(ActionHistory.UndoKeyMacro, X.App.Undo.Macro);
+            X.AddIn.Run(X.App.Undo.Macro);
+            AddInHost.Settle();
+            Assert.Null(Painting.FeatureOn(wb, (Excel.Worksheet)wb.Worksheets["S"]));
+        }
+
         static void CommitSettings(string keysJson, bool close = true)
         {
             AddInHost.PageReady("settings.html");

@@ -65,6 +65,20 @@ namespace Lanvino.Tests
         }
 
         [Fact]
+        public void ClosingTheBookDropsTheStashAndDoesNotSayTheCloseWasCancelled()
+        {
+            var wb = X.Book(("Data!A1", 7), ("Model!A1", "=Data!A1*2"));
+            X.Select("Model!A1");
+            Browser.QueueReply("prompt.html", "{\"type\":\"ok\",\"value\":[\"Data\"]}");
+            X.Run("safe_delete");
+            int said = System.Text.RegularExpressions.Regex.Matches(X.Log, "the close was cancelled").Count;
+            wb.Close();
+            AddInHost.Settle();
+            Assert.DoesNotContain(wb, X.App.Workbooks.Cast<Excel.Workbook>());
+            Assert.Equal(said, System.Text.RegularExpressions.Regex.Matches(X.Log, "the close was cancelled").Count);
+        }
+
+        [Fact]
         public void SavingDropsTheStashAndTheDeleteBecomesPermanent()
         {
             // Ctrl+Z after the save must find nothing older to undo (the other tests' books stay open with their edits).

@@ -67,6 +67,7 @@ namespace Lanvino.Tests
             Assert.Contains("\"value\":\"42\",\"formula\":\"=[" + name + "]Data!B2*2\"", LastTrace);
             Assert.Contains("\"xref\":{\"name\":\"" + name + "\",\"path\":null,\"sheet\":\"Data\",\"r1\":2,\"c1\":2,\"r2\":2,\"c2\":2,\"open\":true}", LastTrace);
             ((Excel._Workbook)src).Close(false);
+            AddInHost.Settle();
             X.Run("trace_precedents");
             Assert.Contains("\"open\":false", LastTrace);
             var got = Click("{\"type\":\"openBook\",\"sheet\":\"Data\",\"a1\":\"B2\",\"rc\":[2,2,2,2],\"book\":\"" + name + "\",\"path\":null}");

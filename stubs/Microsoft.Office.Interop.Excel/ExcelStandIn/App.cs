@@ -332,7 +332,7 @@ namespace ExcelStandIn
         public event AppEvents_WorkbookBeforeCloseEventHandler WorkbookBeforeClose;
     }
 
-    /// <summary>The ribbon command surface reached by late binding: commands are logged, every id answers enabled.</summary>
+    /// <summary>The ribbon command surface reached by late binding: commands are logged, every id but Undo answers enabled.</summary>
     public sealed class CommandBars
     {
         public List<string> Executed { get; } = new List<string>();
@@ -341,7 +341,8 @@ namespace ExcelStandIn
             Executed.Add(idMso);
             Trace.WriteLine("Excel stand-in: ExecuteMso " + idMso);
         }
-        public bool GetEnabledMso(string idMso) => true;
+        // The stand-in keeps no undo list of its own, so Excel's Undo control is greyed out.
+        public bool GetEnabledMso(string idMso) => idMso != "Undo";
         public object GetImageMso(string idMso, int width, int height) => null;
         public object FindControl(object Type = null, object Id = null) => null;
     }

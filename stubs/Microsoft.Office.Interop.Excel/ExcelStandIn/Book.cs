@@ -101,8 +101,11 @@ namespace ExcelStandIn
         }
 
         public Application Application => App;
-        public string Name => _name;
-        public string FullName => _path ?? _name;
+        // A closed workbook's object is detached: Excel answers "Object required" (0x800A01A8).
+        private bool _shut;
+        private static COMException Detached() => new COMException("Object required", unchecked((int)0x800A01A8));
+        public string Name => _shut ? throw Detached() : _name;
+        public string FullName => _shut ? throw Detached() : _path ?? _name;
         public string Path => _path == null ? "" : System.IO.Path.GetDirectoryName(_path);
         public Sheets Worksheets => new SheetList(this, () => SheetList);
         public Sheets Sheets => Worksheets;
@@ -201,6 +204,7 @@ namespace ExcelStandIn
             if (App.BeforeClose(this)) return;
             if (U.Or(SaveChanges, false)) { if (!U.Omitted(Filename)) SaveAs(Convert.ToString(Filename, CultureInfo.InvariantCulture)); else Save(); }
             App.Closed(this);
+            _shut = true;
         }
 
         public void Save()
