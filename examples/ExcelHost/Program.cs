@@ -20,7 +20,7 @@ namespace ExcelHost
     {
         const string Usage = "usage: ExcelHost.exe [--addin Lanvino.dll] book.xlsx... [script.txt | -]\n" +
             "steps: select Sheet!A1 | type Sheet!A1 =B1*2 | activate Sheet | press <controlId> [args] | key <chord> |\n" +
-            "       run <macro> [args] | page <file.html> <json> | save <path> | quit";
+            "       run <macro> [args] | page <file.html> <json> | inputbox Sheet!A1 | inputbox cancel | save <path> | quit";
 
         static ExcelApp _app;
         static LoadedAddIn _addIn;
@@ -82,6 +82,12 @@ namespace ExcelHost
                 Console.WriteLine($"the add-in is not built: {Path.GetFullPath(addInPath)} (build 001_Lanvino/Lanvino.csproj, or give --addin)");
                 return 1;
             }
+            // Excel's desk and grid windows under its main window, the grid as big as the stand-in window's usable area,
+            // made in the Windows stand-in the add-in calls (the libwin32.so beside it).
+            var win32 = dlopen(Path.Combine(Path.GetDirectoryName(Path.GetFullPath(addInPath)), "libwin32.so"), 2);
+            var create = Marshal.GetDelegateForFunctionPointer<CreateWindowEx>(dlsym(win32, "CreateWindowEx"));
+            var desk = create(0, "XLDESK", null, Visible, 0, 0, 1325, 773, hwnd, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero);
+            create(0, "EXCEL7", null, Visible, 0, 0, 1325, 773, desk, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero);
             Step("load " + addInPath, () =>
             {
                 var assembly = Assembly.LoadFrom(Path.GetFullPath(addInPath));
@@ -100,6 +106,12 @@ namespace ExcelHost
             Environment.Exit(0);
             return 0;
         }
+
+        const int Visible = 0x10000000;
+        [UnmanagedFunctionPointer(CallingConvention.Cdecl, CharSet = CharSet.Unicode)]
+        delegate IntPtr CreateWindowEx(int exStyle, string cls, string name, int style, int x, int y, int w, int h, IntPtr parent, IntPtr menu, IntPtr instance, IntPtr param);
+        [DllImport("libdl.so.2")] static extern IntPtr dlopen(string file, int mode);
+        [DllImport("libdl.so.2")] static extern IntPtr dlsym(IntPtr lib, string name);
 
         // One step; true when it ends the run.
         static bool Do(string line)
@@ -136,6 +148,8 @@ namespace ExcelHost
                     });
                     break;
                 case "page": Step(line, () => Browser.QueueReply(first, tail)); break;
+                // The answer to Excel's next InputBox: the range picked (Type 8 returns it as a Range), or Cancel's False.
+                case "inputbox": Step(line, () => _app.InputBoxAnswers.Enqueue(rest.Equals("cancel", StringComparison.OrdinalIgnoreCase) ? (object)false : Cell(rest))); break;
                 case "save": Step(line, () => ((Book)_app.ActiveWorkbook).SaveAs(Path.GetFullPath(rest))); break;
                 case "quit":
                     Step(line, () =>

@@ -153,6 +153,20 @@ namespace Lanvino.Tests
         }
 
         [Fact]
+        public void NameManagerRefersToButtonTakesTheRangePickedInExcelsInputBox()
+        {
+            X.Book(("Calc!A1", 5));
+            X.Select("Calc!A1");
+            X.Run("name_manager");
+            AddInHost.PageReady("namemanager.html");
+            AddInHost.Settle();
+            X.App.InputBoxAnswers.Enqueue(X.Cell("Calc!B2:B3"));
+            Click("{\"type\":\"pickRange\",\"target\":\"refers\",\"text\":\"=Calc!$A$1\"}");
+            Assert.Contains("\"type\":\"picked\",\"target\":\"refers\",\"refersTo\":\"=Calc!$B$2:$B$3\"", Browser.Log.Last(l => l.Contains("picked")));
+            Click("{\"type\":\"close\"}");
+        }
+
+        [Fact]
         public void NameManagerWritesRenameCreateEditAndDeleteUndoably()
         {
             var wb = X.Book(("Calc!A1", 5), ("Calc!A2", 6), ("Calc!B1", "=Rate*2"));

@@ -239,6 +239,18 @@ namespace Lanvino.Tests
         }
 
         [Fact]
+        public void MoveToInputsPickMovesTheInputToTheCellPickedInExcelsInputBox()
+        {
+            X.Book(("Inputs!A1", "Assumptions"), ("Model!A2", "Growth"), ("Model!B2", 0.05), ("Model!B3", "=B2*2"));
+            X.Select("Model!B2");
+            X.App.InputBoxAnswers.Enqueue(X.Cell("Inputs!D5"));
+            X.Run("move_to_inputs_pick");
+            Assert.Equal("=Inputs!$D$5", ((string)X.Cell("Model!B2").Formula).Replace("'", ""));
+            Assert.Equal("Growth", X.Cell("Inputs!C5").Value2);
+            Assert.Equal(0.05, X.Cell("Inputs!D5").Value2);
+        }
+
+        [Fact]
         public void CleanTextCellsStripsSpacesAndTurnsNumberTextIntoNumbersButLeavesRichText()
         {
             X.Book(("S!A1", "  hello  "), ("S!A2", "'1234"), ("S!A3", " rich text "), ("S!B1", "'12"), ("S!B2", 3), ("S!B3", "=SUM(B1:B2)"));

@@ -181,8 +181,11 @@ namespace ExcelStandIn
         public void OnUndo(string Text, string Procedure) => Undo = (Text, Procedure);
         public void OnRepeat(string Text, string Procedure) => Repeat = (Text, Procedure);
 
-        // No user answers a prompt here: the box is cancelled, as Excel returns False.
-        public object InputBox(string Prompt, object Title = null, object Default = null, object Left = null, object Top = null, object HelpFile = null, object HelpContextID = null, object Type = null) => false;
+        // The user's answers to the boxes, queued by the host: a Range for a Type 8 pick, False for Cancel (as Excel
+        // returns); with none queued the box is cancelled.
+        public readonly Queue<object> InputBoxAnswers = new Queue<object>();
+        public object InputBox(string Prompt, object Title = null, object Default = null, object Left = null, object Top = null, object HelpFile = null, object HelpContextID = null, object Type = null) =>
+            InputBoxAnswers.Count > 0 ? InputBoxAnswers.Dequeue() : false;
 
         public object ConvertFormula(object Formula, XlReferenceStyle FromReferenceStyle, object ToReferenceStyle = null, object ToAbsolute = null, object RelativeTo = null)
         {

@@ -105,7 +105,8 @@ namespace ExcelStandIn
                         yield return Of(_mode == 1 ? new Box(b.R1 + i, b.C1, b.R1 + i, b.C2) : new Box(b.R1, b.C1 + i, b.R2, b.C1 + i));
         }
 
-        public object CountLarge => _mode == 1 ? B.Rows : _mode == 2 ? B.Cols : Boxes.Sum(b => b.Cells);
+        // A Long while the count fits one, else a Double (what the add-in reads, MakeInput.PickCell).
+        public object CountLarge => (_mode == 1 ? B.Rows : _mode == 2 ? B.Cols : Boxes.Sum(b => b.Cells)) is var n && n <= int.MaxValue ? (int)n : (object)(double)n;
         public int Count => Convert.ToInt64(CountLarge) is var n && n <= int.MaxValue ? (int)n : throw U.Refuse("overflow");
         public int Row => B.R1;
         public int Column => B.C1;
