@@ -60,6 +60,35 @@ namespace Lanvino.Tests
         }
 
         [Fact]
+        public void FontColourCycleAndModelColoursPermanentAreCtrlZSteps()
+        {
+            X.Book(("Fmt!B2", 7.0));
+            X.Select("Fmt!B2");
+            X.Run("font_color_cycle");
+            Assert.Contains("Ctrl+Z undoes", X.Status);
+            X.Book(("S!A1", 5.0), ("S!B1", "=A1*2"));
+            X.Select("S!A1");
+            X.Run("colour_auto");
+            X.Run("colour_make_real");
+            Assert.Contains("Ctrl+Z undoes it", X.Status);
+            X.Run("undo_paint");
+            Assert.Equal(0, System.Convert.ToInt32(X.Cell("S!A1").Font.Color));
+        }
+
+        [Fact]
+        public void FontColourCycleFromAutomaticUndoesToAutomaticBlack()
+        {
+            X.Book(("Fmt!B2", 7.0));
+            X.Cell("Fmt!B2").Font.ColorIndex = -4105;
+            X.Select("Fmt!B2");
+            X.Run("font_color_cycle");
+            Assert.Equal(0x008000, System.Convert.ToInt32(X.Cell("Fmt!B2").Font.Color));
+            X.Run("undo_paint");
+            Assert.Equal(-4105, System.Convert.ToInt32(X.Cell("Fmt!B2").Font.ColorIndex));
+            Assert.Equal(0, System.Convert.ToInt32(X.Cell("Fmt!B2").Font.Color));
+        }
+
+        [Fact]
         public void AlignStepsFromGeneralNumberAndUndoes()
         {
             X.Book(("Fmt!B2", 3.0));

@@ -29,7 +29,8 @@ namespace ExcelStandIn
     {
         internal static int Bgr(XLColor c, int none)
         {
-            if (c == null || !c.HasValue) return none;
+            // Automatic (index 64) reads as the default colour, as Excel gives: black for a font.
+            if (c == null || !c.HasValue || c.ColorType == XLColorType.Indexed && c.Indexed == 64) return none;
             try { var d = c.Color; return d.R | d.G << 8 | d.B << 16; } catch { return none; }
         }
 
@@ -90,7 +91,8 @@ namespace ExcelStandIn
 
         public object Color { get => Get(f => Colors.Bgr(f.FontColor, 0)); set => _write(f => f.FontColor = Colors.FromBgr(value)); }
         public object ColorIndex { get => Get(f => Colors.Index(f.FontColor, (int)XlColorIndex.xlColorIndexAutomatic)); set => _write(f => f.FontColor = Convert.ToInt32(value, CultureInfo.InvariantCulture) == (int)XlColorIndex.xlColorIndexAutomatic ? XLColor.FromIndex(64) : Colors.FromIndex(value)); }
-        public object ThemeColor { get => Get(f => Colors.Theme(f.FontColor)); set => _write(f => f.FontColor = Colors.FromTheme(value)); }
+        // A colour that isn't a theme colour raises an error in Excel; a mix of colours reads as null.
+        public object ThemeColor { get => Get(f => Colors.Theme(f.FontColor)) ?? (_read().Any(f => Colors.Theme(f.FontColor) != null) ? null : throw U.Refuse("not a theme colour")); set => _write(f => f.FontColor = Colors.FromTheme(value)); }
         public object TintAndShade { get => Get(f => Colors.Tint(f.FontColor)); set => _write(f => f.FontColor = Colors.Retint(f.FontColor, value)); }
     }
 
