@@ -149,7 +149,7 @@ namespace Lanvino.Tests
             X.Run("formula_map");
             Assert.Equal("Formula Map", Painting.FeatureOn(wb, (Excel.Worksheet)wb.Worksheets["S"]));
             Assert.StartsWith(ActionHistory.UndoKeyMacro, X.App.Undo.Macro);
-            X.AddIn.Run(X.App.Undo.Macro);
+            Assert.True(X.App.Press("^z"));
             AddInHost.Settle();
             Assert.Null(Painting.FeatureOn(wb, (Excel.Worksheet)wb.Worksheets["S"]));
         }

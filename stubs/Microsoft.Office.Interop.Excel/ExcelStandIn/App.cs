@@ -31,7 +31,8 @@ namespace ExcelStandIn
         /// <summary>Presses a key: runs the macro OnKey bound to it; false when nothing is bound.</summary>
         public bool Press(string key)
         {
-            if (!Keys.TryGetValue(key, out var macro) || macro.Length == 0) return false;
+            // Ctrl+Z that no OnKey takes runs what OnUndo offered, as Excel's Undo does.
+            if ((!Keys.TryGetValue(key, out var macro) || macro.Length == 0) && (key != "^z" || string.IsNullOrEmpty(macro = Undo.Macro))) return false;
             RunMacro(macro, new object[0]);
             return true;
         }
