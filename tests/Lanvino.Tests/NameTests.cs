@@ -198,5 +198,22 @@ namespace Lanvino.Tests
             Assert.Equal("=[Closed.xlsx]Src!$A$1", NameText(wb, "Ext"));
             Assert.Contains("could not be turned into values", X.Status);
         }
+
+        [Fact]
+        public void NameManagerEditAndDeleteRecalculateTheCellsThatReadTheName()
+        {
+            var wb = X.Book(("Calc!A1", 100), ("Other!A1", 3), ("Other!B2", "=Local+1"), ("Other!B3", "=Spot*2"));
+            wb.Names.Add("Other!Local", "=Other!$A$1");
+            wb.Names.Add("Spot", "=Other!$A$1");
+            Assert.Equal(4.0, X.Cell("Other!B2").Value2);
+            Assert.Equal(6.0, X.Cell("Other!B3").Value2);
+            Assert.True(NameManagerWrites.Redefine(X.App, wb, "Other!Local", "=Calc!$A$1", "").Ok);
+            Assert.Equal(101.0, X.Cell("Other!B2").Value2);
+            Assert.True(NameManagerWrites.Delete(X.App, wb, new[] { "Spot" }).Ok);
+            Assert.Equal(-2146826259, X.Cell("Other!B3").Value2);
+            X.Select("Other!B2");
+            X.Run("break_names");
+            Assert.Equal("=Calc!$A$1+1", X.Cell("Other!B2").Formula);
+        }
     }
 }

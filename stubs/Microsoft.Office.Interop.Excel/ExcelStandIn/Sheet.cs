@@ -317,7 +317,7 @@ namespace ExcelStandIn
                 if (Scope == null) foreach (var n in _bk.X.DefinedNames) _bk.Define(n, U.Respell(Book.Text(n), was, _n.Name));
             }
         }
-        public object RefersTo { get => "=" + _bk.LinkShown(Book.Text(_n)); set { _bk.Define(_n, _bk.LinkStored(Convert.ToString(value, CultureInfo.InvariantCulture).TrimStart('='))); _bk.Saved = false; } }
+        public object RefersTo { get => "=" + _bk.LinkShown(Book.Text(_n)); set { _bk.Define(_n, _bk.LinkStored(Convert.ToString(value, CultureInfo.InvariantCulture).TrimStart('='))); _bk.Saved = false; _bk.X.RecalculateAllFormulas(); } }
         public object RefersToR1C1
         {
             get => _bk.App.ToR1C1((string)RefersTo, 1, 1);
@@ -326,6 +326,6 @@ namespace ExcelStandIn
         public Range RefersToRange => _bk.App.Find(_n.RefersTo, _bk, Scope ?? (_bk.ActiveSheet as Sheet)) ?? throw U.Refuse("the name does not refer to a range");
         public bool Visible { get => _n.Visible; set => _n.Visible = value; }
         public string Comment { get => _n.Comment ?? ""; set => _n.Comment = value; }
-        public void Delete() { _n.Delete(); _bk.Saved = false; }
+        public void Delete() { _n.Delete(); _bk.Saved = false; _bk.X.RecalculateAllFormulas(); }
     }
 }
