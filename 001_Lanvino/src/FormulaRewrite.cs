@@ -126,7 +126,9 @@ namespace Lanvino
                     double ki = item.ValueExp is int e && item.Parity is "odd" or "even"
                         ? Math.Pow(10, e) * (item.Parity == "odd" ? -1 : 1) : k;
                     if (double.IsNaN(ki)) { outcome.Refused.Add(formulas[i].Id + ": the engine could not say how the value moves"); continue; }
-                    targets.Add(new Target { Cell = formulas[i].Cell, Id = formulas[i].Id, After = item.Formula, K = ki });
+                    // A formula that comes back as a bare number is written back as that typed number.
+                    object after = double.TryParse(item.Formula.TrimStart('='), NumberStyles.Float, CultureInfo.InvariantCulture, out var n) ? n : item.Formula;
+                    targets.Add(new Target { Cell = formulas[i].Cell, Id = formulas[i].Id, After = after, K = ki });
                 }
             }
             if (targets.Count == 0)

@@ -78,14 +78,20 @@ namespace Lanvino.Tests
             Assert.Equal("=(B1*2)/10^3", X.Cell("S!A2").Formula);
             X.Run("rescale_inverse");
             Assert.Equal("=B1*2", X.Cell("S!A2").Formula);
-            Assert.Equal("=5000", X.Cell("S!A1").Formula);
+            Assert.False((bool)X.Cell("S!A1").HasFormula);
             Assert.Equal(5000.0, X.Cell("S!A1").Value2);
+            X.Run("undo_paint");
+            Assert.Equal("=5000/10^3", X.Cell("S!A1").Formula);
+            // Strip Scalers gives the typed 5000 back too.
             X.Select("S!A1");
             X.Run("strip_scalers");
+            Assert.False((bool)X.Cell("S!A1").HasFormula);
+            Assert.Equal(5000.0, X.Cell("S!A1").Value2);
             Assert.Equal("=B1", X.Cell("S!A3").Formula);
             Assert.Equal(3.0, X.Cell("S!A3").Value2);
             X.Run("undo_paint");
             Assert.Equal("=B1/1000", X.Cell("S!A3").Formula);
+            Assert.Equal("=5000/10^3", X.Cell("S!A1").Formula);
         }
 
         [Fact]
@@ -170,6 +176,16 @@ namespace Lanvino.Tests
             Assert.Equal("=$H3*J1", X.Cell("S!J3").Formula);
             Assert.Contains("3 cell(s) locked", X.Status);
             Assert.Contains("1 could be copied either way", X.Status);
+        }
+
+        [Fact]
+        public void SmartAnchorReadsCalculatedAmountsAsLayout()
+        {
+            // The amounts are formulas, the rates typed: B3 copies both ways like a table of typed amounts.
+            X.Book(("S!B1", 0.1), ("S!C1", 0.2), ("Inputs!A1", 100), ("S!A3", "=Inputs!A1"), ("S!A4", "=A3+100"), ("S!B3", "=A3*B1"));
+            X.Select("S!B3");
+            X.Run("smart_anchor_now");
+            Assert.Equal("=$A3*B$1", X.Cell("S!B3").Formula);
         }
 
         // Live Smart Anchor and Same Edit offer after an entry, but Tab is only taken while their outline shows,

@@ -151,14 +151,15 @@ pub fn smart_anchor(_: &Store, b: &Book, q: &J) -> J {
     let sheet = q.str("sheet").unwrap_or("");
     let Ok(p) = formula::parse(f, at) else { return obj(vec![("ok", false.into()), ("reason", "the formula could not be read".into())]) };
     let inputs: Vec<(String, [u32; 4])> = q.arr("inputs").iter().filter_map(|i| Some((i.str("sheet")?.to_string(), [i.int("r1")? as u32, i.int("c1")? as u32, i.int("r2")? as u32, i.int("c2")? as u32]))).collect();
+    let num = |s: &str, r: u32, c: u32| b.cell(s, r, c).map_or(false, |c| matches!(c.v, Some(crate::book::V::Num(_))));
     let typed = |s: &str, r: u32, c: u32| b.cell(s, r, c).map_or(false, |c| c.f.is_none() && matches!(c.v, Some(crate::book::V::Num(_))));
-    // The way the copies run, read from the data beside the formula: a typed number on its row with more below
-    // runs down, one in its column with more to the right runs across; both make a table.
+    // The way the copies run, read from the data beside the formula: a number, typed or calculated, on its row with
+    // more below runs down, one in its column with more to the right runs across; both make a table.
     let (mut down, mut across) = (false, false);
     formula::walk(&p.root, &mut |x| if let E::Ref { q: qu, a: Some(a), .. } = &x.e {
-        if a.single() && a.relative() && qu.sheet.as_deref().map_or(true, |s| eq(s, sheet)) && typed(sheet, a.r1, a.c1) {
-            down |= a.r1 == at.0 && a.c1 != at.1 && typed(sheet, a.r1 + 1, a.c1);
-            across |= a.c1 == at.1 && a.r1 != at.0 && typed(sheet, a.r1, a.c1 + 1);
+        if a.single() && a.relative() && qu.sheet.as_deref().map_or(true, |s| eq(s, sheet)) && num(sheet, a.r1, a.c1) {
+            down |= a.r1 == at.0 && a.c1 != at.1 && num(sheet, a.r1 + 1, a.c1);
+            across |= a.c1 == at.1 && a.r1 != at.0 && num(sheet, a.r1, a.c1 + 1);
         }
     });
     // The anchors for copies one way ("across", "down", "both", or "" for none): a number on the formula's row keeps
@@ -173,14 +174,14 @@ pub fn smart_anchor(_: &Store, b: &Book, q: &J) -> J {
             let text = p.text(x);
             let pre = edit::prefix(&p, x);
             let is_input = inputs.iter().any(|(is, r)| eq(is, &s) && r[0] <= a.r1 && a.r1 <= r[2] && r[1] <= a.c1 && a.c1 <= r[3]);
-            let constant = typed(&s, a.r1, a.c1);
+            let (constant, number) = (typed(&s, a.r1, a.c1), eq(&s, sheet) && num(&s, a.r1, a.c1));
             let label = cell.map_or(false, |c| c.f.is_none() && matches!(c.v, Some(crate::book::V::Str(_))));
             let (lock, rule, why) = if is_input || (constant && !eq(&s, sheet)) || (constant && a.r1 != at.0 && a.c1 != at.1) {
                 ([true; 4], "input", if is_input { "it reads the input area" } else { "it reads a typed number off the formula's row and column" })
             } else if label && a.c1 == at.1 && a.r1 < at.0 { ([true, a.abs[1], true, a.abs[3]], "header", "it reads a header above: the row stays") }
             else if label && a.r1 == at.0 && a.c1 < at.1 { ([a.abs[0], true, a.abs[2], true], "label", "it reads a row label: the column stays") }
-            else if constant && a.c1 == at.1 && (dir == "both" || dir == "down" && a.r1 + 1 != at.0) { ([true, a.abs[1], true, a.abs[3]], "header", "it reads a number in the formula's column: the row stays") }
-            else if constant && a.r1 == at.0 && (dir == "both" || dir == "across" && a.c1 + 1 != at.1) { ([a.abs[0], true, a.abs[2], true], "label", "it reads a number on the formula's row: the column stays") }
+            else if number && a.c1 == at.1 && (dir == "both" || dir == "down" && a.r1 + 1 != at.0) { ([true, a.abs[1], true, a.abs[3]], "header", "it reads a number in the formula's column: the row stays") }
+            else if number && a.r1 == at.0 && (dir == "both" || dir == "across" && a.c1 + 1 != at.1) { ([a.abs[0], true, a.abs[2], true], "label", "it reads a number on the formula's row: the column stays") }
             else { kept.push(obj(vec![("text", text.clone().into()), ("reason", "moves with the copy".into())])); return None };
             let anchored = format!("{}{}", pre, area_a1(&Area { abs: lock, ..*a }));
             anchors.push(anchor(&s, text, anchored.clone(), rule, why.into(), [a.r1, a.c1, a.r2, a.c2]));
