@@ -291,6 +291,7 @@ namespace ExcelStandIn
             catch (Exception e) when (!(e is COMException)) { throw U.Refuse("The name that you entered is not valid. " + e.Message); }
             made.Visible = U.Or(Visible, true);
             _bk.Saved = false;
+            _bk.X.RecalculateAllFormulas();
             return new DefName(_bk, scope, made);
         }
     }
