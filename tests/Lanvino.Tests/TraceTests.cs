@@ -77,6 +77,31 @@ namespace Lanvino.Tests
         }
 
         [Fact]
+        public void ARowInAnotherBookExpandsGoesAndShowsInThatBook()
+        {
+            // Src: Data!B2 = B1*3, B1 = 7; the traced book has a Data sheet of its own (Data!B2 = 999, B1 empty).
+            var src = X.Source();
+            var data = (Excel.Worksheet)src.Worksheets["Data"];
+            data.Range["B1"].Value2 = 7;
+            data.Range["B2"].Formula = "=B1*3";
+            var main = X.Book(("Calc!B2", "=[" + src.Name + "]Data!B2+B1"), ("Data!B2", 999));
+            AddInHost.PageReady("index.html");
+            X.Select("Calc!B2");
+            X.Run("trace_precedents");
+            string id = Regex.Match(LastTrace, "\"book\":\"(b\\d+)\"").Groups[1].Value;
+            // The page expands the [Src]Data!B2 row in Src: its nodes name Src (id and workbook) and show Src's values.
+            var kids = Assert.Single(Click("{\"type\":\"expand\",\"id\":7,\"query\":\"{\\\"op\\\":\\\"trace\\\",\\\"book\\\":\\\"" + id + "\\\",\\\"sheet\\\":\\\"Data\\\",\\\"row\\\":2,\\\"col\\\":2,\\\"direction\\\":\\\"precedents\\\"}\"}"), p => p.Contains("\"type\":\"children\""));
+            string other = ",\"book\":\"" + id + "\",\"workbook\":\"" + src.Name + "\"";
+            Assert.Contains("\"address\":\"B2\",\"sheet\":\"Data\",\"row\":2,\"col\":2,\"label\":null,\"value\":\"21\",\"formula\":\"=B1*3\",\"expandable\":true" + other, kids);
+            Assert.Contains("\"address\":\"B1\",\"sheet\":\"Data\",\"row\":1,\"col\":2,\"label\":null,\"value\":\"7\",\"formula\":null,\"expandable\":false" + other, kids);
+            // A click on the row goes to Src; its cell is left out of the refs, so the traced book's Data!B2 is not painted.
+            Click("{\"type\":\"focus\",\"navigate\":{\"sheet\":\"Data\",\"a1\":\"B2\",\"rc\":[2,2,2,2],\"book\":\"" + id + "\",\"bookId\":\"" + id + "\"},\"rootSheet\":\"Calc\",\"rootA1\":\"B2\",\"rootRc\":[2,2,2,2],\"direction\":\"precedents\",\"token\":\"0\",\"noToken\":false,\"wholeRoot\":false,\"fn\":\"\",\"atSheet\":\"Calc\",\"atA1\":\"B2\",\"atRow\":2,\"atCol\":2,\"label\":\"[" + src.Name + "]Data!B2\",\"refs\":[],\"anatomy\":[]}");
+            Assert.Equal(src.Name, X.App.ActiveWorkbook.Name);
+            Assert.Equal("$B$2", X.App.ActiveCell.Address);
+            Assert.Equal(0, ((Excel.Worksheet)main.Worksheets["Data"]).Range["B2"].FormatConditions.Count);
+        }
+
+        [Fact]
         public void TraceDependentsShowsTheFormulasThatReadACellAcrossSheets()
         {
             Model();

@@ -78,9 +78,9 @@ fn label(b: &Book, sheet: &str, r: u32, c: u32) -> J {
     (r.saturating_sub(200).max(1)..r).rev().find_map(|row| s.cells.get(&(row, c)).and_then(text)).into()
 }
 
-/// A trace node for a place in `b` (the book the node lives in); `own` is false when that is not
-/// the asked book, so the node names its book.
-fn cell_node(b: &Book, sheet: &str, r: [u32; 4], own: bool) -> J {
+/// A trace node for a place in `b` (the book the node lives in); when that is not the `home` book
+/// (the traced one), the node names its book and the workbook's name.
+fn cell_node(b: &Book, sheet: &str, r: [u32; 4], home: &str) -> J {
     let single = r[0] == r[2] && r[1] == r[3];
     let held = b.sheet(sheet).is_some();
     let cell = if single { b.cell(sheet, r[0], r[1]) } else { None };
@@ -100,7 +100,7 @@ fn cell_node(b: &Book, sheet: &str, r: [u32; 4], own: bool) -> J {
         ("expandable", (kind == "formula" || kind == "range").into()),
     ]);
     if !single { n.set("extent", r.to_vec().into()); }
-    if !own { n.set("book", b.id.clone().into()); }
+    if b.id != home { n.set("book", b.id.clone().into()); n.set("workbook", b.workbook.clone().into()); }
     if let Some(V::Err(_)) = cell.and_then(|c| c.v.as_ref()) { n.set("is_error", true.into()); }
     if held && b.sheet(sheet).map_or(false, |s| s.formats_unread) && matches!(cell.and_then(|c| c.v.as_ref()), Some(V::Num(_))) { n.set("unformatted", true.into()); }
     n
@@ -116,15 +116,15 @@ fn opaque_node(kind: &str, why: &str, sheet: &str, r: [u32; 4]) -> J {
 }
 
 /// The node a place shows as, and the id of the other held book it reached, if any.
-fn place_node(store: &Store, asked: &Book, pl: &Place) -> (J, Option<String>) {
+fn place_node(store: &Store, asked: &Book, pl: &Place, home: &str) -> (J, Option<String>) {
     let mut other = None;
     let mut n = match (&pl.ext, &pl.opaque) {
         (Some((name, path)), _) => match store.by_workbook(name, path.as_deref()).filter(|o| o.id != asked.id) {
-            Some(o) if pl.r[0] > 0 => { other = Some(o.id.clone()); cell_node(o, &pl.sheet, pl.r, false) }
+            Some(o) if pl.r[0] > 0 => { other = Some(o.id.clone()); cell_node(o, &pl.sheet, pl.r, home) }
             _ => opaque_node("opaque_external", &format!("in {}, which cymelor does not hold", name), &pl.sheet, pl.r),
         },
         (None, Some((kind, why))) => opaque_node(kind, why, &pl.sheet, pl.r),
-        (None, None) => cell_node(asked, &pl.sheet, pl.r, true),
+        (None, None) => cell_node(asked, &pl.sheet, pl.r, home),
     };
     if let Some(s) = &pl.sheet_ref { n.set("sheet_ref", s.clone().into()); }
     if let Some(v) = &pl.via { n.set("via_name", v.clone().into()); }
@@ -135,7 +135,7 @@ fn lock(a: bool, b: bool) -> &'static str { if a && b { "all" } else if a || b {
 
 /// The formula's structure rows: its additive terms, each with its operands below it.
 /// `arg` is the argument of the nearest call the row stands in: Excel's name, cymelor's role and its category.
-struct Shape<'a> { store: &'a Store, asked: &'a Book, cx: Ctx<'a>, p: &'a Parsed, touched: &'a mut Vec<String>, arg: Option<(String, String, &'static str)> }
+struct Shape<'a> { store: &'a Store, asked: &'a Book, home: &'a str, cx: Ctx<'a>, p: &'a Parsed, touched: &'a mut Vec<String>, arg: Option<(String, String, &'static str)> }
 
 impl<'a> Shape<'a> {
     fn row(&mut self, x: &X, token: String) -> J {
@@ -148,7 +148,7 @@ impl<'a> Shape<'a> {
             E::Ref { .. } | E::Name { .. } | E::Table { .. } => {
                 let places = self.cx.target(p, x);
                 let nodes: Vec<J> = places.iter().map(|pl| {
-                    let (n, other) = place_node(self.store, self.asked, pl);
+                    let (n, other) = place_node(self.store, self.asked, pl, self.home);
                     if let Some(o) = other { self.touched.push(o); }
                     if let (Some((name, path)), None) = (&pl.ext, &pl.opaque) {
                         r.set("xref", obj(vec![("name", name.clone().into()), ("path", path.clone().into()), ("sheet", pl.sheet.clone().into()),
@@ -213,8 +213,9 @@ fn trace(store: &Store, b: &Book, q: &J) -> J {
     let win = [row.min(u(q, "r2").unwrap_or(row)), col.min(u(q, "c2").unwrap_or(col)), row.max(u(q, "r2").unwrap_or(row)), col.max(u(q, "c2").unwrap_or(col))];
     let dependents = q.str("direction") == Some("dependents");
     let mut touched = vec![b.id.clone()];
+    let home = q.str("home").unwrap_or(&b.id);
     let mut reply = obj(vec![("ok", true.into())]);
-    reply.set("root", cell_node(b, &sheet, win, true));
+    reply.set("root", cell_node(b, &sheet, win, home));
     let mut children = vec![];
     if b.sheet(&sheet).is_none() {
     } else if dependents {
@@ -233,7 +234,7 @@ fn trace(store: &Store, b: &Book, q: &J) -> J {
         }
         found.sort_by_key(|(i, ob, d, _)| (*i, ob.rank(&d.sheet), d.r, d.c));
         for (i, ob, d, via) in found {
-            let mut n = cell_node(ob, &d.sheet, [d.r, d.c, d.r, d.c], i == 0);
+            let mut n = cell_node(ob, &d.sheet, [d.r, d.c, d.r, d.c], home);
             if let Some(v) = via { n.set("via_name", v.into()); }
             if i > 0 && !touched.contains(&ob.id) { touched.push(ob.id.clone()); }
             children.push(n);
@@ -244,7 +245,7 @@ fn trace(store: &Store, b: &Book, q: &J) -> J {
         for d in &deps {
             for pl in &d.places {
                 if !seen.insert(key(pl)) { continue; }
-                let (mut n, other) = place_node(store, b, pl);
+                let (mut n, other) = place_node(store, b, pl, home);
                 if let Some(o) = other { if !touched.contains(&o) { touched.push(o); } }
                 n.set("slot", children.len().into());
                 children.push(n);
@@ -253,7 +254,7 @@ fn trace(store: &Store, b: &Book, q: &J) -> J {
         if let (1, Some(f)) = (deps.len(), deps.first().and_then(|d| b.cell(&d.sheet, d.r, d.c)).and_then(|c| c.f.clone())) {
             if let Ok(p) = formula::parse(&f, (deps[0].r, deps[0].c)) {
                 let mut more = vec![];
-                let mut sh = Shape { store, asked: b, cx: Ctx::new(b, &deps[0].sheet, deps[0].r, deps[0].c), p: &p, touched: &mut more, arg: None };
+                let mut sh = Shape { store, asked: b, home, cx: Ctx::new(b, &deps[0].sheet, deps[0].r, deps[0].c), p: &p, touched: &mut more, arg: None };
                 let rows: Vec<J> = edit::terms(&p.root).into_iter().enumerate().map(|(i, t)| sh.row(t, i.to_string())).collect();
                 reply.set("structure", J::Arr(rows));
                 for o in more { if !touched.contains(&o) { touched.push(o); } }
@@ -269,9 +270,10 @@ fn range_children(_: &Store, b: &Book, q: &J) -> J {
     let sheet = q.str("sheet").unwrap_or("");
     let (Some(r1), Some(c1)) = (u(q, "r1"), u(q, "c1")) else { return fail("range_children needs r1 and c1".into()) };
     let (r2, c2) = (u(q, "r2").unwrap_or(r1), u(q, "c2").unwrap_or(c1));
-    let mut reply = obj(vec![("ok", true.into()), ("root", cell_node(b, sheet, [r1, c1, r2, c2], true))]);
+    let home = q.str("home").unwrap_or(&b.id);
+    let mut reply = obj(vec![("ok", true.into()), ("root", cell_node(b, sheet, [r1, c1, r2, c2], home))]);
     let children = match b.sheet(sheet) {
-        Some(s) => s.cells.range((r1, c1)..=(r2, c2)).filter(|((_, c), _)| (c1..=c2).contains(c)).map(|((r, c), _)| cell_node(b, sheet, [*r, *c, *r, *c], true)).collect(),
+        Some(s) => s.cells.range((r1, c1)..=(r2, c2)).filter(|((_, c), _)| (c1..=c2).contains(c)).map(|((r, c), _)| cell_node(b, sheet, [*r, *c, *r, *c], home)).collect(),
         None => vec![],
     };
     page(q, children, &mut reply);
