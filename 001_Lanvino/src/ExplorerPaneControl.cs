@@ -736,7 +736,8 @@ public sealed class ExplorerPaneControl : UserControl, ILanvinoPane
             {
                 var app = ExcelDna.Integration.ExcelDnaUtil.Application as Microsoft.Office.Interop.Excel.Application;
                 var results = Evaluator.EvaluateBatch(app, items, Commands.RootNumberFormat(),
-                    () => ExplorerSession.Accepts(m, false), null);
+                    () => ExplorerSession.Accepts(m, false),
+                    m.TryGetProperty("book", out var book) && book.ValueKind == JsonValueKind.String ? XBook.BookOf(book.GetString()) : null);
                 int next = 0;
                 for (int i = 0; i < work.Count; i++)
                 {

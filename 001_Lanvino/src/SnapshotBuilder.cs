@@ -697,10 +697,11 @@ namespace Lanvino
             BookState state = StateOf(wb);
             if (state != null && state.Loaded != null)
             {
-                state.Loaded = null;
                 // Clearing Loaded turns a partial book whole again. The epoch bump makes a full
-                // sync follow.
-                Touch(state);
+                // sync follow, unless every sheet was loaded already.
+                bool whole = wb.Worksheets.Cast<Worksheet>().All(ws => StashSheets.IsStash(ws) || state.Loaded.Contains(ws.Name));
+                state.Loaded = null;
+                if (!whole) Touch(state);
             }
         }
 

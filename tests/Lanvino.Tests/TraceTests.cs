@@ -94,6 +94,8 @@ namespace Lanvino.Tests
             string other = ",\"book\":\"" + id + "\",\"workbook\":\"" + src.Name + "\"";
             Assert.Contains("\"address\":\"B2\",\"sheet\":\"Data\",\"row\":2,\"col\":2,\"label\":null,\"value\":\"21\",\"formula\":\"=B1*3\",\"expandable\":true" + other, kids);
             Assert.Contains("\"address\":\"B1\",\"sheet\":\"Data\",\"row\":1,\"col\":2,\"label\":null,\"value\":\"7\",\"formula\":null,\"expandable\":false" + other, kids);
+            // Its part B1*3 is evaluated in Src, the book the page's batch names.
+            Assert.Contains("\"evalResult\":\"21\"", Assert.Single(Click("{\"type\":\"evalBatch\",\"book\":\"" + id + "\",\"items\":[{\"id\":8,\"sheet\":\"Data\",\"expr\":\"B1*3\",\"homeSheet\":\"Data\",\"homeA1\":\"B2\",\"homeRow\":2,\"homeCol\":2,\"token\":\"0\",\"hint\":\"\"}]}"), p => p.Contains("evalBatchResult")));
             // A click on the row goes to Src; its cell is left out of the refs, so the traced book's Data!B2 is not painted.
             Click("{\"type\":\"focus\",\"navigate\":{\"sheet\":\"Data\",\"a1\":\"B2\",\"rc\":[2,2,2,2],\"book\":\"" + id + "\",\"bookId\":\"" + id + "\"},\"rootSheet\":\"Calc\",\"rootA1\":\"B2\",\"rootRc\":[2,2,2,2],\"direction\":\"precedents\",\"token\":\"0\",\"noToken\":false,\"wholeRoot\":false,\"fn\":\"\",\"atSheet\":\"Calc\",\"atA1\":\"B2\",\"atRow\":2,\"atCol\":2,\"label\":\"[" + src.Name + "]Data!B2\",\"refs\":[],\"anatomy\":[]}");
             Assert.Equal(src.Name, X.App.ActiveWorkbook.Name);
