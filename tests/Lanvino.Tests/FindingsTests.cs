@@ -56,6 +56,7 @@ namespace Lanvino.Tests
         [Fact]
         public void EachOfTheSeventeenChecksFindsWhatItLooksFor()
         {
+            var src = X.Source();
             X.Book(("S!A1", "Sales"), ("S!B1", 10), ("S!C1", 20), ("S!D1", "=SUM(B1:C1)"),
                 ("S!A2", "Costs"), ("S!B2", 5), ("S!C2", 6), ("S!D2", "=SUM(B2:C2)"),
                 ("S!B3", "=SUM(B1:B2)"), ("S!C3", "=SUM(C1:C2)"), ("S!D3", "=SUM(B3:C3)"), ("S!D5", 7),
@@ -63,7 +64,7 @@ namespace Lanvino.Tests
                 ("S!F1", 3), ("S!F2", 1), ("S!F3", 2), ("S!G1", 30), ("S!G2", 10), ("S!G3", 20), ("S!G4", 40),
                 ("S!H1", "=VLOOKUP(2,F1:G3,2)"), ("S!H2", "=VLOOKUP(2,F1:G2,2,FALSE)"),
                 ("S!H3", "=SUMIFS(G1:G3,F2:F4,1)"), ("S!H4", "=B1+E9"), 
-                ("S!H6", "=IFERROR(K1*2,0)"), ("S!H7", "=B1*1.5"), ("S!H8", "=B1/1000"), ("S!H9", "=-B1"),
+                ("S!H6", "=IFERROR(K1*2,0)"), ("S!H7", "=B1*1.5"), ("S!H8", "=B1/1000"), ("S!H9", "=-B1"), ("S!H10", "=IFERROR([" + src.Name + "]Data!B1/0,0)"),
                 ("S!J1", "'12"), ("S!J2", 3), ("S!J3", "=SUM(J1:J2)"), ("S!K1", "=1/0"), ("S!K2", "=K1+1"),
                 ("S!L1", "=L2+1"), ("S!L2", "=L1+1"), ("S!M1", 4), ("S!M2", 5), ("S!M3", "=SUM(M1:M2)"));
             X.Cell("S!M2").EntireRow.Hidden = true;
@@ -83,7 +84,9 @@ namespace Lanvino.Tests
             Assert.Equal(new[] { "H3" }, Found("misaligned"));
             Assert.Equal(new[] { "H4" }, Found("blanks"));
             Assert.Equal(new[] { "A1" }, Found("whole_column"));
-            Assert.Equal(new[] { "H6" }, Found("iferror"));
+            Assert.Equal(new[] { "H6", "H10" }, Found("iferror"));
+            // The guard reading another open book is valued from it, as Excel does.
+            Assert.Contains("IFERROR is catching #DIV/0!: [" + src.Name + "]Data!B1/0", FindingsRun.Select("iferror", 1, false));
             Assert.Empty(Found("link_check"));
             Assert.Contains("H7", Found("plugs"));
             Assert.Equal(new[] { "B1", "C1" }, Found("inputs_behind").OrderBy(c => c));

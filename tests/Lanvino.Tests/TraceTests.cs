@@ -104,6 +104,24 @@ namespace Lanvino.Tests
         }
 
         [Fact]
+        public void APartReadingAnotherBookIsValuedFromIt()
+        {
+            var src = X.Source();
+            var data = (Excel.Worksheet)src.Worksheets["Data"];
+            data.Range["B1"].Value2 = 7;
+            data.Range["B2"].Formula = "=B1*3";
+            X.Book(("Calc!B1", 5), ("Calc!B3", "=SUM([" + src.Name + "]Data!B1:B2)*2"));
+            AddInHost.PageReady("index.html");
+            X.Select("Calc!B3");
+            X.Run("trace_precedents");
+            // The page evaluates the root's parts SUM(...)*2 and SUM(...) in the traced book; their cells are Src's.
+            string Part(int id, string token, string expr) => "{\"id\":" + id + ",\"sheet\":\"Calc\",\"expr\":\"" + expr + "\",\"homeSheet\":\"Calc\",\"homeA1\":\"B3\",\"homeRow\":3,\"homeCol\":2,\"token\":\"" + token + "\",\"hint\":\"\"}";
+            string sum = "SUM([" + src.Name + "]Data!B1:B2)";
+            var got = Assert.Single(Click("{\"type\":\"evalBatch\",\"items\":[" + Part(1, "0", sum + "*2") + "," + Part(2, "0.0", sum) + "]}"), p => p.Contains("evalBatchResult"));
+            Assert.Contains("{\"id\":1,\"evalResult\":\"56\"},{\"id\":2,\"evalResult\":\"28\"}", got);
+        }
+
+        [Fact]
         public void TraceDependentsShowsTheFormulasThatReadACellAcrossSheets()
         {
             Model();

@@ -10,6 +10,9 @@ use crate::paint::{plugs, totals};
 use crate::text;
 use std::collections::{BTreeMap, HashMap, HashSet};
 
+/// A book a reply names: its path only when it has one (the readers take a missing path, not null).
+pub fn book_j(name: &str, path: &Option<String>) -> J { let mut o = obj(vec![("name", name.into())]); if let Some(p) = path { o.set("path", p.as_str().into()); } o }
+
 struct Run {
     findings: Vec<J>,
     asks: Vec<J>,
@@ -272,7 +275,7 @@ pub fn checks(_: &Store, b: &Book, q: &J) -> J {
                 if calls.is_empty() { continue; }
                 let i = run.find(&d.sheet, at(d.r, d.c), "fallback", "parsed", format!("{} falls back to {}", calls[0].0, p.text(calls[0].2)));
                 for (f, first, _) in calls {
-                    let books: Vec<J> = cx.places(&p, first).iter().filter_map(|pl| pl.ext.as_ref()).map(|(n, path)| obj(vec![("name", n.clone().into()), ("path", path.clone().into())])).collect();
+                    let books: Vec<J> = cx.places(&p, first).iter().filter_map(|pl| pl.ext.as_ref()).map(|(n, path)| book_j(n, path)).collect();
                     run.asks.push(obj(vec![("ask", if f == "IFNA" { "na_now" } else { "error_now" }.into()), ("finding", i.into()), ("text", p.text(first).into()), ("books", J::Arr(books))]));
                 }
             }
@@ -292,12 +295,12 @@ pub fn checks(_: &Store, b: &Book, q: &J) -> J {
                     });
                     run.fix(i, &format!("inject {} as a sheet", name), vec![(d.sheet.clone(), at(d.r, d.c), fixed)]);
                     let mut fixes = run.findings[i].arr("fixes").to_vec();
-                    fixes[0].set("inject", obj(vec![("book", obj(vec![("name", name.clone().into()), ("path", path.clone().into())])), ("sheet", sheet.into()), ("local_sheet", local.into())]));
+                    fixes[0].set("inject", obj(vec![("book", book_j(&name, &path)), ("sheet", sheet.into()), ("local_sheet", local.into())]));
                     run.set(i, "fixes", J::Arr(fixes));
                 }
                 if seen.insert(name.to_lowercase()) {
                     run.asks.push(obj(vec![("ask", "file".into()), ("finding", i.into()), ("text", path.clone().unwrap_or_else(|| name.clone()).into()),
-                        ("books", J::Arr(vec![obj(vec![("name", name.into()), ("path", path.into())])]))]));
+                        ("books", J::Arr(vec![book_j(&name, &path)]))]));
                 }
             }
         }

@@ -41,7 +41,7 @@ pub fn certify_eval(_: &Store, b: &Book, q: &J) -> J {
             E::Table { .. } => match place_of(&cx, &p, y) { Some(pl) => Some(qual_a1(&pl.sheet, pl.r)), None => { why = Some(format!("{} could not be placed", p.text(y))); None } },
             E::Ref { .. } | E::Name { .. } => {
                 for pl in cx.target(&p, y) {
-                    if let Some((name, path)) = &pl.ext { books.push(obj(vec![("name", name.clone().into()), ("path", path.clone().into())])); }
+                    if let Some((name, path)) = &pl.ext { books.push(crate::checks::book_j(name, path)); }
                 }
                 None
             }

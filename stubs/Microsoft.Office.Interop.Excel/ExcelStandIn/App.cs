@@ -147,7 +147,8 @@ namespace ExcelStandIn
             if (r != null) return r;
             try
             {
-                var v = U.Com(on.W.Evaluate(text), true);
+                // References to another workbook are valued as a typed formula's are held (Book.Held), leaving no link behind.
+                var v = U.Com(on.W.Evaluate(Book.BookPart.IsMatch(text) ? on.Bk.Valued(text).Text : text), true);
                 return v is DateTime d ? d.ToOADate() : v;
             }
             catch (Exception e) when (!(e is COMException)) { return U.CvErr(XLError.NameNotRecognized); }

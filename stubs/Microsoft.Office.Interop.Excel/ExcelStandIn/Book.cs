@@ -140,7 +140,7 @@ namespace ExcelStandIn
         // while the source is open; a closed source leaves the values it last gave.
         internal static readonly Dictionary<object, (Book Bk, string F, string Held)> Written = new Dictionary<object, (Book, string, string)>();
         private static readonly System.Text.RegularExpressions.Regex ExtRef = new System.Text.RegularExpressions.Regex(
-            @"(?:'\[\d+\](?:[^']|'')+'|\[\d+\][^\W\d][\w.]*)!(?:\$?[A-Za-z]{1,3}\$?\d+(?::\$?[A-Za-z]{1,3}\$?\d+)?|\$?[A-Za-z]{1,3}:\$?[A-Za-z]{1,3}|\$?\d+:\$?\d+)");
+            @"(?:'\[[^\[\]']+\](?:[^']|'')+'|\[[^\[\]]+\][^\W\d][\w.]*)!(?:\$?[A-Za-z]{1,3}\$?\d+(?::\$?[A-Za-z]{1,3}\$?\d+)?|\$?[A-Za-z]{1,3}:\$?[A-Za-z]{1,3}|\$?\d+:\$?\d+)");
         internal static object Key(IXLCell c) => (c.Worksheet, c.Address.RowNumber, c.Address.ColumnNumber);
         private static string Text(object key, string held) => Written.TryGetValue(key, out var w) && w.Held == held ? w.F : held;
         internal static string Text(IXLCell c) => Text(Key(c), c.FormulaA1);
@@ -148,6 +148,14 @@ namespace ExcelStandIn
         internal string Held(object key, string f)
         {
             if (!BookPart.IsMatch(f)) { Written.Remove(key); return f; }
+            var (now, shut) = Valued(f);
+            var held = shut && Written.TryGetValue(key, out var was) && was.F == f ? was.Held : now;
+            Written[key] = (this, f, held);
+            return held;
+        }
+        /// <summary>f with each reference to another workbook ([n] of Links, or [Book] as typed) replaced by the values it reads now; #REF! where that book is closed.</summary>
+        internal (string Text, bool Shut) Valued(string f)
+        {
             bool shut = false;
             var parts = f.Split('"');
             for (int i = 0; i < parts.Length; i += 2)
@@ -157,9 +165,7 @@ namespace ExcelStandIn
                     shut = true;
                     return "#REF!";
                 });
-            var held = shut && Written.TryGetValue(key, out var was) && was.F == f ? was.Held : string.Join("\"", parts);
-            Written[key] = (this, f, held);
-            return held;
+            return (string.Join("\"", parts), shut);
         }
         internal void Put(IXLCell c, string f) => c.FormulaA1 = Held(Key(c), f);
         internal void Define(IXLDefinedName n, string f) => n.RefersTo = Held(n, f);
