@@ -116,6 +116,31 @@ namespace Lanvino.Tests
         }
 
         [Fact]
+        public void TraceDependentsListsTheReadersInAnotherBookTheEngineHolds()
+        {
+            var src = X.Source();
+            var data = (Excel.Worksheet)src.Worksheets["Data"];
+            data.Range["B1"].Value2 = 7;
+            data.Range["B2"].Formula = "=B1*3";
+            var main = X.Book(("Calc!B1", 5), ("Calc!B2", "=[" + src.Name + "]Data!B2+B1"), ("Calc!B3", "=SUM([" + src.Name + "]Data!B1:B2)*2"));
+            AddInHost.PageReady("index.html");
+            ((Excel._Workbook)src).Activate();
+            X.Select("Data!B2");
+            // The engine does not hold the second book yet: the trace names it as not checked.
+            X.Run("trace_dependents");
+            Assert.Matches("\"books_note\":\"[^\"]*\\b" + main.Name + "\\b", Assert.Single(X.Posted, p => p.Contains("\"type\":\"trace\"")));
+            ((Excel._Workbook)main).Activate();
+            X.Select("Calc!B2");
+            X.Run("trace_precedents");   // the engine now holds the second book
+            ((Excel._Workbook)src).Activate();
+            X.Select("Data!B2");
+            X.Run("trace_dependents");
+            var trace = Assert.Single(X.Posted, p => p.Contains("\"type\":\"trace\""));
+            foreach (var (a, r) in new[] { ("B2", 2), ("B3", 3) })
+                Assert.Matches("\"address\":\"" + a + "\",\"sheet\":\"Calc\",\"row\":" + r + ",\"col\":2,[^}]*\"book\":\"b\\d+\",\"workbook\":\"" + main.Name + "\"", trace);
+        }
+
+        [Fact]
         public void DrillInRetracesFromTheCellAndDrillOutAndCrumbGoBack()
         {
             Model();

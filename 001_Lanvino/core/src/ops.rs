@@ -222,7 +222,6 @@ fn trace(store: &Store, b: &Book, q: &J) -> J {
         let inside = |s: &str, r: u32, c: u32| eq(s, &sheet) && win[0] <= r && r <= win[2] && win[1] <= c && c <= win[3];
         let mut found: Vec<(usize, &Book, &book::Dep, Option<String>)> = vec![];
         for (i, ob) in std::iter::once(b).chain(store.books.iter().filter(|o| o.id != b.id)).enumerate() {
-            if i > 0 && q.flag("narrow") { break; }
             for d in &ob.deps {
                 if i == 0 && inside(&d.sheet, d.r, d.c) { continue; }
                 let hit = d.places.iter().find(|pl| pl.meets(&sheet, win) && match &pl.ext {
