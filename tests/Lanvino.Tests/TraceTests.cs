@@ -161,6 +161,19 @@ namespace Lanvino.Tests
         }
 
         [Fact]
+        public void FocusOnAnIfWhoseBranchTakenReadsAnotherBookSaysSo()
+        {
+            var src = X.Source();
+            X.Book(("Calc!B1", 5), ("Calc!B4", "=IF(B1>0,[" + src.Name + "]Data!B2,B1)"));
+            AddInHost.PageReady("index.html");
+            X.Select("Calc!B4");
+            X.Run("trace_precedents");
+            // The page's click on the IF row: its token, the function's cells in this book (Src's cell is left out).
+            Click("{\"type\":\"focus\",\"navigate\":null,\"rootSheet\":\"Calc\",\"rootA1\":\"B4\",\"rootRc\":[4,2,4,2],\"direction\":\"precedents\",\"token\":\"0\",\"noToken\":false,\"wholeRoot\":false,\"fn\":\"IF\",\"atSheet\":\"Calc\",\"atA1\":\"B4\",\"atRow\":4,\"atCol\":2,\"label\":\"IF(B1>0,[" + src.Name + "]Data!B2,B1)\",\"refs\":[{\"sheet\":\"Calc\",\"a1\":\"B1\",\"rc\":[1,2,1,2]},{\"sheet\":\"Calc\",\"a1\":\"B1\",\"rc\":[1,2,1,2]}],\"anatomy\":[{\"sheet\":\"Calc\",\"a1\":\"B1\",\"rc\":[1,2,1,2],\"fill\":\"#DDEBF7\"},{\"sheet\":\"Calc\",\"a1\":\"B1\",\"rc\":[1,2,1,2],\"fill\":\"#E2EFDA\"}]}");
+            Assert.StartsWith("cymelor: the branch taken reads a cell of another workbook ([" + src.Name + "]Data!B2)", X.Status);
+        }
+
+        [Fact]
         public void NavigateGoesToTheCellAndEditFormulaWritesItUndoably()
         {
             Model();

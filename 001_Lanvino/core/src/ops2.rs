@@ -333,10 +333,11 @@ fn contrib_call(ev: &Ev, toks: &[(*const X, String)], x: &X) -> J {
             }
             let Some(k) = pick.filter(|k| *k < branches.len().max(if f == "IF" { 2 } else { 0 })) else { return no(a, "the condition is not a value cymelor can read") };
             a.set("branch", true.into());
+            let mut ext = None;
             for (i, br) in branches.iter().enumerate() {
                 let mut cells = vec![];
                 let mut sheet = ev.cx.sheet.clone();
-                formula::walk(br, &mut |y| if matches!(y.e, E::Ref { .. } | E::Name { .. } | E::Table { .. }) { if let Some((s, r, _)) = ev.area(y) { sheet = s; cells.extend(area_cells(r)); } });
+                formula::walk(br, &mut |y| if matches!(y.e, E::Ref { .. } | E::Name { .. } | E::Table { .. }) { if let Some((s, r, _)) = ev.area(y) { sheet = s; cells.extend(area_cells(r)); } else if i == k && ext.is_none() && place_of(&ev.cx, p, y).map_or(false, |pl| pl.ext.is_some()) { ext = Some(p.text(y)); } });
                 let role = if f == "IF" { if i == 0 { "value_if_true" } else { "value_if_false" } } else { "value" };
                 let mut t = target(role, i == k, br, &sheet, [1, 1, 1, 1], cells.clone());
                 t.set("address", p.text(br).into());
@@ -345,7 +346,7 @@ fn contrib_call(ev: &Ev, toks: &[(*const X, String)], x: &X) -> J {
                 if i != k { t.set("not_taken", true.into()); } else { primary_cells = cells; primary_sheet = sheet; total = primary_cells.len(); }
                 targets.push(t);
             }
-            if primary_cells.is_empty() { a.set("note", "the branch taken reads no cell".into()); }
+            if primary_cells.is_empty() { a.set("note", ext.map_or("the branch taken reads no cell".into(), |t| format!("the branch taken reads a cell of another workbook ({})", t)).into()); }
         }
         _ => return no(a, &format!("{} is not a conditional or lookup call", f)),
     }
