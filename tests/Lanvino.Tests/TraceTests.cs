@@ -15,6 +15,16 @@ namespace Lanvino.Tests
             AddInHost.PageReady("index.html");
         }
 
+        // A saved second book, open: Data!B1 = 7, Data!B2 = B1*3.
+        static Excel.Workbook Src()
+        {
+            var src = X.Source();
+            var data = (Excel.Worksheet)src.Worksheets["Data"];
+            data.Range["B1"].Value2 = 7;
+            data.Range["B2"].Formula = "=B1*3";
+            return src;
+        }
+
         // The last trace the Explorer was sent, and a user's click in the page stamped with that trace (as the page's post() does).
         static string LastTrace => Browser.Log.Last(p => p.Contains("\"type\":\"trace\""));
 
@@ -79,11 +89,8 @@ namespace Lanvino.Tests
         [Fact]
         public void ARowInAnotherBookExpandsGoesAndShowsInThatBook()
         {
-            // Src: Data!B2 = B1*3, B1 = 7; the traced book has a Data sheet of its own (Data!B2 = 999, B1 empty).
-            var src = X.Source();
-            var data = (Excel.Worksheet)src.Worksheets["Data"];
-            data.Range["B1"].Value2 = 7;
-            data.Range["B2"].Formula = "=B1*3";
+            // The traced book has a Data sheet of its own (Data!B2 = 999, B1 empty).
+            var src = Src();
             var main = X.Book(("Calc!B2", "=[" + src.Name + "]Data!B2+B1"), ("Data!B2", 999));
             AddInHost.PageReady("index.html");
             X.Select("Calc!B2");
@@ -106,10 +113,7 @@ namespace Lanvino.Tests
         [Fact]
         public void APartReadingAnotherBookIsValuedFromIt()
         {
-            var src = X.Source();
-            var data = (Excel.Worksheet)src.Worksheets["Data"];
-            data.Range["B1"].Value2 = 7;
-            data.Range["B2"].Formula = "=B1*3";
+            var src = Src();
             X.Book(("Calc!B1", 5), ("Calc!B3", "=SUM([" + src.Name + "]Data!B1:B2)*2"));
             AddInHost.PageReady("index.html");
             X.Select("Calc!B3");
@@ -136,10 +140,7 @@ namespace Lanvino.Tests
         [Fact]
         public void TraceDependentsListsTheReadersInAnotherBookTheEngineHolds()
         {
-            var src = X.Source();
-            var data = (Excel.Worksheet)src.Worksheets["Data"];
-            data.Range["B1"].Value2 = 7;
-            data.Range["B2"].Formula = "=B1*3";
+            var src = Src();
             var main = X.Book(("Calc!B1", 5), ("Calc!B2", "=[" + src.Name + "]Data!B2+B1"), ("Calc!B3", "=SUM([" + src.Name + "]Data!B1:B2)*2"));
             AddInHost.PageReady("index.html");
             ((Excel._Workbook)src).Activate();
