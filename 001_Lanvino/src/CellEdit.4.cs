@@ -257,8 +257,8 @@ internal sealed partial class CellEdit : IAction, IActionSize, ISealableAction, 
                     if (across != 0 || down != 0)
                     {
                         merges.Add((r, col, down + 1, across + 1));
-                        for (int mr = r; mr <= r + down; mr++)
-                        for (int mc = col; mc <= col + across; mc++)
+                        for (int mr = r; mr <= System.Math.Min(rows, r + down); mr++)
+                        for (int mc = col; mc <= System.Math.Min(cols, col + across); mc++)
                             if (mr != r || mc != col)
                                 covered[mr, mc] = true;
                     }
