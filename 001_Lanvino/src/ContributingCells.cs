@@ -283,7 +283,7 @@ namespace Lanvino
                 // e.g. rows 1..10, columns 1..3 add 30.
                 applied += (long)(c2 - c1 + 1) * (r2 - r1 + 1);
                 // The cap is the running total over all runs of one owner, not per run.
-                if (applied > 1048576L)
+                if (applied > 1048576L * 16384L)
                     throw new InvalidOperationException(
                         "the engine sent more contributing cells than a sheet holds");
                 list.Add(FocusHighlight.Ref.Run(sheet, r1, c1, r2, c2));

@@ -205,6 +205,18 @@ namespace Lanvino.Tests
         }
 
         [Fact]
+        public void FocusOnTheRootMarksABlockWiderThanOneColumnOfTheSheet()
+        {
+            X.Book(("Model!A1", 3), ("Model!A2", 5), ("Model!B1", 1), ("Model!C1", "=IF(A1>0,SUM(D1:AB50000),A2)"));
+            AddInHost.PageReady("index.html");
+            X.Select("Model!C1");
+            X.Run("trace_precedents");
+            Click("{\"type\":\"focus\",\"navigate\":null,\"rootSheet\":\"Model\",\"rootA1\":\"C1\",\"rootRc\":[1,3,1,3],\"direction\":\"precedents\",\"token\":\"\",\"noToken\":true,\"wholeRoot\":true,\"fn\":\"\",\"atSheet\":\"Model\",\"atA1\":\"C1\",\"atRow\":1,\"atCol\":3,\"label\":\"Model!C1\",\"refs\":[{\"sheet\":\"Model\",\"a1\":\"C1\",\"rc\":[1,3,1,3]}],\"anatomy\":[]}");
+            // The taken branch reads 25 columns of 50,000 rows, more cells than one column holds.
+            Assert.Contains("Model!C1 — 1250000 cells highlighted (the cells that actually feed it)", X.Status);
+        }
+
+        [Fact]
         public void FocusOnAnIfWhoseBranchTakenReadsAnotherBookSaysSo()
         {
             var src = X.Source();
