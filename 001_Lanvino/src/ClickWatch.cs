@@ -26,7 +26,11 @@ internal static class ClickWatch
     [StructLayout(LayoutKind.Sequential)] private struct MOUSEHOOKSTRUCT { public int X, Y; public nint hwnd; public uint wHitTestCode; public nint dwExtraInfo; }
 
     [DllImport("user32.dll", EntryPoint = "GetWindowLongPtrW")]
-    private static extern nint GetWindowLongPtr(nint window, int index);
+    private static extern nint GetWindowLongPtr64(nint window, int index);
+    [DllImport("user32.dll", EntryPoint = "GetWindowLongW")]
+    private static extern int GetWindowLong32(nint window, int index);
+    private static nint GetWindowLongPtr(nint window, int index) =>
+        IntPtr.Size == 8 ? GetWindowLongPtr64(window, index) : GetWindowLong32(window, index);
 
     internal static void Install()
     {
