@@ -219,7 +219,7 @@ namespace Lanvino
                     && cr.GetArrayLength() == 4)
                 {
                     // A non-integer corner becomes 0 before the grid check, not an error.
-                    var b = cr.EnumerateArray().Select(e => e.TryGetInt32(out var v) ? v : 0).ToArray();
+                    var b = cr.EnumerateArray().Select(e => e.ValueKind == JsonValueKind.Number && e.TryGetInt32(out var v) ? v : 0).ToArray();
                     rect = FocusHighlight.GridRect(b[0], b[1], b[2], b[3]);
                 }
                 list.Add(new ContribRef(

@@ -157,7 +157,7 @@ namespace Lanvino
                 || rc.GetArrayLength() != 4) return null;
             var v = new int[4];
             for (int k = 0; k < 4; k++)
-                if (!rc[k].TryGetInt32(out v[k]) || v[k] < 1) return null;
+                if (rc[k].ValueKind != JsonValueKind.Number || !rc[k].TryGetInt32(out v[k]) || v[k] < 1) return null;
             return (v[0], v[1], v[2], v[3]);
         }
     }
