@@ -88,6 +88,8 @@ namespace Lanvino
             // Neither side is a grid, so the target comes back untouched, which may itself be
             // null.
             if (gridTarget is null) return target;
+            // One side recorded nothing, so there is nothing to clear: the target comes back as is.
+            if (target is null || other is null) return target;
             int rows = gridTarget.GetLength(0), cols = gridTarget.GetLength(1);
             // Grids of different shapes are not compared cell by cell; the whole target is
             // returned.
