@@ -704,7 +704,9 @@ namespace Lanvino
             {
                 if (f.Cell != null)
                 {
-                    f.Cell.Value2 = value;
+                    // A leading apostrophe keeps the typed text as text, so Excel does not turn it
+                    // into a number or a date
+                    f.Cell.Value2 = string.IsNullOrEmpty(value) ? value : "'" + value;
                 }
                 else if (f.Nm != null)
                 {

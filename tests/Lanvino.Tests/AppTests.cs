@@ -103,6 +103,17 @@ namespace Lanvino.Tests
         }
 
         [Fact]
+        public void HeadersKeepANumberLikeFieldAsTypedInItsCell()
+        {
+            var wb = X.Book(("Inputs!A1", "Revision"), ("Model!A1", 2));
+            wb.Names.Add("Revision", "=Inputs!$B$1");
+            Browser.QueueReply("prompt.html", "{\"type\":\"ok\",\"value\":{\"values\":{\"Client\":\"Acme\",\"Project\":\"Kite\",\"Revision\":\"007\"},\"overwrite\":true}}");
+            X.Run("header_sync");
+            Assert.Equal("007", X.Cell("Inputs!B1").Text);
+            Assert.Contains("007", ((Excel.Worksheet)wb.Worksheets["Model"]).PageSetup.RightHeader);
+        }
+
+        [Fact]
         public void HeadersKeepAHandTypedHeaderUnlessToldAndAnIncompleteAnswerWritesNothing()
         {
             var wb = X.Book(("Inputs!A1", 1), ("Model!A1", 2));
