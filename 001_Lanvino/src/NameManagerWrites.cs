@@ -273,9 +273,11 @@ namespace Lanvino {
                 // Rename journals no capture, so its undo rests on whatever the transaction
                 // provides once Attempting is marked.
                 tx.Attempting();
+                bool renamed = false;
                 try {
                     // The name first; the definition is kept by the rename
                     nm.Name = newFull;
+                    renamed = true;
 
                     // The definition is rewritten only when it reads and differs from the one
                     // given, and never with one that looks cut
@@ -301,7 +303,12 @@ namespace Lanvino {
                         if (!string.Equals(cur, comment, StringComparison.Ordinal)) nm.Comment = comment;
                     }
                 } catch (Exception ex) {
-                    Log.Error($"{banner}: '{full}' -> '{newFull}' failed", ex);
+                    Log.Error($"{banner}: '{full}' -> '{newFull}' " + (renamed ? "renamed, but the definition or comment was not kept" : "failed"), ex);
+                    if (renamed) {
+                        StatusBarSafe.SetWithTail(app, "Name Manager: renamed '" + bare0 + "' to '" + newBare + "', but Excel did not keep the definition or comment - " + NameDelete.FirstLine(ex.Message),
+                            tx.UndoClause(" · Ctrl+Z undoes it"));
+                        return Done(newFull);
+                    }
                     return Fail(NameDelete.FirstLine(ex.Message));
                 }
                 Log.Info($"{banner}: '{full}' -> '{newFull}' (formulas that used it follow the new spelling, as in Excel's own dialog)");
