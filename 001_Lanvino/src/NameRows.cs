@@ -366,7 +366,7 @@ namespace Lanvino
         internal static string FullName(string sheet, string bare) =>
             sheet == null
                 ? bare
-                : (sheet.Length > 0 && !AsciiDigit(sheet[0]) && sheet.All(c => char.IsLetterOrDigit(c) || c == '_' || c == '.')
+                : (sheet.Length > 0 && !AsciiDigit(sheet[0]) && !LooksLikeA1(sheet) && !LooksLikeR1C1(sheet) && sheet.All(c => char.IsLetterOrDigit(c) || c == '_' || c == '.')
                     ? sheet
                     : "'" + sheet.Replace("'", "''") + "'") + "!" + bare;
 

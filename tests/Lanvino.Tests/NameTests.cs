@@ -169,7 +169,7 @@ namespace Lanvino.Tests
         [Fact]
         public void NameManagerWritesRenameCreateEditAndDeleteUndoably()
         {
-            var wb = X.Book(("Calc!A1", 5), ("Calc!A2", 6), ("Calc!B1", "=Rate*2"));
+            var wb = X.Book(("Calc!A1", 5), ("Calc!A2", 6), ("Calc!B1", "=Rate*2"), ("Q1!A1", 7));
             wb.Names.Add("Rate", "=Calc!$A$1");
             X.Select("Calc!A1");
             Assert.True(NameManagerWrites.Rename(X.App, wb, "Rate", "Price", "=Calc!$A$1", "").Ok);
@@ -186,6 +186,8 @@ namespace Lanvino.Tests
             Assert.Equal("=Calc!$A$1", NameText(wb, "Growth"));
             X.Run("undo_paint");
             Assert.Null(NameText(wb, "Growth"));
+            Assert.True(NameManagerWrites.Create(X.App, wb, "Rate", "Q1", "=Q1!$A$1", "").Ok);
+            Assert.Contains("already exists", NameManagerWrites.Create(X.App, wb, "Rate", "Q1", "=Calc!$A$2", "").Message);
         }
 
         [Fact]
