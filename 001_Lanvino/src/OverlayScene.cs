@@ -41,10 +41,13 @@ namespace Lanvino
             // Sizes are keyed to a tenth of a pixel, so 11.96 and 12.04 both share the 12.0 font.
             // Callers that differ only by float noise therefore don't each hold a native handle.
             var key = ((float)Math.Round(sizePx, 1), bold, mono);
-            if (Fonts.TryGet(key, out var f)) return f;
-            f = new Font(mono ? "Consolas" : "Segoe UI", key.Item1, bold ? FontStyle.Bold : FontStyle.Regular, GraphicsUnit.Pixel);
-            Fonts.Add(key, f);
-            return f;
+            lock (MeasureG)
+            {
+                if (Fonts.TryGet(key, out var f)) return f;
+                f = new Font(mono ? "Consolas" : "Segoe UI", key.Item1, bold ? FontStyle.Bold : FontStyle.Regular, GraphicsUnit.Pixel);
+                Fonts.Add(key, f);
+                return f;
+            }
         }
 
         private static readonly FontLru<(string family, float size, FontStyle style)> FamilyFonts =
@@ -56,40 +59,43 @@ namespace Lanvino
             // An empty family maps to Segoe UI before the key is built, so "" and "Segoe UI" share
             // one cache entry.
             var key = (family.Length == 0 ? "Segoe UI" : family, (float)Math.Round(sizePx, 1), style);
-            if (FamilyFonts.TryGet(key, out var f)) return f;
-            try
+            lock (MeasureG)
             {
-                // Math.Max keeps the size at least 1 px. A zero or negative size would make the
-                // Font constructor throw.
-                f = new Font(key.Item1, Math.Max(1f, key.Item2), style, GraphicsUnit.Pixel);
-                // A Font built from a missing family comes back carrying a different Name, so
-                // comparing names is how a substitution is detected.
-                if (!string.Equals(f.Name, key.Item1, StringComparison.OrdinalIgnoreCase))
+                if (FamilyFonts.TryGet(key, out var f)) return f;
+                try
                 {
-                    // Windows hands back Microsoft Sans Serif for a name it doesn't have, which is never a honest
-                    // approximation, so ask font linking for its own list and take the first one installed
-                    foreach (var alt in GdiText.Closest(key.Item1))
+                    // Math.Max keeps the size at least 1 px. A zero or negative size would make the
+                    // Font constructor throw.
+                    f = new Font(key.Item1, Math.Max(1f, key.Item2), style, GraphicsUnit.Pixel);
+                    // A Font built from a missing family comes back carrying a different Name, so
+                    // comparing names is how a substitution is detected.
+                    if (!string.Equals(f.Name, key.Item1, StringComparison.OrdinalIgnoreCase))
                     {
-                        var e = new Font(alt, Math.Max(1f, key.Item2), style, GraphicsUnit.Pixel);
-                        // A linked alternative that is itself substituted is thrown away, and the
-                        // next one is tried. If none is installed, f keeps the substitute Windows
-                        // chose.
-                        if (!string.Equals(e.Name, alt, StringComparison.OrdinalIgnoreCase)) { e.Dispose(); continue; }
-                        f.Dispose(); f = e; break;
+                        // Windows hands back Microsoft Sans Serif for a name it doesn't have, which is never a honest
+                        // approximation, so ask font linking for its own list and take the first one installed
+                        foreach (var alt in GdiText.Closest(key.Item1))
+                        {
+                            var e = new Font(alt, Math.Max(1f, key.Item2), style, GraphicsUnit.Pixel);
+                            // A linked alternative that is itself substituted is thrown away, and the
+                            // next one is tried. If none is installed, f keeps the substitute Windows
+                            // chose.
+                            if (!string.Equals(e.Name, alt, StringComparison.OrdinalIgnoreCase)) { e.Dispose(); continue; }
+                            f.Dispose(); f = e; break;
+                        }
+                        var asked = key.Item1; var got = f.Name;
+                        OverlayHost.LogRated("font-substitute|" + asked, k =>
+                            $"Overlay: font '{asked}' is not installed - its text is drawn in '{got}' and will not match Excel's (#{k})");
                     }
-                    var asked = key.Item1; var got = f.Name;
-                    OverlayHost.LogRated("font-substitute|" + asked, k =>
-                        $"Overlay: font '{asked}' is not installed - its text is drawn in '{got}' and will not match Excel's (#{k})");
                 }
+                catch (ArgumentException)
+                {
+                    // This fallback keeps the same rounded size and style, so only the face differs
+                    // from what was asked.
+                    f = new Font("Segoe UI", Math.Max(1f, key.Item2), style, GraphicsUnit.Pixel);
+                }
+                FamilyFonts.Add(key, f);
+                return f;
             }
-            catch (ArgumentException)
-            {
-                // This fallback keeps the same rounded size and style, so only the face differs
-                // from what was asked.
-                f = new Font("Segoe UI", Math.Max(1f, key.Item2), style, GraphicsUnit.Pixel);
-            }
-            FamilyFonts.Add(key, f);
-            return f;
         }
 
         // a tiny least-recently-used cache of GDI objects
@@ -144,15 +150,19 @@ namespace Lanvino
             // can measure the same key, and the later write wins with an equal value.
             lock (Measured) { if (Measured.TryGetValue(key, out var hit)) return hit; }
 
-            var f = FontOf(sizePx, bold, mono);
-            // measure the real run, fitted to nothing, rather than the character grid times its advance: MeasureString
-            // gives the string its own burst of GDI, which is the width the same string gets when it is written,
-            // measured this way the two disagree in proportion to the length of the string, so the item floated drifted
-            var s = MeasureG.MeasureString(text.Length == 0 ? " " : text, f, int.MaxValue, Typo);
-            // The height is the font's line height on the measuring Graphics, not the measured
-            // box. Every run of one size and style therefore stacks to the same height whatever
-            // its glyphs.
-            var size = new SizeF(text.Length == 0 ? 0f : s.Width, f.GetHeight(MeasureG));
+            SizeF size;
+            lock (MeasureG)
+            {
+                var f = FontOf(sizePx, bold, mono);
+                // measure the real run, fitted to nothing, rather than the character grid times its advance: MeasureString
+                // gives the string its own burst of GDI, which is the width the same string gets when it is written,
+                // measured this way the two disagree in proportion to the length of the string, so the item floated drifted
+                var s = MeasureG.MeasureString(text.Length == 0 ? " " : text, f, int.MaxValue, Typo);
+                // The height is the font's line height on the measuring Graphics, not the measured
+                // box. Every run of one size and style therefore stacks to the same height whatever
+                // its glyphs.
+                size = new SizeF(text.Length == 0 ? 0f : s.Width, f.GetHeight(MeasureG));
+            }
             // When the cache is full it is emptied wholesale rather than trimmed, so the 4097th
             // distinct string starts a new cache of one.
             lock (Measured) { if (Measured.Count >= MeasureCap) Measured.Clear(); Measured[key] = size; }
@@ -173,7 +183,8 @@ namespace Lanvino
             float w = 0;
             // The line starts at the plain font's height, so a line with no runs still takes one
             // line of height in a card.
-            float h = FontOf(sizePx, false, false).GetHeight(MeasureG);
+            float h;
+            lock (MeasureG) h = FontOf(sizePx, false, false).GetHeight(MeasureG);
             foreach (var r in line)
             { var m = Measure(r.Text, sizePx, r.Bold, r.Mono); w += m.Width; h = Math.Max(h, m.Height); }
             return new SizeF(w, h);
