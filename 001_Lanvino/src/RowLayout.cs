@@ -53,7 +53,7 @@ namespace Lanvino
             {
                 // This run starts past the window's last pixel, so every row in the window has
                 // been listed.
-                if (_top[d] - k - 1 >= n) return true;
+                if (_top[d] - k >= n) return true;
                 int px = _px[d];
                 // A run with no pitch covers no pixels and is passed over.
                 if (px <= 0) continue;
@@ -74,7 +74,11 @@ namespace Lanvino
                         // A row ending past the window closes it; rows ending before k (h < 0) are
                         // skipped.
                         if (h >= n) return true;
-                        if (h >= 0) into.Add((_first[d] + (int)g, (int)h, px));
+                        if (h >= 0)
+                        {
+                            into.Add((_first[d] + (int)g, (int)h, px));
+                            if (h == n - 1) return true;
+                        }
                     }
                 }
             }
