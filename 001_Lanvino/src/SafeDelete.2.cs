@@ -693,10 +693,20 @@ namespace Lanvino
             {
                 if (string.IsNullOrEmpty(text)) return false;
                 foreach (var s in sheets)
-                    if (text.IndexOf(s + "!", StringComparison.OrdinalIgnoreCase) >= 0
-                        || text.IndexOf("'" + s.Replace("'", "''") + "'!", StringComparison.OrdinalIgnoreCase) >= 0)
+                    if (NamedAt(text, s + "!", c => char.IsLetterOrDigit(c) || c == '_' || c == '.' || c == ']' || c == '\\' || c == '\'')
+                        || NamedAt(text, "'" + s.Replace("'", "''") + "'!", c => c == '\''))
                         return true;
                 return tables.Any(RefTokens.Read(text, null, null).UsesTable);
+            }
+
+            // Whether the token occurs where the character before it does not join it to a longer
+            // sheet name or to another workbook's name.
+            bool NamedAt(string text, string token, Func<char, bool> joins)
+            {
+                for (int i = text.IndexOf(token, StringComparison.OrdinalIgnoreCase); i >= 0;
+                     i = text.IndexOf(token, i + 1, StringComparison.OrdinalIgnoreCase))
+                    if (i == 0 || !joins(text[i - 1])) return true;
+                return false;
             }
 
             bool ReadsDoomed(string text) => Reads(text, doomedNames, tableNames);
