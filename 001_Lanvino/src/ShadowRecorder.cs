@@ -64,15 +64,11 @@ namespace Lanvino
             try
             {
                 key = ExtentKey(wbName, ws.Name);
-                // A stored extent for this sheet is reused. It is re-read from UsedRange only
-                // after DropExtent or a clear, so it stays the baseline the next change is
-                // compared to.
-                if (!_extents.TryGetValue(key, out (int Row, int Col) e))
-                {
-                    Range ur = ws.UsedRange;
-                    e = (ur.Row + ur.Rows.Count - 1, ur.Column + ur.Columns.Count - 1);
-                    _extents[key] = e;
-                }
+                // The extent is re-read from UsedRange on every capture, so growth that fired no
+                // change event is already in the baseline the next change is compared to.
+                Range ur = ws.UsedRange;
+                (int Row, int Col) e = (ur.Row + ur.Rows.Count - 1, ur.Column + ur.Columns.Count - 1);
+                _extents[key] = e;
                 _extRow = e.Row; _extCol = e.Col;
                 _extWb = wbName; _extWs = ws.Name;
             }

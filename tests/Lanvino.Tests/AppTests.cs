@@ -153,6 +153,19 @@ namespace Lanvino.Tests
         }
 
         [Fact]
+        public void ATypedEditAfterFormattingPastTheDataIsStillRecordedAndUndone()
+        {
+            X.Book(("Sheet1!A1", 1), ("Sheet1!B3", 10), ("Sheet1!C5", 2));
+            X.Select("Sheet1!A1");
+            X.Cell("Sheet1!F9").Interior.Color = 255;
+            X.Select("Sheet1!B3");
+            X.Cell("Sheet1!B3").Value2 = 25;
+            AddInHost.Settle();
+            X.Run("undo_paint");
+            Assert.Equal(10.0, X.Cell("Sheet1!B3").Value2);
+        }
+
+        [Fact]
         public void CtrlZIsArmedForAPaintAndUndoesIt()
         {
             var wb = X.Book(("S!A1", 5), ("S!B1", "=A1*2"));
