@@ -1289,6 +1289,7 @@ internal sealed class SheetCanvas : IDisposable
     {
         using (var g = Graphics.FromImage(bmp))
         {
+            g.Clear(Color.Transparent);
             // The same rasterising setup is applied to every bitmap painted, so tiles, strips and
             // sprites match.
             OverlaySource.Rasterise(g);
