@@ -86,7 +86,7 @@ namespace Lanvino
             // No settled word: judged by the scroll position against the last drawn look.
             string scrollKey = io.ScrollKey();
             string drawnScroll = io.DrawnScroll();
-            string why = verdict == Rest.NotRead ? "no record feed" : "no record since the input";
+            string why = verdict == Rest.NoFeed ? "no record feed" : "no record since the input";
             if (scrollKey != null && drawnScroll != null)
             {
                 if (scrollKey == drawnScroll)
@@ -103,10 +103,10 @@ namespace Lanvino
                 }
             }
             // A soft run's followers go to the overlay outright.
-            if (verdict != Rest.NotRead && kr.Soft) { EndKeyRun(fs); fs.Scroll = null; io.Kick(); return false; }
+            if (verdict != Rest.NoFeed && kr.Soft) { EndKeyRun(fs); fs.Scroll = null; io.Kick(); return false; }
             // Records exist but say nothing yet, so the run waits on them under the 500 ms bound
             // rather than going to screen samples.
-            if (verdict != Rest.NotRead)
+            if (verdict != Rest.NoFeed)
                 return KeyWait(io, kr, mr, long.MaxValue, scrollKey == null ? "Excel's scroll position could not be read" : drawnScroll == null
                     ? "no scroll position from a last settle to compare with - waiting for Excel's records" : "Excel's view scrolled and its records have not come yet", overMs);
             // No record feed: the screen samples judge it, as for a scroll.
