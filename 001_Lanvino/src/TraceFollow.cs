@@ -418,7 +418,8 @@ namespace Lanvino
                 try {
                     // The first follower that returns a status supplies the status-bar text; the
                     // rest are still switched on.
-                    if (status == null) status = f.OnSwitchedOn(way);
+                    string said = f.OnSwitchedOn(way);
+                    if (status == null) status = said;
                 } catch (Exception ex) {
                     if (_logged++ < 20) Log.Error($"Trace follow: {f.GetType().Name}.OnSwitchedOn threw", ex);
                 }
