@@ -254,7 +254,7 @@ internal sealed partial class TraceLinesView : IOverlayView, IOverlayViewOff {
                 // A node with no numbered position, or a position past 26 that no letter from A to
                 // Z can name, breaks the run: the next lettered node opens a new school under its
                 // own ordinal.
-                if (pos == 0 || pos > 26) { bareOrd = n.Ord; bareSchool.Clear(); }   // no pair a letter names
+                if (pos == 0 || pos > 26) { bareOrd = 0; bareSchool.Clear(); }   // no pair a letter names
                 else {
                     // A role seen twice in the current run means a new group has begun, so the run
                     // restarts at this node. For example, ordinals 3 and 4 with Criteria 1 and
