@@ -219,7 +219,7 @@ namespace Lanvino
                     && cr.GetArrayLength() == 4)
                 {
                     // A non-integer corner becomes 0 before the grid check, not an error.
-                    var b = cr.EnumerateArray().Select(e => e.TryGetInt32(out var v) ? v : 0).ToArray();
+                    var b = cr.EnumerateArray().Select(e => e.ValueKind == JsonValueKind.Number && e.TryGetInt32(out var v) ? v : 0).ToArray();
                     rect = FocusHighlight.GridRect(b[0], b[1], b[2], b[3]);
                 }
                 list.Add(new ContribRef(
@@ -283,7 +283,7 @@ namespace Lanvino
                 // e.g. rows 1..10, columns 1..3 add 30.
                 applied += (long)(c2 - c1 + 1) * (r2 - r1 + 1);
                 // The cap is the running total over all runs of one owner, not per run.
-                if (applied > 1048576L)
+                if (applied > 1048576L * 16384L)
                     throw new InvalidOperationException(
                         "the engine sent more contributing cells than a sheet holds");
                 list.Add(FocusHighlight.Ref.Run(sheet, r1, c1, r2, c2));

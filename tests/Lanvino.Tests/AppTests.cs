@@ -103,6 +103,17 @@ namespace Lanvino.Tests
         }
 
         [Fact]
+        public void HeadersKeepANumberLikeFieldAsTypedInItsCell()
+        {
+            var wb = X.Book(("Inputs!A1", "Revision"), ("Model!A1", 2));
+            wb.Names.Add("Revision", "=Inputs!$B$1");
+            Browser.QueueReply("prompt.html", "{\"type\":\"ok\",\"value\":{\"values\":{\"Client\":\"Acme\",\"Project\":\"Kite\",\"Revision\":\"007\"},\"overwrite\":true}}");
+            X.Run("header_sync");
+            Assert.Equal("007", X.Cell("Inputs!B1").Text);
+            Assert.Contains("007", ((Excel.Worksheet)wb.Worksheets["Model"]).PageSetup.RightHeader);
+        }
+
+        [Fact]
         public void HeadersKeepAHandTypedHeaderUnlessToldAndAnIncompleteAnswerWritesNothing()
         {
             var wb = X.Book(("Inputs!A1", 1), ("Model!A1", 2));
@@ -139,6 +150,19 @@ namespace Lanvino.Tests
             Assert.Equal(25.0, X.Cell("Sheet1!B3").Value2);
             X.Run("shadow_coverage");
             Assert.Contains("can unwind", X.Status);
+        }
+
+        [Fact]
+        public void ATypedEditAfterFormattingPastTheDataIsStillRecordedAndUndone()
+        {
+            X.Book(("Sheet1!A1", 1), ("Sheet1!B3", 10), ("Sheet1!C5", 2));
+            X.Select("Sheet1!A1");
+            X.Cell("Sheet1!F9").Interior.Color = 255;
+            X.Select("Sheet1!B3");
+            X.Cell("Sheet1!B3").Value2 = 25;
+            AddInHost.Settle();
+            X.Run("undo_paint");
+            Assert.Equal(10.0, X.Cell("Sheet1!B3").Value2);
         }
 
         [Fact]
