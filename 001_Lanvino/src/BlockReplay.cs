@@ -12,7 +12,7 @@ namespace Lanvino
     ///   still the recorded state → write the target
     ///   already the target → nothing to do
     ///   something else → the block was changed since: written anyway and named in the note
-    /// After a FAILED write the block is kept for a retry, and READ NOW (#232),
+    /// After a FAILED write the block is kept for a retry, and READ NOW,
     /// so the retry decides against what the failed write actually left behind.
     /// </summary>
     internal sealed class BlockReplay<T>
@@ -107,7 +107,7 @@ namespace Lanvino
             if (before.Count != after.Count)
             {
                 // A count the recorder never produced: walking past the end of the
-                // shorter list would throw out of the undo handler (#58).
+                // shorter list would throw out of the undo handler.
                 note = "the sealed block count is inconsistent; nothing was restored";
                 // -1 means nothing was done, and the undo handler should not record an action.
                 return -1;
@@ -115,7 +115,7 @@ namespace Lanvino
             if (_retry.Count > 0 && _undoing != undoing)
             {
                 // A retained HALF-finished pass in the OPPOSITE direction is not the
-                // same replay (#278).
+                // same replay.
                 note = "this failed remainder must finish in its original direction";
                 return -1;
             }
@@ -129,7 +129,7 @@ namespace Lanvino
                 T wanted = undoing ? after[i] : before[i];
                 T current = undoing ? before[i] : after[i];
                 // A FAILED write leaves this block retained for ANOTHER attempt,
-                // carrying what its last attempt was read back at (#448).
+                // carrying what its last attempt was read back at.
                 Retry retained;
                 if (_retry.TryGetValue(i, out retained) && retained.Readable)
                     wanted = retained.Value;
@@ -138,7 +138,7 @@ namespace Lanvino
                 catch (Exception)
                 {
                     // This one is still written, and reported with its own count —
-                    // silence here reverted the state while saying nothing (#232).
+                    // silence here reverted the state while saying nothing.
                     indetermined.Add(address(current));
                     fresh.Add(i);
                     continue;
@@ -176,7 +176,7 @@ namespace Lanvino
                 try
                 {
                     // Any restore CALL may have written something, whether it
-                    // returns or throws (#420).
+                    // returns or throws.
                     AttemptedWrite = true;
                     write(target, undoing);
                     _retry.Remove(i);
@@ -187,7 +187,7 @@ namespace Lanvino
                     (_failed ?? (_failed = new List<int>())).Add(i);
                     failed.Add(address(target) + ": " + x.Message);
                     // READ NOW, so the retry decides the next pass against what
-                    // this failed write actually left behind (#232).
+                    // this failed write actually left behind.
                     var retained = new Retry();
                     try { retained.Value = read(target); retained.Readable = true; }
                     catch { }
@@ -203,7 +203,7 @@ namespace Lanvino
             if (failed.Count > 0)
                 note += (note.Length > 0 ? " · " : "") + failed.Count + " block(s) could NOT be restored (" + string.Join("; ", failed) + ") — retained for retry";
             // ANY successful write is an action the undo handler must record,
-            // even when a failure is included in the same pass (#222).
+            // even when a failure is included in the same pass.
             return restored > 0 ? 1 : -1;
         }
 
@@ -215,9 +215,9 @@ namespace Lanvino
 
         /// <summary>
         /// Move the failed members of a FINISHED partial restore into their own
-        /// repeat entry, leaving the succeeded members undo-able (#226 — a partial
-        /// restore used to make the WHOLE entry un-undoable, stranding the changes
-        /// the program itself made). Returns null when the last pass failed none.
+        /// repeat entry, leaving the succeeded members undo-able, so a partial
+        /// restore does not make the WHOLE entry un-undoable, stranding the changes
+        /// the program itself made. Returns null when the last pass failed none.
         /// </summary>
         internal BlockReplay<T> Split(List<T> before, List<T> after,
             out List<T> failedBefore, out List<T> failedAfter)

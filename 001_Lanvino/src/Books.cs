@@ -58,7 +58,7 @@ namespace Lanvino
         /// ONE sweep over the holders, no matter how many books went: each reaps
         /// once, and each per-book holder is told every closed id.
         /// Returns the id of every book some holder failed to forget; the
-        /// caller retries those (#465).
+        /// caller retries those.
         /// </summary>
         internal static IReadOnlyCollection<string> Closed(IReadOnlyList<string> bookIds,
             Action<string, Exception> failed)
@@ -101,7 +101,7 @@ namespace Lanvino
 
         /// <summary>
         /// Ask EVERY holder to forget, bound to NO known book — the close could
-        /// not be matched, and over-forgetting is the safe erring direction (#138).
+        /// not be matched, and over-forgetting is the safe erring direction.
         /// </summary>
         internal static void ForgetAll(Action<string, Exception> failed)
         {

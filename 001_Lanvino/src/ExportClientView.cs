@@ -7,7 +7,7 @@ using System.Linq;
 namespace Lanvino
 {
     /// <summary>
-    /// Export for client view (wish #8): copy the selected pages out, strip
+    /// Export for client view: copy the selected pages out, strip
     /// the grey back-end sheets and every external link, save nothing — the
     /// user reviews and saves. Formulas that pointed at the model become
     /// hard-coded values where an external link is what carried them: once

@@ -905,7 +905,7 @@ public static class FocusHighlight
         }
     }
 
-    // --- Step 2: the Job ------------------------------------------------------------------------
+    // --- the Job --------------------------------------------------------------------------------
 
     /// <summary>Asks the narrowing hook for the cells the traced function's number is built from;
     /// without an answer the payload's own refs stand.</summary>
@@ -945,7 +945,7 @@ public static class FocusHighlight
         return status;
     }
 
-    // --- Step 3: the sheet ----------------------------------------------------------------------
+    // --- the sheet ------------------------------------------------------------------------------
 
     private static string? PickSheet(Excel.Application app, Answer a)
     {
@@ -966,7 +966,7 @@ public static class FocusHighlight
         return null;
     }
 
-    // --- Step 4: the Partition ------------------------------------------------------------------
+    // --- the Partition --------------------------------------------------------------------------
 
     /// <summary>
     /// Collects this sheet's ground into rectangles and opaque ranges, counts what lies on other
@@ -1030,7 +1030,7 @@ public static class FocusHighlight
         return a.Target is not null;
     }
 
-    // --- Step 5: the Compose --------------------------------------------------------------------
+    // --- the Compose ----------------------------------------------------------------------------
 
     private static void Compose(Answer a)
     {
@@ -1056,7 +1056,7 @@ public static class FocusHighlight
             Commands.PendingCalculationNote(a.Wb.Application);
     }
 
-    // --- Step 6: the PlanPaint ------------------------------------------------------------------
+    // --- the PlanPaint --------------------------------------------------------------------------
 
     private static void PlanPaint(Answer a)
     {
@@ -1127,7 +1127,7 @@ public static class FocusHighlight
         }
     }
 
-    // --- Step 7: the Deliver --------------------------------------------------------------------
+    // --- the Deliver ----------------------------------------------------------------------------
 
     /// <summary>
     /// Selects the focused cells — the whole target when the resolved cells are painted dark,

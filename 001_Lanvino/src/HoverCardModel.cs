@@ -7,7 +7,7 @@ using System.Text.Json;
 namespace Lanvino
 {
     /// <summary>
-    /// The hover Card (DEC-0144; P12). This half reads ONE trace and decides what the card
+    /// The hover Card. This half reads ONE trace and decides what the card
     /// SAYS — which neighbours it lists, in what order, under what heading, and what its
     /// abstention reasons are; the layout that turns it into light on the pixels is the next
     /// half. Having no ExcelDna reference and no UI is the point: it can be compiled and
@@ -18,15 +18,15 @@ namespace Lanvino
     /// </summary>
     internal static class HoverCardModel
     {
-        /// <summary>Rows the card shows before it renders its own "+N more" row (DEC-0144 Part 9).</summary>
+        /// <summary>Rows the card shows before it renders its own "+N more" row.</summary>
         internal const int DefaultRows = 8, MinRows = 3, MaxRows = 20;
 
         /// <summary>
         /// Decide a card's words from one trace's raw JSON, one address's result, a
         /// pre-abstained reason, and a selection-formula note.
         ///
-        /// Precedence: the pre-abstained reason wins over anything the json says (issue 166
-        /// — a card can say precisely WHY it holds nothing). Then an engine "ok":false, or
+        /// Precedence: the pre-abstained reason wins over anything the json says (a card
+        /// can say precisely WHY it holds nothing). Then an engine "ok":false, or
         /// no root at all, is something the trace SAYS: the abstention the engine gave is
         /// the card's one root row. A formula-free root is not a dead end — it is the
         /// constant or the empty cell the slot exists to be read as.
@@ -68,7 +68,7 @@ namespace Lanvino
                     // the value alone.
                     return m;
                 }
-                // Slots by ANCHOR, not list index (P12 F09): the list is what traces return,
+                // Slots by ANCHOR, not list index: the list is what traces return,
                 // and a list is allowed to differ — one unbounded element key, unordered
                 // prose, or a second trace of a second target later. List-order slots would
                 // silently measure the formula's i-th token with the j-th reference's
@@ -83,10 +83,10 @@ namespace Lanvino
                 // Runs is lazy; adding it here forces it while the try block is still active, so a
                 // bad span is caught and logged rather than raised during rendering.
                 m.Runs.AddRange(Runs(m.FormulaText, slots.Spans));
-                // The engine's listing is already in formula order (P.7). total_children is
+                // The engine's listing is already in formula order. total_children is
                 // the item count; next_offset is the highest offset it printed and NOT an
                 // item count, so next_offset + 1 is a floor on what it shows, never a
-                // substitute for the count (P10 F11).
+                // substitute for the count.
                 long total = Math.Max(rows.Count, JsonRead.Long(r, "total_children") ?? rows.Count);
                 // With next_offset 14 and ten children parsed, total becomes at least 15; a
                 // reported total above that is kept as it is.
@@ -113,7 +113,7 @@ namespace Lanvino
         }
 
         /// <summary>The owner's short word — the attribute the engine actually recorded —
-        /// never the long display name (P12 F12; "R12-CARD4"). The chrome says it once.</summary>
+        /// never the long display name. The chrome says it once.</summary>
         private static string Role(JsonElement s)
         {
             var r = JsonRead.Str(s, "role");
@@ -123,13 +123,13 @@ namespace Lanvino
         }
 
         /// <summary>
-        /// One stop and its STATUS (DEC-0135, DEC-0144). What a row says is exactly what it
+        /// One stop and its STATUS. What a row says is exactly what it
         /// knows: a parsed reference says where it points; an open/3-D/external opacity in a
         /// parsed formula says what it almost determines and why this path stops; every other
         /// engine-seen opacity says the engine named the cell as the road it cannot take and
         /// why. The three are never one shape. `slot` is the formula token the row came from
         /// (< 0 for engine opacities and formula-free roots), matching the reference's
-        /// highlight colour with the token's (DEC-0142).
+        /// highlight colour with the token's.
         /// </summary>
         private static CardRow RowOf(JsonElement n, string rootSheet, int slot, string role, string written)
         {
@@ -141,7 +141,7 @@ namespace Lanvino
                 row.Reason = JsonRead.Str(n, "label") ?? "the engine cannot see through this";
                 // The written spelling when the formula wrote one: the named range's own
                 // address reads "peers!$R$5" wherever it is rooted, and nothing about a
-                // document wrote that spelling (issue #121, finding 3).
+                // document wrote that spelling.
                 row.Address = written ?? JsonRead.Str(n, "address") ?? "?";
                 // This overrides the slot passed in, so an opaque row is always muted whatever the
                 // slot assignment produced for it.
@@ -155,14 +155,14 @@ namespace Lanvino
             // treating THAT as the dependency's home re-roots its rows there — "in Sheet1 /
             // A1" for a value that lives on another sheet entirely. The walked-up sheet
             // stays as a last-resort fallback for reads that CARRY no sheet_ref: those are
-            // the root's own cells and were right by construction (DEC-0144).
+            // the root's own cells and were right by construction.
             var sheet = JsonRead.Str(n, "sheet") ?? "";
             // An empty sheet_ref counts as absent, falling back to the walked-up sheet.
             var home = JsonRead.Str(n, "sheet_ref") is { Length: >0 } named ? named : sheet;
             var book = JsonRead.Str(n, "book");
             int row0 = (int)(JsonRead.Long(n, "row") ?? 0);
             int col0 = (int)(JsonRead.Long(n, "col") ?? 0);
-            // The range's full extent (P.8, P12 F07): a range is a dependency of its whole
+            // The range's full extent: a range is a dependency of its whole
             // rectangle, so naming its first corner alone told a reader where to LOOK while
             // navigating to exactly that corner — the one row they could correct was the one
             // that could not be told to them.
@@ -184,9 +184,9 @@ namespace Lanvino
             // Where it lives: a reference that names ANOTHER workbook (its `book` field)
             // always carries the prefix it reads with elsewhere — "[Plan.xlsx]Revenue!B2" —
             // because "Revenue!B2" on its own reads like a cell on this sheet. Without a
-            // book, a different sheet is prefixed as before (CT-11).
+            // book, a different sheet is prefixed as before.
             bool crossBook = book != null;
-            // The written spelling of a name that resolved to cells (issue #121, finding 3):
+            // The written spelling of a name that resolved to cells:
             // "=SUM(Rates!Tax)" targets SOMETHING, and that something must keep its
             // spelling in a citation that names it — never the definition's address.
             row.Address = row.IsRange && written is { Length: >0 }
@@ -206,7 +206,7 @@ namespace Lanvino
             row.Shown = row.IsRange ? null : JsonRead.Str(n, "value");
             row.IsError = JsonRead.Flag(n, "is_error");
             row.Unformatted = JsonRead.Flag(n, "unformatted");
-            // The jump target, CellReference-shaped (DEC-0074..0076) — present only for a
+            // The jump target, CellReference-shaped — present only for a
             // dependency this workbook holds in hand.
             if (!row.IsRange && kind is "formula" or "constant" or "range" && row0 > 0 && col0 > 0 && sheet.Length > 0)
             {
@@ -237,7 +237,7 @@ namespace Lanvino
     }
 
     // ------------------------------------------------------------------
-    // The colours through the card, named where they are APPLIED (DEC-0144 Part 3).
+    // The colours through the card, named where they are APPLIED.
     // ------------------------------------------------------------------
 
     /// <summary>
@@ -249,7 +249,7 @@ namespace Lanvino
     internal sealed class CardTheme
     {
         internal uint Pop, PopLine, Ink, Txt, Muted, FBox, FLine, Err, Accent, Line, Shadow;
-        /// <summary>The legible colour CYCLE for token spans (DEC-0142): the Excel palette,
+        /// <summary>The legible colour CYCLE for token spans: the Excel palette,
         /// each colour darkened, or lightened in dark mode, until it reads against this box
         /// (≥4.5:1). ADVISORY; the trace stripes stay the graph truth. Index by token
         /// position. Built by <see cref="Legible"/> for the light and dark themes.</summary>
@@ -284,7 +284,7 @@ namespace Lanvino
             Refs = Legible(RefPalette.Excel.Select(c => (uint)c.ToArgb()).ToArray(), 0xFF12151Au),
         };
         /// <summary>The colour for a span carrying <paramref name="slot"/>:
-        /// Muted beside no reference (opaque rows and the arrows that follow them, DEC-0142).</summary>
+        /// Muted beside no reference (opaque rows and the arrows that follow them).</summary>
         internal uint RefColour(int slot) => slot >= 0 ? Refs[slot % Refs.Length] : Muted;
         /// <summary>The contract, enforced HERE rather than once at a literal: whatever a
         /// caller hands in is pushed toward black (white on a dark ground) until it reads
@@ -338,25 +338,25 @@ namespace Lanvino
     }
 
     /// <summary>
-    /// The card's PIXELS as a rendering list (DEC-0071 over-report, P.5): pure geometry,
-    /// no GDI, no screen coordinates, no ExcelDna reference — the DEC-0107 seam drawn one
+    /// The card's PIXELS as a rendering list: pure geometry,
+    /// no GDI, no screen coordinates, no ExcelDna reference — the seam drawn one
     /// step further, so the layout can be built and its list read without a window.
     /// </summary>
     internal abstract class CardOp { }
     internal sealed class CardRoundRect : CardOp
     {
-        internal float X, Y, W, H, Radius, StrokeWidth;   // StrokeWidth 0 — no stroke (DEC-0080)
+        internal float X, Y, W, H, Radius, StrokeWidth;   // StrokeWidth 0 — no stroke
         internal uint Fill, Stroke;
     }
     internal sealed class CardFill : CardOp { internal float X, Y, W, H, Radius; internal uint Argb; }
-    /// <summary>An OUTLINE, not a fill (AZ-2): the formula highlight on the range a card
+    /// <summary>An OUTLINE, not a fill: the formula highlight on the range a card
     /// names. Same rounded-rectangle path seam as CardFill, so ink presence can be read
     /// without a window.</summary>
     internal sealed class CardOutline : CardOp
     {
         internal float X, Y, W, H, Width, Radius;
         internal uint Argb;
-        internal bool Dashed;   // an unchecked consequence — "downstream" (DEC-0067, DEC-0144 Part 6)
+        internal bool Dashed;   // an unchecked consequence — "downstream"
     }
     internal sealed class CardText : CardOp
     {
@@ -377,6 +377,6 @@ namespace Lanvino
         internal CardSide Side;
         internal readonly List<CardOp> Ops = new();
         internal int Rows;            // tuples actually drawn (the "+N more" row excluded)
-        internal long More;           // tuples NOT drawn (CT-7)
+        internal long More;           // tuples NOT drawn
     }
 }
