@@ -224,13 +224,13 @@ namespace Lanvino {
             // Left edge of the visible part: its row is locked, so the bar runs down that edge.
             if (rf.Row != Lock.NotWritten && rf.Row != Lock.None && part.DLeft) {
                 if (Extent(part.Full, v.T, v.B, vertical: true, rf.Row == Lock.Some, bar, out var a1, out var a2, out var unread))
-                    on.Rect(new RectangleF((float)v.L, a1, bar, a2 - a1), null, 0, c);
+                    on.Rect(new RectangleF(v.L, a1, bar, a2 - a1), null, 0, c);
                 else if (unread && part.OnScreen) barsLeftOut++;
             }
             // Top edge of the visible part: its column is locked, so the bar runs across that edge.
             if (rf.Col != Lock.NotWritten && rf.Col != Lock.None && part.DTop) {
                 if (Extent(part.Full, v.L, v.R, vertical: false, rf.Col == Lock.Some, bar, out var b1, out var b2, out var unread))
-                    on.Rect(new RectangleF(b1, (float)v.T, b2 - b1, bar), null, 0, c);
+                    on.Rect(new RectangleF(b1, v.T, b2 - b1, bar), null, 0, c);
                 else if (unread && part.OnScreen) barsLeftOut++;
             }
             // The result reports whether the piece is on screen, even if no bar fitted, so the

@@ -241,7 +241,7 @@ namespace Lanvino
                 long strides = (n + BulkMax - 1) / BulkMax;
                 // The stride advances once per full rotation through the runs: with 3 runs, turns
                 // 0, 3, 6 check strides 0, 1, 2 of run 0.
-                int from = run.A + (int)((long)(turn / (uint)_runs.Count) % strides * BulkMax);
+                int from = run.A + (int)((turn / (uint)_runs.Count) % strides * BulkMax);
                 int to = (int)Math.Min(run.B, from + (long)BulkMax - 1);
                 if (!read(from, to, out uniform, out _, out _)) return true;
             }

@@ -58,7 +58,7 @@ internal static class ExplorerActivation
 		{
 			// Every explorer ever shown stays in _ours, so messages naming an older explorer still
 			// count as ours.
-			_explorer = (nint)explorer; _ours.Add((nint)explorer); _keptThisShow = false;
+			_explorer = explorer; _ours.Add(explorer); _keptThisShow = false;
 			if (!Enabled)
 			{
 				if (!_loggedOff)
@@ -194,9 +194,9 @@ internal static class ExplorerActivation
 
 	// An explorer is ours whichever of its windows the message names: the window
 	// itself or its root.
-	static bool IsExplorer(nint lParam) => lParam != IntPtr.Zero && (_ours.Contains((nint)lParam) || _ours.Contains((nint)RootOf(lParam)));
+	static bool IsExplorer(nint lParam) => lParam != IntPtr.Zero && (_ours.Contains(lParam) || _ours.Contains(RootOf(lParam)));
 
-	static nint RootOf(IntPtr h) => h == IntPtr.Zero ? IntPtr.Zero : (nint)GetAncestor(h, GA_ROOT);
+	static nint RootOf(IntPtr h) => h == IntPtr.Zero ? IntPtr.Zero : GetAncestor(h, GA_ROOT);
 
 	static void Suppressed(IntPtr excelWindow)
 	{
@@ -266,10 +266,10 @@ internal static class ExplorerActivation
 		// compare against another.
 		var h = _hook is null ? IntPtr.Zero : (IntPtr)_hook.Handle;
 		var cur = RootOf((IntPtr)fg);
-		if (cur == IntPtr.Zero) cur = (IntPtr)fg;
+		if (cur == IntPtr.Zero) cur = fg;
 		// Owner chain walked at most 32 steps, so a cycle or very deep chain ends as elsewhere.
-		for (int i = 0; i < 32 && cur != IntPtr.Zero; cur = (IntPtr)GetWindow(cur, GW_OWNER), i++)
-			if (_ours.Contains((nint)cur) || cur == h) return false;
+		for (int i = 0; i < 32 && cur != IntPtr.Zero; cur = GetWindow(cur, GW_OWNER), i++)
+			if (_ours.Contains(cur) || cur == h) return false;
 		return true;
 	}
 
@@ -503,13 +503,13 @@ internal static class ExplorerActivation
 						case ExplorerActivation.WM_ACTIVATE:
 							{
 								// `wParam` is `WA_INACTIVE` only after masking its low word.
-								if (((long)(IntPtr)m.WParam & 0xFFFF) == 0)
+								if (((long)m.WParam & 0xFFFF) == 0)
 								{
 									if (ExplorerActivation.IsExplorer(m.LParam))
 									{
 										// An explorer taking the activation: tell Excel it stays
 										// active (WA_ACTIVE, the other bits kept).
-										m.WParam = (nint)(((long)(IntPtr)m.WParam & ~0xFFFFL) | 1L);
+										m.WParam = (nint)(((long)m.WParam & ~0xFFFFL) | 1L);
 										ExplorerActivation.Suppressed(Handle);
 									}
 									else

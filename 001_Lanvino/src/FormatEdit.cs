@@ -82,7 +82,7 @@ namespace Lanvino
                     // Each grid slot costs an 8-byte reference, plus a string header and UTF-16
                     // characters for each non-null text. For example, a 2×3 grid all holding
                     // "0.00" estimates 48 + 6 × (26 + 8) = 252 bytes.
-                    n += (long)g.LongLength * 8;
+                    n += g.LongLength * 8;
                     foreach (var text in g) if (text is not null) n += 26 + text.Length * 2;
                 }
             }

@@ -39,12 +39,12 @@ namespace Lanvino
         internal static HeaderStrips? StripsOf(GridFrame f)
         {
             OverlayRect c = f.Client, g = f.Cells;
-            int rw = (int)(g.L - c.L), ch = (int)(g.T - c.T);
+            int rw = g.L - c.L, ch = g.T - c.T;
             if (rw < 2 || ch < 2 || g.Width < 2 || g.Height < 2) return null;
             return new HeaderStrips
             {
-                Rows = new WitnessRect(f.ScreenX + (int)c.L, f.ScreenY + (int)g.T, rw, (int)g.Height),
-                Cols = new WitnessRect(f.ScreenX + (int)g.L, f.ScreenY + (int)c.T, (int)g.Width, ch),
+                Rows = new WitnessRect(f.ScreenX + c.L, f.ScreenY + g.T, rw, g.Height),
+                Cols = new WitnessRect(f.ScreenX + g.L, f.ScreenY + c.T, g.Width, ch),
             };
         }
 

@@ -390,7 +390,7 @@ namespace Lanvino
         /// <summary>
         /// XOR then multiply by the 64-bit FNV prime, wrapping on overflow.
         /// </summary>
-        internal static long Mix(long h, long v) { return (h ^ v) * unchecked((long)1099511628211); }
+        internal static long Mix(long h, long v) { return (h ^ v) * 1099511628211; }
 
         /// FNV-style hash over the DIB section's bytes, a long at a time, read straight from the section's
         /// memory.

@@ -26,7 +26,7 @@ namespace Lanvino
             if (h <= belowRoom) return Out(X(cell.L), cell.B, cell.L, cell.B, CardSide.Below);
             if (h <= aboveRoom) return Out(X(cell.L), cell.T - h, cell.L, cell.T - h, CardSide.Above);
             // No side fits: beside the cell on the roomier side, clamped.
-            if (rightRoom >= leftRoom) return Out(Math.Max(clip.L, Math.Min((float)cell.R, clip.R - w)), Y(cell.T), cell.R, cell.T, CardSide.Right);
+            if (rightRoom >= leftRoom) return Out(Math.Max(clip.L, Math.Min(cell.R, clip.R - w)), Y(cell.T), cell.R, cell.T, CardSide.Right);
             return Out(Math.Max(clip.L, cell.L - w), Y(cell.T), cell.L - w, cell.T, CardSide.Left);
         }
 
