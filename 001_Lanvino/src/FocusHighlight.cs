@@ -151,7 +151,7 @@ public static class FocusHighlight
         // rather than throwing.
         var (a, b) = (Math.Min(r1, r2), Math.Max(r1, r2));
         var (c, d) = (Math.Min(c1, c2), Math.Max(c1, c2));
-        return a < 1 || c < 1 || b > 1048576 || d > 16384
+        return a < 1 || c < 1 || b > SheetSizes.LastRow || d > SheetSizes.LastCol
             ? null
             : ((int)a, (int)c, (int)b, (int)d);
     }

@@ -111,7 +111,7 @@ internal static class GridJump
              ws => {
                  // The grid limits are 1,048,576 rows and 16,384 columns. Anything outside them is
                  // reported as a bad place and never sent to Cells.
-                 if (row is < 1 or > 1_048_576 || col is < 1 or > 16384) return null;
+                 if (row is < 1 or > SheetSizes.LastRow || col is < 1 or > SheetSizes.LastCol) return null;
                  try { return (Range)ws.Cells[row, col]; }
                  catch { return null; }
              },

@@ -346,7 +346,7 @@ namespace Lanvino
         {
             why = "";
             // The bounds are the worksheet grid limits: 1,048,576 rows and 16,384 columns.
-            if (row < 1 || col < 1 || row > 1048576 || col > 16384) { why = "off the sheet"; return false; }
+            if (row < 1 || col < 1 || row > SheetSizes.LastRow || col > SheetSizes.LastCol) { why = "off the sheet"; return false; }
             try
             {
                 var cell = ((Range)ws.Cells[row, col]);
