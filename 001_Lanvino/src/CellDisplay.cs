@@ -1,6 +1,6 @@
 using System;
 using Microsoft.Office.Interop.Excel;
-using X = Microsoft.Office.Interop.Excel;
+using Excel = Microsoft.Office.Interop.Excel;
 
 namespace Lanvino
 {
@@ -11,13 +11,13 @@ namespace Lanvino
     internal static class CellDisplay
     {
         /// <summary>Reads the cell's value and returns how Excel shows it.</summary>
-        internal static string Of(X.Application app, X.Range cell)
+        internal static string Of(Excel.Application app, Excel.Range cell)
         {
             return Of(app, cell, cell.Value2);
         }
 
         /// <summary>As <see cref="Of(Application, Range)"/> with the value already in hand.</summary>
-        internal static string Of(X.Application app, X.Range cell, object value)
+        internal static string Of(Excel.Application app, Excel.Range cell, object value)
         {
             string referenceBased = (cell.Text as string)?.Trim();
 
@@ -34,7 +34,7 @@ namespace Lanvino
                     // Text is reached through the _Application interface because Application's
                     // WorksheetFunction member clashes with an event name in the interop; an empty
                     // or missing format falls back to "General".
-                    return ((X._Application)app).WorksheetFunction
+                    return ((Excel._Application)app).WorksheetFunction
                         .Text(number, string.IsNullOrEmpty(format) ? "General" : format)?.Trim();
                 }
                 catch

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Threading;
-using X = Microsoft.Office.Interop.Excel;
+using Excel = Microsoft.Office.Interop.Excel;
 
 namespace Lanvino
 {
@@ -92,8 +92,8 @@ namespace Lanvino
         private static long _serials;
 
         internal IntPtr Grid;
-        internal X.Worksheet Ws;
-        internal X.Window Win;
+        internal Excel.Worksheet Ws;
+        internal Excel.Window Win;
         internal double Scale;
         internal double Zoom;
         internal uint Dpi;
@@ -140,7 +140,7 @@ namespace Lanvino
                 {
                     try
                     {
-                        var book = Ws?.Parent as X.Workbook;
+                        var book = Ws?.Parent as Excel.Workbook;
                         _sizeKey = (book != null ? XBook.IdOf(book) : "") + "|" + Sheet;
                     }
                     catch
