@@ -6,7 +6,7 @@ using static Lanvino.ReplyRead;
 namespace Lanvino
 {
     /// <summary>
-    /// The detail partial_refs reply (49 item 1), given shape like every other reply here.
+    /// The detail partial_refs reply, given shape like every other reply here.
     /// The dialog builds a tree from these; the one-line summary still prints.
     /// </summary>
     internal sealed class PartialRefsReply

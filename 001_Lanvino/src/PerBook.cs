@@ -12,7 +12,7 @@ namespace Lanvino
         private readonly Dictionary<string, T> _byBook = new Dictionary<string, T>(StringComparer.Ordinal);
 
         /// <param name="owner">The feature's own name, for the directory's
-        /// listing (#138).</param>
+        /// listing.</param>
         internal PerBook(string owner)
         {
             // Registers with Books so a closing book removes only its own entry, and an unmatched

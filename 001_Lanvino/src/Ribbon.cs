@@ -184,9 +184,9 @@ namespace Lanvino
                   imageMso=""VideoFadeOutTime""
                   size=""large""
                   onAction=""OnCommand"" tag=""trace_dependents""/>
-          <!-- THE TRACE VIEWS (plan 2026.10.03): each follows the
+          <!-- THE TRACE VIEWS: each follows the
                selection after it settles and never moves it. All
-               large (rule 2): Trace Paint, Trace Lines. Off by default (D3). Icons are Dana's picks
+               large (rule 2): Trace Paint, Trace Lines. Off by default. Icons are Dana's picks
                (MindMapDiagramStyle, 2026-11-08; ConnectorTool for Trace Lines, 2026-11-10), catalog-known
                with artwork and not yet rendered (rule 4). -->
           <toggleButton id=""traceAutoPaint""
@@ -617,7 +617,7 @@ namespace Lanvino
         <!-- SCALE (Dana, 2026-11-01): the column that fixes scalers - Upscale, Downscale,
              Strip Scalers. The painter that finds them moved to Visualise (Dana, 2026-11-02). -->
         <group id=""scaleGroup"" label=""Scale"">
-          <!-- WR-2: the scale rewriters, one column of three normals
+          <!-- The scale rewriters, one column of three normals
                (layout rule 2): Upscale, Downscale, Strip Scalers (Dana,
                2026-11-01; Strip's arrow keeps the sheet and workbook).
                Upscale HeaderFooterPositionFooterFromBottom and Downscale
@@ -663,7 +663,7 @@ namespace Lanvino
         <!-- CLEAN (Dana, 2026-11-01): the selection writers, one column. Insert
              Checks went to g.dev Formula Tools, Reach Map to Live Aids. -->
         <group id=""cleanGroup"" label=""Clean"">
-          <!-- WR-1, the selection writers: one column of three normals,
+          <!-- The selection writers: one column of three normals,
                Flip Sign on top (Dana, 2026-11-01). ClearFormats is on
                the measured RENDER list; MinusSign and CalculatedNumber
                owe a render look. Only Downscale has a default key
@@ -692,7 +692,7 @@ namespace Lanvino
         </group>
 
 
-        <!-- COPY (UL-1, plan 2026.10.10 R-U2): Copy Exact and Copy Link
+        <!-- COPY: Copy Exact and Copy Link
              copy now and take the next Ctrl+V; Paste Copied is the
              same paste for the mouse. Three normals make one full
              column (layout rule 2). PasteFormulas, PasteLink and Paste
@@ -760,7 +760,7 @@ namespace Lanvino
           </splitButton>
         </group>
 
-        <!-- THE FINISH RE-CUT (Dana, 2026-09-20; build plan 2026.09.20 item F).
+        <!-- THE FINISH RE-CUT (Dana, 2026-09-20).
              Handover actions only, in Dana's order: the larges (Scrub went large
              when Break Links left the ribbon, Dana 2026-09-23; Edit Links left and Unhide
              All went to View, Dana 2026-11-02); the names column is its own Names group (2026-11-01). A command that
@@ -840,8 +840,8 @@ namespace Lanvino
                       onAction=""OnCommand"" tag=""hardcode_model""/>
             </menu>
           </splitButton>
-          <!-- UL-5 Send-Ready tray (Polish 2026-11-02 to 11-08; Send-Ready again under the UI consolidation
-               ruling 5, Dana 2026-11-08; ""to the left of export pages""), the last look before a file goes out,
+          <!-- Send-Ready tray (Send-Ready again under the UI consolidation,
+               Dana 2026-11-08; ""to the left of export pages""), the last look before a file goes out,
                in its own window.
                Share Checklist since 2026-11-08 (Dana; the id stays send_ready). UsageViewDetailsAdd
                (Dana's pick) is catalog-known with artwork, not yet rendered - it owes a render look. -->
@@ -1101,7 +1101,7 @@ namespace Lanvino
                   size=""large""
                   getPressed=""GetPainterPressed""
                   onAction=""OnCommandToggle"" tag=""totals_coverage""/>
-          <!-- F9 (R5, Dana's): Scale and Sign gets its own button.
+          <!-- Scale and Sign gets its own button (Dana's).
                ReviewCompareTwoVersions is on the measured RENDER list
                (it replaced ZoomDialog, a magnifier, 2026-10-10). -->
           <toggleButton id=""scaleSign""
@@ -1114,7 +1114,7 @@ namespace Lanvino
                   onAction=""OnCommandToggle"" tag=""scale_sign_map""/>
         </group>
         <group id=""formulaToolsGroup"" label=""Formula Tools"">
-          <!-- UL-3: Unfold to Helper Row, large (layout rule 2).
+          <!-- Unfold to Helper Row, large (layout rule 2).
                SheetRowsInsert is Excel's own Insert Sheet Rows id,
                catalog-known; it owes a render look. -->
           <button id=""unfoldHelperRow""
@@ -1124,7 +1124,7 @@ namespace Lanvino
                   imageMso=""SheetRowsInsert""
                   size=""large""
                   onAction=""OnCommand"" tag=""unfold_helper_row""/>
-          <!-- UL-2 Move to Inputs (MoveToInputs.cs): large, so layout
+          <!-- Move to Inputs (MoveToInputs.cs): large, so layout
                rule 2 holds; the press moves to the marked area, the
                arrow holds the pick-a-cell move and the area itself.
                MoveToFolder, PasteLink, NameDefine, GoTo and ClearAll
