@@ -39,7 +39,7 @@ namespace Lanvino
         /// <summary>The survivor rule, applied to every bare name defined more than once.</summary>
         internal static List<DedupeGroup> Plan(IEnumerable<DedupeMember> all, Func<string, string> hazardOf)
         {
-            var out1 = new List<DedupeGroup>();
+            var groups = new List<DedupeGroup>();
             foreach (var bare in all.GroupBy(m => m.Bare, StringComparer.OrdinalIgnoreCase))
             {
                 // Workbook-scoped members sort first with key -1; sheet-scoped ones follow in tab
@@ -54,12 +54,12 @@ namespace Lanvino
                 // The hazard is looked up by the grouping key, so one check covers every case
                 // spelling of the name.
                 Decide(g, hazardOf(bare.Key));
-                out1.Add(g);
+                groups.Add(g);
             }
             // Groups come back sorted by name, case ignored, so output does not depend on input
             // order.
-            out1.Sort((a, b) => string.Compare(a.Name, b.Name, StringComparison.OrdinalIgnoreCase));
-            return out1;
+            groups.Sort((a, b) => string.Compare(a.Name, b.Name, StringComparison.OrdinalIgnoreCase));
+            return groups;
         }
 
         private static void Decide(DedupeGroup g, string hazard)

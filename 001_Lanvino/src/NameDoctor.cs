@@ -146,12 +146,12 @@ namespace Lanvino
             // The transaction is opened before the delete so the deletion and its journal entry
             // form one undoable step; the finally block always disposes it, including on the early
             // return.
-            WriteTx scope2 = ActionHistory.Begin(app, UserLabel);
+            WriteTx tx = ActionHistory.Begin(app, UserLabel);
             try
             {
                 // Marked as attempting before anything is written, so a failure part-way is still
                 // recorded against this step.
-                scope2.Attempting();
+                tx.Attempting();
                 NameDelete.RunMany(app, wb, index, ours.ConvertAll(c => c.Full), out var deleted, out var failed);
                 foreach (var f in failed)
                     Log.Error($"Name Doctor: could not delete '{f.Key}' — {f.Value}", null);
@@ -167,7 +167,7 @@ namespace Lanvino
 
                 // When nothing was deleted the step is closed as having written nothing, so no
                 // empty entry reaches Ctrl+Z.
-                if (done.Count == 0) { scope2.WroteNothing(); StatusBarSafe.SetAndLog(app,
+                if (done.Count == 0) { tx.WroteNothing(); StatusBarSafe.SetAndLog(app,
                     $"cymelor: {ours.Count} #REF! name(s) found, none could be " + "deleted — see the log"); return; }
 
                 // Names that cannot be rebuilt, or too many to journal, are named in the log.
@@ -182,8 +182,8 @@ namespace Lanvino
 
                 if (journal)
                 {
-                    scope2.Journal(new NameEdit(wb, reBuild));
-                    foreach (var c in outside) scope2.NotCovered(c.Full);
+                    tx.Journal(new NameEdit(wb, reBuild));
+                    foreach (var c in outside) tx.NotCovered(c.Full);
                 }
 
                 if (!journal || outside.Count > 0)
@@ -209,10 +209,10 @@ namespace Lanvino
                     + " · any formula still using them will show #NAME?";
                 // The undo clause is added only as the transaction allows, so the Ctrl+Z hint is
                 // not shown for an unjournalled delete.
-                StatusBarSafe.SetWithTail(app, verdict, scope2.UndoClause(" · Ctrl+Z puts every deleted one back"));
+                StatusBarSafe.SetWithTail(app, verdict, tx.UndoClause(" · Ctrl+Z puts every deleted one back"));
                 Log.Info(StatusBarSafe.Last);
             }
-            finally { scope2.Dispose(); }
+            finally { tx.Dispose(); }
         }
 
         /// <summary>The definitions that can be read, in enumeration order.</summary>

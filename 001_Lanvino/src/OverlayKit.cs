@@ -485,9 +485,9 @@ namespace Lanvino
                     if (q.Full is RectangleF full)
                         Bled(q, full, default);
                     else NotPreDrawn++;
-                    var out1 = new List<PanePart> { q };
-                    AddBehind(out1, row, col, row, col);
-                    return out1;
+                    var parts = new List<PanePart> { q };
+                    AddBehind(parts, row, col, row, col);
+                    return parts;
                 }
                 // A cell that is neither visible nor off-screen gets no parts.
                 if (pl.Kind != PlaceKind.OffScreen) return new List<PanePart>();

@@ -403,8 +403,8 @@ namespace Lanvino
                     if (!Here())
                     {
                         if (Excel.XlSheetVisibility.xlSheetVisible != _ws.Visible) return false;
-                        var wsNow2 = app.ActiveWorkbook;
-                        if (null == wsNow2 || wsNow2.Name != wbNow)
+                        var activeBook = app.ActiveWorkbook;
+                        if (null == activeBook || activeBook.Name != wbNow)
                         {
                             _wb.Activate();
                             ExplorerWindow.FollowActiveWindow();

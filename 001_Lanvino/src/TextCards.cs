@@ -72,9 +72,9 @@ namespace Lanvino
             // it; u1 of 1 or more keeps the whole tail.
             if (u1 < 1)
             {
-                var a = bxs(q0, q1, u1); var b = bxs(q1, q2, u1); var c = bxs(q2, q3, u1);
-                var d = bxs(a, b, u1); var e = bxs(b, c, u1);
-                var f = bxs(d, e, u1);
+                var a = Lerp(q0, q1, u1); var b = Lerp(q1, q2, u1); var c = Lerp(q2, q3, u1);
+                var d = Lerp(a, b, u1); var e = Lerp(b, c, u1);
+                var f = Lerp(d, e, u1);
                 q1 = a; q2 = d; q3 = f;
             }
             if (u0 > 0)
@@ -82,12 +82,12 @@ namespace Lanvino
                 // After the first cut the curve spans only 0..u1 of the original, so u0 must be
                 // rescaled onto it; u0=0.2, u1=0.5 cuts at t=0.4.
                 double t = u1 < 1 ? u0 / u1 : u0;   // renormalise onto what the last cut left
-                var a = bxs(q0, q1, t); var b = bxs(q1, q2, t); var c = bxs(q2, q3, t);
-                var d = bxs(a, b, t); var e = bxs(b, c, t);
-                var f = bxs(d, e, t);
+                var a = Lerp(q0, q1, t); var b = Lerp(q1, q2, t); var c = Lerp(q2, q3, t);
+                var d = Lerp(a, b, t); var e = Lerp(b, c, t);
+                var f = Lerp(d, e, t);
                 q0 = f; q1 = e; q2 = c;
             }
-            return new OverlayBezier(bxt(q0), bxt(q1), bxt(q2), bxt(q3));
+            return new OverlayBezier(ToPointF(q0), ToPointF(q1), ToPointF(q2), ToPointF(q3));
         }
 
         /// <summary>The curve's bounding rectangle, hull and all (a control point may poke
@@ -105,7 +105,7 @@ namespace Lanvino
         /// Linear interpolation of two points at t, done in double so repeated cuts lose less
         /// precision.
         /// </summary>
-        internal static (double, double) bxs((double, double) a, (double, double) b, double t) => (a.Item1 + (b.Item1 - a.Item1) * t, a.Item2 + (b.Item2 - a.Item2) * t);
-        internal static PointF bxt((double, double) q) => new PointF((float)q.Item1, (float)q.Item2);
+        internal static (double, double) Lerp((double, double) a, (double, double) b, double t) => (a.Item1 + (b.Item1 - a.Item1) * t, a.Item2 + (b.Item2 - a.Item2) * t);
+        internal static PointF ToPointF((double, double) q) => new PointF((float)q.Item1, (float)q.Item2);
     }
 }

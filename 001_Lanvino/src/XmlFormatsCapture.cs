@@ -53,7 +53,7 @@ internal sealed class XmlFormatsCapture : ICaptured, IStructuralCapture {
 
     private static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
 
-    internal static string bux(Dictionary<string, string> d, string k) {
+    internal static string Attr(Dictionary<string, string> d, string k) {
         string v; return d != null && d.TryGetValue(k, out v) ? v : "";
     }
 
@@ -391,15 +391,15 @@ internal sealed class XmlFormatsCapture : ICaptured, IStructuralCapture {
         style.Content = style.Name + "|" + Canon(align) + "|" + Canon(font) + "|" + Canon(fill) + "|" + Canon(num) + "|" + Canon(prot) + "|"
             + (borders == null ? "-" : string.Join("/", borders.Select(Canon)));
         try {
-            style.NumCode = bux(num, "Format");
-            style.FontName = bux(font, "FontName");
+            style.NumCode = Attr(num, "Format");
+            style.FontName = Attr(font, "FontName");
             // With no Size given, the size is taken as 10.
-            style.FontSize = bux(font, "Size").Length > 0 ? double.Parse(bux(font, "Size"), Inv) : 10d;
-            style.FontRgb = Rgb(bux(font, "Color"));
-            style.Bold = bux(font, "Bold") == "1";
-            style.Italic = bux(font, "Italic") == "1";
-            style.Strike = bux(font, "StrikeThrough") == "1";
-            switch (bux(font, "Underline")) {
+            style.FontSize = Attr(font, "Size").Length > 0 ? double.Parse(Attr(font, "Size"), Inv) : 10d;
+            style.FontRgb = Rgb(Attr(font, "Color"));
+            style.Bold = Attr(font, "Bold") == "1";
+            style.Italic = Attr(font, "Italic") == "1";
+            style.Strike = Attr(font, "StrikeThrough") == "1";
+            switch (Attr(font, "Underline")) {
                 case "": style.Underline = (int)Excel.XlUnderlineStyle.xlUnderlineStyleNone; break;
                 case "Single": style.Underline = (int)Excel.XlUnderlineStyle.xlUnderlineStyleSingle; break;
                 case "Double": style.Underline = (int)Excel.XlUnderlineStyle.xlUnderlineStyleDouble; break;
@@ -408,7 +408,7 @@ internal sealed class XmlFormatsCapture : ICaptured, IStructuralCapture {
                 default: throw new FormatException("underline");
             }
             double horizontal;
-            switch (bux(align, "Horizontal")) {
+            switch (Attr(align, "Horizontal")) {
                 case "Automatic":
                 case "": horizontal = (double)Excel.XlHAlign.xlHAlignGeneral; break;
                 case "Left": horizontal = (double)Excel.XlHAlign.xlHAlignLeft; break;
@@ -421,7 +421,7 @@ internal sealed class XmlFormatsCapture : ICaptured, IStructuralCapture {
                 default: throw new FormatException("horizontal");
             }
             double vertical;
-            switch (bux(align, "Vertical")) {
+            switch (Attr(align, "Vertical")) {
                 case "Automatic":
                 case "Bottom":
                 case "": vertical = (double)Excel.XlVAlign.xlVAlignBottom; break;
@@ -431,17 +431,17 @@ internal sealed class XmlFormatsCapture : ICaptured, IStructuralCapture {
                 case "Distributed": vertical = (double)Excel.XlVAlign.xlVAlignDistributed; break;
                 default: throw new FormatException("vertical");
             }
-            double orientation = bux(align, "VerticalText") == "1" ? (double)Excel.XlOrientation.xlVertical
-                : bux(align, "Rotate").Length > 0 ? double.Parse(bux(align, "Rotate"), Inv) : 0d;
-            style.Align = new CellEdit.AlignFace(horizontal, vertical, bux(align, "WrapText") == "1" ? 1 : 0, orientation,
-                bux(align, "Indent").Length > 0 ? double.Parse(bux(align, "Indent"), Inv) : 0d,
-                bux(align, "ShrinkToFit") == "1" ? 1 : 0, double.NaN);
+            double orientation = Attr(align, "VerticalText") == "1" ? (double)Excel.XlOrientation.xlVertical
+                : Attr(align, "Rotate").Length > 0 ? double.Parse(Attr(align, "Rotate"), Inv) : 0d;
+            style.Align = new CellEdit.AlignFace(horizontal, vertical, Attr(align, "WrapText") == "1" ? 1 : 0, orientation,
+                Attr(align, "Indent").Length > 0 ? double.Parse(Attr(align, "Indent"), Inv) : 0d,
+                Attr(align, "ShrinkToFit") == "1" ? 1 : 0, double.NaN);
             // Protection is on unless it is stated as "0", which matches the locked default of
             // cells.
-            style.Prot = new CellEdit.ProtFace(bux(prot, "Protected") != "0" ? 1 : 0, bux(prot, "HideFormula") == "1" ? 1 : 0);
-            style.FillPattern = bux(fill, "Pattern");
-            style.FillRgb = Rgb(bux(fill, "Color"));
-            style.PatRgb = Rgb(bux(fill, "PatternColor"));
+            style.Prot = new CellEdit.ProtFace(Attr(prot, "Protected") != "0" ? 1 : 0, Attr(prot, "HideFormula") == "1" ? 1 : 0);
+            style.FillPattern = Attr(fill, "Pattern");
+            style.FillRgb = Rgb(Attr(fill, "Color"));
+            style.PatRgb = Rgb(Attr(fill, "PatternColor"));
             // A fill pattern name outside the known set marks the style unreadable, so it is never
             // written back wrong.
             if (style.FillPattern.Length > 0 && !PatternOf(style.FillPattern).HasValue)
@@ -451,13 +451,13 @@ internal sealed class XmlFormatsCapture : ICaptured, IStructuralCapture {
                 // so that it is never changed.
                 var faces = (CellEdit.BorderFace[])CellEdit.NoBorderFaces.Clone();
                 foreach (Dictionary<string, string> border in borders) {
-                    int slot = CellEdit.EdgeSlotOf(bux(border, "Position"));
-                    double? lineStyle = CellEdit.LineStyleOf(bux(border, "LineStyle"));
-                    double? weight = CellEdit.WeightOf(bux(border, "Weight"));
+                    int slot = CellEdit.EdgeSlotOf(Attr(border, "Position"));
+                    double? lineStyle = CellEdit.LineStyleOf(Attr(border, "LineStyle"));
+                    double? weight = CellEdit.WeightOf(Attr(border, "Weight"));
                     double colorIndex, color;
                     // Any border that cannot be mapped makes the style unreadable rather than
                     // leaving that edge unset.
-                    if (slot < 0 || !lineStyle.HasValue || !weight.HasValue || !CellEdit.ColorOf(bux(border, "Color"), out colorIndex, out color))
+                    if (slot < 0 || !lineStyle.HasValue || !weight.HasValue || !CellEdit.ColorOf(Attr(border, "Color"), out colorIndex, out color))
                         throw new FormatException("border");
                     faces[slot] = new CellEdit.BorderFace(lineStyle.Value, weight.Value, colorIndex, color);
                 }
