@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using E = Microsoft.Office.Interop.Excel;
+using Excel = Microsoft.Office.Interop.Excel;
 
 namespace Lanvino
 {
@@ -141,7 +141,7 @@ namespace Lanvino
 
         private sealed class AreaScope
         {
-            public E.Range area;
+            public Excel.Range area;
 
             /// <summary>
             /// Asks Excel about the single-column block from r1 to r2 in one call. The result may
@@ -152,7 +152,7 @@ namespace Lanvino
 
         private sealed class SheetScope
         {
-            public E.Worksheet ws;
+            public Excel.Worksheet ws;
             public ICollection<string> allNames;
             public SafeDeletePlan.Left left;
             public SafeDelete.Readers readers;
@@ -162,7 +162,7 @@ namespace Lanvino
         {
             public RefTokens.Answer asRef;
             public string whereText;
-            public E.Range rg;
+            public Excel.Range rg;
             public SafeDeletePlan.ListStep step;
             public string @where;
             public int type;
@@ -217,7 +217,7 @@ namespace Lanvino
         private sealed class FormulaBatch
         {
             public List<(int, int, string)> todo;
-            public E.Worksheet ws;
+            public Excel.Worksheet ws;
             public int failed;
 
             /// <summary>
@@ -286,15 +286,15 @@ namespace Lanvino
         private sealed class GroupStashes
         {
             public List<SafeDelete.Stash> stashes;
-            public List<E.Worksheet> made;
+            public List<Excel.Worksheet> made;
 
-            public (E.Worksheet s, SafeDelete.Stash mine, int i) Pair(E.Worksheet s, int i) => (s, stashes[i], i);
+            public (Excel.Worksheet s, SafeDelete.Stash mine, int i) Pair(Excel.Worksheet s, int i) => (s, stashes[i], i);
 
             /// <summary>
             /// Deletes every stash sheet made so far for the group. It returns null so callers can
             /// write return DropMade().
             /// </summary>
-            public List<E.Worksheet> DropMade()
+            public List<Excel.Worksheet> DropMade()
             {
                 foreach (var m in made)
                 {
@@ -317,7 +317,7 @@ namespace Lanvino
         {
             public bool known;
             public SafeDelete.Readers readers;
-            public E.Worksheet ws;
+            public Excel.Worksheet ws;
         }
 
         private struct CellRect
@@ -335,7 +335,7 @@ namespace Lanvino
 
         internal interface IStashHolder
         {
-            E.Workbook Book { get; }
+            Excel.Workbook Book { get; }
             bool HasStash { get; }
 
             bool DropStashes(string why);

@@ -1,5 +1,5 @@
 using System;
-using E = Microsoft.Office.Interop.Excel;
+using Excel = Microsoft.Office.Interop.Excel;
 
 namespace Lanvino
 {
@@ -13,7 +13,7 @@ namespace Lanvino
         /// A sheet counts as a stash if its name starts with either prefix. The match is
         /// case-sensitive.
         /// </summary>
-        internal static bool IsStash(E.Worksheet ws)
+        internal static bool IsStash(Excel.Worksheet ws)
         {
             try
             {

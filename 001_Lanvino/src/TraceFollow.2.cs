@@ -7,7 +7,7 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Windows.Forms;
 using ExcelDna.Integration;
-using Msp = Microsoft.Office.Interop.Excel;
+using Excel = Microsoft.Office.Interop.Excel;
 
 namespace Lanvino
 {
@@ -28,7 +28,7 @@ namespace Lanvino
                 // A null sentence with nothing written says nothing new, so the status bar is left
                 // as it is.
                 if (sentence == null && !wrote) return;
-                var app = (Msp.Application)ExcelDnaUtil.Application;
+                var app = (Excel.Application)ExcelDnaUtil.Application;
                 var said = new List<(Part, string)>();
                 if (!string.IsNullOrWhiteSpace(sentence))
                     said.Add((kind, Strip(sentence)));
@@ -77,7 +77,7 @@ namespace Lanvino
         /// Runs every follower through call and turns what they said into one status line; a lead
         /// goes first as a Reason and carry parts from an earlier pass follow it.
         /// </summary>
-        private static void Compose(Msp.Application app, string lead, IEnumerable<ITraceFollower> subs,
+        private static void Compose(Excel.Application app, string lead, IEnumerable<ITraceFollower> subs,
             Action<ITraceFollower> call, string what, string quiet = null,
             IReadOnlyList<(Part, string)> carry = null, bool carryWrote = false)
         {
@@ -210,7 +210,7 @@ namespace Lanvino
         /// <summary>
         /// Also records the result as the session's last answer, which LogSaid uses as the address.
         /// </summary>
-        private static Settled Answer(Msp.Application app, bool trace)
+        private static Settled Answer(Excel.Application app, bool trace)
         {
             var settled = Ask(app, trace);
             var session = _session;
@@ -222,9 +222,9 @@ namespace Lanvino
         /// Each early return still takes a new sequence number, so every answer is ordered after
         /// any earlier one.
         /// </summary>
-        private static Settled Ask(Msp.Application app, bool trace)
+        private static Settled Ask(Excel.Application app, bool trace)
         {
-            Msp.Workbook book = null;
+            Excel.Workbook book = null;
             try { book = app.ActiveWorkbook; } catch { }
             if (book == null)
             {
@@ -233,11 +233,11 @@ namespace Lanvino
                     guarded != null ? guarded + " is open in Protected View - enable editing to trace it" : "no workbook is active");
             }
             string bookName = Commands.LiveName(book) ?? "";
-            var sheet = app.ActiveSheet as Msp.Worksheet;
+            var sheet = app.ActiveSheet as Excel.Worksheet;
             if (sheet == null)
                 return new Settled(++_seq, _gen, book, bookName, "", 0, 0, "the active sheet is not a worksheet");
             string sheetName = sheet.Name;
-            Msp.Range cell = null;
+            Excel.Range cell = null;
             try { cell = app.ActiveCell; } catch { }
             if (cell == null)
                 return new Settled(++_seq, _gen, book, bookName, sheetName, 0, 0, "there is no active cell");
@@ -338,10 +338,10 @@ namespace Lanvino
         {
             try
             {
-                var app = (Msp.Application)ExcelDnaUtil.Application;
+                var app = (Excel.Application)ExcelDnaUtil.Application;
                 var window = app.ActiveWindow;
                 if (window == null) return null;
-                var sheet = app.ActiveSheet as Msp.Worksheet;
+                var sheet = app.ActiveSheet as Excel.Worksheet;
                 if (sheet == null) return null;
                 var key = new StringBuilder();
                 key.Append(window.Hwnd).Append('|').Append(sheet.Name).Append('|').Append((object)window.Zoom);
@@ -363,7 +363,7 @@ namespace Lanvino
         {
             try
             {
-                var app = (Msp.Application)ExcelDnaUtil.Application;
+                var app = (Excel.Application)ExcelDnaUtil.Application;
                 GridStill.Begin(GridStill.FindGrid(new IntPtr(app.ActiveWindow.Hwnd)));
             }
             catch
@@ -474,7 +474,7 @@ namespace Lanvino
                 session.RibbonLook = false;
                 // The selection key is taken before Settle and stored as the last key only after
                 // it completes, so a failed settle leaves the last key as it was.
-                _settleSelKey = SelectionKey((Msp.Application)ExcelDnaUtil.Application);
+                _settleSelKey = SelectionKey((Excel.Application)ExcelDnaUtil.Application);
                 _inSettle = true;
                 SnapshotBuilder.SettleMemo.Open();
                 Settle(session, run);
@@ -509,12 +509,12 @@ namespace Lanvino
         /// <summary>
         /// 0 = cannot read, 1 = not ready, 2 = calculating, 3 = ready and idle.
         /// </summary>
-        private static int ExcelReadyState(Msp.Application app)
+        private static int ExcelReadyState(Excel.Application app)
         {
             try
             {
                 if (!app.Ready) return 1;
-                return app.CalculationState == Msp.XlCalculationState.xlCalculating ? 2 : 3;
+                return app.CalculationState == Excel.XlCalculationState.xlCalculating ? 2 : 3;
             }
             catch
             {
@@ -588,7 +588,7 @@ namespace Lanvino
 
             internal TraceShow Show { get; } = TraceShow.Current;
 
-            internal Settled(int seq, long generation, Msp.Workbook book, string bookName, string sheet,
+            internal Settled(int seq, long generation, Excel.Workbook book, string bookName, string sheet,
                 int row, int col, string abstain, string precedents = null, string note = null,
                 bool traced = true, EngineAsk.Answer answer = null)
             {
@@ -608,7 +608,7 @@ namespace Lanvino
             /// </summary>
             internal HashSet<string> Scope { get; }
 
-            static HashSet<string> ScopeOf(Msp.Workbook book, EngineAsk.Answer answer)
+            static HashSet<string> ScopeOf(Excel.Workbook book, EngineAsk.Answer answer)
             {
                 if (book == null) return null;
                 try
@@ -628,7 +628,7 @@ namespace Lanvino
             internal string Accepted { get; private set; }
 
             internal int Seq { get; }
-            internal Msp.Workbook Book { get; }
+            internal Excel.Workbook Book { get; }
             internal string BookName { get; }
             internal string Sheet { get; }
             internal int Row { get; }

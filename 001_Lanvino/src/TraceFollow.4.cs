@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
 using ExcelDna.Integration;
-using Msp = Microsoft.Office.Interop.Excel;
+using Excel = Microsoft.Office.Interop.Excel;
 
 namespace Lanvino
 {
@@ -24,7 +24,7 @@ namespace Lanvino
 
         private static string CellKeyNow()
         {
-            try { return SelectionKey((Msp.Application)ExcelDnaUtil.Application); }
+            try { return SelectionKey((Excel.Application)ExcelDnaUtil.Application); }
             catch { return null; }
         }
 
@@ -82,7 +82,7 @@ namespace Lanvino
         private static void Settle(FollowSession fs, MotionRun run)
         {
             FlushTiming("a new settle");
-            var app = (Msp.Application)ExcelDnaUtil.Application;
+            var app = (Excel.Application)ExcelDnaUtil.Application;
             var live = Live();
             long t0 = Stopwatch.GetTimestamp();
             Times.Reset();

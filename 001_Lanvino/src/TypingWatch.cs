@@ -9,7 +9,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using ExcelDna.Integration;
 using Microsoft.Office.Interop.Excel;
-using EX = Microsoft.Office.Interop.Excel;
+using Excel = Microsoft.Office.Interop.Excel;
 using UIA = System.Windows.Automation;
 
 namespace Lanvino;
@@ -50,7 +50,7 @@ internal static class TypingWatch
 
     internal const string NoFormulaTyped = "the edit was typed and committed but the cell holds no formula (a value or text was entered - the = may not have reached the cell)";
 
-    private static EX.Application? _app;
+    private static Excel.Application? _app;
 
     // ---- reader counters and state ----
     private static int _polls;
@@ -150,7 +150,7 @@ internal static class TypingWatch
 
     private static void Sync()
     {
-        EX.Application app = App();
+        Excel.Application app = App();
         if (Need()) { Attach(app); if (Attached) StartLive(); }
         else { StopLive(); Detach(app); Stopped?.Invoke(); }
     }
@@ -203,7 +203,7 @@ internal static class TypingWatch
         get { var s = _session; return (s?.Row ?? 0, s?.Col ?? 0); }
     }
 
-    private static void CaptureActive(EX.Application app)
+    private static void CaptureActive(Excel.Application app)
     {
         try
         {
@@ -395,18 +395,18 @@ internal static class TypingWatch
         {
             var top = ActionHistory.PeekTopUserEdit(true);
             if (top is null) return false;
-            return top.Where == ((EX.Workbook)((EX._Worksheet)ws).Parent).Name + " / " + ((EX._Worksheet)ws).Name + "!" + range;
+            return top.Where == ((Excel.Workbook)((Excel._Worksheet)ws).Parent).Name + " / " + ((Excel._Worksheet)ws).Name + "!" + range;
         }
         catch { return false; }
     }
 
     // ---------------- Excel events ----------------
 
-    private static EX.Application App() => _app ??= (EX.Application)ExcelDnaUtil.Application;
+    private static Excel.Application App() => _app ??= (Excel.Application)ExcelDnaUtil.Application;
 
     private static bool Attached => ExcelEvents.Has(Label);
 
-    private static void Attach(EX.Application app)
+    private static void Attach(Excel.Application app)
     {
         if (Attached) return;
         try
@@ -417,11 +417,11 @@ internal static class TypingWatch
             {
                 MainEvent(); CaptureActive(App()); SheetActivated?.Invoke();
             });
-            ExcelEvents.WorkbookActivate.Add(EventOrder.TypedEdit, Label, (EX.Workbook _) =>
+            ExcelEvents.WorkbookActivate.Add(EventOrder.TypedEdit, Label, (Excel.Workbook _) =>
             {
                 MainEvent(); CaptureActive(App()); SheetActivated?.Invoke();
             });
-            ExcelEvents.WorkbookDeactivate.Add(EventOrder.TypedEdit, Label, (EX.Workbook _) => ContextLost?.Invoke());
+            ExcelEvents.WorkbookDeactivate.Add(EventOrder.TypedEdit, Label, (Excel.Workbook _) => ContextLost?.Invoke());
             ExcelEvents.WindowDeactivate.Add(EventOrder.TypedEdit, Label, (WindowEvent _) => ContextLost?.Invoke());
             ExcelEvents.WorkbookBeforeClose.Add(EventOrder.TypedEdit, Label, (CloseEvent _) => ContextLost?.Invoke());
         }
@@ -436,7 +436,7 @@ internal static class TypingWatch
         if (Need()) StartLive();
     }
 
-    private static void Detach(EX.Application app) => ExcelEvents.Remove(Label);
+    private static void Detach(Excel.Application app) => ExcelEvents.Remove(Label);
 
     private static void OnSelection(object sh, Range target)
     {

@@ -7,7 +7,7 @@ using System.Reflection;
 using System.Text.Json;
 using ExcelDna.Integration;
 using Microsoft.Office.Interop.Excel;
-using _x = Microsoft.Office.Interop.Excel;
+using Excel = Microsoft.Office.Interop.Excel;
 
 namespace Lanvino
 {
@@ -682,7 +682,7 @@ namespace Lanvino
                     {
                         if (!_redoRowIn)
                         {
-                            ((Range)_ws.Rows[_row]).Insert(XlInsertShiftDirection.xlShiftDown, _x.XlInsertFormatOrigin.xlFormatFromRightOrBelow);
+                            ((Range)_ws.Rows[_row]).Insert(XlInsertShiftDirection.xlShiftDown, Excel.XlInsertFormatOrigin.xlFormatFromRightOrBelow);
                             _redoRowIn = rowIn = true;
                             // Check that the inserted row shifted the formulas to where the first
                             // unfold found them. If they did not land there, the row is taken
