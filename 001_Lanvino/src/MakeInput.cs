@@ -478,8 +478,8 @@ internal static class MakeInput
                     {
                         // first all-empty row below the header
                         var row = used.Row + r + 1;
-                        while (row <= 1048576 && app.WorksheetFunction.CountA(ws.Rows[row]) > 0) row++; // bounded by the real grid
-                        if (row > 1048576) throw new InvalidOperationException("the input block reaches the last worksheet row");
+                        while (row <= SheetSizes.LastRow && app.WorksheetFunction.CountA(ws.Rows[row]) > 0) row++; // bounded by the real grid
+                        if (row > SheetSizes.LastRow) throw new InvalidOperationException("the input block reaches the last worksheet row");
                         return (Excel.Range)ws.Cells[row, used.Column + c + 1];
                     }
         }
@@ -488,11 +488,11 @@ internal static class MakeInput
         // An empty sheet still reports A1 as its used range, so the input then goes in row 1
         // instead of row 2.
         if (app.WorksheetFunction.CountA(used) == 0) down = used.Row; // an empty sheet's placeholder range
-        if (down > 1048576)
+        if (down > SheetSizes.LastRow)
             throw new InvalidOperationException("no row below the used range");
         // The value goes one column right of the used range's first column, leaving that column
         // for the label, capped at the last column, 16384.
-        return (Excel.Range)ws.Cells[down, Math.Min(used.Column + 1, 16384)];
+        return (Excel.Range)ws.Cells[down, Math.Min(used.Column + 1, SheetSizes.LastCol)];
     }
 
     /// <summary>An Excel name from the driver label: "Inflation" becomes Input_Inflation.</summary>

@@ -262,7 +262,7 @@ namespace Lanvino
             // NumberStyles.None rejects signs and spaces. A row too long for a long fails the
             // parse and is treated as not an address.
             return long.TryParse(s.Substring(i), NumberStyles.None, CultureInfo.InvariantCulture, out long row)
-                   && row >= 1 && row <= 1048576;
+                   && row >= 1 && row <= SheetSizes.LastRow;
         }
 
         /// <summary>

@@ -62,7 +62,7 @@ namespace Lanvino
         internal static string ToWhy(Excel.Application app, string sheet, int row, int col)
         {
             // The bounds are Excel's grid size: 1,048,576 rows and 16,384 columns, both 1-based.
-            if (null == sheet || 0 == sheet.Length || row < 1 || row > 1048576 || col < 1 || col > 16384)
+            if (null == sheet || 0 == sheet.Length || row < 1 || row > SheetSizes.LastRow || col < 1 || col > SheetSizes.LastCol)
                 return "no place to go to";
             try
             {

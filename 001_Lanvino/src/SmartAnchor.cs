@@ -1375,7 +1375,7 @@ internal static partial class SmartAnchor
                 {
                     if (active.Column > 1) active.Offset[0, -1].Select();
                 }
-                else if (active.Column < 16384)
+                else if (active.Column < SheetSizes.LastCol)
                 {
                     active.Offset[0, 1].Select();
                 }

@@ -104,7 +104,7 @@ internal sealed partial class TraceLinesView : IOverlayView, IOverlayViewOff {
 				// Columns are walked right to left, so the trunk sits right of the rightmost
 				// column whose right neighbour can be placed; column 16384 has no right neighbour
 				// on a worksheet, so it is always counted as lost.
-				if (c < 16384 && SheetLeft(c + 1) is { } left) {
+				if (c < SheetSizes.LastCol && SheetLeft(c + 1) is { } left) {
 					_trunkRight = left + TrunkGap * _ui;
 					if (lost > 0) {
 						int at = c;
