@@ -48,7 +48,7 @@ internal static class MakeInput
                 var target = ask?["finding"]?.GetValue<int>() ?? -1;
                 if (target < 0 || target >= findings.Count) continue;
                 if (findings[target]?["fixes"] is not JsonArray affirmations || affirmations.Count == 0) continue;
-                ((JsonNode)affirmations[0]!)["input"] = JsonNode.Parse(ask!["text"]!.GetValue<string>());
+                affirmations[0]!["input"] = JsonNode.Parse(ask!["text"]!.GetValue<string>());
             }
             root.Remove("asks");
             return root.ToJsonString();

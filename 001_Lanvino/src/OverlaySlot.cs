@@ -60,7 +60,7 @@ namespace Lanvino
             BehindAxes = scene.BehindAxes;
             CutsAtFrozen = scene.CutsAtFrozen;
             OverlayRect? clip = scene.FullTo ?? scene.BleedTo;
-            var shown = Rectangle.FromLTRB((int)client.L, (int)client.T, (int)client.R, (int)client.B);
+            var shown = Rectangle.FromLTRB(client.L, client.T, client.R, client.B);
             var still = scene.Items.Where(i => !(i is OverlayScene.FlowItem)).ToList();
             string err = Draw(_body, still.Where(i => !i.Pinned), clip, shown, out Rectangle box);
             if (err.Length == 0) err = Draw(_pins, still.Where(i => i.Pinned), clip, shown, out _);

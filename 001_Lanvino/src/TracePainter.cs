@@ -82,7 +82,7 @@ namespace Lanvino
         internal static Painting.Layer OriginFace()
             => new(ColorFor("focus"))
             {
-                FontColor = (int?)Painting.Rgb(255, 255, 255),
+                FontColor = Painting.Rgb(255, 255, 255),
                 FontBold = true,
             };
 

@@ -580,10 +580,10 @@ namespace Lanvino
             {
                 // After undo the selected cell is back on _row. While the unfold stands it sits
                 // one row down.
-                return (Range)((Range)_ws.Cells[(_undone ? _row : _row + 1), _col]);
+                return (Range)_ws.Cells[(_undone ? _row : _row + 1), _col];
             }
 
-            Range Helper() { return ((Range)((Range)_ws.Cells[_row, _hc1])).Resize[1, _hc2 - _hc1 + 1]; }
+            Range Helper() { return ((Range)_ws.Cells[_row, _hc1]).Resize[1, _hc2 - _hc1 + 1]; }
             double RowCount()
             {
                 return Convert.ToDouble(_ws.Application.WorksheetFunction.CountA((Range)_ws.Rows[_row]));
@@ -641,7 +641,7 @@ namespace Lanvino
                     if (!Holds(_row, _orig))
                     {
                         note = "the helper row is out, but row " + _row + " does not read exactly as it did - see the log";
-                        Log.Error($"{Label}: undo on {Where} - row {_row} differs from its original after the helper row was deleted", (Exception)null);
+                        Log.Error($"{Label}: undo on {Where} - row {_row} differs from its original after the helper row was deleted", null);
                     }
                     else note = "helper row " + _row + " taken out, the formulas put back";
                     return ActionResult.Done;
@@ -1089,7 +1089,7 @@ namespace Lanvino
                 object array = cell.HasArray;
                 // An unreadable HasArray, a null one, or a spill check that throws all count as
                 // not plain. The cell is then left alone.
-                return array is bool ph && !(bool)ph && TypedCells.SpillFree(cell);
+                return array is bool ph && !ph && TypedCells.SpillFree(cell);
             }
             catch { return false; }
         }
