@@ -778,8 +778,7 @@ namespace Lanvino
             // Only whole points go through PointsToScreenPixels, which takes an integer; the
             // fraction is scaled here. Example: 12.75 pt at scale 1.333 is Excel's pixel for 12
             // plus 0.75*1.333 = 1.0 px.
-            double sp = measured + (pts - i) * scale;
-            return sp;
+            return measured + (pts - i) * scale;
         }
 
         private static void BuildEdges(PaneGeom g, GridFrame f, Excel.Pane pane, Native.RECT gr, ref int com,

@@ -132,8 +132,7 @@ public static partial class OverlayHost {
 
     static string LoseDevice() {
         DCompLayer.TestLost = true;
-        var toolkit = DCompLayer.DescribeDevice() + " epoch=" + DCompLayer.DeviceEpoch;
-        return toolkit;
+        return DCompLayer.DescribeDevice() + " epoch=" + DCompLayer.DeviceEpoch;
     }
 
     static string Status() {
