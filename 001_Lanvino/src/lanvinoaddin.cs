@@ -97,11 +97,11 @@ namespace Lanvino
     }
 
     /// <summary>
-    /// Owns where the Explorer shows (44 path 4). Normally one floating, resizable window. If the window
+    /// Owns where the Explorer shows. Normally one floating, resizable window. If the window
     /// cannot be created the plugin degrades to a dockable version of the pane — same panel, docked, not
     /// floated (WebViewHealth.FallbackPaneTitle names the difference) — announced on the status bar, and nothing
     /// else goes missing. The choice is made once, on first use; if the browser then fails at runtime,
-    /// that same window falls back to ONE tab in Excel's basic side pane (44's floating-window note) —
+    /// that same window falls back to ONE tab in Excel's basic side pane —
     /// never a second window for the same pane.
     /// </summary>
     internal static class PaneManager
@@ -109,7 +109,7 @@ namespace Lanvino
         private static ExplorerWindow _window;            // the default Explorer window; kept until dispose
         private static readonly Dictionary<string, ExplorerWindow> _popups
             = new Dictionary<string, ExplorerWindow>(StringComparer.Ordinal);
-        // Keyed by the pop-out window's VIEW (56.video: zoom axis — the popups used to share the pane's
+        // Keyed by the pop-out window's VIEW (the popups used to share the pane's
         // handle, so opening one showed the Explorer wherever it happened to be parked).
         private static CustomTaskPane _pane;              // the fallback pane; kept until dispose (never recreated)
         private static bool _fallback;                    // whether this session uses the fallback
@@ -128,8 +128,8 @@ namespace Lanvino
         }
 
         /// <summary>
-        /// 97's per-window consequence: a browser failure is window-scoped — the failing window falls back
-        /// to ONE tab in Excel's basic side pane, never a second window for the same pane (44's note). The
+        /// A browser failure is window-scoped — the failing window falls back
+        /// to ONE tab in Excel's basic side pane, never a second window for the same pane. The
         /// window is hidden first, so the pane and the Explorer are one thing, not two.
         /// </summary>
         internal static bool FallBackAfterBrowserFailure()
@@ -174,7 +174,7 @@ namespace Lanvino
         }
 
         /// <summary>
-        /// 56.video. The CHOSEN pop-out — open or bring-forward its window.
+        /// The CHOSEN pop-out — open or bring-forward its window.
         /// ONE window per VIEW.
         /// </summary>
         internal static ExplorerPaneControl ShowPopup(PopupSpec spec)
