@@ -50,7 +50,7 @@ namespace Lanvino
         }
 
         /// <summary>Whether a formula's reading reaches one of the sheets; one that could not be read does.</summary>
-        private static bool refs2(RefTokens.Answer a, HashSet<string> sheets) => a != null && sheets.Any(s => a.UsesSheet(s));
+        private static bool UsesAnySheet(RefTokens.Answer a, HashSet<string> sheets) => a != null && sheets.Any(s => a.UsesSheet(s));
 
         /// <summary>The first few blocks of other-book cells, for the log.</summary>
         private static string CellList(HashSet<(string S, int L, int T, int R, int B)> cells)

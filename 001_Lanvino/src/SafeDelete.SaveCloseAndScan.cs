@@ -86,7 +86,7 @@ namespace Lanvino
 				if (!(SheetNamed(wb, name) is Microsoft.Office.Interop.Excel.Worksheet doomedSheet)) { reach.LargeUnread.Add(name); continue; }
 				if (StashSheets.IsStash(doomedSheet)) continue;
 				LargeSheets.Read scan;
-				try { scan = LargeSheets.Scan(doomedSheet, localSheets, wb.Name, a => refs2(a, doomedNames)); }
+				try { scan = LargeSheets.Scan(doomedSheet, localSheets, wb.Name, a => UsesAnySheet(a, doomedNames)); }
 				catch (Exception ex) { reach.LargeUnread.Add(name); Log.Info("Safe Delete: large sheet '" + name + "' could not be read (" + NameDelete.FirstLine(ex.Message) + ")"); continue; }
 				var captured = new List<(int, int)>(); var unreadCap = new List<(int, int)>();
 				foreach (var b in scan.Unique)
@@ -95,7 +95,7 @@ namespace Lanvino
 					if (b.Cells == null || b.Answer == null) continue;
 					// A block whose formula does not reach a doomed sheet goes in unreadCap; both
 					// lists are handed to AddLarge.
-					if (refs2(b.Answer, doomedNames)) captured.AddRange(b.Cells); else unreadCap.AddRange(b.Cells);
+					if (UsesAnySheet(b.Answer, doomedNames)) captured.AddRange(b.Cells); else unreadCap.AddRange(b.Cells);
 				}
 				reach.AddLarge(name, captured, unreadCap);
 				// A partial scan or formula cells without text mark the sheet as unread, even when
