@@ -3,8 +3,8 @@
 set -euo pipefail
 cd "$(dirname "$0")"
 export PATH="$HOME/.cargo/bin:$PATH" DOTNET_CLI_TELEMETRY_OPTOUT=1 DOTNET_NOLOGO=1
-(cd 001_Lanvino/core && cargo test --release --offline -q)
-for project in 001_Lanvino/Lanvino.csproj 002_Cymelor/Setup.csproj examples/ExcelHost/ExcelHost.csproj tests/Lanvino.Tests/Lanvino.Tests.csproj; do
+(cd Lanvino/core && cargo test --release --offline -q)
+for project in Lanvino/Lanvino.csproj Cymelor/Setup.csproj examples/ExcelHost/ExcelHost.csproj tests/Lanvino.Tests/Lanvino.Tests.csproj; do
   dotnet build -c Release -nologo -v q "$project"
 done
 bash tests/run.sh

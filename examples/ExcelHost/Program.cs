@@ -34,7 +34,7 @@ namespace ExcelHost
         [STAThread]
         static int Main(string[] args)
         {
-            string addInPath = Path.Combine("001_Lanvino", "bin", "Release", "Lanvino.dll"), script = null;
+            string addInPath = Path.Combine("Lanvino", "bin", "Release", "Lanvino.dll"), script = null;
             var books = new List<string>();
             for (int i = 0; i < args.Length; i++)
             {
@@ -79,7 +79,7 @@ namespace ExcelHost
             if (!File.Exists(addInPath) && !Path.IsPathRooted(addInPath) && File.Exists(besideExe)) addInPath = besideExe;
             if (!File.Exists(addInPath))
             {
-                Console.WriteLine($"the add-in is not built: {Path.GetFullPath(addInPath)} (build 001_Lanvino/Lanvino.csproj, or give --addin)");
+                Console.WriteLine($"the add-in is not built: {Path.GetFullPath(addInPath)} (build Lanvino/Lanvino.csproj, or give --addin)");
                 return 1;
             }
             // Excel's desk and grid windows under its main window, the grid as big as the stand-in window's usable area,
