@@ -47,6 +47,22 @@ namespace Lanvino.Tests
         }
 
         [Fact]
+        public void DeletingDataKeepsADropdownThatReadsOldDataLive()
+        {
+            Open(x =>
+            {
+                x.AddWorksheet("Data").Cell("A1").Value = 7;
+                var old = x.AddWorksheet("OldData");
+                old.Cell("A1").Value = 1; old.Cell("A2").Value = 2; old.Cell("A3").Value = 3;
+                x.AddWorksheet("Model").Cell("B1").CreateDataValidation().List("OldData!$A$1:$A$3");
+            });
+            X.Select("Model!A1");
+            Browser.QueueReply("prompt.html", "{\"type\":\"ok\",\"value\":[\"Data\"]}");
+            X.Run("safe_delete");
+            Assert.Equal("=OldData!$A$1:$A$3", X.Cell("Model!B1").Validation.Formula1);
+        }
+
+        [Fact]
         public void SafeDeleteChangesNothingWhenCancelledRefusedOrAnsweredWithAnUnofferedSheet()
         {
             var wb = X.Book(("Data!A1", 7), ("Model!A1", "=Data!A1*2"));
