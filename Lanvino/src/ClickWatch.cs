@@ -25,13 +25,6 @@ internal static class ClickWatch
 
     [StructLayout(LayoutKind.Sequential)] private struct MOUSEHOOKSTRUCT { public int X, Y; public nint hwnd; public uint wHitTestCode; public nint dwExtraInfo; }
 
-    [DllImport("user32.dll", EntryPoint = "GetWindowLongPtrW")]
-    private static extern nint GetWindowLongPtr64(nint window, int index);
-    [DllImport("user32.dll", EntryPoint = "GetWindowLongW")]
-    private static extern int GetWindowLong32(nint window, int index);
-    private static nint GetWindowLongPtr(nint window, int index) =>
-        IntPtr.Size == 8 ? GetWindowLongPtr64(window, index) : GetWindowLong32(window, index);
-
     internal static void Install()
     {
         if (_hook.On) return;
@@ -44,7 +37,7 @@ internal static class ClickWatch
     /// <summary>The window's procedure as it stands now.</summary>
     internal static nint ProcOf(nint window)
     {
-        try { return GetWindowLongPtr(window, GWLP_WNDPROC); }
+        try { return WindowSubclass.GetWindowLongPtr(window, GWLP_WNDPROC); }
         catch { return 0; }
     }
 

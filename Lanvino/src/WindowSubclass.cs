@@ -59,7 +59,7 @@ internal abstract class WindowSubclass
     private static extern nint GetWindowLongPtr64(nint window, int index);
     [DllImport("user32.dll", EntryPoint = "GetWindowLongW")]
     private static extern int GetWindowLong32(nint window, int index);
-    private static nint GetWindowLongPtr(nint window, int index) =>
+    internal static nint GetWindowLongPtr(nint window, int index) =>
         IntPtr.Size == 8 ? GetWindowLongPtr64(window, index) : GetWindowLong32(window, index);
 
     [DllImport("kernel32.dll")]
