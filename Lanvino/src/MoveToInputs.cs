@@ -982,7 +982,7 @@ namespace Lanvino
                     }
                     // every dependent of the source must show the same value as before the move
                     src.Calculate();
-                    // The allowed difference is 1.0 under the Unchanged rule. Any entry returned
+                    // The Unchanged rule allows no difference; 1.0 scales nothing. Any entry returned
                     // means a checked value moved, and the whole move is rolled back.
                     var moved = proof.Check(ProofRule.Unchanged, 1.0);
 

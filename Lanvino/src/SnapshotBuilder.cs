@@ -720,13 +720,13 @@ namespace Lanvino
                 throw new InvalidOperationException("cymelor is already refreshing this workbook; retry the operation.");
             }
             string id = BookId(wb, true);
-            _syncing = true;
             var staleElsewhere = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             if (!_books.TryGetValue(id, out BookState state))
             {
                 _books[id] = state = new BookState(id);
             }
             _cur = state;
+            _syncing = true;
             try
             {
                 return ReadAgainOnce(() =>

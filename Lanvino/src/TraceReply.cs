@@ -48,11 +48,12 @@ namespace Lanvino
       // box positions.
       foreach (var row in rows)
       {
+        if (SpanTarget(row.Children, index) is { } deeper) return deeper;
         if (row.Span is { } span && index >= span[0] && index < span[1])
         {
           int s = span[0], t = span[1];
           // A span with no usable reference, such as a zero row or column or a blank sheet, does
-          // not match; the search goes on into its children.
+          // not match; the search goes on to the next row.
           if ((row.Node ?? row.Refs.FirstOrDefault()) is { } node)
           {
             // For a range, the reference points at its top-left cell.
@@ -61,7 +62,6 @@ namespace Lanvino
             if (row0 > 0 && col0 > 0 && node.Sheet.Length > 0) return (node.Sheet, row0, col0, s, t, node.Book);
           }
         }
-        if (SpanTarget(row.Children, index) is { } deeper) return deeper;
       }
       return null;
     }
